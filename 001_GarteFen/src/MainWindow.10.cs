@@ -18,7 +18,7 @@ namespace GarteFen
 {
     public partial class MainWindow : Form
     {
-        private async void ImportBackupIntoSyncProfile(Database backup)
+        private async void ImportBackupIntoSyncProfileLegacy(Database backup)
         {
             try { await ImportBackupIntoSyncProfileAsync(backup); }
             catch (Exception e)
@@ -28,7 +28,7 @@ namespace GarteFen
             }
         }
 
-        private async Task ImportBackupIntoSyncProfileAsync(Database backup)
+        private async Task ImportBackupIntoSyncProfileAsyncLegacy(Database backup)
         {
             ShowSyncProgress();
             Exception failure = null;
@@ -252,7 +252,7 @@ namespace GarteFen
             SetSyncSchedule();
         }
 
-        private async Task<bool> RunSync(bool automatic, bool showProgress)
+        private async Task<bool> RunSyncLegacy(bool automatic, bool showProgress)
         {
             // A reentrant call returns false without touching any state.
             if (syncRunning) return false;

@@ -152,12 +152,12 @@ namespace GarteFen
             store.Save(write);
             Act("password-changed");
         }
-        static IEnumerable<Control> Descendants(Control root)
+        static IEnumerable<Control> DescendantsLegacy(Control root)
         {
             foreach (Control child in root.Controls)
             {
                 yield return child;
-                foreach (var nested in Descendants(child))
+                foreach (var nested in DescendantsLegacy(child))
                     yield return nested;
             }
         }

@@ -101,7 +101,7 @@ namespace GarteFen
             });
         }
 
-        void OpenJobCustomer(JobCustomer customer)
+        void OpenJobCustomerLegacy(JobCustomer customer)
         {
             var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(0, 8, 0, 0) };
             body.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
@@ -340,7 +340,7 @@ namespace GarteFen
             EditJobPreset(create ? null : selected);
         }
 
-        void EditJobPreset(JobPreset preset)
+        void EditJobPresetLegacy(JobPreset preset)
         {
             bool create = preset == null;
             var dialog = new EditDialog(create ? "Nová předvolba" : "Upravit předvolbu") { Width = 470, Height = 256, AcceptText = "Uložit" };

@@ -14,7 +14,7 @@ namespace GarteFen {
     public partial class MainWindow : Form {
         private sealed partial class hk {
             internal sealed class ht {
-                public MainWindow.hk.hs bdf; public MainWindow.hk bdg; public MainWindow.hj bdh; public VaultCategory[] saved; public VaultCategoryChoice choice; public TextBox label; public CheckBox pin; public Func<VaultCategory> current; public Action<string,bool> commit; public NiceButton removeCategory;
+                public MainWindow.hk.CategoryDialog bdf; public MainWindow.hk bdg; public MainWindow.VaultContext bdh; public VaultCategory[] saved; public VaultCategoryChoice choice; public TextBox label; public CheckBox pin; public Func<VaultCategory> current; public Action<string,bool> commit; public NiceButton removeCategory;
                 /// <summary>
                 /// Index 0 of the choice has no saved category, so the choices are shifted by one
                 /// against saved.

@@ -35,7 +35,7 @@ public partial class MainWindow:Form{
  /// The menu is shown without blocking, so the loop pumps messages until it closes. That keeps
  /// Dispose in finally from running before a click handler.
  /// </summary>
- void PanelsLegacy(){var menu=Look.Menu();try{menu.Items.Add("Přidat panel",null,delegate{Safe(delegate{EditPanel(null);});});foreach(var item in P.panels){string id=item.id;menu.Items.Add("Upravit: "+item.title,null,delegate{Safe(delegate{EditPanel(id);});});}menu.Show(Cursor.Position);Application.DoEvents();while(menu.Visible)Application.DoEvents();}finally{if(menu!=null)menu.Dispose();}}
+ void PanelsLegacy(){var menu=Theme.Menu();try{menu.Items.Add("Přidat panel",null,delegate{Safe(delegate{EditPanel(null);});});foreach(var item in P.panels){string id=item.id;menu.Items.Add("Upravit: "+item.title,null,delegate{Safe(delegate{EditPanel(id);});});}menu.Show(Cursor.Position);Application.DoEvents();while(menu.Visible)Application.DoEvents();}finally{if(menu!=null)menu.Dispose();}}
  void AddPaymentCard(){
   // Names are at most 80 characters and must not match, ignoring case, the text of an existing
   // custom panel, because a card sums payments by that text.
@@ -55,7 +55,7 @@ public partial class MainWindow:Form{
  /// Same pumped-menu pattern as PanelsLegacy. An empty lastBackup or lastSent means that step has
  /// never succeeded.
  /// </summary>
- void BackupsLegacy(){var menu=Look.Menu();try{menu.Items.Add("Vytvořit zálohu na disku",null,delegate{Safe(CreateBackup);});menu.Items.Add("Odeslat zálohu na hlavní e-mail",null,delegate{Safe(delegate{SendBackup();});});menu.Items.Add("Obnovit ze zálohy (také stažené z e-mailu)",null,delegate{Safe(RestoreBackup);});menu.Items.Add("Nastavit hlavní e-mail a odesílání",null,delegate{Safe(MailConfig);});menu.Items.Add("Zobrazit poslední úspěšné zálohy",null,delegate{MessageBox.Show(this,"Záloha na disku: "+(store.Db.mail.lastBackup==""?"zatím nevytvořena":store.Db.mail.lastBackup)+"\r\n\r\nE-mail úspěšně předaný serveru: "+(store.Db.mail.lastSent==""?"zatím neodeslán":store.Db.mail.lastSent),"Stav záloh");});menu.Show(Cursor.Position);Application.DoEvents();while(menu.Visible)Application.DoEvents();}finally{if(menu!=null)menu.Dispose();}}
+ void BackupsLegacy(){var menu=Theme.Menu();try{menu.Items.Add("Vytvořit zálohu na disku",null,delegate{Safe(CreateBackup);});menu.Items.Add("Odeslat zálohu na hlavní e-mail",null,delegate{Safe(delegate{SendBackup();});});menu.Items.Add("Obnovit ze zálohy (také stažené z e-mailu)",null,delegate{Safe(RestoreBackup);});menu.Items.Add("Nastavit hlavní e-mail a odesílání",null,delegate{Safe(MailConfig);});menu.Items.Add("Zobrazit poslední úspěšné zálohy",null,delegate{MessageBox.Show(this,"Záloha na disku: "+(store.Db.mail.lastBackup==""?"zatím nevytvořena":store.Db.mail.lastBackup)+"\r\n\r\nE-mail úspěšně předaný serveru: "+(store.Db.mail.lastSent==""?"zatím neodeslán":store.Db.mail.lastSent),"Stav záloh");});menu.Show(Cursor.Position);Application.DoEvents();while(menu.Visible)Application.DoEvents();}finally{if(menu!=null)menu.Dispose();}}
  /// <summary>
  /// Returns null on cancel, which callers treat as abort. An empty string means an unencrypted
  /// backup. Otherwise both entries must match and have at least 5 characters.
@@ -142,7 +142,7 @@ public partial class MainWindow:Form{
    // Other open windows are closed so the progress dialog is the only modal window over the main
    // form.
    foreach(Form open in Application.OpenForms.Cast<Form>().ToList())if(open!=this)open.Close();
-   Form progress=new Form{Text="Odesílání zálohy",StartPosition=FormStartPosition.CenterParent,Size=new Size(360,130),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false };progress.Controls.Add(Look.Label("Probíhá odesílání zálohy přes SMTP...",new Rectangle(18,28,320,40)));
+   Form progress=new Form{Text="Odesílání zálohy",StartPosition=FormStartPosition.CenterParent,Size=new Size(360,130),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false };progress.Controls.Add(Theme.Label("Probíhá odesílání zálohy přes SMTP...",new Rectangle(18,28,320,40)));
    progress.Shown+=async delegate{
     try{await Backup.SendAsync(host,587,user,appPassword,sender,primary,"Záloha Rozpočítáno: "+P.name,"V příloze je plná zakódovaná záloha vašich dat.",zip);
     // Mail settings and the session password are kept only after the server accepted the message.

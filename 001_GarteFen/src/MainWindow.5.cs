@@ -275,7 +275,7 @@ namespace GarteFen {
             }
         }
         private void BackupsLegacyV20() {
-            using (var menu = Look.Menu()) {
+            using (var menu = Theme.Menu()) {
                 menu.Items.Add("Vytvořit zálohu na disku", null, delegate { Safe(CreateBackup); });
                 menu.Items.Add("Odeslat zálohu na hlavní e-mail", null, delegate { Safe(() => SendBackup()); });
                 menu.Items.Add("Obnovit ze zálohy", null, delegate { Safe(RestoreBackup); });

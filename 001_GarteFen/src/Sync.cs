@@ -264,12 +264,12 @@ namespace GarteFen
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			if (!Running) { base.OnPaint(e); return; }
-			e.Graphics.Clear(Look.ParentSurface(this));
+			e.Graphics.Clear(Theme.ParentSurface(this));
 			e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
 			// A 16-pixel arc covering 260 degrees, centred vertically and starting at Angle.
 			// Changing Angle and repainting makes it spin.
 			using (Pen pen = new Pen(Color.MediumSeaGreen, 3)) e.Graphics.DrawArc(pen, 12, (Height - 16) / 2, 16, 16, Angle, 260);
-			TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(38, 0, Width - 42, Height), Look.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+			TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(38, 0, Width - 42, Height), Theme.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 		}
 	}
 

@@ -1,0 +1,9 @@
+using System;
+using System.Windows.Forms;
+
+namespace GarteFen {
+    public partial class MainWindow {
+        sealed class JobDialogHost { }
+        sealed class JobDialogState { }
+    }
+}

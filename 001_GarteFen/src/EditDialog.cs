@@ -12,9 +12,10 @@ namespace GarteFen
     /// </summary>
     public class EditDialog : Form
     {
-        readonly TableLayoutPanel fields;
+        readonly FieldGrid fields;
         readonly FlowLayoutPanel actions;
         bool compact;
+        Label error;
 
         public string Action = "save";
         public Func<bool> Validator;
@@ -32,7 +33,7 @@ namespace GarteFen
             BackColor = Color.FromArgb(248, 250, 253);
             Padding = new Padding(22);
             AutoScaleMode = AutoScaleMode.Dpi;
-            fields = new TableLayoutPanel
+            fields = new FieldGrid
             {
                 Dock = DockStyle.Top,
                 ColumnCount = 1,
@@ -59,6 +60,114 @@ namespace GarteFen
             AcceptButton = ok;
             CancelButton = cancel;
             Shown += (s, e) => Theme.Apply(this);
+        }
+
+        public EditDialog(string title) : this(title, 540) { }
+
+        /// <summary>
+        /// A dialog around a body and a button row built by the caller. Its buttons close the form
+        /// through their DialogResult, so the Validator runs when an OK result is closing.
+        /// </summary>
+        public EditDialog(string title, int width, Control body, Control buttons) : this(title, width)
+        {
+            actions.Controls.Clear();
+            actions.Controls.Add(buttons);
+            Add("", body, body.Height);
+            foreach (var button in buttons.Controls.OfType<IButtonControl>())
+            {
+                if (button.DialogResult == DialogResult.OK) AcceptButton = button;
+                else if (button.DialogResult == DialogResult.Cancel) CancelButton = button;
+            }
+            FormClosing += (s, e) =>
+            {
+                if (DialogResult != DialogResult.OK || Validator == null) return;
+                bool valid;
+                try { valid = Validator(); }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, "Zkontrolujte zadání", MessageBoxButtons.OK, MessageBoxIcon.Information); valid = false; }
+                if (!valid) { e.Cancel = true; DialogResult = DialogResult.None; }
+            };
+        }
+
+        /// <summary>The caption of the accept button.</summary>
+        public string AcceptText
+        {
+            get { return ((Control)AcceptButton).Text; }
+            set { ((Control)AcceptButton).Text = value; }
+        }
+
+        /// <summary>The field table; callers may add their own controls or a pair of them.</summary>
+        public FieldGrid Fields { get { return fields; } }
+
+        /// <summary>Adds a check that runs after the checks already registered.</summary>
+        public void RegisterStep(Func<bool> step)
+        {
+            var previous = Validator;
+            Validator = () => (previous == null || previous()) && step();
+        }
+
+        /// <summary>Adds a control to the button bar, to the left of the buttons already there.</summary>
+        public void AddLeftFooter(Control control) { actions.Controls.Add(control); }
+
+        /// <summary>Adds a caller-built control under a caption and returns it.</summary>
+        public T Field<T>(string caption, T control) where T : Control
+        {
+            Add(caption, control, control is TextBox && ((TextBox)(Control)control).Multiline ? 108 : 37);
+            return control;
+        }
+
+        /// <summary>Shows a validation message in the button bar; the dialog stays open.</summary>
+        public void Error(string message)
+        {
+            if (error == null)
+            {
+                error = new Label { AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(220, 83, 99), Margin = new Padding(0, 0, 8, 0) };
+                actions.Controls.Add(error);
+            }
+            int used = actions.Controls.Cast<Control>().Where(c => c != error && c.Visible).Sum(c => c.Width + c.Margin.Horizontal);
+            error.Size = new Size(Math.Max(60, actions.ClientSize.Width - actions.Padding.Horizontal - used - error.Margin.Horizontal), Math.Max(24, actions.ClientSize.Height - actions.Padding.Vertical));
+            error.Text = message ?? "";
+            error.Visible = true;
+        }
+
+        public void Fail(string message) { Error(message); }
+
+        public void ClearError()
+        {
+            if (error != null) { error.Text = ""; error.Visible = false; }
+            foreach (var frame in Descendants(fields).OfType<FieldFrame>()) frame.BorderColor = Theme.Line;
+        }
+
+        /// <summary>Marks the field's frame red, focuses it and shows the message.</summary>
+        public void SetError(Control input, string message)
+        {
+            var frame = input as FieldFrame ?? input.Parent as FieldFrame;
+            if (frame != null) frame.BorderColor = Color.FromArgb(220, 83, 99);
+            var editable = input as EditableDate;
+            (editable != null ? editable.Editor : input).Focus();
+            Error(message);
+        }
+
+        /// <summary>The entered date, or null after marking the field when it is empty or invalid.</summary>
+        public DateTime? DateValue(EditableDate input, string missing)
+        {
+            DateTime value;
+            if (string.IsNullOrWhiteSpace(input.Editor.Text)) { SetError(input, missing); return null; }
+            if (!EditableDate.TryParse(input.Editor.Text, out value)) { SetError(input, "Zadej platné datum ve tvaru den.měsíc.rok, například 3.11.2026."); return null; }
+            return value.Date;
+        }
+
+        /// <summary>The text of an input as it is stored, without surrounding spaces.</summary>
+        public string Value(string text) { return (text ?? "").Trim(); }
+
+        public void ReloadTheme() { Theme.Apply(this); }
+
+        static System.Collections.Generic.IEnumerable<Control> Descendants(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (var inner in Descendants(child)) yield return inner;
+            }
         }
 
         NiceButton Btn(string text, bool primary, Action click)
@@ -110,7 +219,7 @@ namespace GarteFen
             Control host = c;
             // Only these input types are wrapped in a frame; helpers that take the bare input look
             // through the frame by checking its Parent.
-            if (c is TextBox || c is RoundedCombo || c is RoundedDate) host = new FieldFrame(c);
+            if (c is TextBox || c is RoundedCombo) host = new FieldFrame(c);
             host.Dock = DockStyle.Fill;
             host.Margin = new Padding(0, 5, 0, 2);
             fields.Controls.Add(host, 0, row);
@@ -363,6 +472,21 @@ namespace GarteFen
             if (caption.Contains("účastník") || caption.Contains("půjčil") || caption.Contains("Příjemce")) return "Účastníci";
             if (caption.Contains("Kč") || caption.Contains("Podíl") || control is CheckBox || caption.Contains("Rozdělení")) return "Počáteční stav a výpočty";
             return "Základní údaje";
+        }
+    }
+
+    /// <summary>The dialog's field table; AddRow puts two controls side by side in one row.</summary>
+    public class FieldGrid : TableLayoutPanel
+    {
+        public void AddRow(Control left, Control right)
+        {
+            var line = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Dock = DockStyle.Fill, Height = 45, Margin = Padding.Empty };
+            line.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); line.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            left.Dock = right.Dock = DockStyle.Fill;
+            line.Controls.Add(left, 0, 0); line.Controls.Add(right, 1, 0);
+            int row = RowCount++;
+            RowStyles.Add(new RowStyle(SizeType.Absolute, 45));
+            Controls.Add(line, 0, row);
         }
     }
 }

@@ -55,6 +55,20 @@ namespace GarteFen
             if (WheelScroll != null) WheelScroll(e.Delta);
             else base.OnMouseWheel(e);
         }
+        /// <summary>
+        /// Paints the row under the pointer with the hover colour and every other row with the card
+        /// colour; -1 clears the hover. Cells carry their own styles after Theme.Apply, so the
+        /// colour is set on each cell.
+        /// </summary>
+        public static void ApplyHover(DataGridView grid, int row)
+        {
+            foreach (DataGridViewRow line in grid.Rows)
+            {
+                Color back = line.Index == row ? Theme.Hover : Theme.Card;
+                foreach (DataGridViewCell cell in line.Cells)
+                    if (cell.Style.BackColor != back) cell.Style.BackColor = back;
+            }
+        }
     }
     public class ThemedScrollBar : Control
     {

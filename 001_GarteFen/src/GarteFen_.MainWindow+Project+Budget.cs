@@ -100,7 +100,7 @@ namespace GarteFen
                   // Delete is reported through edit.Action on an OK result, so it must be checked
                   // before the values are saved.
                   if(edit.Action=="delete"){DeleteSelectedProject();return;}
-                  Change(db=>{var p=Selected(db);p.name=edit.Value(name.Text);p.startDate=edit.Value(date.Text);p.debtor=edit.Value(recipient.Text);},false);
+                  Change(db=>{var p=Selected(db);p.name=name.Text.Trim();p.startDate=ReadProjectDate(date);p.debtor=recipient.Text.Trim()==""?"Příjemce":recipient.Text.Trim();},false);
             }
         }
 

@@ -53,7 +53,7 @@ namespace GarteFen {
                     // A pending-confirmation exception means the address isn't confirmed yet, so
                     // the loop goes on. Any other exception ends polling with a message. The
                     // result is kept only while the dialog is still open.
-                    try { var login = await MainWindow.AuthenticateSync("login", email, password, ""); if (!closed) { result=login; dialog.Close(); } return; }
+                    try { var login = await MainWindow.AccountAsync("login", email, password, ""); if (!closed) { result=login; dialog.Close(); } return; }
                     catch (MainWindow.SyncEmailPendingException) { }
                 } if (!closed) dialog.Close(); }
                 catch (Exception error) { if (closed) return; MessageBox.Show(dialog, error.Message, "Potvrzení e-mailu"); dialog.Close(); } };
@@ -80,8 +80,8 @@ namespace GarteFen {
                   // After registration, signing in only succeeds once the e-mail is confirmed. A
                   // null result means the user gave up, and the finally block still re-enables the
                   // form.
-                  if(create){ await MainWindow.AuthenticateSync("register",email,password,name); login = WaitForConfirmation(email, password); if(login==null)return; }
-                  else login = await MainWindow.AuthenticateSync("login",email,password,"");
+                  if(create){ await MainWindow.AccountAsync("register",email,password,name); login = WaitForConfirmation(email, password); if(login==null)return; }
+                  else login = await MainWindow.AccountAsync("login",email,password,"");
                   // The first 32 characters of the credential serve as the cloud account id. A
                   // local profile is reused when its cloudId matches, otherwise one is created and
                   // saved.
@@ -157,7 +157,7 @@ namespace GarteFen {
         }
         void CreateProfile(Database restored=null) {
             using (var d=new EditDialog(restored==null?"Nový profil":"Obnovit profil ze zálohy",540)){
-                var name=d.TextField("Tvoje jméno",restored==null?"":restored.profileName,false,false),
+                TextBox name=d.TextField("Tvoje jméno",restored==null?"":restored.profileName,false,false),
                     email=d.TextField("E-mail pro zálohy a obnovu PINu (povinný)",restored==null?"":restored.mail.master,false,false);
                 var use=d.Check("Používat čtyřmístný PIN",false);
                 var value=d.TextField("PIN (pokud je zapnutý)","",false,true);value.MaxLength=4;value.Enabled=false;

@@ -163,7 +163,7 @@ namespace GarteFen
    // The opening balance uses the opening share, not the current share, so changing the share
    // later only affects new entries. Example: a=1 000, b=400, share 6000 gives (1 000·6000 −
    // 400·4000)/10000 = 440.
-   decimal sum=p.open.a*(decimal)(p.openingShare??p.share)-p.open.b*(decimal)(10000-(p.openingShare??p.share));
+   decimal sum=(p.open.a*(decimal)(p.openingShare??p.share)-p.open.b*(decimal)(10000-(p.openingShare??p.share)))/10000m;
    foreach(var k in new[]{"loan","paid","a","b"})if(!Includes(p,k))t[k]=0;
    if(!Includes(p,"a")) sum=0;
    foreach(var e in p.items)
@@ -442,5 +442,45 @@ namespace GarteFen
    {p.title=mode=="household"?"Vzájemné vyrovnání":"Aktuální dluh";p.panels=new List<PanelData>{new PanelData{kind="paid",title="Splátky"},new PanelData{kind="a",title=p.creditor+" zaplatil/a"},new PanelData{kind="b",title=p.debtor+" zaplatil/a"}};}
    return p;
   }
+  public static bool TryMoney(string s,out long value){try{value=Money(s);return true;}catch{value=0;return false;}}
+  // Both currencies are kept in hundredths, so the currency does not change the parsing.
+  public static bool TryMoney(string s,string currency,out long value){return TryMoney(s,out value);}
+  public static long ToCash(string currency,string s){return Money(s);}
+  public static bool Decimal(string s,out long value){return TryMoney(s,out value);}
+  /// <summary>
+  /// Returns the amount in hundredths, or -1 when the text is not a valid amount.
+  /// </summary>
+  public static long Amount(string s){long v;return TryMoney(s,out v)?v:-1;}
+  /// <summary>
+  /// A VAT rate in percent, 0..100; an empty text means no VAT.
+  /// </summary>
+  public static decimal Number(string s)
+  {
+   s=(s??"").Replace(" ","").Replace("\u00A0","").Replace("%","").Replace(',','.');
+   if(s=="")return 0;
+   decimal d;
+   if(!decimal.TryParse(s,System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture,out d)||d>100)throw new Exception("Zadejte sazbu DPH od 0 do 100 %.");
+   return d;
+  }
+  public static bool Valid(string name){return !string.IsNullOrWhiteSpace(name);}
+  public static bool ValidEmail(string s){try{return new System.Net.Mail.MailAddress(s).Address==s.Trim();}catch{return false;}}
+  public static bool ValidDic(string s){return Regex.IsMatch((s??"").Trim(),"^CZ[0-9]{8,10}$");}
+  /// <summary>
+  /// A firm name reduced to lowercase words of letters and digits, so "Firma, s. r. o." and
+  /// "firma s.r.o." compare equal.
+  /// </summary>
+  public static string CompanyName(string s){return string.Join(" ",Regex.Split((s??"").ToLowerInvariant(),@"[^\p{L}\p{Nd}]+").Where(x=>x!=""));}
+  public static bool BillingMatch(BillingParty a,BillingParty b)
+  {
+   return a!=null&&b!=null&&((a.ico!=""&&Store.Same(a.ico,b.ico))||(CompanyName(a.name)!=""&&Store.Same(CompanyName(a.name),CompanyName(b.name))));
+  }
+  /// <summary>
+  /// The four mechanic bits of a selection, as SetMechanics stores them.
+  /// </summary>
+  public static int MechanicsSent(int mask){return mask&(LoanMechanic|ExpenseMechanic|PaymentMechanic|BudgetMechanic);}
+  /// <summary>
+  /// Tracking expenses separately matters only with both loans and shared expenses (see LinkExpenses).
+  /// </summary>
+  public static bool SeparateMeaning(int mask){return (mask&(LoanMechanic|ExpenseMechanic))==(LoanMechanic|ExpenseMechanic);}
  }
 }

@@ -28,41 +28,6 @@ namespace GarteFen
             }
         }
 
-        private async Task ImportBackupIntoSyncProfileAsyncLegacy(Database backup)
-        {
-            ShowSyncProgress();
-            Exception failure = null;
-            List<SyncToken> tokens = null;
-            // Tokens are cloned here so that the merge below works on a snapshot that later
-            // changes to the store cannot alter. A read failure is held in a variable so the
-            // overlay is hidden before it is rethrown.
-            try { tokens = (await Sync.ReadTokens(store.Root).ConfigureAwait(true)).Select(token => token.Clone()).ToList(); }
-            catch (Exception e) { failure = e; }
-            finally { HideSyncProgress(); }
-            // This is rethrown only after the finally block has run, so the caller's message box
-            // never appears over a live progress overlay.
-            if (failure != null) throw failure;
-
-            // The merge is computed entirely on clones. The store changes only in the Mutate call
-            // below, so a failure here leaves the profile as it was.
-            SyncMergeResult merged = MergeImportedBackup(store.Db, backup);
-            string adopted = merged.Adopted;
-            SyncMergeSide adoptedSide = merged.AdoptedSide;
-            store.Mutate(database =>
-            {
-                // A placeholder profile is emptied first, so the imported projects replace it
-                // rather than sit beside it.
-                if (Logic.Placeholder(database)) database.projects.Clear();
-                database.projects.AddRange(merged.Projects);
-            });
-            // Tokens are rewritten only after the merged projects are in the store. The cloned
-            // list read before the merge is what gets replaced.
-            Sync.ReplaceTokensForImportedBackup(store.Root, tokens, adopted, adoptedSide);
-            busy = false;
-            SelectProject(adopted, "overview");
-            if (jobCustomerId == null) main.Controls.Add(ProjectPage());
-        }
-
         internal static SyncMergeResult MergeImportedBackup(Database local, Database backup)
         {
             // The backup is cloned so that the caller's object is never modified by the removal
@@ -176,7 +141,7 @@ namespace GarteFen
             if (e.CloseReason == CloseReason.UserClosing && !closeAfterSync && !ReturnToLogin && SyncEnabled && syncPreferences.automatic && File.Exists(SyncLoginPath) && !busy)
             {
                 e.Cancel = true;
-                FinishSyncAndClose();
+                SyncAndClose();
             }
             else if (syncRunning && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
             else base.OnFormClosing(e);
@@ -252,92 +217,6 @@ namespace GarteFen
             SetSyncSchedule();
         }
 
-        private async Task<bool> RunSyncLegacy(bool automatic, bool showProgress)
-        {
-            // A reentrant call returns false without touching any state.
-            if (syncRunning) return false;
-            syncRunning = true;
-            StartSyncIndicator();
-            if (showProgress) ShowSyncProgress();
-            SyncResult result = null;
-            Exception failure = null;
-            try
-            {
-                Sync.Login session = File.Exists(SyncLoginPath) ? Sync.LoadLogin(SyncLoginPath) : new Sync.Login();
-                // With no server configured, an automatic run stays silent. The return inside the
-                // try still lets the finally block reset the flags.
-                if ((session.Server ?? "").Length == 0)
-                {
-                    if (!automatic) MessageBox.Show(this, "Synchronizace dat zatím není nastavená.", "Synchronizace dat");
-                    return false;
-                }
-                SyncMergeResult prepared = null;
-                Database syncState = null;
-                result = await Sync.AccessClient.Run(store.Root, session, token => Sync.ReadToken(store.Root, token), async token =>
-                {
-                    Database current = Logic.Empty(store.Db.profileName);
-                    // The store is read on the UI thread. ConfigureAwait(false) lets the rest of
-                    // this callback continue off it.
-                    await RunOnUi(delegate { current = Logic.Clone(store.Db); }).ConfigureAwait(false);
-                    SyncMergeSide currentSide = token == null ? new SyncMergeSide(current, "Tento PC") : new SyncMergeSide(current, "Tento PC", Sync.ChangedProjectIds(store.Root, token, current));
-                    // With no token, the current profile itself serves as the merged state.
-                    syncState = token == null ? current : Sync.BuildMergedState(token, currentSide);
-                    return new SyncAccessState { database = current, changedProjectIds = currentSide.ChangedProjectIds };
-                }, remote =>
-                {
-                    if (remote == null) return null;
-                    SyncMergeResult merged = null;
-                    bool changed = false;
-                    // Apply only after the server accepted the merge. A failed sync must leave this profile untouched.
-                    Database local = Logic.Clone(store.Db);
-                    SyncMergeSide localSide = new SyncMergeSide(local, "Tento PC", Sync.ChangedProjectIds(store.Root, remote.token, local));
-                    SyncMergeSide remoteSide = new SyncMergeSide(remote.database, "Další zařízení", remote.changedProjectIds);
-                    merged = SyncMerge.Merge(remote.token == null ? null : Sync.BaseDatabase(store.Root, remote.token), localSide, remoteSide, Sync.BaseSources(store.Root, remote.token), syncState);
-                    // The store is replaced only when the project ids differ. Otherwise the
-                    // profile is left as it is, and "changed" stays false.
-                    if (!SyncMerge.SameIds(store.Db.projects, merged.Projects))
-                    {
-                        store.Replace(Logic.Clone(store.Db), merged.Projects);
-                        changed = true;
-                    }
-                    prepared = merged;
-                    return new SyncAccessState { database = Logic.Clone(store.Db), changedProjectIds = merged.ChangedProjectIds, adopted = merged.Adopted, adoptedSide = merged.AdoptedSide, hasChanges = merged.HasChanges, changed = changed };
-                }, remote =>
-                {
-                    // Tokens are rewritten only in this callback, which runs after the server has
-                    // accepted the merge. If the merge callback never ran, prepared stays null and
-                    // nothing is written.
-                    if (prepared != null) Sync.ReplaceTokensForAuthoritativeMerge(store.Root, remote, prepared);
-                }).ConfigureAwait(true);
-
-                if (result.Models != null)
-                {
-                    TryStartVaultScan();
-                    busy = false;
-                    SelectProject(result.Models.Adopted, "overview");
-                    // If the merged current project is no longer accessible, the job selection is
-                    // cleared so the project page is rebuilt.
-                    if (!Logic.AccessibleSyncProject(store.Db.Current)) jobCustomerId = null;
-                    if (jobCustomerId == null) main.Controls.Add(ProjectPage());
-                }
-                else if (result.Changed) RefreshAll();
-            }
-            catch (WebException) { failure = new InvalidOperationException("Synchronizace se serverem se nezdařila."); }
-            catch (IOException) { failure = new InvalidOperationException("Synchronizace se serverem se nezdařila."); }
-            catch (FormatException) { failure = new InvalidOperationException("Synchronizace se serverem se nezdařila."); }
-            catch (ArgumentException) { failure = new InvalidOperationException("Synchronizace se serverem se nezdařila."); }
-            finally
-            {
-                HideSyncProgress();
-                StopSyncIndicator();
-                syncRunning = false;
-            }
-            if (failure != null) MessageBox.Show(this, failure.Message, "Synchronizace dat");
-            // True means the client returned a result, even if nothing changed. The close path
-            // depends on this.
-            return result != null;
-        }
-
         private void ToggleTheme() { Theme.Set(!Theme.Dark); RefreshAll(); }
 
         private void ReleaseVault()
@@ -372,13 +251,13 @@ namespace GarteFen
             string profileEmail = store.Db.mail.master ?? "";
             // The profile e-mail is preselected only when it exists and the initial value is empty
             // or equal to it.
-            HelpSelect options = dialog.Choice("E-mail pro obnovu", new[] { "Použít e-mail z profilu", "Zadat jiný e-mail" }, !string.IsNullOrWhiteSpace(profileEmail) && (string.IsNullOrEmpty(initialEmail) || initialEmail == profileEmail) ? 0 : 1, false);
+            ComboBox options = dialog.Choice("E-mail pro obnovu", new[] { "Použít e-mail z profilu", "Zadat jiný e-mail" }, !string.IsNullOrWhiteSpace(profileEmail) && (string.IsNullOrEmpty(initialEmail) || initialEmail == profileEmail) ? 0 : 1, false);
             TextBox typed = dialog.TextField("E-mailová adresa", options.SelectedIndex == 0 ? profileEmail : initialEmail, false, false);
             typed.MaxLength = 254;
             typed.ReadOnly = options.SelectedIndex == 0;
             // A custom address is remembered so that switching back to "other e-mail" restores it.
             string customEmail = initialEmail == profileEmail ? "" : initialEmail;
-            options.SelectedIndexChanged += delegate { typed.Text = options.SelectedIndex == 0 ? profileEmail : customEmail; typed.ReadOnly = options.SelectedIndex == 0; };
+            options.SelectedIndexChanged += delegate { if (options.SelectedIndex == 0) customEmail = typed.Text; typed.Text = options.SelectedIndex == 0 ? profileEmail : customEmail; typed.ReadOnly = options.SelectedIndex == 0; };
             TextBox recovery = dialog.TextField("Obnovovací klíč", key, false, false);
             recovery.ReadOnly = true;
             dialog.Info("Ulož si klíč mimo trezor. Slouží k nastavení nového hesla. E-mail ukládáme jako kontakt, obnovu přes schránku místní verze nepoužívá.");
@@ -468,7 +347,7 @@ namespace GarteFen
             TableLayoutPanel layout = new TableLayoutPanel { Dock = DockStyle.Top, Height = 205, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 59)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 41)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             layout.Controls.Add(lockPanel, 0, 0); layout.Controls.Add(backup, 1, 0);
-            Panel watermark = new Panel { Dock = DockStyle.Fill }; watermark.Paint += (sender, args) => CascadingWatermark.Draw(args.Graphics, watermark, 28, 16, Theme.Watermark);
+            Panel watermark = new Panel { Dock = DockStyle.Fill }; watermark.Paint += new hc { watermark = watermark, azx = this }.PaintWatermark;
             side.Controls.Add(watermark);
             side.Controls.Add(layout);
             page.Controls.Add(side, 0, 1);
@@ -570,7 +449,7 @@ namespace GarteFen
                 TextBox recovery = dialog.TextField("Nový obnovovací klíč", nextKey, false, false); recovery.ReadOnly = true;
                 dialog.Info("Po obnově používej nový klíč. Ulož si ho mimo trezor.");
                 CheckBox saved = dialog.Check("Nový obnovovací klíč mám bezpečně uložený", false);
-                dialog.Validator = delegate { ValidateNewVaultPassword(password, repeat); VaultSession.CheckPasswordChangeInput(old.Text, nextKey, saved.Checked, path); return true; };
+                dialog.Validator = new VaultRecoveryForm { recovery = new VaultRecovery { path = path, nextKey = nextKey }, key = old, password = password, repeat = repeat, saved = saved }.Confirm;
                 dialog.FitContentToScreen();
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
             }

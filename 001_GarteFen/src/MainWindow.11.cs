@@ -227,7 +227,7 @@ namespace GarteFen {
             // blocks the click below; it fills every empty text field in the "Google účet" dialog
             // and presses Uložit so that modal loop ends. If the dialog is not open by then, the
             // tick does nothing and the check that follows fails.
-            fill.Tick += delegate { fill.Stop(); var dialog = Application.OpenForms.OfType<EditDialog>().FirstOrDefault(f => f.Text == "Google účet"); if (dialog == null) return; Action<Control> set = null; set = control => { var text = control as TextField ?? control as TextBox; if (text != null && string.IsNullOrEmpty(text.Text)) text.Text = "Talvelia správce"; foreach (Control child in control.Controls) set(child); }; set(dialog); foreach (NiceButton button in Descendants(dialog).OfType<NiceButton>().ToArray()) if (button.Text == "Uložit") button.PerformClick(); };
+            fill.Tick += delegate { fill.Stop(); var dialog = Application.OpenForms.OfType<EditDialog>().FirstOrDefault(f => f.Text == "Google účet"); if (dialog == null) return; Action<Control> set = null; set = control => { var text = control as TextBox; if (text != null && string.IsNullOrEmpty(text.Text)) text.Text = "Talvelia správce"; foreach (Control child in control.Controls) set(child); }; set(dialog); foreach (NiceButton button in Descendants(dialog).OfType<NiceButton>().ToArray()) if (button.Text == "Uložit") button.PerformClick(); };
             fill.Start();
             Descendants(main).OfType<NiceButton>().First(x => x.Text == "Spravovat účet").PerformClick();
             if (workspace != "profile") throw new Exception("Stránka Google účtu se neotevřela.");

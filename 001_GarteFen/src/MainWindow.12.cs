@@ -44,7 +44,7 @@ namespace GarteFen
             buttons.Controls.Add(ok, 0, 0);
             buttons.Controls.Add(cancel, 1, 0);
             var dlg = new EditDialog("Vlastní platba", 470, row, buttons) { ClientSize = new Size(470, 128) };
-            dlg.Validate = delegate
+            dlg.Validator = delegate
             {
                 if (string.IsNullOrWhiteSpace(name.Text)) throw new Exception("Vyplň název platby.");
                 // Duplicates are compared on the trimmed, case-insensitive label, so "Voda" and "
@@ -97,7 +97,7 @@ namespace GarteFen
             };
             type.SelectedIndexChanged += delegate { enable(); };
             enable();
-            dlg.Validate = delegate
+            dlg.Validator = delegate
             {
                 if (string.IsNullOrWhiteSpace(title.Text)) throw new Exception("Vyplň název panelu.");
                 if (kinds[type.SelectedIndex] == "custom" && string.IsNullOrWhiteSpace(name.Text)) throw new Exception("Vyplň označení vlastní platby.");
@@ -134,7 +134,7 @@ namespace GarteFen
             dlg.Field("Nové heslo", p);
             dlg.Field("Potvrzení", again);
             dlg.Field("Pomůcka (nepovinná)", cue);
-            dlg.Validate = delegate
+            dlg.Validator = delegate
             {
                 if (p.Text != again.Text) throw new Exception("Hesla se neshodují.");
                 // An empty new password passes, so the dialog can also clear the password. Any
@@ -258,7 +258,7 @@ namespace GarteFen
             var hourly = dialog.Field("Vlastní sazba", new TextBox { Text = settings.defaultHourlyRate > 0 ? Money(settings.defaultHourlyRate) : "", Width = 120 });
             TextBox hourlyEur = null;
             BillingSettings updated = null;
-            dialog.Validate = delegate
+            dialog.Validator = delegate
             {
                 // Contacts and the deleted and released invoice number lists are carried over from
                 // the old settings; this dialog does not edit them. The built object is kept in

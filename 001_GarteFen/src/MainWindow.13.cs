@@ -18,6 +18,87 @@ namespace GarteFen{
   /// moment of sending.
   /// </summary>
   async void SendScheduledEmailBackup(){if(busy)return;try{try{var mail=store.Db.mail;new MailAddress(mail.master);new MailAddress(mail.from);string password=string.IsNullOrEmpty(sessionPassword)?ReadCredential():sessionPassword;if(string.IsNullOrEmpty(password))throw new Exception("Chybí uložené SMTP heslo.");string path=store.Backup(AutoPassword(),"Automaticka-email");var next=Logic.Clone(store.Db);next.mail.lastBackup=DateTime.Now.ToString("g");store.Save(next);busy=true;Enabled=false;status.Text="Odesílám plánovanou e-mailovou zálohu…";await Task.Run(()=>Deliver(path,mail,password));next=Logic.Clone(store.Db);next.mail.lastSent=DateTime.Now.ToString("g");next.auto.lastError="";next.auto.nextEmailUtc=DateTime.UtcNow.AddHours((double)next.auto.emailHours).ToString("o");store.Save(next);}catch(Exception ex){RecordAutoFailure(ex.Message);}}finally{busy=false;Enabled=true;RefreshAll();if(!string.IsNullOrEmpty(store.Db.auto.lastError))status.Text=store.Db.auto.lastError;}}
+  /// <summary>
+  /// "Přidat/Upravit položku". A new entry from a payment card (customName) is a custom payment
+  /// with the card's name and preset amount. The dialog state, preview, checks and the save live
+  /// in EntryEditor; delete and save both go through Change, so undo and history cover them.
+  /// </summary>
+  void EditEntry(string entryId,string customName=null,long defaultAmount=0){
+   // A new custom entry is refused quietly when the project does not offer the "custom" kind.
+   if(entryId==null&&customName!=null&&!Logic.AvailableEntryKinds(P).Contains("custom"))return;
+   if(P.locked){MessageBox.Show(this,"Projekt je zamknutý. Nejprve jej odemkněte.");return;}
+   Entry original=entryId==null?new Entry{share=P.share,amount=customName==null?0:defaultAmount,kind=customName!=null||P.mode=="payments"?"custom":P.mode=="personal"?"a":"b",paymentName=customName??(P.mode=="payments"?(P.panels.FirstOrDefault(x=>x.kind=="custom")==null?P.name:P.panels.First(x=>x.kind=="custom").text):""),description=customName??""}:P.items.First(x=>x.id==entryId);
+   string[] kinds=Logic.AvailableEntryKinds(P);
+   if(entryId==null&&customName!=null)kinds=new[]{"custom"};
+   if(entryId==null&&kinds.Length==0)throw new Exception("Nejdřív zapni některou funkci projektu.");
+   // An edited entry keeps its own kind selectable even if the project no longer offers it.
+   if(entryId!=null&&!kinds.Contains(original.kind))kinds=kinds.Concat(new[]{original.kind}).ToArray();
+   using(var f=new EditDialog(entryId==null?"Přidat položku":"Upravit položku",600)){
+    var ed=new EntryEditor{owner=this,dialog=f,attached=new List<AttachmentData>(original.attachments),original=original,entryId=entryId,kinds=kinds};
+    f.Height=Math.Min(850,Screen.PrimaryScreen.WorkingArea.Height-60);
+    ed.date=f.DateField("Datum",original.date);
+    ed.kind=f.Choice("Druh položky",kinds.Select(KindName).ToArray(),Math.Max(0,Array.IndexOf(kinds,original.kind)));
+    if(entryId==null&&customName!=null)ed.kind.Enabled=false;
+    ed.paymentName=f.TextField("Označení vlastní platby",original.paymentName);
+    ed.money=f.TextField("Částka v "+Logic.CurrencyUnit(P.currency),original.amount==0?"":Logic.DecimalText(original.amount));
+    ed.preview=f.Info("Vyplňte částku. Před uložením zde uvidíte dopad.");f.SetFieldHeight(ed.preview,44);ed.preview.ForeColor=Blue;
+    ed.description=f.TextField("Název / platba",original.description);f.EmphasizeField(ed.description);
+    ed.share=f.TextField("Podíl na společném výdaji · "+P.debtor+" (%)",Logic.DecimalText(original.share??P.share));
+    ed.personal=f.Check("Osobní výdaj plátce – nezapočítat do vyrovnání",original.personal);
+    ed.category=new CategorySelector(this,P.categories,original.category);f.AddExtra("Kategorie (nepovinné)",ed.category,42);
+    ed.note=f.TextField("Poznámka",original.note,true);
+    ed.files=new ListBox{BorderStyle=BorderStyle.None,Font=new Font("Segoe UI",9)};ed.filesFrame=new FieldFrame(ed.files);
+    f.AddExtra("Účtenky, faktury a další přílohy (max. 5 MB / soubor)",ed.filesFrame,85);
+    ed.buttons=new FlowLayoutPanel{WrapContents=true};
+    ed.buttons.Controls.Add(B("+ Přiložit soubor",140,ed.AddFiles,false));
+    ed.saveFile=B("Uložit přílohu",130,ed.SaveSelectedFile,false);ed.buttons.Controls.Add(ed.saveFile);
+    ed.removeFile=B("Odebrat",90,ed.RemoveSelectedFile,false);ed.buttons.Controls.Add(ed.removeFile);
+    f.AddExtra("",ed.buttons,62);
+    f.CompactLayout();
+    ed.ShowFiles();ed.UpdatePreview();
+    ed.buttons.SizeChanged+=ed.OnButtonsChanged;ed.note.TextChanged+=ed.OnDetailsChanged;ed.note.SizeChanged+=ed.OnDetailsResized;
+    ed.money.TextChanged+=ed.OnFieldChanged;ed.share.TextChanged+=ed.OnFieldChanged;ed.kind.SelectedIndexChanged+=ed.OnFieldChanged;ed.personal.CheckedChanged+=ed.OnFieldChanged;ed.date.ValueChanged+=ed.OnFieldChanged;ed.category.TextChanged+=ed.OnFieldChanged;
+    f.Shown+=(s,e)=>ed.ResizeDetails();
+    if(entryId!=null)f.DeleteButton("Smazat položku");
+    f.Validator=ed.Validate;
+    if(f.ShowDialog(this)!=DialogResult.OK)return;
+    Change(ed.Apply);
+   }
+  }
+  /// <summary>
+  /// "Nastavení projektu". Payments-only and personal projects have their own dialogs; the others
+  /// edit name, date, participants, shares and opening balances through ProjectSettingsEditor.
+  /// </summary>
+  void Settings(){
+   if(Logic.PaymentsOnly(P)){PaymentSettings();return;}
+   if(P.mode=="personal"){PersonalSettings();return;}
+   if(P.locked)return;
+   using(var f=new EditDialog("Nastavení projektu",540)){
+    var ed=new ProjectSettingsEditor{owner=this,dialog=f,opening=new List<TextBox>()};
+    ed.name=f.TextField("Název projektu",P.name,false);
+    ed.date=ProjectDateField(f,P.mode,P.startDate);
+    ed.title=f.TextField("Nadpis přehledu",P.title);ed.creditor=f.TextField("První účastník / věřitel",P.creditor);ed.debtor=f.TextField("Druhý účastník / dlužník",P.debtor);
+    foreach(string side in new[]{"loan","paid","a","b"})ed.opening.Add(f.TextField(side=="loan"?"Počáteční půjčka ("+Logic.CurrencyUnit(P.currency)+")":side=="paid"?"Již uhrazené splátky ("+Logic.CurrencyUnit(P.currency)+")":"Dřívější společné výdaje · "+(side=="a"?P.creditor:P.debtor)+" ("+Logic.CurrencyUnit(P.currency)+")",Logic.DecimalText(side=="loan"?P.open.loan:side=="paid"?P.open.paid:side=="a"?P.open.a:P.open.b)));
+    ed.budgetOpening=f.TextField("Počáteční zůstatek rozpočtu ("+Logic.CurrencyUnit(P.currency)+")",Logic.DecimalText(P.budgetOpening));
+    // Bit 8 of the mechanics turns on the opening budget balance.
+    f.SetFieldVisible(ed.budgetOpening,(Logic.Mechanics(P)&8)!=0);
+    ed.share=f.TextField("Podíl na nových společných výdajích · "+P.debtor+" (%)",Logic.DecimalText(P.share));
+    ed.initialShare=f.TextField("Podíl na dřívějších společných výdajích · "+P.debtor+" (%)",Logic.DecimalText(P.openingShare??P.share));
+    ed.shared=P.mechanics!=null?Logic.Includes(P,"a"):(!Logic.IsSimpleLoan(P)&&!(P.simpleLoan??false));
+    f.SetFieldVisible(ed.share,ed.shared);
+    if(ed.shared)f.Info("Podíl platí jen pro společné výdaje. U jednotlivého výdaje ho můžeš změnit.");
+    ed.confirm=f.Check("Potvrzuji změnu počátečních částek nebo jejich vyrovnání",false);
+    ed.history=f.Check("Upravit dřívější částky",false);
+    ed.history.CheckedChanged+=ed.OnHistoryChanged;ed.ShowHistory();
+    ProjectCategoryButton(f);
+    f.DeleteButton("Smazat projekt");
+    f.Validator=ed.Validate;
+    f.ProjectDesign("Upravit projekt",P.name+" · údaje, počáteční stav a kategorie na jednom místě.");
+    if(f.ShowDialog(this)!=DialogResult.OK)return;
+    if(f.Action=="delete"){DeleteSelectedProject();return;}
+    Change(ed.Apply);
+   }
+  }
   sealed class EntryEditor{
    public MainWindow owner;public EditDialog dialog;public List<AttachmentData> attached;public Entry original;public string entryId;
    public EditableDate date;public string[] kinds;public ComboBox kind;public TextBox paymentName,money,description,share,note;public Label preview;public CheckBox personal;public CategorySelector category;

@@ -173,7 +173,7 @@ namespace GarteFen
                 var open = new PinnedButton { Text = customer.name, AllowDrop = true };
                 tooltip.SetToolTip(open, customer.name);
                 open.Click += delegate { Safe(delegate { OpenJobCustomer(customer); }); };
-                open.DragStart = button => button.DoDragDrop(new DataObject(dragFormat, dragScope + customer.id), DragDropEffects.Move);
+                open.StartDrag = button => button.DoDragDrop(new DataObject(dragFormat, dragScope + customer.id), DragDropEffects.Move);
                 Func<IDataObject, string> sourceId = data =>
                 {
                     string value = data == null ? null : data.GetData(dragFormat) as string;

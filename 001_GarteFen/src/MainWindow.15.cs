@@ -592,7 +592,7 @@ namespace GarteFen {
 			}
 		}
 
-		static async Task<SyncLogin> AccountAsync(string action, string address, string secret, string name) {
+		internal static async Task<SyncLogin> AccountAsync(string action, string address, string secret, string name) {
 			var iteration = new LocalIdentityCheck { secret = secret };
 			// The address is normalised before it goes into the salt. Logins that differ only in
 			// case or surrounding spaces therefore derive the same key.

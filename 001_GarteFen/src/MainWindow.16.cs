@@ -100,6 +100,7 @@ namespace GarteFen
                     // The baseline is serialised before encryptedVaults is cleared below, so it
                     // still includes the vault contents.
                     byte[] baselinePayload=ProtectedData.Protect(Encoding.UTF8.GetBytes(Logic.Encode(merged)),null,DataProtectionScope.CurrentUser);
+                    bool vaultReplaced=false;
                     foreach(var project in merged.projects.Where(project=>project.vault))
                     {
                         string encrypted;
@@ -109,7 +110,7 @@ namespace GarteFen
                         // its file actually changes.
                         if(File.Exists(file)&&File.ReadAllText(file)==encrypted) continue;
                         // Releases the open vault before its file is replaced.
-                        ReleaseVault();
+                        ReleaseVault();vaultReplaced=true;
                         Directory.CreateDirectory(Path.GetDirectoryName(file));
                         Store.Atomic(file,encrypted);
                     }
@@ -127,6 +128,8 @@ namespace GarteFen
                     {
                         store.Backup("","Pred-synchronizaci");store.Save(merged);undo.Clear();RefreshAll();
                     }
+                    // A replaced vault file alone still needs the page rebuilt, because the released vault disposed it.
+                    else if(vaultReplaced) RefreshAll();
                     // The baseline is written last, so a failure earlier in the sync leaves the
                     // previous baseline in place.
                     Store.Atomic(localPath,Convert.ToBase64String(baselinePayload));

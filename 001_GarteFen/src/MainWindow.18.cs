@@ -31,7 +31,7 @@ namespace GarteFen {
                 /// have been released while it was open. Those are checked before the category is
                 /// cleared.
                 /// </summary>
-                public void bdk() { if(MessageBox.Show(bdf.settings,"Záznamy zůstanou v trezoru bez této kategorie. Odstranit kategorii?","Odstranit kategorii",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)==DialogResult.Yes && !bdf.settings.IsDisposed && bdf.settings.Visible && bdh.bai.releaseVault!=null){commit("",false);bdf.settings.Close();} }
+                public void bdk() { if(MessageBox.Show(bdf.settings,"Záznamy zůstanou v trezoru bez této kategorie. Odstranit kategorii?","Odstranit kategorii",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)==DialogResult.Yes && !bdf.settings.IsDisposed && bdf.settings.Visible && bdh.owner.releaseVault!=null){commit("",false);bdf.settings.Close();} }
                 public void bdl(object s,EventArgs e) { var current=this.current();label.Text=current==null?"":current.name;pin.Checked=current!=null&&current.pinned;removeCategory.Enabled=current!=null; }
                 public bool bdm() { if(string.IsNullOrWhiteSpace(label.Text))throw new ArgumentException("Zadej název kategorie.");commit(label.Text.Trim(),pin.Checked);return true; }
             }
@@ -121,7 +121,7 @@ namespace GarteFen {
             // example, "paid" lowers it by 100000.
             foreach(var c in new[]{new object[]{"paid",-100000L},new object[]{"a",50000L},new object[]{"b",-50000L},new object[]{"loan",100000L}}){var d=Logic.Clone(db);d.projects[0].items.Add(new Entry{kind=(string)c[0],amount=100000,description="Test"});Check(Logic.Totals(d.projects[0])["debt"]==57996850+(long)c[1],"Změna dluhu: "+c[0],results);}
             Check(Logic.Money("1 234,50")==123450,"Český zápis částky",results); bool denied=false; try{Logic.Money("-1");}catch{denied=true;}Check(denied,"Odmítnutí záporné částky",results);
-            var packed=BackupCodec.Pack(db,"zkusebni-heslo-123"); Check(!packed.Contains("Petr"),"Šifrovaná záloha neobsahuje čitelná data",results); Check(Logic.Totals(BackupCodec.Unpack(packed,"zkusebni-heslo-123").projects[0])["debt"]==57996850,"Obnova šifrované zálohy",results);
+            var packed=BackupCodec.Pack(db,"zkusebni-heslo-123"); Check(!packed.Contains("Karel"),"Šifrovaná záloha neobsahuje čitelná data",results); Check(Logic.Totals(BackupCodec.Unpack(packed,"zkusebni-heslo-123").projects[0])["debt"]==57996850,"Obnova šifrované zálohy",results);
             denied=false; try{BackupCodec.Unpack(packed,"spatne-heslo");}catch{denied=true;}Check(denied,"Odmítnutí nesprávného hesla",results);
             var envelope = Logic.Json().Deserialize<CipherEnvelope>(packed);
             var alteredCiphertext=Convert.FromBase64String(envelope.ciphertext);

@@ -129,7 +129,7 @@ namespace GarteFen {
     if(c.kind=="custom"){value.Cursor=Cursors.Hand;value.Click+=delegate{AddEntry(c.id);};}
     Button pay=null;
     if(c.kind=="custom"){pay=B("+ Platba",94,()=>AddEntry(c.id),true,true);pay.Height=28;card.Controls.Add(pay);}
-    var edit=B("⋯",30,()=>EditPanel(c),false,true); edit.Height=28; card.Controls.Add(edit);
+    var edit=B("⋯",30,()=>EditPanel(c.id),false,true); edit.Height=28; card.Controls.Add(edit);
     var preset=c.kind=="custom" && c.defaultAmount>0 ? L("Předvyplněno "+Logic.CashExact(P.currency,c.defaultAmount),8,Muted,false):null;
     if(preset!=null) { preset.TextAlign=ContentAlignment.MiddleRight; preset.AutoEllipsis=true; card.Controls.Add(preset); }
     Action arrange=()=>{
@@ -217,7 +217,7 @@ namespace GarteFen {
     // An existing entry whose kind is not offered in this mode gets that kind appended, so its
     // index below is valid and it can be saved unchanged.
     if (!kinds.Contains(e.kind)) kinds = kinds.Concat(new[] { e.kind }).ToArray();
-    string kind = d.Choice("Druh položky", kinds.Select(KindName).ToArray(), Array.IndexOf(kinds, e.kind), false);
+    string kind = d.Choice("Druh položky", kinds.Select(KindName).ToArray(), Array.IndexOf(kinds, e.kind), false).Text;
     // A zero amount is shown as an empty field rather than as 0.
     var money = d.TextField("Částka v " + Logic.CurrencyUnit(P.currency), e.amount == 0 ? "" : Logic.DecimalText(e.amount));
     var desc = d.TextField("Popis", e.description);
@@ -227,7 +227,7 @@ namespace GarteFen {
     d.Validator = () => {
      // Only the check matters here. The amount is parsed again with ToCash when the change is
      // applied.
-     if (!Logic.TryMoney(money.Text, P.currency, out long z)) throw new ArgumentException("Částka je prázdná nebo není platné číslo.");
+     try { Logic.Money(money.Text); } catch { throw new ArgumentException("Částka je prázdná nebo není platné číslo."); }
      if (desc.Text.Trim() == "") throw new ArgumentException("Popis nesmí být prázdný.");
      return true;
     };
@@ -240,7 +240,7 @@ namespace GarteFen {
      // The chosen display name is mapped back to its kind by position. This relies on KindName
      // giving distinct names within the list.
      e.kind = kinds[Array.IndexOf(kinds.Select(KindName).ToArray(), kind)];
-     e.amount = Logic.ToCash(P.currency, money.Text);
+     e.amount = Logic.Money(money.Text);
      e.description = desc.Text.Trim(); e.category = cat.Text.Trim(); e.note = note.Text.Trim();
      q.projects.First(x => x.id == P.id).items.Add(e);
     });

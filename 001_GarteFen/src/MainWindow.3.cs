@@ -29,7 +29,7 @@ public partial class MainWindow:Form{
       if(d.Action=="delete"){if(store.Db.projects.Count==1)throw new Exception("Poslední projekt nelze smazat.");store.Backup("","Pred-smazanim-projektu");Change(delegate(Database db){db.projects.RemoveAll(x=>x.id==db.selected);db.selected=db.projects[0].id;},false);return;}
       // The fallbacks of 50 % share and 0 opening amounts only apply if parsing fails; the
       // validator has already required every field to parse.
-      Change(delegate(Database db){var p=db.projects.First(x=>x.id==db.selected);p.name=name.Text.Trim();p.title=title.Text.Trim();p.creditor=creditor.Text.Trim();p.debtor=debtor.Text.Trim();p.share=Logic.Decimal(share.Text,out var v)?v:50;p.open=new OpenBalance{loan=Logic.Decimal(opening[0].Text,out v)?v:0,paid=Logic.Decimal(opening[1].Text,out v)?v:0,a=Logic.Decimal(opening[2].Text,out v)?v:0,b=Logic.Decimal(opening[3].Text,out v)?v:0};},false);
+      Change(delegate(Database db){var p=db.projects.First(x=>x.id==db.selected);p.name=name.Text.Trim();p.title=title.Text.Trim();p.creditor=creditor.Text.Trim();p.debtor=debtor.Text.Trim();p.share=Logic.Decimal(share.Text,out var v)?(int)v:50;p.open=new Opening{loan=Logic.Decimal(opening[0].Text,out v)?v:0,paid=Logic.Decimal(opening[1].Text,out v)?v:0,a=Logic.Decimal(opening[2].Text,out v)?v:0,b=Logic.Decimal(opening[3].Text,out v)?v:0};},false);
  }}
  /// <summary>
  /// The menu is shown without blocking, so the loop pumps messages until it closes. That keeps
@@ -144,11 +144,11 @@ public partial class MainWindow:Form{
    foreach(Form open in Application.OpenForms.Cast<Form>().ToList())if(open!=this)open.Close();
    Form progress=new Form{Text="Odesílání zálohy",StartPosition=FormStartPosition.CenterParent,Size=new Size(360,130),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false };progress.Controls.Add(Theme.Label("Probíhá odesílání zálohy přes SMTP...",new Rectangle(18,28,320,40)));
    progress.Shown+=async delegate{
-    try{await Backup.SendAsync(host,587,user,appPassword,sender,primary,"Záloha Rozpočítáno: "+P.name,"V příloze je plná zakódovaná záloha vašich dat.",zip);
+    try{string subject="Záloha Rozpočítáno: "+P.name;await System.Threading.Tasks.Task.Run(()=>Deliver(zip,new MailSettings{host=host,port=587,user=user,from=sender,master=primary},appPassword,subject,"V příloze je plná zakódovaná záloha vašich dat."));
     // Mail settings and the session password are kept only after the server accepted the message.
     var updated=Logic.Clone(store.Db);updated.mail.from=sender;updated.mail.user=user;updated.mail.port=587;updated.mail.lastSent=DateTime.Now.ToString("g");store.Save(updated);sessionPassword=appPassword;
     progress.Close();MessageBox.Show(this,"Záloha byla úspěšně předána k odeslání na: "+primary+"\r\n\r\nOdesílací účet: "+sender+"\r\n\r\nV e-mailu bude soubor Zaloha-... (plná šifrovaná záloha). Nejdříve se ale musí objevit ve složce Odeslané v účtu, ze kterého jste je odeslali. SMTP často doručí až o několik minut později, bezpečnostní kontrola může v poště zobrazit Doručená pošta, mail.google.com/mail/u/0/#chats nebo Spam. Vyhledejte také předmět Záloha Rozpočítáno: "+P.name+".","Kontrola pošty");}
-    catch(Exception ex){progress.Close();MessageBox.Show(this,PrettyMailErrorLegacy(ex.Message),"Odeslání se nezdařilo");}
+    catch(Exception ex){progress.Close();MessageBox.Show(this,ex.Message,"Odeslání se nezdařilo");}
    };progress.ShowDialog(this);
   }
  /// <summary>

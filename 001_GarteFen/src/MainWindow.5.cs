@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace GarteFen {
     public partial class MainWindow : Form {
-        private void EditEntry(string entryId, string customName = null, long defaultAmount = 0) {
+        private void EditEntryLegacy(string entryId, string customName = null, long defaultAmount = 0) {
             // A new custom entry is refused quietly when the project does not offer the "custom"
             // kind.
             if (entryId == null && customName != null && !Logic.AvailableEntryKinds(P).Contains("custom"))
@@ -173,13 +173,13 @@ namespace GarteFen {
                 });
             }
         }
-        private void Settings() {
+        private void SettingsLegacyV20() {
             if (Logic.PaymentsOnly(P)) { PaymentSettings(); return; }
             if (P.mode == "personal") { PersonalSettings(); return; }
             if (P.locked) return;
             using (var f = new EditDialog("Nastavení projektu", 540)) {
                 TextBox name = f.TextField("Název projektu", P.name, false);
-                FieldFrame date = ProjectDateField(f, P.mode, P.startDate);
+                TextBox date = ProjectDateField(f, P.mode, P.startDate);
                 TextBox title = f.TextField("Nadpis přehledu", P.title), creditor = f.TextField("První účastník / věřitel", P.creditor), debtor = f.TextField("Druhý účastník / dlužník", P.debtor);
                 List<TextBox> opening = new List<TextBox>();
                 foreach (string side in new[] { "loan", "paid", "a", "b" }) opening.Add(f.TextField(side == "loan" ? "Počáteční půjčka (" + Logic.CurrencyUnit(P.currency) + ")" : side == "paid" ? "Již uhrazené splátky (" + Logic.CurrencyUnit(P.currency) + ")" : "Dřívější společné výdaje · " + (side == "a" ? P.creditor : P.debtor) + " (" + Logic.CurrencyUnit(P.currency) + ")", Logic.DecimalText(side == "loan" ? P.open.loan : side == "paid" ? P.open.paid : side == "a" ? P.open.a : P.open.b)));
@@ -202,15 +202,15 @@ namespace GarteFen {
                 f.Validator = delegate {
                     try {
                         Database temp = Logic.Clone(store.Db); Project p = temp.projects.First(x => x.id == P.id);
-                        p.name=name.Text.Trim(); p.startDate=Logic.IsoDate(DateText(date,p.mode));
-                        p.debtor=debtor.Text.Trim(); p.creditor=creditor.Text.Trim(); p.share=Int32.Parse(share.Text.Trim());
-                        p.title=title.Text.Trim(); p.summary = Logic.ClassicSummary(p, true); p.open = new OpeningBalances { mode="custom", loan=PositiveMoney(opening[0].Text,Logic.CurrencyUnit(P.currency)), paid=PositiveMoney(opening[1].Text,Logic.CurrencyUnit(P.currency)), a=PositiveMoney(opening[2].Text,Logic.CurrencyUnit(P.currency)), b=PositiveMoney(opening[3].Text,Logic.CurrencyUnit(P.currency)) };
-                        p.budgetOpening = (Logic.Mechanics(p) & 8) == 0 ? 0 : PositiveMoney(budgetOpening.Text,Logic.CurrencyUnit(P.currency));
+                        p.name=name.Text.Trim(); p.startDate=ReadProjectDate(date);
+                        p.debtor=debtor.Text.Trim(); p.creditor=creditor.Text.Trim(); p.share=(int)Logic.Money(share.Text);
+                        p.title=title.Text.Trim(); p.open = new Opening { loan=Logic.Money(opening[0].Text), paid=Logic.Money(opening[1].Text), a=Logic.Money(opening[2].Text), b=Logic.Money(opening[3].Text) };
+                        p.budgetOpening = (Logic.Mechanics(p) & 8) == 0 ? 0 : Logic.Money(budgetOpening.Text);
                         // The earlier-expenses share is saved only when history editing is on and
                         // shares are used; otherwise it follows the new share.
-                        p.openingShare = (history.Checked && shared) ? ParsePercent256(initialShare.Text,100) : p.share; p.budgetReset = null;
+                        p.openingShare = (history.Checked && shared) ? (int)Logic.Money(initialShare.Text) : p.share;
                         string saveError = null;
-                        if (!store.TrySave(Logic.Mutation(temp, "Úprava projektu"), out saveError)) f.Error(saveError);
+                        if (!store.TrySave(temp, out saveError)) f.Error(saveError);
                         // Success is judged by an empty error message, so a failed save that gives
                         // no message still counts as valid.
                         return string.IsNullOrEmpty(saveError);
@@ -220,10 +220,10 @@ namespace GarteFen {
                 if (!(f.ShowDialog(this) == DialogResult.OK)) return;
                 if (f.Action == "delete") { DeleteSelectedProject(); return; }
                 Change(delegate(Database db) {
-                    Project p = db.projects.First(x => x.id == P.id); p.name=name.Text.Trim(); p.startDate=DateText(date,p.mode); p.debtor=debtor.Text.Trim(); p.creditor=creditor.Text.Trim(); p.share=Int32.Parse(share.Text.Trim());
-                    p.title=title.Text.Trim(); p.summary = Logic.ClassicSummary(p, true); p.open = new OpeningBalances { mode="custom", loan=PositiveMoney(opening[0].Text,Logic.CurrencyUnit(P.currency)), paid=PositiveMoney(opening[1].Text,Logic.CurrencyUnit(P.currency)), a=PositiveMoney(opening[2].Text,Logic.CurrencyUnit(P.currency)), b=PositiveMoney(opening[3].Text,Logic.CurrencyUnit(P.currency)) };
-                    p.budgetOpening = (Logic.Mechanics(p) & 8) == 0 ? 0 : PositiveMoney(budgetOpening.Text,Logic.CurrencyUnit(P.currency));
-                    p.openingShare = (history.Checked && shared) ? ParsePercent256(initialShare.Text,100) : p.share; p.budgetReset = null;
+                    Project p = db.projects.First(x => x.id == P.id); p.name=name.Text.Trim(); p.startDate=ReadProjectDate(date); p.debtor=debtor.Text.Trim(); p.creditor=creditor.Text.Trim(); p.share=(int)Logic.Money(share.Text);
+                    p.title=title.Text.Trim(); p.open = new Opening { loan=Logic.Money(opening[0].Text), paid=Logic.Money(opening[1].Text), a=Logic.Money(opening[2].Text), b=Logic.Money(opening[3].Text) };
+                    p.budgetOpening = (Logic.Mechanics(p) & 8) == 0 ? 0 : Logic.Money(budgetOpening.Text);
+                    p.openingShare = (history.Checked && shared) ? (int)Logic.Money(initialShare.Text) : p.share;
                 });
             }
         }
@@ -269,7 +269,7 @@ namespace GarteFen {
                 // Newest entries come first. Records with an empty projectId belong to every
                 // project, and times that fail to parse are shown as stored.
                 foreach (AuditRecord h in store.Db.history.Where(h => h.projectId == P.id || h.projectId == "").Reverse()) { string k=DateTime.TryParse(h.utc,out DateTime d)?d.ToLocalTime().ToString("d.M.yyyy HH:mm:ss"):h.utc;int row=table.Rows.Add(k,h.action,h.projectName);table.Rows[row].Tag=h; }
-                table.SelectionChanged += delegate { if (table.SelectedRows.Count == 0) return; AuditRecord h = (AuditRecord)table.SelectedRows[0].Tag; before.Text = h.before ?? ""; after.Text = h.after ?? ""; };
+                table.SelectionChanged += new AuditView { table = table, before = before, after = after }.OnSelectionChanged;
                 f.Controls.Add(table); f.Controls.Add(bottom);
                 f.ShowDialog(this);
             }
@@ -286,6 +286,26 @@ namespace GarteFen {
                 // does not dispose it while it is open.
                 menu.Show(Cursor.Position); System.Windows.Forms.Application.DoEvents(); while (menu.Visible) System.Windows.Forms.Application.DoEvents();
             }
+        }
+        /// <summary>
+        /// The page "Zálohy a obnova": the commands of BackupsLegacyV20 as rows, and the change
+        /// history of the selected project when there is one.
+        /// </summary>
+        private void RenderBackup() {
+            TableLayoutPanel layout = PageBase("Zálohy a obnova", "Záloha na disku, odeslání na e-mail, obnova a automatické zálohy.", "← Přehled", null);
+            TableLayoutPanel rows = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Padding = new Padding(0, 0, 16, 0) };
+            rows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            layout.Controls.Add(new ThemedScrollArea(rows) { Dock = DockStyle.Fill }, 0, 1);
+            Action<Control> add = delegate(Control row) { rows.Controls.Add(row, 0, rows.RowCount++); };
+            MailSettings m = store.Db.mail; AutoBackupSettings a = store.Db.auto;
+            add(ProfileRow("Vytvořit zálohu na disku", "Místní záloha: " + (m.lastBackup == "" ? "zatím nevytvořena" : m.lastBackup), "Vytvořit zálohu", () => { CreateBackup(); RefreshAll(); }, true));
+            add(ProfileRow("Odeslat zálohu na hlavní e-mail", "Předáno e-mailovému serveru: " + (m.lastSent == "" ? "zatím neodesláno" : m.lastSent), "Odeslat zálohu", () => SendBackup()));
+            add(ProfileRow("Obnovit ze zálohy", "Záloha z disku nebo stažená z e-mailu, také z jiného profilu.", "Obnovit ze zálohy", () => RestoreBackup()));
+            add(ProfileRow("Nastavit hlavní e-mail a SMTP", m.host == "" ? "Připojení pro odesílání zatím není nastavené." : "Odesílání přes " + m.host + " · " + m.from, "Nastavit připojení", () => { MailConfig(); RefreshAll(); }));
+            add(ProfileRow("Automatické zálohy a odesílání", (a.onClose ? "Při zavření" : "Bez zálohy při zavření") + (a.periodic ? " · pravidelně" : "") + (a.email ? " · na e-mail" : "") + (a.encrypt ? " · šifrované" : ""), "Upravit plán", () => ConfigureAutomation()));
+            add(ProfileRow("Poslední zálohy a chyby", "Poslední chyba: " + (a.lastError == "" ? "žádná" : a.lastError), "Zobrazit stav", () => MessageBox.Show(this, "Místní záloha: " + store.Db.mail.lastBackup + "\r\nPředáno e-mailovému serveru: " + store.Db.mail.lastSent + "\r\nDalší plánované odeslání: " + store.Db.auto.nextEmailUtc + "\r\nPoslední chyba: " + store.Db.auto.lastError, "Stav záloh")));
+            if (HasProject) add(ProfileRow("Historie změn", P.name + " · co se změnilo, kdy a původní i nová hodnota.", "Zobrazit historii", () => HistoryWindow()));
+            main.ResumeLayout(true);
         }
         private string AutoSecretPath { get { return Path.Combine(store.Root,"heslo-automatickych-zaloh.dat"); } }
         /// <summary>
@@ -328,7 +348,7 @@ namespace GarteFen {
                 CheckBox encrypt = f.Check("Šifrovat automatické zálohy heslem", a.encrypt);
                 TextBox password = f.TextField("Nové heslo (prázdné = ponechat uložené)", "", false, true), again = f.TextField("Zopakujte nové heslo", "", false, true);
                 f.Info("Plán běží jen při otevřené aplikaci. První automatický e-mail odejde až po zvoleném intervalu. SMTP účet a hlavní adresu nastavte zvlášť. Heslo zálohy je uložené šifrovaně pro tento účet Windows; na jiném PC je zadejte znovu.");
-                f.Validator = delegate { if (password.Text!=again.Text) throw new Exception("Obě verze hesla musí být stejné."); return true; };
+                f.Validator = new AutoBackupEditor { owner = this, email = email, encrypt = encrypt, password = password, again = again }.Validate;
                 if (!(f.ShowDialog(this) == DialogResult.OK)) return;
                 // An empty password leaves the stored secret as it is; only a non-empty, confirmed
                 // entry overwrites it.
@@ -359,7 +379,7 @@ namespace GarteFen {
                 // replaced store.Db with a saved clone.
                 a = store.Db.auto;
                 if (a.email && String.IsNullOrEmpty(a.nextEmailUtc)) { Database db=Logic.Clone(store.Db); db.auto.nextEmailUtc=DateTime.UtcNow.AddHours(a.emailHours).ToString("o"); store.Save(db); }
-                else if (a.email && Due(a.nextEmailUtc)) SendScheduled();
+                else if (a.email && Due(a.nextEmailUtc)) SendScheduledEmailBackup();
             } catch (Exception e) { RecordAutoFailure(e.Message); }
         }
         /// <summary>
@@ -368,19 +388,19 @@ namespace GarteFen {
         /// Errors while saving this state are swallowed so that the status text is still shown.
         /// </summary>
         private void RecordAutoFailure(string message) { try { Database db=Logic.Clone(store.Db); db.auto.lastError=DateTime.Now.ToString("g") + ": " + message; db.auto.nextEmailUtc=DateTime.UtcNow.AddHours(1).ToString("o"); db.auto.nextLocalUtc=DateTime.UtcNow.AddMinutes(db.auto.minutes).ToString("o"); store.Save(db); } catch {} if (status != null) status.Text = "Automatická záloha se nezdařila: " + message; }
-        private static void Deliver(string file, MailSettings m, string password) {
+        private static void Deliver(string file, MailSettings m, string password, string subject = null, string body = null) {
             // Forces TLS 1.2 process-wide before sending, since the framework defaults may not
             // include it. The client uses port 587 with SSL enabled.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             using (MailMessage msg = new MailMessage(m.from, m.master)) {
-                msg.Subject = "Automatická záloha · Rozpočítáno · " + DateTime.Now.ToString("yyyy-MM-dd"); msg.Body = "V příloze je automatická záloha aplikace Rozpočítáno. Přílohu stáhněte a v aplikaci vyberte Obnovit ze zálohy. Heslo případné šifrované přílohy není součástí zprávy."; msg.Attachments.Add(new Attachment(file));
+                msg.Subject = subject ?? "Automatická záloha · Rozpočítáno · " + DateTime.Now.ToString("yyyy-MM-dd"); msg.Body = body ?? "V příloze je automatická záloha aplikace Rozpočítáno. Přílohu stáhněte a v aplikaci vyberte Obnovit ze zálohy. Heslo případné šifrované přílohy není součástí zprávy."; msg.Attachments.Add(new Attachment(file));
                 using (SmtpClient client = new SmtpClient(m.host, 587)) { client.EnableSsl = true; client.UseDefaultCredentials = false; client.Credentials = new System.Net.NetworkCredential(m.user, password); client.Timeout = 45000; client.Send(msg); }
             }
         }
         private async void SendScheduled() {
             // Re-entry guard: busy is also checked by AutoTick, so a manual or scheduled send
             // already in flight blocks another tick from starting a second backup and send.
-            if (busy) return;busy=true;Program.BusyBegin();Cursor previous=Cursor.Current;
+            if (busy) return;busy=true;Cursor previous=Cursor.Current;
             try {
                 // If no send time is stored yet, the first call only schedules one emailHours
                 // ahead and returns without sending; e.g. emailHours 24 means the first e-mail
@@ -389,15 +409,15 @@ namespace GarteFen {
                 // The database is cloned and the SMTP password read on the UI thread before the
                 // awaits, so the background tasks work on a snapshot and do not touch store.Db
                 // while it may change.
-                Database current=Logic.Clone(store.Db);MailSettings m=current.mail;string password=Mail.ReadPassword(store.Root);SetBusyCursor();
+                Database current=Logic.Clone(store.Db);MailSettings m=current.mail;string password=ReadCredential();Cursor.Current=System.Windows.Forms.Cursors.WaitCursor;
                 // The e-mailed backup is made with a null password, unlike AutomaticLocal, which
                 // passes AutoPassword().
                 string prefix="Automaticka-email";string file=await Task.Factory.StartNew(delegate{return store.Backup(null,prefix);});
                 await Task.Factory.StartNew(delegate { Deliver(file,m,password); });
                 // The next send is counted from now using the interval captured before sending, so
                 // a slow send pushes later sends back rather than keeping a fixed grid.
-                Database next=Logic.Clone(store.Db);next.mail.lastSent=DateTime.Now.ToString("g");next.mail.lastResult="Záloha předána.";next.auto.lastError="";next.auto.nextEmailUtc=DateTime.UtcNow.AddHours(current.auto.emailHours).ToString("o");store.Save(next);
-            } catch(Exception e){RecordAutoFailure(e.Message);} finally{busy=false;Cursor.Current=System.Windows.Forms.Cursors.Default;Program.BusyEnd();}
+                Database next=Logic.Clone(store.Db);next.mail.lastSent=DateTime.Now.ToString("g");next.auto.lastError="";next.auto.nextEmailUtc=DateTime.UtcNow.AddHours(current.auto.emailHours).ToString("o");store.Save(next);
+            } catch(Exception e){RecordAutoFailure(e.Message);} finally{busy=false;Cursor.Current=System.Windows.Forms.Cursors.Default;}
         }
     }
 }

@@ -15,6 +15,7 @@ namespace GarteFen
         /// login again instead of ending the app.
         /// </summary>
         public bool ReturnToLogin { get { return nk; } private set { nk = value; } }
+        bool nk;
         private string ProfileSummary()
         {
             LocalProfile current = LocalAccounts.Current;
@@ -42,7 +43,7 @@ namespace GarteFen
                 // returned only after a matching PIN.
                 dialog.Validator = delegate
                 {
-                    if (!LocalAccounts.VerifyPin(p, pin.Text)) throw new Exception("PIN není správný.");
+                    if (!LocalAccounts.Verify(p, pin.Text)) throw new Exception("PIN není správný.");
                     return true;
                 };
                 return dialog.ShowDialog(this) == DialogResult.OK;
@@ -134,7 +135,7 @@ namespace GarteFen
                 TextBox email = dialog.TextField("E-mail pro zálohy a obnovu PINu (povinný)", p.email, false, false);
                 // ChangeMail runs inside the validator so a rejected address keeps the dialog open
                 // with its message.
-                dialog.Validator = delegate { LocalAccounts.ChangeMail(p, email.Text); return true; };
+                dialog.Validator = delegate { LocalAccounts.Validate(name.Text, email.Text, "", false); return true; };
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 // The stored codeHash is cleared on every save of name and e-mail.
                 p.name = name.Text.Trim(); p.email = email.Text.Trim(); p.codeHash = "";
@@ -313,7 +314,7 @@ namespace GarteFen
         {
             // Lines that belong to an issued invoice are edited only from the invoices view.
             if (original != null && IsBilled(customer, original.id)) throw new Exception("Tato položka je součástí vystavené faktury. Otevři ji v přehledu Faktury.");
-            if (original != null && original.invoiceNumber != "") invoice = customer.invoices.Single(delegate(JobInvoice f) { return f.lines.Contains(original); });
+            if (original != null && original.invoiceNumber != "") invoice = customer.invoices.Single(delegate(JobInvoice f) { return f.number == original.invoiceNumber; });
             // A new non-payment entry offers "Přijatá úhrada" as a fourth kind; otherwise only the
             // first three kinds appear.
             bool choosePayment = original == null && !payment;
@@ -325,7 +326,7 @@ namespace GarteFen
                 // A new line without an invoice starts with no currency chosen (-1). Currency is
                 // fixed when editing or paying an invoice.
                 ComboBox currency = dialog.Choice("Měna položky", new[] { "CZK", "EUR" }, invoice != null ? (invoice.currency == "EUR" ? 1 : 0) : (original != null ? (original.currency == "EUR" ? 1 : 0) : -1), true); currency.Enabled = invoice == null && original == null;
-                TextBox date = dialog.DateField("Datum", original == null ? "" : original.date);
+                EditableDate date = dialog.DateField("Datum", original == null ? "" : original.date);
                 int choice = original == null ? 0 : Array.IndexOf(JobKinds, original.kind);
                 ComboBox kind = dialog.Choice("Typ položky", choosePayment ? JobKindNames.Take(3).Concat(new[] { "Přijatá úhrada" }).ToArray() : JobKindNames.Take(3).ToArray(), payment ? 0 : choice);
                 TextBox description = dialog.TextField("Popis", original == null ? (payment ? (invoice == null ? "Úhrada" : "Úhrada faktury " + invoice.number) : "") : original.description); description.MaxLength = 180;
@@ -334,103 +335,34 @@ namespace GarteFen
                 TextBox from = dialog.TextField("Od (hh:mm)", original == null ? "" : original.from);
                 TextBox to = dialog.TextField("Do (hh:mm)", original == null ? "" : original.to);
                 TextBox quantity = dialog.TextField("Množství", original == null ? "1" : original.quantity.ToString("0.###"));
-                // For hourly kind (index 1) the price is derived from the quantity field and the
-                // worked minutes; any other kind gives 0.
-                Func<long> hourlyRate = delegate { return kind.SelectedIndex == 1 && quantity.TextLength > 0 ? Logic.ParseCash(quantity.Text + (currency.SelectedIndex == 1 ? " EUR" : " Kč")) * 100 / Minutes(duration.Text, from.Text, to.Text) : 0; };
                 // A payment against an invoice is prefilled with the invoice's unpaid remainder.
                 long amount = original == null ? (payment && invoice != null ? invoice.Total() - InvoicePaid(customer, invoice) : 0) : original.price;
                 TextBox price = dialog.TextField("Částka", amount == 0 ? "" : Logic.DecimalText(amount));
                 TextBox vat = dialog.TextField("DPH (%, volitelné)", original != null ? (original.vat > 0 ? original.vat.ToString("0.##") : "") : !payment && ProjectJobs && store.Db.billing.vatPayer ? store.Db.billing.defaultVat.ToString() : "");
                 CheckBox rounding = dialog.Check("Zaokrouhlit výslednou cenu na celé jednotky měny", original != null && original.roundToCrown);
                 CheckBox savePreset = original == null && !payment ? dialog.Check("Uložit jako předvolbu pro další zápis", false) : null;
-                Func<bool> canSavePreset = delegate { return savePreset != null && savePreset.Checked && kind.SelectedIndex != 1 && ((duration.Text.Trim() != "" && Logic.ParseHours(duration.Text) > 0) || (from.Text.Trim() != "" && to.Text.Trim() != "")); };
                 CheckBox invoiceAfterSave = original == null && !payment && ProjectJobs ? dialog.Check("Po uložení připravit fakturu", false) : null;
-                Action updateSaveLabel = delegate { if (invoiceAfterSave != null) invoiceAfterSave.Text = canSavePreset() ? "Po uložení uložit také předvolbu a připravit fakturu" : "Po uložení připravit fakturu"; };
-                if (invoiceAfterSave != null) invoiceAfterSave.CheckedChanged += delegate { dialog.ReloadTheme(); };
                 Label preview = dialog.Info(""); dialog.SetFieldHeight(preview, 38); dialog.CompactLayout(); JobLine line = null;
-                Func<bool, JobLine> read = delegate(bool strict)
-                {
-                    if (kind.SelectedIndex == 1) price.Text = Logic.DecimalText(hourlyRate());
-                    long value = Logic.ParseCash(currency.SelectedIndex == 1 ? price.Text + " EUR" : price.Text + " Kč");
-                    DateTime parsedDate = JobClock.ParseDate(date.Text);
-                    bool payed = kind.SelectedIndex == 3;
-                    // Strict reading takes minutes from duration or from–to; the live preview
-                    // parses only the duration text.
-                    int minutes = payed ? 0 : strict ? Minutes(duration.Text, from.Text, to.Text) : duration.TextLength > 0 ? Logic.ParseDuration(duration.Text) : 0;
-                    // An edited line always keeps its original minutes.
-                    if (original != null) minutes = original.minutes;
-                    // Strict reading always splits the VAT; the boolean skips VAT for payments or
-                    // non-payers. The preview splits only when the user is a VAT payer and VAT is
-                    // entered.
-                    long net = strict ? Logic.SplitGross(value, currency.SelectedIndex == 1 ? "EUR" : "CZK", Logic.ParseVat(vat.Text), rounding.Checked, payment || (!ProjectJobs || !store.Db.billing.vatPayer)) : !payment && ProjectJobs && store.Db.billing.vatPayer && vat.Text.Trim() != "" ? Logic.SplitGross(value, currency.SelectedIndex == 1 ? "EUR" : "CZK", Logic.ParseVat(vat.Text), rounding.Checked, false) : value;
-                    // VAT is clamped to 0..1000. Material lines with an empty quantity count as 1,
-                    // and the worker is the store owner.
-                    return new JobLine { date = parsedDate.ToString("yyyy-MM-dd"), kind = payment ? "payment" : JobKinds[kind.SelectedIndex], description = description.Text.Trim(), minutes = minutes, from = payed ? "" : strict ? from.Text.Trim() : from.TextLength > 0 ? from.Text.Trim() : (original == null ? "" : from.Text), to = payed ? "" : strict ? to.Text.Trim() : to.TextLength > 0 ? to.Text.Trim() : (original == null ? "" : to.Text), quantity = payed || (original == null && kind.SelectedIndex >= 2 && quantity.TextLength == 0) ? 1 : Logic.ParseQuantity(quantity.Text), price = net, vat = Math.Max(0, Math.Min(1000, Logic.ParseVat(vat.Text))), roundToCrown = rounding.Checked, currency = currency.SelectedIndex == 1 ? "EUR" : "CZK", worker = store.OwnerSubject, updated = DateTime.UtcNow.ToString("o"), exchangeRate = 1 };
-                };
-                Action updatePreview = delegate { line = read(false); preview.ForeColor = Ink; preview.Text = payment ? "Úhrada: " + Logic.CashExact(line.currency, -line.price) : "Základ: " + Logic.CashExact(line.currency, line.Net()) + (line.vat > 0 ? "    Brutto: " + Logic.CashExact(line.currency, line.Gross()) : "") + "    Práce: " + (line.minutes <= 0 ? "bez času" : JobClock.Display(line.minutes)); };
-                Action showFields = delegate
-                {
-                    int current = payment ? 3 : kind.SelectedIndex;
-                    bool hours = current != 2 && current != 3;
-                    bool material = current == 2;
-                    bool time = hours && timeMode.SelectedIndex == 1;
-                    dialog.SetFieldVisible(timeMode, hours);
-                    dialog.SetFieldVisible(duration, hours && timeMode.SelectedIndex == 0);
-                    dialog.SetFieldVisible(from, time);
-                    dialog.SetFieldVisible(to, time);
-                    dialog.SetFieldVisible(quantity, material);
-                    dialog.SetFieldVisible(price, true);
-                    dialog.SetFieldVisible(rounding, true);
-                    price.ReadOnly = current == 1;
-                    price.BackColor = Theme.Surface;
-                    price.ForeColor = Theme.Text;
-                    // Duration is rewritten in h:mm from whatever time input gives minutes, and
-                    // blanked when that comes to zero.
-                    if (hours) duration.Text = Minutes(duration.Text, from.Text, to.Text) <= 0 ? "" : ClockTime(Minutes(duration.Text, from.Text, to.Text));
-                    // On a kind change the price field is refilled from the last preview: the
-                    // gross amount, or the positive amount for a payment.
-                    if (current != 1 && line != null) price.Text = Logic.DecimalText(current == 3 ? -line.price : line.Gross());
-                    if (savePreset != null) dialog.SetFieldVisible(savePreset, original == null && !payment && kind.SelectedIndex != 1);
-                    if (invoiceAfterSave != null) dialog.SetFieldVisible(invoiceAfterSave, original == null && !payment && kind.SelectedIndex != 1);
-                    updateSaveLabel();
-                    updatePreview();
-                };
-                currency.SelectionChangeCommitted += delegate { currency.BackColor = Theme.Surface; currency.ForeColor = Theme.Text; price.ReadOnly = kind.SelectedIndex == 1; price.BackColor = Theme.Surface; price.ForeColor = Theme.Text; if (kind.SelectedIndex == 1) price.Text = Logic.DecimalText(hourlyRate()); updatePreview(); };
-                kind.SelectionChangeCommitted += delegate { showFields(); updatePreview(); };
-                if (presetPicker != null) presetPicker.SelectionChangeCommitted += delegate { JobPreset selected = presetPicker.SelectedIndex <= 0 ? null : presets[presetPicker.SelectedIndex - 1]; if (selected != null) { kind.SelectedIndex = Array.IndexOf(JobKinds, selected.kind); timeMode.SelectedIndex = selected.hourMode ? 0 : 1; currency.SelectedIndex = selected.currency == "EUR" ? 1 : 0; description.Text = selected.description; quantity.Text = selected.quantity.ToString("0.###"); vat.Text = store.Db.billing.vatPayer ? selected.vat.ToString() : ""; rounding.Checked = selected.roundToCrown; showFields(); updatePreview(); } };
-                rounding.CheckedChanged += delegate { updatePreview(); };
-                timeMode.SelectionChangeCommitted += delegate { showFields(); updatePreview(); };
-                foreach (TextBox input in new[] { duration, from, to, quantity, price, vat }) input.TextChanged += delegate { updatePreview(); };
+                JobLineForm form = new JobLineForm { host = new JobDialogHost { dialog = dialog }, state = new JobDialogState { owner = this, customer = customer, original = original, invoice = invoice, payment = payment, choosePayment = choosePayment }, presets = presets, presetPicker = presetPicker, currency = currency, date = date, kind = kind, description = description, timeMode = timeMode, duration = duration, from = from, to = to, quantity = quantity, price = price, vat = vat, rounding = rounding, savePreset = savePreset, invoiceAfterSave = invoiceAfterSave, preview = preview };
+                form.hourlyRate = form.HourlyRate; form.read = form.Read; form.updatePreview = form.UpdatePreview; form.showFields = form.ShowFields; form.canSavePreset = form.CanSavePreset; form.updateSaveLabel = form.UpdateSaveLabel;
+                currency.SelectedIndexChanged += form.CurrencyChanged;
+                kind.SelectedIndexChanged += form.KindChanged;
+                if (presetPicker != null) presetPicker.SelectedIndexChanged += form.PresetChanged;
+                timeMode.SelectedIndexChanged += form.TimeModeChanged;
+                if (invoiceAfterSave != null) invoiceAfterSave.CheckedChanged += form.InvoiceAfterSaveChanged;
+                rounding.CheckedChanged += form.DetailsChanged;
+                date.ValueChanged += form.DetailsChanged;
+                foreach (TextBox input in new[] { description, duration, from, to, quantity, vat }) input.TextChanged += form.DetailsChanged;
+                price.TextChanged += form.AmountChanged;
                 if (original != null) dialog.DeleteButton("Odebrat položku");
-                // Apart from hourly kind, a line needs a non-zero time or a non-zero price. The
-                // strict read runs last, so its exceptions also keep the dialog open.
-                dialog.Validator = delegate { if (date.Text.Trim() == "") throw new Exception("Datum je povinné."); if (kind.SelectedIndex != 1 && Minutes(duration.Text, from.Text, to.Text) <= 0 && JobPrice(quantity.Text, currency.SelectedIndex == 1 ? price.Text + " EUR" : price.Text + " Kč", kind.SelectedIndex != 0, Logic.ParseHours(duration.Text)) <= 0) throw new Exception(vat.Text.Trim() != "" && Logic.ParseVat(vat.Text) <= 0 ? "U nulového pevného základu nepoužívej DPH." : "Zadej čas, který není nula hodin, nebo částku, která není nula Kč/EUR."); line = read(true); return true; };
-                showFields();
+                dialog.Validator = form.Check;
+                form.showFields();
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                SaveJobs(delegate(JobsWorkspace w)
-                {
-                    // The customer is looked up again inside the writable workspace; the passed
-                    // customer object is only for reading.
-                    JobCustomer writableCustomer = w.customers.Single(delegate(JobCustomer c) { return c.id == customer.id; });
-                    if (original != null)
-                    {
-                        int target = writableCustomer.lines.FindIndex(delegate(JobLine x) { return x.id == original.id; });
-                        // A missing id means the line was changed elsewhere after the dialog
-                        // opened, so nothing is overwritten.
-                        if (target < 0) throw new Exception("Položka už byla změněna z jiného místa.");
-                        line.id = original.id;
-                        writableCustomer.lines[target] = line;
-                    }
-                    else writableCustomer.lines.Add(line);
-                    // New presets go first in the list; hourly lines are never saved as presets.
-                    if (kind.SelectedIndex != 1 && canSavePreset()) w.presets.Insert(0, new JobPreset { id = Logic.MakeId(currency.SelectedIndex == 1 ? "JOBEUR" : "JOBCZK"), kind = JobKinds[kind.SelectedIndex], description = line.description, currency = line.currency, quantity = line.quantity, vat = line.vat, hourMode = timeMode.SelectedIndex == 0, roundToCrown = line.roundToCrown });
-                }, null);
+                SaveJobs(form.Store, null);
                 if (!payment && invoiceAfterSave != null && invoiceAfterSave.Checked)
                 {
                     JobCustomer saved = ActiveJobs.customers.Single(delegate(JobCustomer c) { return c.id == customer.id; });
-                    // The new line is found again in the saved data by its description, leaving
-                    // out the original id. A duplicate description makes Single throw.
-                    List<JobLine> selectedLine = new List<JobLine> { saved.lines.Single(delegate(JobLine x) { return x.description == line.description && x.id != (original == null ? "" : original.id); }) };
+                    List<JobLine> selectedLine = saved.lines.Where(form.IsLine).ToList();
                     CreateInvoice(saved, selectedLine, false);
                 }
             }

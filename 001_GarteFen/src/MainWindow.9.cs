@@ -44,11 +44,7 @@ namespace GarteFen {
           new System.Drawing.Point(e.X, e.Y)));
         // The move runs on a clone that is then saved. A failure inside Safe leaves the stored
         // database untouched.
-        Safe(new System.Action(delegate {
-          Database db = Logic.Clone(store.Db);
-          Logic.MovePinned(db, id, i);
-          store.Save(db); RefreshAll();
-        }));
+        Safe(new PinnedMoveState { id = id, index = i, owner = this }.Move);
       };
     }
 
@@ -105,9 +101,7 @@ namespace GarteFen {
       // The icon occupies the first 43 px, and the heading is pushed to x=49 to leave a 6 px gap.
       icon.SetBounds(0, heading.Top, 43, heading.Height);
       icon.Font = new System.Drawing.Font("Segoe MDL2 Assets", 20f);
-      icon.Paint += delegate(object s,PaintEventArgs e) {
-        ProjectRail.PaintGlyph((Control)s, e, glyph, color);
-      };
+      icon.Paint += new IconPaintState { icon = icon, glyph = glyph, color = color }.Paint;
       heading.Left = 49;
       header.Controls.Add(icon);
     }
@@ -214,7 +208,7 @@ namespace GarteFen {
         store.Db.projects, delegate(Project p) { return p.pinned; });
       // Pixel constants are designed at 96 DPI. At 144 DPI the scale is 1.5, so the 6 px spacing
       // becomes 9.
-      float scale = DeviceDpi / 96f;
+      float scale = 1f; if(IsHandleCreated) using(var g = CreateGraphics()) scale = g.DpiX / 96f;
       int pinnedCount = System.Linq.Enumerable.Count(
         store.Db.projects, delegate(Project p) { return p.pinned; });
       int pinnedSpace = System.Linq.Enumerable.FirstOrDefault(
@@ -301,13 +295,14 @@ namespace GarteFen {
           Logic.DecimalText(P.open.a), false, false);
         ProjectCategoryButton(form);
         form.DeleteButton("Smazat projekt");
+        CreateProjectState state = new CreateProjectState { name = name, date = date,
+          title = title, income = income, expenses = expenses, owner = this };
         // The validator parses every field only so that bad input throws and blocks OK. The values
         // are parsed again on save.
         form.Validator = delegate {
           if(string.IsNullOrWhiteSpace(name.Text) ||
               string.IsNullOrWhiteSpace(title.Text)) return false;
-          ReadProjectDate(date);
-          Sd.Parse(income.Text); Sd.Parse(expenses.Text); return true;
+          return state.Check();
         };
         form.ProjectDesign("Upravit projekt", P.name +
           " · údaje, počáteční stav a kategorie na jednom místě.");
@@ -315,13 +310,7 @@ namespace GarteFen {
         // Delete goes through DeleteSelectedProject, so the invoice check and the backup still
         // apply.
         if(form.Action == "delete") { DeleteSelectedProject(); return; }
-        Change(delegate(Database d) {
-          Project p = Logic.Selected(d);
-          p.name = name.Text.Trim();
-          p.title = title.Text.Trim();
-          p.startDate = ReadProjectDate(date);
-          p.open = new Amounts(Sd.Parse(income.Text), Sd.Parse(expenses.Text));
-        }, false);
+        Change(state.Store, false);
       }
     }
 
@@ -342,14 +331,9 @@ namespace GarteFen {
       host.Controls.Add(card);
       // The card is centered and at most 740 px wide, keeping an 18 px margin on each side. Its
       // width never drops below 1 px.
-      System.Action arrange = delegate {
-        int available = System.Math.Max(1, host.ClientSize.Width - 36);
-        int width = System.Math.Min(740, available);
-        card.Width = width;
-        card.Left = System.Math.Max(0, (host.ClientSize.Width - width) / 2);
-        card.Top = System.Math.Max(0, (host.ClientSize.Height - card.Height) / 2);
-      };
-      host.Resize += delegate { arrange(); };
+      CardCenterState center = new CardCenterState { host = host, card = card };
+      System.Action arrange = center.Arrange; center.arrange = arrange;
+      host.Resize += center.Resize;
       arrange();
       Label title = L("Tvůj první projekt", 24f, Ink, true);
       title.Dock = DockStyle.Top; title.Height = 60;
@@ -364,7 +348,9 @@ namespace GarteFen {
 
     void CreateProjectWizard() {
       int preset;
+      PresetTileState state = new PresetTileState { owner = this };
       using(EditDialog picker = new EditDialog("Nový projekt", 480)) {
+        ProjectTypePickerState dialogState = new ProjectTypePickerState { picker = picker };
         System.Drawing.Rectangle working =
           Screen.FromControl(this).WorkingArea;
         picker.Width = System.Math.Min(980, working.Width - 32);
@@ -384,6 +370,9 @@ namespace GarteFen {
           new ProjectPresetTile("Vlastní projekt", "Kombinace funkcí podle tebe.", "\uE713"),
           new ProjectPresetTile("Zakázky", "Zákazníci, práce a fakturace.", "\uE8A5"),
           new ProjectPresetTile("Trezor hesel", "Místní šifrovaný trezor.", "\uE72E") };
+        ProjectTypeChoiceState choiceState = new ProjectTypeChoiceState {
+          dialogState = dialogState, state = state, type = type, options = options, tiles = tiles };
+        choiceState.arrange = choiceState.Layout;
         // These palettes follow tile order and repeat the ProjectIconColor values for budget,
         // loan, custom, jobs and vault.
         var lightColors = new System.Drawing.Color[] { System.Drawing.Color.FromArgb(32,112,72),
@@ -407,38 +396,16 @@ namespace GarteFen {
           };
         }
         type.SelectedIndexChanged += delegate {
-          for(int i = 0; i < tiles.Length; i++)
-            tiles[i].Selected = i == type.SelectedIndex;
           ((Control)picker.AcceptButton).Enabled = true;
         };
+        type.SelectedIndexChanged += choiceState.Sync;
         picker.AddExtra("", options, 164);
         picker.Info("Přednastavené typy ti usnadní začátek. Funkce můžeš později " +
           "upravit u každého projektu.");
         ((Control)picker.AcceptButton).Text = "Pokračovat";
-        System.Action arrangeTiles = delegate {
-          int width = System.Math.Max(1, System.Math.Min(picker.ClientSize.Width - 76,
-            picker.Width - 76));
-          // From 700 px up, the tiles share one row with equal percentages. Below that they form
-          // two columns, with (5+1)/2 = 3 rows of 78 px.
-          bool row = width >= 700;
-          options.SuspendLayout();
-          options.Controls.Clear(); options.RowStyles.Clear();
-          options.ColumnStyles.Clear();
-          options.ColumnCount = row ? tiles.Length : 2;
-          options.RowCount = row ? 1 : (tiles.Length + 1) / 2;
-          for(int i = 0; i < tiles.Length; i++)
-            options.Controls.Add(tiles[i], row ? i : i % 2, row ? 0 : i / 2);
-          for(int i = 0; i < (row ? tiles.Length : 2); i++)
-            options.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f /
-              (row ? tiles.Length : 2)));
-          for(int i = 0; i < (row ? 1 : (tiles.Length + 1) / 2); i++)
-            options.RowStyles.Add(new RowStyle(row ? SizeType.Percent :
-              SizeType.Absolute, row ? 100f : 78));
-          options.ResumeLayout(false);
-        };
-        options.SizeChanged += delegate { arrangeTiles(); };
+        options.SizeChanged += choiceState.Resize;
         picker.Load += delegate {
-          arrangeTiles();
+          choiceState.TwoColumns(picker, System.EventArgs.Empty);
           Screen current = Screen.FromControl(picker);
           System.Drawing.Rectangle area = current.WorkingArea;
           // The dialog is clamped between 400x430 and the working area minus 48 px, then centered
@@ -459,14 +426,15 @@ namespace GarteFen {
         // active is a bit set: 1 loan, 2 shared expenses, 4 standalone payments, 8 budget. Budget
         // defaults to 8, loan to 1.
         int active = preset == 0 ? 8 : 1;
-        bool separate = false;
         if(preset == 2) {
           using(EditDialog features = new EditDialog("Vlastní projekt · 1 ze 2", 740)) {
             features.Height = 610;
             ((Control)features.AcceptButton).Text = "Pokračovat";
             Label choose = L("Co chceš v projektu sledovat?", 17f, Ink, true);
             features.AddExtra("", choose, 34);
-            int selected = 0;
+            ProjectWizardState wizardState = new ProjectWizardState { wizard = features };
+            ProjectMechanismsState mechanisms = new ProjectMechanismsState {
+              wizardState = wizardState, state = state };
             ComboBox linked = null;
             var featureChoices = new System.Tuple<int,string,string>[] {
               System.Tuple.Create(8, "📊  Rozpočet", "Příjmy, výdaje a zůstatek."),
@@ -484,40 +452,33 @@ namespace GarteFen {
               FeatureSwitch toggle = new FeatureSwitch { Cursor = System.Windows.Forms.Cursors.Hand,
                 TabStop = true };
               toggle.AccessibleName = feature.Item2;
-              toggle.Click += delegate {
-                // XOR toggles the feature's bit, so a second click turns it off again.
-                selected ^= feature.Item1;
-                // The settlement choice matters only when both loan and shared expenses are on
-                // (bits 1 and 2, mask 3).
-                features.SetFieldVisible(linked, (selected & 3) == 3);
-                ((Control)features.AcceptButton).Enabled = selected != 0;
-                option.Invalidate();
-              };
+              ProjectMechanismChoiceState toggleState = new ProjectMechanismChoiceState {
+                featureState = new ProjectFeatureState { feature = feature }, state = mechanisms,
+                wizardState = wizardState, presetState = state, card = option, toggle = toggle };
+              toggle.Click += toggleState.Toggle;
               option.Controls.Add(label); option.Controls.Add(detail); option.Controls.Add(toggle);
               option.Resize += delegate { if(toggle.Width > 0) option.Invalidate(); };
+              option.Resize += toggleState.Layout;
               features.AddExtra("", option, 60);
             }
             linked = features.Choice("Jak sledovat vyrovnání výdajů", new string[] {
               "Sledovat zvlášť", "Započítat do dluhu" }, 0, false);
+            mechanisms.link = linked;
             features.SetFieldVisible(linked, false);
             ((Control)features.AcceptButton).Enabled = false;
-            features.Validator = delegate {
-              if(selected == 0) return false;
-              active = selected;
-              // Expenses are tracked separately only with loan plus shared and the first option
-              // chosen. Otherwise separate stays false.
-              separate = (selected & 3) == 3 && linked.SelectedIndex == 0;
-              return true;
-            };
+            features.Validator = mechanisms.Check;
             if(features.ShowDialog(this) != DialogResult.OK) return;
+            active = state.active;
           }
         }
         bool hasLoan = (active & 1) != 0;
         bool hasShared = (active & 2) != 0;
         bool hasBudget = (active & 8) != 0;
         bool hasPayments = (active & 4) != 0;
+        state.preset = preset; state.hasPayments = hasPayments;
         using(EditDialog form = new EditDialog(preset == 2 ? "Vlastní projekt · 2 ze 2" :
             "Údaje projektu", 560)) {
+          ProjectCurrencyState currencyState = new ProjectCurrencyState { form = form };
           TextBox name = form.TextField("Název projektu", "", false, false);
           ComboBox selectedCurrency = form.Choice("Měna projektu", new string[] {
             "CZK — česká koruna", "EUR — euro" }, -1, true);
@@ -533,65 +494,23 @@ namespace GarteFen {
             "0", false, false) : null;
           TextBox budgetOpening = hasBudget ? form.TextField("Počáteční zůstatek rozpočtu",
             "0", false, false) : null;
-          selectedCurrency.SelectedIndexChanged += delegate {
-            if(selectedCurrency.SelectedIndex < 0) return;
-            string next = selectedCurrency.SelectedIndex == 1 ? "EUR" : "CZK";
-            // An opening field is reformatted for the new currency only while it still holds the
-            // default zero, so typed amounts are kept.
-            if(opening != null && opening.Text.Trim() == Logic.DecimalText(0))
-              opening.Text = Logic.DecimalText(next, 0);
-            if(budgetOpening != null && budgetOpening.Text.Trim() == Logic.DecimalText(0))
-              budgetOpening.Text = Logic.DecimalText(next, 0);
-          };
           TextBox date = ProjectDateField(form, hasLoan ? "loan" : "", "");
           TextBox payment = hasPayments ? form.TextField("Název samostatné platby (volitelné)",
             "", false, false) : null;
-          Project project = null;
-          form.Validator = delegate {
-            if(string.IsNullOrWhiteSpace(name.Text)) return false;
-            if(firstPerson != null && (string.IsNullOrWhiteSpace(firstPerson.Text) ||
-                string.IsNullOrWhiteSpace(secondPerson.Text))) return false;
-            ReadProjectDate(date);
-            // Amounts are checked using the denominator of the currency chosen. No selection falls
-            // back to CZK.
-            int denominator = Logic.CurrencyDenominator(
-              selectedCurrency.SelectedIndex == 1 ? Logic.Eur : Logic.Czk);
-            if(opening != null) Sd.ParseMoney(opening.Text, true, denominator,
-              "Počáteční půjčka");
-            if(budgetOpening != null) Sd.ParseMoney(budgetOpening.Text, true,
-              denominator, "Počáteční zůstatek rozpočtu");
-            return true;
-          };
+          ProjectPresetState presetState = new ProjectPresetState {
+            currencyState = currencyState, state = state, name = name,
+            currency = selectedCurrency, first = firstPerson, second = secondPerson,
+            opening = opening, budgetOpening = budgetOpening, date = date, payment = payment };
+          // Each opening field is relabelled with the unit of the chosen currency.
+          selectedCurrency.SelectedIndexChanged += presetState.Currency;
+          form.Validator = presetState.Validate;
           form.ProjectDesign(preset == 2 ? "Tvůj vlastní projekt" : "Vytvořit projekt",
             preset == 2 ? "Krok 2 ze 2 · doplň údaje pro vybrané funkce." :
             preset == 0 ? "Rozpočet · příjmy, výdaje a přehled o penězích." :
             "Půjčka · částka, účastníci a splátky.");
           if(form.ShowDialog(this) != DialogResult.OK) return;
           workspace = "overview";
-          Change(delegate(Database d) {
-            var currency = selectedCurrency.SelectedIndex == 1 ? Logic.Eur : Logic.Czk;
-            int denominator = Logic.CurrencyDenominator(currency);
-            project = new Project {
-              id = "u-" + System.Guid.NewGuid().ToString("N"),
-              name = name.Text.Trim().Replace("\r", " ").Replace("\n", " "),
-              loan = firstPerson == null ? "" : firstPerson.Text.Trim(),
-              with = secondPerson == null ? "" : secondPerson.Text.Trim(),
-              active = active, separate = separate,
-              mode = preset == 0 ? "personal" : preset == 1 ? "loan" : "custom",
-              currency = currency,
-              startDate = ReadProjectDate(date),
-              budgetOpening = budgetOpening != null ? Sd.ParseMoney(budgetOpening.Text, true,
-                denominator, "Počáteční zůstatek rozpočtu") : 0,
-              open = new Amounts(opening != null ? Sd.ParseMoney(opening.Text, true,
-                denominator, "Počáteční půjčka") : 0, 0),
-              items = new System.Collections.Generic.List<LedgerItem>(),
-              templates = payment == null || string.IsNullOrWhiteSpace(payment.Text) ? null :
-                new System.Collections.Generic.List<PaymentTemplate> {
-                  new PaymentTemplate { id = "t-" + System.Guid.NewGuid().ToString("N"),
-                    name = payment.Text.Trim(), note = "", amount = 0 } } };
-            d.projects.Add(project);
-            d.selected = project.id;
-          }, true);
+          Change(presetState.Commit, true);
         }
       }
     }
@@ -637,43 +556,6 @@ namespace GarteFen {
     }
 
     string SyncLoginPath => System.IO.Path.Combine(store.Root, "sync-login.dat");
-
-    internal static async System.Threading.Tasks.Task<SyncLogin> AuthenticateSync(
-      string action, string address, string secret, string name = "") {
-      System.Uri url = new System.Uri(new System.Uri(address.TrimEnd('/') + "/"),
-        action == "register" ? "auth/register" : "auth/login");
-      using(System.Net.Http.HttpClient client = SyncAccountClient())
-      using(System.Net.Http.HttpRequestMessage request =
-          new System.Net.Http.HttpRequestMessage(
-            System.Net.Http.HttpMethod.Post, url)) {
-        // Login sends only the password; registration also sends the username.
-        string body = action == "register" ?
-          "{\"username\":" + Jsv.Str(name) + ",\"password\":" +
-          Jsv.Str(secret) + "}" :
-          "{\"password\":" + Jsv.Str(secret) + "}";
-        request.Content = new System.Net.Http.StringContent(body,
-          System.Text.Encoding.UTF8, "application/json");
-        using(System.Net.Http.HttpResponseMessage response = await
-            Jw.Send(client, request)) {
-          // Oversized declared lengths are rejected early. The client's 4096-byte buffer limit
-          // also covers responses without a length.
-          if(response.Content.Headers.ContentLength > 4096)
-            throw new System.Exception("Odpověď serveru je příliš velká.");
-          string text = await response.Content.ReadAsStringAsync();
-          Jsv account;
-          // A reply is accepted only with success true and a non-empty token and userId.
-          if(!Jsv.Parse(text, out account) ||
-              !account["success"].B ||
-              account["token"].S == "" || account["userId"].S == "")
-            throw new System.Exception("Server vrátil neplatnou odpověď.");
-          return new SyncLogin { address = address,
-            username = account["username"].S == "" ?
-              (name == "" ? action : name) : account["username"].S,
-            credential = account["token"].S,
-            userId = account["userId"].S, remember = true };
-        }
-      }
-    }
 
     internal static void SaveSyncLogin(string folder, SyncLogin login) {
       // DPAPI with CurrentUser scope: the file can be decrypted only under the same Windows

@@ -42,8 +42,8 @@ namespace GarteFen
         Label filteredSummary;
         System.Windows.Forms.Timer autoTimer;
         string jobCustomerId;
-        static readonly string[] JobKinds = { "", "DOHA", "MOUDRÝ KARLÍK", "TKRP", "VYUŽITÍ VOLNOSTI" };
-        static readonly string[] JobKindNames = { "bez druhu", "DOHA", "MOUDRÝ KARLÍK", "TKRP", "Využití volnosti" };
+        static readonly string[] JobKinds = { "hourly", "fixed", "material", "payment" };
+        static readonly string[] JobKindNames = { "Hodinová práce", "Práce za pevnou cenu", "Materiál a služby", "Přijatá úhrada" };
         [DllImport("user32.dll")]
         static extern uint GetClipboardSequenceNumber();
         Panel sidebar;
@@ -173,12 +173,84 @@ namespace GarteFen
             if (!allow && HasProject && P.locked) throw new Exception("Projekt je zamknutý. Nejprve jej odemkněte.");
             // The edit is applied to a copy. If Validate throws, the stored database and the undo
             // stack are left as they were.
-            var before = Logic.Clone(store.Db), next = Logic.Clone(before);
+            Database before = Logic.Clone(store.Db), next = Logic.Clone(before);
             // The state from before the change is pushed only after a successful save, so every
             // undo entry matches a saved state.
             action(next); Logic.Validate(next); Audit.Capture(before, next, "Nastavení projektu"); store.Save(next); undo.Push(before); RefreshAll();
         }
         Project Selected(Database d) { return d.projects.First(x => x.id == d.selected); }
+        /// <summary>
+        /// Rebuilds the sidebar state and draws the page of the current workspace. The profile,
+        /// admin, jobs and backup pages need no project; every other page shows the welcome page
+        /// while the profile holds only the starter placeholder.
+        /// </summary>
+        void RefreshAll()
+        {
+            // The rendering flag stops the rebuilt list from counting as a user switch; the list
+            // is filled in store.Db.projects order, which the picker's handlers rely on.
+            rendering = true;
+            projectList.Items.Clear();
+            foreach (var p in store.Db.projects) projectList.Items.Add(ProjectLabel(p) + (p.locked ? "  🔒" : ""));
+            projectList.SelectedIndex = HasProject ? store.Db.projects.FindIndex(x => x.id == store.Db.selected) : -1;
+            rendering = false;
+            profileBadge.ProfileName = store.Db.profileName; profileBadge.Active = workspace == "profile" || workspace == "admin"; profileBadge.Invalidate();
+            // Jobs is offered only while the jobs module is on, the same rule ArrangeSidebar uses.
+            navButtons["jobs"].Visible = store.Db.jobs.enabled;
+            foreach (var n in navButtons) n.Value.Active = n.Key == workspace;
+            RefreshPinned();
+            if (workspace == "profile") RenderProfile();
+            else if (workspace == "admin") RenderAdmin();
+            else if (workspace == "jobs") RenderJobs();
+            else if (workspace == "backup") RenderBackup();
+            else if (!HasProject) RenderWelcome();
+            else if (P.jobs != null) RenderJobs();
+            else if (P.vault) RenderVault();
+            else if (workspace == "items") RenderItems();
+            else if (workspace == "categories") RenderCategories();
+            else if (workspace == "panels") RenderPanels();
+            else BuildOverview();
+            Theme.Apply(this);
+        }
+        /// <summary>
+        /// Sidebar actions: the pages switch the workspace, the rest open their dialog over the
+        /// current page.
+        /// </summary>
+        void LeftNav(string action)
+        {
+            if (action == "pdf") { ExportReport(); return; }
+            if (action == "new") { NewProject(); return; }
+            if (action == "help") { ShowHelp(); return; }
+            jobCustomerId = null; workspace = action; RefreshAll();
+        }
+        /// <summary>
+        /// Clears main with its layout suspended and returns a page whose row 0 is the header
+        /// (heading, subtitle and an optional back button) and row 1 is left for the content.
+        /// Callers add their content at (0,1) and then call main.ResumeLayout. A null back goes
+        /// to the overview; a null backText shows no back button.
+        /// </summary>
+        TableLayoutPanel PageBase(string title, string sub, string backText, Action back)
+        {
+            main.SuspendLayout(); main.Controls.Clear();
+            var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Canvas };
+            page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            page.RowStyles.Add(new RowStyle(SizeType.Absolute, 88)); page.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            var h = new hu { bdn = this, header = new Panel { Dock = DockStyle.Fill } };
+            h.heading = L(title, 22, Ink, true); h.heading.SetBounds(0, 0, 600, 46); h.heading.AutoEllipsis = true; h.header.Controls.Add(h.heading);
+            h.sub = L(sub, 10, Muted); h.sub.SetBounds(0, 50, 600, 24); h.sub.AutoEllipsis = true; h.header.Controls.Add(h.sub);
+            h.header.Resize += h.bdo;
+            if (backText != null) {
+                var v = new hv { bdq = h, back = B(backText, 117, back ?? (() => { jobCustomerId = null; workspace = "overview"; RefreshAll(); })) };
+                v.back.Height = 36; h.header.Controls.Add(v.back); h.header.Resize += v.bdr; v.bdr(h.header, EventArgs.Empty);
+            } else { h.header.Resize += h.bdp; h.bdp(h.header, EventArgs.Empty); }
+            h.bdo(h.header, EventArgs.Empty);
+            page.Controls.Add(h.header, 0, 0); main.Controls.Add(page);
+            return page;
+        }
+        /// <summary>
+        /// "+ Platba" on a payment card: a new custom entry named after the card and prefilled
+        /// with its preset amount.
+        /// </summary>
+        void AddEntry(string panelId) { var p = P.panels.First(x => x.id == panelId); EditEntry(null, p.text, p.defaultAmount); }
 
         void BuildOverview()
         {

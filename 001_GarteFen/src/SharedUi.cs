@@ -37,6 +37,41 @@ public static class Theme
     public static Color Hover { get { return Dark ? Color.FromArgb(35, 47, 66) : Color.FromArgb(243, 246, 253); } }
     public static Color Disabled { get { return Dark ? Color.FromArgb(34, 42, 55) : Color.FromArgb(240, 243, 248); } }
     public static Color Hero { get { return Dark ? Color.FromArgb(31, 49, 82) : Color.FromArgb(21, 42, 80); } }
+    public static Color Surface { get { return Field; } }
+    public static Color Text { get { return Ink; } }
+    public static Color Watermark { get { return Dark ? Color.FromArgb(24, 255, 255, 255) : Color.FromArgb(18, 27, 42, 67); } }
+    public const int Gap = 12;
+
+    // The colour a control is drawn on: the surface of the nearest rounded panel, else the first
+    // opaque background up the parent chain, else the canvas.
+    public static Color ParentSurface(Control c)
+    {
+        for (Control p = c == null ? null : c.Parent; p != null; p = p.Parent)
+        {
+            if (p is RoundPanel) return ((RoundPanel)p).Surface;
+            if (p is Form) return p.BackColor.A == 255 ? p.BackColor : Canvas;
+            if (p.BackColor.A == 255) return p.BackColor;
+        }
+        return Canvas;
+    }
+    public static ContextMenuStrip Menu()
+    {
+        var menu = new ContextMenuStrip { ShowImageMargin = false, Font = new Font("Segoe UI", 10), BackColor = Card, ForeColor = Ink };
+        menu.Renderer = new ToolStripProfessionalRenderer(new MenuColors());
+        menu.ItemAdded += (s, e) => { e.Item.ForeColor = Ink; e.Item.BackColor = Card; e.Item.Padding = new Padding(4, 6, 4, 6); };
+        return menu;
+    }
+    sealed class MenuColors : ProfessionalColorTable
+    {
+        public override Color MenuItemSelected { get { return Selection; } }
+        public override Color MenuItemBorder { get { return Selection; } }
+        public override Color MenuBorder { get { return Line; } }
+        public override Color ToolStripDropDownBackground { get { return Card; } }
+    }
+    public static Label Label(string text, Rectangle bounds)
+    {
+        return new Label { Text = text, Bounds = bounds, Font = new Font("Segoe UI", 10), ForeColor = Ink, BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft };
+    }
 
     public static void Load(string root)
     {
@@ -184,7 +219,7 @@ public static class Theme
         foreach (Control child in c.Controls) ApplyTree(child);
     }
     [DllImport("dwmapi.dll")]
-    static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
+    internal static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
 
     // Adds the dark switch to the right of the control in the first layout cell.
     public static NiceButton AddStartupSwitch(Form form, TableLayoutPanel layout)

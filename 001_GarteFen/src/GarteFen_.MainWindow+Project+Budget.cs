@@ -125,14 +125,14 @@ namespace GarteFen
             top.Controls.Add(editSelected);search=new SearchText{Text=filter,BorderStyle=System.Windows.Forms.BorderStyle.None,Font=new Font("Segoe UI",10f)};search.TextChanged+=(s,e)=>FillRows();
             var frame=new FieldFrame(search){Width=220,Height=37,Anchor=AnchorStyles.Top|AnchorStyles.Right};top.Controls.Add(frame);top.Resize+=(s,e)=>frame.Left=top.ClientSize.Width-frame.Width;
             var controls=new System.Windows.Forms.FlowLayoutPanel{Dock=System.Windows.Forms.DockStyle.Bottom,Height=37,WrapContents=false,Margin=new System.Windows.Forms.Padding(0)};
-            var dates=new RoundedCombo{Width=163,Font=new Font("Segoe UI",9f),ItemHeight=28};dates.Items.AddRange(new object[]{"Celé období","Tento měsíc","Minulý měsíc","Tento rok","Vlastní období…"});dates.SelectedIndex=periodFilter;dates.SelectionChangeCommitted+=(s,e)=>FillRows();controls.Controls.Add(dates);
+            var dates=new RoundedCombo{Width=163,Font=new Font("Segoe UI",9f),ItemHeight=28};dates.Items.AddRange(new object[]{"Celé období","Tento měsíc","Minulý měsíc","Tento rok","Vlastní období…"});dates.SelectedIndex=periodFilter;dates.SelectionChangeCommitted+=(s,e)=>{if(!SetPeriod(dates.SelectedIndex)){dates.SelectedIndex=periodFilter;return;}periodFilter=dates.SelectedIndex;FillRows();};controls.Controls.Add(dates);
             // The payer list differs per mode, so payerFilter is only valid for the project it was
             // set in; the reset above guards that.
-            var payer=new RoundedCombo{Width=165,Font=new Font("Segoe UI",9f),ItemHeight=28};payer.Items.AddRange(P.mode=="payments"?new object[]{"Všechny platby"}:P.mode=="personal"?new object[]{"Všechny typy","Výdaje a vratky","Příjmy"}:new object[]{"Všichni účastníci",P.creditor+" – výdaje",P.debtor+" – výdaje","Půjčky a převody","Vlastní platby"});payer.SelectedIndex=payerFilter;payer.SelectedIndexChanged+=(s,e)=>FillRows();controls.Controls.Add(payer);
+            var payer=new RoundedCombo{Width=165,Font=new Font("Segoe UI",9f),ItemHeight=28};payer.Items.AddRange(P.mode=="payments"?new object[]{"Všechny platby"}:P.mode=="personal"?new object[]{"Všechny typy","Výdaje a vratky","Příjmy"}:new object[]{"Všichni účastníci",P.creditor+" – výdaje",P.debtor+" – výdaje","Půjčky a převody","Vlastní platby"});payer.SelectedIndex=payerFilter;payer.SelectedIndexChanged+=(s,e)=>{payerFilter=Math.Max(0,payer.SelectedIndex);FillRows();};controls.Controls.Add(payer);
             // A stored category no longer in the list falls back to index 0 (all categories)
             // instead of -1.
-            var categories=new RoundedCombo{Width=170,Font=new Font("Segoe UI",9f),ItemHeight=28};categories.Items.Add("Všechny kategorie");foreach(var c in P.categories.OrderBy(c=>c))categories.Items.Add(c);categories.SelectedIndex=categoryFilter==""?0:Math.Max(0,categories.Items.IndexOf(categoryFilter));categories.SelectedIndexChanged+=(s,e)=>FillRows();controls.Controls.Add(categories);
-            var order=new RoundedCombo{Width=160,Font=new Font("Segoe UI",9f),ItemHeight=28};order.Items.AddRange(new object[]{"Nejnovější nahoře","Nejstarší nahoře","Název A–Z","Částka od nejvyšší","Částka od nejnižší"});order.SelectedIndex=sortMode;order.SelectedIndexChanged+=(s,e)=>FillRows();controls.Controls.Add(order);
+            var categories=new RoundedCombo{Width=170,Font=new Font("Segoe UI",9f),ItemHeight=28};categories.Items.Add("Všechny kategorie");foreach(var c in P.categories.OrderBy(c=>c))categories.Items.Add(c);categories.SelectedIndex=categoryFilter==""?0:Math.Max(0,categories.Items.IndexOf(categoryFilter));categories.SelectedIndexChanged+=(s,e)=>{categoryFilter=categories.SelectedIndex>0?Convert.ToString(categories.SelectedItem):"";FillRows();};controls.Controls.Add(categories);
+            var order=new RoundedCombo{Width=160,Font=new Font("Segoe UI",9f),ItemHeight=28};order.Items.AddRange(new object[]{"Nejnovější nahoře","Nejstarší nahoře","Název A–Z","Částka od nejvyšší","Částka od nejnižší"});order.SelectedIndex=sortMode;order.SelectedIndexChanged+=(s,e)=>{sortMode=Math.Max(0,order.SelectedIndex);FillRows();};controls.Controls.Add(order);
             top.Controls.Add(controls);
             grid=new ThemedGrid{Dock=System.Windows.Forms.DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,AllowUserToResizeRows=false,RowHeadersVisible=false,AutoGenerateColumns=false,SelectionMode=System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,BackgroundColor=System.Drawing.Color.White,BorderStyle=BorderStyle.None,CellBorderStyle=System.Windows.Forms.DataGridViewCellBorderStyle.SingleHorizontal,GridColor=System.Drawing.Color.FromArgb(234,239,246),AutoSizeColumnsMode=System.Windows.Forms.DataGridViewAutoSizeColumnsMode.Fill,EnableHeadersVisualStyles=false,ColumnHeadersHeight=36,ColumnHeadersBorderStyle=System.Windows.Forms.DataGridViewHeaderBorderStyle.None,RowTemplate={Height=40}};grid.SelectionChanged+=(s,e)=>{if(editSelected!=null)editSelected.Enabled=grid.SelectedRows.Count>0;};
             grid.ColumnHeadersDefaultCellStyle=new System.Windows.Forms.DataGridViewCellStyle{BackColor=System.Drawing.Color.FromArgb(247,249,253),ForeColor=Muted,Font=new Font("Segoe UI",9f),SelectionBackColor=System.Drawing.Color.FromArgb(247,249,253)};
@@ -157,7 +157,42 @@ namespace GarteFen
             // Search is a case-insensitive substring match over date, texts, category, kind or
             // payment name and formatted amount; an empty query keeps everything.
             var q=(search==null?"":search.Text).ToLowerInvariant();
-            return Logic.Ordered(P).Where(e=>{if(q.Length==0)return true;return(e.date+" "+e.description+" "+e.note+" "+e.category+" "+(e.kind=="custom"?e.paymentName:KindName(e.kind))+" "+Logic.Cash(P.currency,e.amount)).ToLowerInvariant().Contains(q);}).ToList();
+            return Logic.Ordered(P).Where(e=>{if(!Passes(e))return false;if(q.Length==0)return true;return(e.date+" "+e.description+" "+e.note+" "+e.category+" "+(e.kind=="custom"?e.paymentName:KindName(e.kind))+" "+Logic.Cash(P.currency,e.amount)).ToLowerInvariant().Contains(q);}).ToList();
+        }
+        /// <summary>
+        /// The period, payer and category filters. Payer index 1 and 2 are the creditor's and the
+        /// debtor's expenses with their refunds, 3 loans and transfers, 4 custom payments; in
+        /// personal mode 1 is expenses and refunds, 2 income. The period runs from dateFrom to
+        /// dateTo inclusive, either end may be open.
+        /// </summary>
+        bool Passes(Entry e)
+        {
+            var day=DateTime.ParseExact(e.date,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture);
+            if(dateFrom.HasValue&&day<dateFrom.Value.Date||dateTo.HasValue&&day>dateTo.Value.Date)return false;
+            if(categoryFilter!=""&&!string.Equals(e.category,categoryFilter,StringComparison.CurrentCultureIgnoreCase))return false;
+            if(payerFilter==0||P.mode=="payments")return true;
+            if(P.mode=="personal")return payerFilter==1?IsExpense(e.kind)||e.kind=="custom"||e.kind=="budgetExpense"||e.kind=="budgetRefund":e.kind=="loan"||e.kind=="budgetIncome";
+            return payerFilter==1?e.kind=="a"||e.kind=="refundA":payerFilter==2?e.kind=="b"||e.kind=="refundB":payerFilter==3?e.kind=="loan"||e.kind=="paid"||e.kind=="reverse":e.kind=="custom";
+        }
+        /// <summary>
+        /// Sets dateFrom and dateTo for a period choice: all time, this month, last month, this
+        /// year, or a custom range asked for in a dialog. False means the custom range was
+        /// cancelled and nothing changed.
+        /// </summary>
+        bool SetPeriod(int index)
+        {
+            var today=DateTime.Today;var month=new DateTime(today.Year,today.Month,1);
+            if(index==4){
+                using(var d=new EditDialog("Vlastní období",420)){
+                    d.Height=300;var from=d.DateField("Od",(dateFrom??month).ToString("yyyy-MM-dd"));var to=d.DateField("Do",(dateTo??today).ToString("yyyy-MM-dd"));
+                    d.Validator=()=>{if(from.Value.Date>to.Value.Date)throw new Exception("Datum Od nesmí být později než Do.");return true;};
+                    if(d.ShowDialog(this)!=System.Windows.Forms.DialogResult.OK)return false;
+                    dateFrom=from.Value.Date;dateTo=to.Value.Date;return true;
+                }
+            }
+            dateFrom=index==1?month:index==2?month.AddMonths(-1):index==3?new DateTime(today.Year,1,1):(DateTime?)null;
+            dateTo=index==1?month.AddMonths(1).AddDays(-1):index==2?month.AddDays(-1):index==3?new DateTime(today.Year,12,31):(DateTime?)null;
+            return true;
         }
         void FillRows()
         {

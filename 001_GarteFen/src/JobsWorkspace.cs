@@ -118,6 +118,11 @@ namespace GarteFen {
         /// </summary>
         public long Gross() { long amount = BeforeRounding(); return roundToCrown && kind != "payment" ? Logic.Round(amount / 100m) * 100 : amount; }
         public long Rounding() { return Gross() - BeforeRounding(); }
+        /// <summary>
+        /// Drops empty lines (no description and no price) and validates the rest; throws on the
+        /// first invalid one.
+        /// </summary>
+        public static void Clean(List<JobLine> lines) { lines.RemoveAll(l => l == null || string.IsNullOrWhiteSpace(l.description) && l.price == 0); foreach (JobLine line in lines) line.Validate(); }
         public void Validate() {
             bool valid = (currency == "CZK" || currency == "EUR") && new[] { "hourly", "fixed", "material", "payment" }.Contains(kind) && !string.IsNullOrWhiteSpace(description) && description.Length <= 180 && DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) &&
                 price > 0 && price <= 100000000000L && quantity > 0 && quantity <= 1000000 && minutes >= 0 && minutes <= 600000 && vat >= 0 && vat <= 100 && (kind != "hourly" || minutes != 0) && ((kind != "payment" || (vat == 0 && !roundToCrown)));
@@ -155,6 +160,10 @@ namespace GarteFen {
         /// <summary>
         /// Lists the currencies in ordinal order and returns CZK when there are no lines.
         /// </summary>
+        /// <summary>
+        /// The price of a line as one short text, for example "500,00 Kč/h · DPH 21 %".
+        /// </summary>
+        public static string LineSummary(JobLine line) { return Logic.CashExact(line.currency, line.price) + (line.kind == "hourly" ? "/h" : line.kind == "material" ? " za jednotku" : "") + (line.vat > 0 ? " · DPH " + line.vat.ToString("0.##") + " %" : ""); }
         public static string[] Currencies(IEnumerable<JobLine> lines) { return lines.Select(line => line.currency).Distinct().OrderBy(unit => unit, StringComparer.Ordinal).DefaultIfEmpty("CZK").ToArray(); }
         public JobTotals(IEnumerable<JobLine> lines) {
             foreach (JobLine l in lines) {

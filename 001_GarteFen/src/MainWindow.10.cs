@@ -356,6 +356,19 @@ namespace GarteFen
             main.ResumeLayout(true);
         }
 
+        /// <summary>
+        /// A card with a heading, a short text and one button along its bottom edge.
+        /// </summary>
+        private RoundPanel ActionCard(string title, string text, string buttonText, Action action, bool primary)
+        {
+            RoundPanel card = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(22, 16, 22, 14) };
+            Label heading = L(title, 13, Ink, true); heading.Dock = DockStyle.Top; heading.Height = 32;
+            Label body = L(text, 10, Muted); body.Dock = DockStyle.Top; body.Height = 46; body.TextAlign = ContentAlignment.TopLeft;
+            NiceButton button = B(buttonText, 200, action, primary, false); button.Dock = DockStyle.Bottom; button.Height = 39;
+            card.Controls.Add(body); card.Controls.Add(heading); card.Controls.Add(button);
+            return card;
+        }
+
         private void CopyVaultBackup()
         {
             string path = VaultPath(P);

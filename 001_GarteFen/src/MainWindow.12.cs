@@ -58,99 +58,7 @@ namespace GarteFen
             var label = name.Text.Trim();
             // Title and text both take the trimmed label, so the card's caption and its payment
             // label start out identical.
-            Modify(d => Selected(d).panels.Add(new PanelData { kind = "custom", title = label, text = label }));
-            SwitchMenu();
-            // The lookup repeats the validator's match: case-insensitive, trimmed, custom kind.
-            // Since validation rejected duplicates, at most one card matches, so the index points
-            // at the card just added.
-            SetSelected(P.panels.FindIndex(panel => panel.kind == "custom" && string.Equals(panel.text, name.Text.Trim(), StringComparison.OrdinalIgnoreCase)));
-        }
-        void EditPanel(bool fresh)
-        {
-            var current = fresh ? new PanelData { title = "Nová karta", kind = "custom" } : SelectedPanel();
-            // The id is captured before the dialog opens. A fresh card has no id, so saving
-            // appends it and deleting removes nothing; an existing card is replaced in place at
-            // its id's index.
-            var id = current.id;
-            var title = new TextBox { Text = current.title, Width = 250 };
-            var kinds = new[] { "custom", "note", "file", "files", "people" };
-            var type = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 250 };
-            foreach (var kind in kinds)
-                type.Items.Add(kind == "custom" ? "Vlastní platba" : kind == "note" ? "Platba s poznámkou" : kind == "file" ? "Platba s příkazem" : kind == "files" ? "Více souborů" : "Bezpečné účastníky");
-            // An unknown or null kind gives IndexOf -1; Math.Max falls back to index 0, "custom",
-            // so the combo always has a selection and kinds[SelectedIndex] never goes out of
-            // range.
-            type.SelectedIndex = Math.Max(0, Array.IndexOf(kinds, current.kind));
-            var name = new TextBox { Text = current.text, Width = 250, Enabled = current.kind == "custom" };
-            var amount = new TextBox { Text = current.defaultAmount == 0 ? "" : Money(current.defaultAmount), Width = 160 };
-            var dlg = new EditDialog(fresh ? "Nová karta hlavní nabídky" : "Upravit kartu hlavní nabídky", 520);
-            dlg.Field("Název karty", title);
-            dlg.Field("Typ", type);
-            dlg.Field("Označení platby", name);
-            dlg.Field("Odhadovaná výše", amount);
-            // The name box and the estimated amount only apply to custom cards. This runs once now
-            // and again on every type change, so the fields match the initial kind.
-            Action enable = delegate {
-                bool custom = kinds[type.SelectedIndex] == "custom";
-                name.Enabled = custom;
-                dlg.SetFieldVisible(amount, custom);
-            };
-            type.SelectedIndexChanged += delegate { enable(); };
-            enable();
-            dlg.Validator = delegate
-            {
-                if (string.IsNullOrWhiteSpace(title.Text)) throw new Exception("Vyplň název panelu.");
-                if (kinds[type.SelectedIndex] == "custom" && string.IsNullOrWhiteSpace(name.Text)) throw new Exception("Vyplň označení vlastní platby.");
-                // An empty amount is allowed and saves as 0, meaning no preset. Only a filled
-                // value must parse to more than zero.
-                if (kinds[type.SelectedIndex] == "custom" && !string.IsNullOrWhiteSpace(amount.Text) && Logic.Money(amount.Text) <= 0) throw new Exception("Předvyplněná částka musí být větší než nula.");
-                return true;
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            Modify(d =>
-            {
-                var project = Selected(d);
-                if (dlg.Action == "delete") project.panels.RemoveAll(x => x.id == id);
-                else
-                {
-                    var panel = new PanelData { id = current.id, title = title.Text.Trim(), kind = kinds[type.SelectedIndex], text = name.Text.Trim(),
-                        defaultAmount = kinds[type.SelectedIndex] == "custom" && !string.IsNullOrWhiteSpace(amount.Text) ? Logic.Money(amount.Text) : 0 };
-                    if (id == null) project.panels.Add(panel); else project.panels[project.panels.FindIndex(x => x.id == id)] = panel;
-                }
-            });
-            if (dlg.Action == "delete") ShowMain();
-            else { SwitchMenu(); if (id != null) SetSelected(P.panels.FindIndex(x => x.id == id)); }
-            if (Test.Active) Test.Done(dlg.Action == "delete" ? "card-deleted" : fresh ? "custom-card-saved" : "card-details-saved");
-        }
-        void Password()
-        {
-            var has = store.Db.security.isSet;
-            var current = new TextBox { PasswordChar = '•', Width = 260 };
-            var p = new TextBox { PasswordChar = '•', Width = 260 };
-            var again = new TextBox { PasswordChar = '•', Width = 260 };
-            var cue = new TextBox { Text = store.Db.security.cue, Width = 260 };
-            var dlg = new EditDialog(has ? "Změna hesla" : "Nastavit heslo", 520);
-            if (has) dlg.Field("Současné heslo", current);
-            dlg.Field("Nové heslo", p);
-            dlg.Field("Potvrzení", again);
-            dlg.Field("Pomůcka (nepovinná)", cue);
-            dlg.Validator = delegate
-            {
-                if (p.Text != again.Text) throw new Exception("Hesla se neshodují.");
-                // An empty new password passes, so the dialog can also clear the password. Any
-                // non-empty value needs at least 5 characters.
-                if (p.Text.Length > 0 && p.Text.Length < 5) throw new Exception("Použijte alespoň 5 znaků.");
-                return true;
-            };
-            Test.FillAndRun(dlg);
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            var write = Logic.Clone(store.Db);
-            // The current password is checked against the cloned security data only after the
-            // dialog closes, so a wrong entry throws here and nothing is saved.
-            if (has && !Verify(current.Text, write.security)) throw new Exception("Současné heslo není správné.");
-            write.security = new Security(p.Text, cue.Text.Trim());
-            store.Save(write);
-            Act("password-changed");
+            Change(d => Selected(d).panels.Add(new PanelData { kind = "custom", title = label, text = label }));
         }
         static IEnumerable<Control> DescendantsLegacy(Control root)
         {
@@ -255,7 +163,7 @@ namespace GarteFen
             payer.CheckedChanged += delegate { rate.Enabled = payer.Checked; };
             dialog.Field("DPH", payer);
             dialog.Field("Sazba nového verze", rate);
-            var hourly = dialog.Field("Vlastní sazba", new TextBox { Text = settings.defaultHourlyRate > 0 ? Money(settings.defaultHourlyRate) : "", Width = 120 });
+            var hourly = dialog.Field("Vlastní sazba", new TextBox { Text = settings.defaultHourlyRate > 0 ? Logic.DecimalText(settings.defaultHourlyRate) : "", Width = 120 });
             TextBox hourlyEur = null;
             BillingSettings updated = null;
             dialog.Validator = delegate
@@ -276,12 +184,10 @@ namespace GarteFen
                 }
                 return true;
             };
-            Test.FillAndRun(dialog);
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             var write = Logic.Clone(store.Db);
             write.billing = updated;
             store.Save(write);
-            if (Test.Active) Test.Done("in-app-billing-done");
         }
         Func<BillingParty> PartyEditor(EditDialog dialog, BillingParty value)
         {

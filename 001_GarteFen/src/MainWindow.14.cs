@@ -9,6 +9,26 @@ namespace GarteFen
 {
     public partial class MainWindow
     {
+        // Small builders for the dialogs of this file, which add their controls to dialog.Fields.
+        static readonly string[] CurrencyUnits = { "CZK", "EUR" };
+        /// <summary>The database-wide jobs, as opposed to a project's.</summary>
+        bool OwnContext { get { return !ProjectJobs; } }
+        bool BillingCustomerSelection() { return ProjectJobs; }
+        static TextBox Field(string label, int width, string value = "") { var box = new TextBox { Text = value, AccessibleName = label }; if (width > 0) box.Width = width; return box; }
+        static CheckBox Check(string text) { return new CheckBox { Text = text, AutoSize = true }; }
+        static ComboBox Choice(string[] items, int selected) { var combo = new RoundedCombo(); combo.Items.AddRange(items); combo.SelectedIndex = Math.Min(selected, items.Length - 1); return combo; }
+        NiceButton ActionButton(string text, string glyph, Action click) { var button = B(text, TextWidth(text, Font) + 70, click); button.IconGlyph = glyph; return button; }
+        /// <summary>Shows a built jobs body as the page.</summary>
+        void JobWorkspace(TableLayoutPanel body) { var page = PageBase(ActiveJobs.title, "", null, null); page.Controls.Add(body, 0, 1); main.ResumeLayout(true); }
+        /// <summary>A customer made from a directory contact; saved at once when save is set.</summary>
+        JobCustomer CreateJobCustomer(string name, BillingParty party, int dueDays, bool save)
+        {
+            var customer = new JobCustomer { name = name, billing = party, dueDays = dueDays };
+            if (!save) return customer;
+            SaveJobs(jobs => jobs.customers.Add(customer), null);
+            return ActiveJobs.customers.Single(c => c.id == customer.id);
+        }
+
         void AddCustomer()
         {
             // The own-rate checkbox is only offered in the own context; elsewhere the typed rate
@@ -35,7 +55,7 @@ namespace GarteFen
                 BillingParty editedParty = new BillingParty();
                 // Billing fields start one row lower when the own-rate checkbox takes a row.
                 int billingY = ownRateOptionVisible ? 4 : 3;
-                readBilling = PartyEditor(dialog, editedParty, "billing", out saveContact, billingY);
+                readBilling = BillingFields(dialog, editedParty, ""); saveContact = dialog.Check("Uložit zákazníka také do adresáře", true);
                 dialog.Fields.Controls.Add(due = Field("Splatnost (dny)", 0, "14"));
                 dialog.Fields.Controls.Add(pinned = Check("Připnout zákazníka"));
             }
@@ -112,7 +132,7 @@ namespace GarteFen
             var projectActions = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Top = 4 };
             projectActions.Controls.Add(ActionButton(customer == null ? "Přehled" : "Zpět", "\uE72B", delegate
             {
-                if (customer == null) Navigate("overview");
+                if (customer == null) LeftNav("overview");
                 else { jobCustomerId = null; RefreshAll(); }
             }));
             if (customer != null)
@@ -230,8 +250,8 @@ namespace GarteFen
             {
                 // A line shows the number of the first invoice that contains it, or nothing when
                 // it is not invoiced.
-                JobInvoice invoice = ActiveJobs.invoices.FirstOrDefault(inv => inv.lines.Any(item => item.id == line.id));
-                int index = grid.Rows.Add(false, line.date.ToString("d.M.yyyy", CultureInfo.InvariantCulture), line.label, Logic.CashExact(line.currency, line.price), invoice == null ? "" : invoice.number);
+                JobInvoice invoice = customer.invoices.FirstOrDefault(inv => inv.lines.Any(item => item.id == line.id));
+                int index = grid.Rows.Add(false, JobInvoice.ParseDate(line.date).ToString("d.M.yyyy", CultureInfo.InvariantCulture), line.description, Logic.CashExact(line.currency, line.price), invoice == null ? "" : invoice.number);
                 grid.Rows[index].Tag = line;
             }
             int pickedCount = 0;

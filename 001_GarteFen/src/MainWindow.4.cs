@@ -25,6 +25,7 @@ namespace GarteFen {
    }
    var contacts = settings.contacts.OrderBy(c => c.party.name, StringComparer.CurrentCultureIgnoreCase).ToArray();
    var customer = new JobCustomer { invoiceOnly = true };
+   string invoiceCurrency = "CZK";
    bool saveContact = false;
    using (var d = new EditDialog("Jednorázová faktura", 760)) {
     // Entry 0 of the picker is manual entry, so contact k sits at picker index k + 1. This is why
@@ -60,23 +61,31 @@ namespace GarteFen {
     d.AddExtra("Položky faktury", grid, 166);
     ((Control)d.AcceptButton).Text = "Pokračovat";
     d.Validator = delegate {
-     if (manualBuyer() && string.IsNullOrWhiteSpace(read().party.name)) { d.Fail("Zadej odběratele."); return false; }
-     // With no currency chosen, the currency is derived from the selected contact's country, or
-     // from an empty country for manual entry. JobLine.Clean runs in the same try, so anything it
-     // throws is shown as the dialog error.
-     try { customer.currency = currency.SelectedItem == null ? Logic.InitialCurrency(contacts.Length == 0 || manualBuyer() ? "" : contacts[picker.SelectedIndex - 1].party.country) : currency.SelectedItem.ToString(); JobLine.Clean(customer.lines); }
+     if (read() == null || manualBuyer() && string.IsNullOrWhiteSpace(read().name)) { d.Fail("Zadej odběratele."); return false; }
+     // With no currency chosen, the invoice is in CZK. JobLine.Clean runs in the same try, so
+     // anything it throws is shown as the dialog error.
+     try {
+      invoiceCurrency = currency.SelectedItem == null ? "CZK" : currency.SelectedItem.ToString();
+      // Each filled grid row becomes a material line: quantity (1 when blank) times the unit price,
+      // VAT from the column for payers (the default rate when blank) and 0 for non-payers.
+      Func<object, string> text = value => Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture).Trim();
+      Func<string, decimal> number = value => decimal.Parse(value.Replace(',', '.'), System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture);
+      customer.lines = grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow && r.Cells.Cast<DataGridViewCell>().Any(c => text(c.Value) != "")).Select(r => new JobLine {
+       date = Iso(DateTime.Today), kind = "material", description = text(r.Cells[0].Value), currency = invoiceCurrency,
+       quantity = text(r.Cells[1].Value) == "" ? 1 : number(text(r.Cells[1].Value)), price = Logic.Money(text(r.Cells[2].Value)),
+       vat = !settings.vatPayer ? 0 : text(r.Cells[3].Value) == "" ? settings.defaultVat : number(text(r.Cells[3].Value).TrimEnd('%', ' '))
+      }).ToList();
+      JobLine.Clean(customer.lines);
+     }
      catch (Exception ex) { d.Fail(ex.Message); return false; }
      // Runs after Clean, so an invoice whose lines all get removed is still refused.
      if (!customer.lines.Any()) { d.Fail("Přidej alespoň jednu položku."); return false; }
-     customer.billing = read().party;
-     customer.invoiceEmail = customer.billing.email;
+     customer.billing = read();
      customer.name = customer.billing.name;
      saveContact = remember.Checked;
      return true;
     };
-    // Choosing a contact copies its party into the fields and resets the currency from its
-    // country. Going back to entry 0 clears the fields, keeping only the derived currency.
-    if (picker != null) picker.SelectedIndexChanged += delegate { var c = picker.SelectedIndex > 0 ? contacts[picker.SelectedIndex - 1] : null; customer.currency = Logic.InitialCurrency(c == null ? "" : c.party.country); read().FillFrom(c == null ? new BillingParty { currency = customer.currency } : c.party); };
+    // Choosing a contact copies its party into the fields (BillingFields wires the picker).
     d.FitContentToScreen();
     if (d.ShowDialog(this) != DialogResult.OK) return;
    }
@@ -91,9 +100,8 @@ namespace GarteFen {
    string currency = picked[0].currency;
    if (picked.Any(l => l.currency != currency)) throw new Exception("Vyber položky v jedné měně. Pro CZK a EUR vystav samostatné faktury.");
    if (picked.Any(l => l.kind == "payment")) throw new Exception("Pro fakturu označ pouze práci a materiál. Přijatou úhradu můžeš přiřadit zvlášť.");
-   // An empty invoiceId means the line is unbilled. Any other value, including "-", blocks
-   // re-invoicing.
-   if (picked.Any(l => l.invoiceId != "")) throw new Exception("Některé položky už patří do vystavené faktury.");
+   // A line copied into any invoice of the customer is billed and blocks re-invoicing.
+   if (picked.Any(l => IsBilled(customer, l.id))) throw new Exception("Některé položky už patří do vystavené faktury.");
    var settings = store.Db.billing;
    if (!InvoiceSupplierReady(settings)) {
     EditBillingSupplier(true);
@@ -106,9 +114,9 @@ namespace GarteFen {
     // ActiveJobs holds. Single throws if the id is no longer present.
     customer = ActiveJobs.customers.Single(c => c.id == customer.id);
    }
-   // VAT payers need a rate that Logic.IsValidVatRate accepts. Non-payers need exactly 0. The
+   // VAT payers need 21 or 12 percent, as JobInvoice.Validate demands. Non-payers need exactly 0. The
    // first line that breaks this is named in the error.
-   var badVat = picked.FirstOrDefault(l => settings.vatPayer ? !Logic.IsValidVatRate(l.vatRate) : l.vatRate != 0);
+   var badVat = picked.FirstOrDefault(l => settings.vatPayer ? l.vat != 21m && l.vat != 12m : l.vat != 0);
    if (badVat != null) throw new Exception("Zkontroluj DPH u položky „" + badVat.description + "“. " + (settings.vatPayer ? "Uprav položku a vyber sazbu 21 % nebo 12 %." : "Dodavatel je nastavený jako neplátce DPH. Uprav položku na 0 % nebo oprav nastavení dodavatele."));
    var today = DateTime.Today;
    using (var d = new EditDialog("Koncept faktury", 660)) {
@@ -129,25 +137,25 @@ namespace GarteFen {
     symbol.MaxLength = 10;
     var paymentMethod = d.Choice("Způsob platby", new[] { "Bankovní převod", "Hotovost" }, 0, false);
     int year = today.Year;
-    // When the issue date moves to another year, the sequence is recalculated for that year. One
-    // is subtracted when the customer's last invoice is dated in the year being left and still
-    // shows this sequence text. The result is never below 1. year is updated afterwards, so only
-    // year changes trigger this.
-    issue.ValueChanged += (a, b) => { if (issue.Value.Year != year) sequence.Text = Math.Max(1, JobInvoice.Next(store.Db, issue.Value) - (year == JobInvoice.ParseDate(customer.issued).Year && customer.sequence == sequence.Text ? 1 : 0)).ToString("D4"); year = issue.Value.Year; };
+    // When the issue date moves to another year, the sequence is recalculated for that year. year
+    // is updated afterwards, so only year changes trigger this.
+    issue.ValueChanged += (a, b) => { if (issue.Value.Year != year) sequence.Text = JobInvoice.Next(store.Db, issue.Value).ToString("D4"); year = issue.Value.Year; };
     Func<JobInvoice> read = () => new JobInvoice {
      issued = Iso(issue.Value),
      due = Iso(due.Value),
-     taxableSupply = settings.vatPayer ? Iso(supply.Value) : "",
-     number = settings.prefix + (issue.Value.Year % 100).ToString("00") + sequence.Text,
-     sequence = sequence.Text,
+     supply = settings.vatPayer ? Iso(supply.Value) : Iso(issue.Value),
+     // Numbers are the issue year and the four-digit sequence, for example 20260007.
+     number = issue.Value.Year.ToString("0000") + sequence.Text.Trim(),
      orderNumber = order.Text.Trim(),
-     symbol = symbol.Text.Trim(),
-     paymentMethod = paymentMethod.SelectedItem.ToString(),
-     amount = Logic.Cash(currency, picked.Sum(l => l.Gross())),
-     currency = currency
+     specificSymbol = symbol.Text.Trim(),
+     paymentMethod = paymentMethod.SelectedIndex == 1 ? "cash" : "bank",
+     currency = currency,
+     vatPayer = settings.vatPayer, supplier = settings.supplier, buyer = customer.billing, iban = settings.iban,
+     // The invoice keeps copies of its lines, equal to the customer's records.
+     lines = picked.ToList()
     };
-    // The preview builds a draft with its own fresh id and saves nothing.
-    var preview = B("Náhled konceptu", 180, () => { var draft = read(); draft.id = Store.Id(); PreviewJobs(new InvoicePdf(draft), "Náhled faktury"); });
+    // The preview builds a draft and saves nothing.
+    var preview = B("Náhled konceptu", 180, () => { var draft = read(); PreviewJobs(new InvoicePdf(draft), "Náhled faktury"); });
     d.AddExtra("", preview, 38);
     ((Control)d.AcceptButton).Text = "Vystavit fakturu";
     ((Control)d.AcceptButton).Width = 148;
@@ -155,10 +163,10 @@ namespace GarteFen {
     d.Validator = delegate {
      try {
       var draft = read();
-      Store.Validate(draft);
+      draft.Validate(true);
       // The result is not used. The call is there so that any exception from JobInvoice.Next for
       // this date becomes the dialog error.
-      JobInvoice.Next(store.Db, issue.Value, Store.Same(customer.issued, issued == null ? "" : issued.issued) ? 1 : 0);
+      JobInvoice.Next(store.Db, issue.Value);
       // issued is assigned only after validation succeeds, so it is non-null once the dialog
       // returns OK.
       issued = draft;
@@ -168,22 +176,20 @@ namespace GarteFen {
     d.FitContentToScreen();
     if (d.ShowDialog(this) != DialogResult.OK) return;
     SaveJobs(w => {
-     w.invoices.Add(issued);
-     w.openInvoiceId = issued.id;
-     // Discount lines get "-" rather than the invoice id. They count as billed but are not tied to
-     // this invoice.
-     foreach (var line in picked) line.invoiceId = line.kind == "discount" ? "-" : issued.id;
-     customer.issued = Iso(issue.Value);
+     // The customer is found in the copy being saved; a one-off buyer is added to it.
+     var target = w.customers.FirstOrDefault(c => c.id == customer.id);
+     if (target == null) w.customers.Add(target = customer);
+     target.invoices.Add(issued);
      // The term is kept as whole days between the issue and due dates, for example 14 for the 1st
      // to the 15th.
-     customer.dueDays = (int)(due.Value.Date - issue.Value.Date).TotalDays;
-     customer.sequence = sequence.Text;
-     customer.buyerOrderNumber = order.Text.Trim();
-     customer.lastPaymentMethod = issued.paymentMethod;
-     // A new directory customer is added only if the user ticked the remember box in the one-off
+     target.dueDays = (int)(due.Value.Date - issue.Value.Date).TotalDays;
+    }, s => {
+     // A released number that is issued now is no longer free.
+     s.releasedInvoiceNumbers.Remove(issued.number);
+     // A new directory contact is added only if the user ticked the remember box in the one-off
      // dialog. It copies the invoice data just issued.
-     if (saveContact) w.customers.Add(new JobCustomer { id = Store.Id(), name = customer.name, email = customer.invoiceEmail, invoiceOnly = true, currency = issued.currency, issued = customer.issued, dueDays = customer.dueDays, sequence = sequence.Text, buyerOrderNumber = customer.buyerOrderNumber, lastPaymentMethod = customer.lastPaymentMethod, billing = customer.billing });
-    }, s => s.prefix = issued.sequence);
+     if (saveContact) s.contacts.Add(new BillingContact { party = customer.billing, dueDays = (int)(due.Value.Date - issue.Value.Date).TotalDays });
+    });
     PreviewJobs(new InvoicePdf(issued), "Faktura " + issued.number);
    }
   }
@@ -224,7 +230,7 @@ namespace GarteFen {
      var c = w.customers.Single(x => Store.Same(x.id, customer.id));
      c.billing.name = name; c.billing.address = updated; c.billing.ico = party.ico; c.billing.dic = party.dic;
      c.name = name;
-     c.email = party.email;
+     c.billing.email = party.email;
     }, s => {
      if (updateContact == null || !updateContact.Checked) return;
      var entry = s.contacts.FirstOrDefault(x => Store.Same(x.id, contact.id));
@@ -243,18 +249,20 @@ namespace GarteFen {
   /// elsewhere in this file depend on that format.
   /// </summary>
   static string Iso(DateTime date) { return date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture); }
+  /// <summary>A stored yyyy-MM-dd date as "d. M. yyyy".</summary>
+  static string JobDate(string date) { return JobInvoice.ParseDate(date).ToString("d. M. yyyy"); }
   static bool IsBilled(JobCustomer customer, string id) { return customer.invoices.Any(i => i.lines.Any(l => Store.Same(l.id, id))); }
   /// <summary>
   /// Amounts are whole minor units stored as long. Callers divide by 100m for display, so 12345
   /// means 123.45.
   /// </summary>
-  static long InvoicePaid(JobCustomer customer, JobInvoice invoice) { return customer.lines.Where(x => Store.Same(x.invoiceId, invoice.id) && x.kind == "payment").Sum(x => x.price); }
+  static long InvoicePaid(JobCustomer customer, JobInvoice invoice) { return customer.lines.Where(x => x.invoiceNumber == invoice.number && x.kind == "payment").Sum(x => x.price); }
   void OpenUnbilledJobs() {
    var entries = ActiveJobs.customers.Where(c => !c.invoiceOnly).SelectMany(customer => {
-    // A line counts as billed if its invoiceId is set or if any invoice lists its id. The unbilled
-    // list needs both tests to fail.
+    // A line counts as billed if any invoice lists its id. Payments are not work, so they are left
+    // out.
     var billed = new HashSet<string>(customer.invoices.SelectMany(invoice => invoice.lines).Select(line => line.id));
-    return customer.lines.Where(line => line.invoiceId == "" && !billed.Contains(line.id)).Select(line => Tuple.Create(customer, line));
+    return customer.lines.Where(line => line.kind != "payment" && !billed.Contains(line.id)).Select(line => Tuple.Create(customer, line));
    }).OrderByDescending(entry => entry.Item2.date, StringComparer.Ordinal).ThenBy(entry => entry.Item1.name, StringComparer.CurrentCultureIgnoreCase).ToArray();
    Tuple<JobCustomer, JobLine> selected = null;
    using (var d = new EditDialog("Nefakturované položky", 860)) {
@@ -270,9 +278,8 @@ namespace GarteFen {
     accept.Width = 154;
     Action populate = delegate {
      grid.Rows.Clear();
-     // Shows only customers the user can read or write billing for, filtered by a case-insensitive
-     // substring of "name description".
-     foreach (var entry in entries.Where(e => P.CanJobs(e.Item1, AppAction.BillingWrite) || P.CanJobs(e.Item1, AppAction.BillingRead)).Where(e => search == null || search.Text.Trim() == "" || (e.Item1.name + " " + e.Item2.description).IndexOf(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0)) grid.Rows[grid.Rows.Add(JobDate(entry.Item2.date), entry.Item1.name, entry.Item2.description, Logic.CashExact(entry.Item2.currency, entry.Item2.price))].Tag = entry;
+     // Filtered by a case-insensitive substring of "name description".
+     foreach (var entry in entries.Where(e => search == null || search.Text.Trim() == "" || (e.Item1.name + " " + e.Item2.description).IndexOf(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0)) grid.Rows[grid.Rows.Add(JobDate(entry.Item2.date), entry.Item1.name, entry.Item2.description, Logic.CashExact(entry.Item2.currency, entry.Item2.price))].Tag = entry;
      if (grid.Rows.Count > 0) grid.Rows[0].Selected = true;
     };
     populate();
@@ -294,7 +301,7 @@ namespace GarteFen {
    var table = Descendants(main).OfType<ThemedGrid>().Single();
    // Finds the row by reference to the selected line. Single throws if the opened customer's table
    // does not show that line.
-   var row = table.Rows.Cast<DataGridViewRow>().Single(r => ReferenceEquals((r.Tag as Tuple<JobCustomer, JobLine>).Item2, selected.Item2));
+   var row = table.Rows.Cast<DataGridViewRow>().Single(r => ReferenceEquals(r.Tag, selected.Item2));
    table.CurrentCell = row.Cells[2];
    row.Selected = true;
   }
@@ -347,6 +354,22 @@ namespace GarteFen {
    list.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
    list.Controls.Add(panel, 0, index);
   }
+  /// <summary>
+  /// Asks how much of an invoice has been received in total. Item1 is that amount, Item2 what was
+  /// still open, Item3 dates the payment on the due date. Null when cancelled.
+  /// </summary>
+  Tuple<decimal, decimal, bool> AskReceived(string currency, decimal open, decimal paid) {
+   using (var d = new EditDialog("Zapsat úhradu faktury", 520)) {
+    d.SetFieldHeight(d.Info("Zbývá uhradit " + Logic.CashExact(currency, Logic.Round(open * 100m)) + " · dosud uhrazeno " + Logic.CashExact(currency, Logic.Round(paid * 100m))), 32);
+    var amount = d.TextField("Uhrazeno celkem (" + Logic.CurrencyUnit(currency) + ")", Logic.DecimalText(Logic.Round((open + paid) * 100m)));
+    var onDue = d.Check("Datovat úhradu ke dni splatnosti", false);
+    long value = 0;
+    d.Validator = delegate { value = Logic.Money(amount.Text); return true; };
+    d.FitContentToScreen();
+    if (d.ShowDialog(this) != DialogResult.OK) return null;
+    return Tuple.Create(value / 100m, open, onDue.Checked);
+   }
+  }
   void OpenInvoices(JobCustomer only, string number = null) {
    var list = ActiveJobs.customers.Where(c => only == null || c == only).SelectMany(c => c.invoices.Select(i => Tuple.Create(c, i))).OrderByDescending(x => x.Item2.number, StringComparer.Ordinal).ToArray();
    using (var d = new EditDialog("Vystavené faktury", 710)) {
@@ -358,30 +381,32 @@ namespace GarteFen {
      int at = Math.Max(0, Array.FindIndex(list, x => x.Item2.number == number));
      var choice = d.Choice("Doklad", list.Select(x => x.Item2.number + " · " + x.Item2.buyer.name + " · " + Logic.CashExact(x.Item2.currency, x.Item2.Total())).ToArray(), at, false);
      var summary = d.Info("");
+     // The customer as saved last, because a recorded payment replaces the copies listed above.
+     Func<JobCustomer, JobCustomer> fresh = c => ActiveJobs.customers.FirstOrDefault(x => x.id == c.id) ?? c;
      Action update = null;
      var payment = B("Zapsat úhradu faktury", 230, delegate {
       var selected = list[choice.SelectedIndex];
       // Paid total converted from minor units. What remains is offered as the default.
-      decimal already = InvoicePaid(selected.Item1, selected.Item2) / 100m;
+      decimal already = InvoicePaid(fresh(selected.Item1), selected.Item2) / 100m;
       var recorded = AskReceived(selected.Item2.currency, selected.Item2.Total() / 100m - already, already);
       if (recorded == null) return;
       SaveJobs(w => {
        var customer = w.customers.Single(c => Store.Same(c.id, selected.Item1.id));
-       var invoice = customer.invoices.Single(i => Store.Same(i.id, selected.Item2.id));
+       var invoice = customer.invoices.Single(i => i.number == selected.Item2.number);
        // A recorded payment replaces all earlier payment lines of the invoice. Entering 0 removes
        // them all, leaving the invoice unpaid.
-       customer.lines.RemoveAll(l => Store.Same(l.invoiceId, invoice.id) && l.kind == "payment");
+       customer.lines.RemoveAll(l => l.invoiceNumber == invoice.number && l.kind == "payment");
        // Unknown payment methods fall back to bank transfer in the line description.
-       var method = new[] { "Bankovní převod", "Hotovost" }.Contains(invoice.paymentMethod) ? invoice.paymentMethod : "Bankovní převod";
+       var method = invoice.paymentMethod == "cash" ? "Hotovost" : "Bankovní převod";
        // Item3 dates the payment on the due date. Otherwise it is dated today.
-       if (recorded.Item1 > 0) customer.lines.Add(new JobLine { id = Store.Id(), date = Iso(recorded.Item3 ? JobInvoice.ParseDate(invoice.due) : DateTime.Today), description = "Úhrada faktury " + invoice.number + " · " + method, unit = "ks", quantity = 1, price = Logic.Cash(invoice.currency, recorded.Item1), pricing = "fixed", kind = "payment", invoiceId = invoice.id, currency = invoice.currency });
+       if (recorded.Item1 > 0) customer.lines.Add(new JobLine { date = Iso(recorded.Item3 ? JobInvoice.ParseDate(invoice.due) : DateTime.Today), description = "Úhrada faktury " + invoice.number + " · " + method, quantity = 1, price = Logic.Round(recorded.Item1 * 100m), kind = "payment", invoiceNumber = invoice.number, currency = invoice.currency });
       }, s => { });
       update();
      });
      update = delegate {
       if (choice.SelectedIndex < 0) { summary.Text = "Faktura se nenašla v tomto projektu"; return; }
       var item = list[choice.SelectedIndex];
-      long paid = InvoicePaid(item.Item1, item.Item2);
+      long paid = InvoicePaid(fresh(item.Item1), item.Item2);
       summary.Text = Logic.CashExact(item.Item2.currency, item.Item2.Total()) + " · včetně DPH · uhrazeno " + Logic.CashExact(item.Item2.currency, paid);
       payment.Text = "Zapsat úhradu faktury";
       payment.Width = 230;
@@ -397,11 +422,12 @@ namespace GarteFen {
       var item = list[choice.SelectedIndex];
       SaveJobs(w => {
        var customer = w.customers.Single(c => Store.Same(c.id, item.Item1.id));
-       customer.invoices.RemoveAll(x => Store.Same(x.id, item.Item2.id));
-       // Every line linked to the deleted invoice becomes unbilled again, payment lines included.
-       // Discount lines marked "-" keep that mark.
-       foreach (var line in customer.lines.Where(l => Store.Same(l.invoiceId, item.Item2.id))) line.invoiceId = "";
-      }, s => { });
+       customer.invoices.RemoveAll(x => x.number == item.Item2.number);
+       // The invoice's lines become unbilled again with it; payments linked to it lose the link.
+       foreach (var line in customer.lines.Where(l => l.invoiceNumber == item.Item2.number)) line.invoiceNumber = "";
+       // A one-off buyer exists only for its single invoice.
+       if (customer.invoiceOnly) w.customers.Remove(customer);
+      }, s => s.deletedInvoiceNumbers.Add(item.Item2.number));
       // The dialog closes because list still holds the deleted invoice.
       d.Close();
      }), 38);

@@ -51,7 +51,7 @@ namespace GarteFen {
                 Action showFiles = () => {
                     files.BeginUpdate();
                     files.Items.Clear();
-                    foreach (var a in attached) files.Items.Add(a.name + " · " + em(a.capacity) + s(a.bytes) + (Logic.ReceiptStatus(a) == "valid" ? "" : " · chybí nebo byl změněn"));
+                    foreach (var a in attached) files.Items.Add(a.name + " · " + Convert.FromBase64String(a.content).Length / 1024 + " kB");
                     files.EndUpdate();
                 };
                 showFiles();
@@ -67,8 +67,8 @@ namespace GarteFen {
                         if (d.FileNames.All(n => new FileInfo(n).Length > 50L * 1024 * 1024)) throw new Exception("Každá příloha může mít nejvýše 50 MB.");
                         foreach (var file in d.FileNames) {
                             string oversized = null;
-                            if (new FileInfo(file).Length > 50L * 1024 * 1024) oversized = Path.GetFileName(file) + " má " + s(new FileInfo(file).Length) + " a překračuje limit 50 MB.";
-                            else attached.Add(Safe.AttachmentFromFile(store.Root, file, false)); 
+                            if (new FileInfo(file).Length > 50L * 1024 * 1024) oversized = Path.GetFileName(file) + " má " + new FileInfo(file).Length / 1024 + " kB a překračuje limit 50 MB.";
+                            else { byte[] bytes = File.ReadAllBytes(file); using (SHA256 sha = SHA256.Create()) attached.Add(new AttachmentData { name = Path.GetFileName(file), content = Convert.ToBase64String(bytes), sha256 = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant() }); }
                             if (oversized != null) throw new Exception(oversized);
                         }
                         showFiles();
@@ -76,7 +76,7 @@ namespace GarteFen {
                 }, false); buttons.Controls.Add(add);
                 NiceButton saveFile = B("Uložit přílohu", 130, delegate {
                     if (files.SelectedIndex < 0) return;
-                    using (SaveFileDialog d = new SaveFileDialog()) { d.FileName = attached[files.SelectedIndex].name; if (d.ShowDialog(this) == DialogResult.OK) Safe.ExportAttachment(store.Root, attached[files.SelectedIndex], d.FileName); }
+                    using (SaveFileDialog d = new SaveFileDialog()) { d.FileName = attached[files.SelectedIndex].name; if (d.ShowDialog(this) == DialogResult.OK) File.WriteAllBytes(d.FileName, Convert.FromBase64String(attached[files.SelectedIndex].content)); }
                 }, false); buttons.Controls.Add(saveFile);
                 NiceButton removeFile = B("Odebrat", 90, delegate { if (files.SelectedIndex < 0) return; attached.RemoveAt(files.SelectedIndex); showFiles(); }, false); buttons.Controls.Add(removeFile);
                 f.AddExtra("", buttons, 62);
@@ -123,17 +123,17 @@ namespace GarteFen {
                     // The preview accepts only whole non-negative numbers, so any other text shows
                     // a value of 0; the saved amount is parsed separately by ParseCustom256.
                     uint amount = 0; bool validAmount = money.Text.Trim() != "" && UInt32.TryParse(money.Text.Trim(), out amount); uint value = validAmount ? amount : 0U; string k = kinds[kind.SelectedIndex]; bool custom = k == "custom";
-                    string m = ValueText(value, k == "refund" ? "b" : k);
+                    string m = Logic.Cash(P.currency, value * 100L);
                     int pct; bool validPct = Int32.TryParse(share.Text.Trim(), out pct) && pct >= 0 && pct <= 100;
-                    int spread = Logic.RemainingPercent(P, personal.Checked, original.id);
-                    bool classicBudget = P.mode == "classic" && k == "a", classicSettlement = P.mode == "classic" && k == "b" && P.settlementMode != "budget";
+                    int spread = 100 - P.share / 100;
+                    bool classicBudget = P.mode == "classic" && k == "a", classicSettlement = P.mode == "classic" && k == "b" && !Logic.BudgetOnly(P);
                     bool share84 = classicBudget || classicSettlement, simpleGroup = P.mode == "simple" && k == "a";
-                    bool countsInGroup = simpleGroup || (k == "a" && personal.Checked && Logic.UsesBudget(P));
+                    bool countsInGroup = simpleGroup || (k == "a" && personal.Checked && (Logic.Mechanics(P) & Logic.BudgetMechanic) != 0);
                     bool countsInBudget = classicBudget || (countsInGroup && personal.Checked);
-                    int countSpread = personal.Checked && classicBudget ? Logic.RemainingPercent(P, true, original.id) : spread;
+                    int countSpread = personal.Checked && classicBudget ? 100 - P.share / 100 : spread;
                     share.Enabled = share84 || countsInGroup;
                     if (!countsInGroup && !countsInBudget) preview.Text = "Započte se do vyrovnání.";
-                    else preview.Text = U(Logic.ParticipantsText(P, countsInGroup, countsInBudget, pct, personal.Checked, value, P.share, countSpread));
+                    else preview.Text = "Rozdělení nákladu: " + P.debtor + " " + pct + " % · " + P.creditor + " " + (100 - pct) + " %";
                 };
                 money.TextChanged += delegate { update(); }; share.TextChanged += delegate { update(); }; kind.SelectedIndexChanged += delegate { update(); }; personal.CheckedChanged += delegate { update(); }; update();
                 string draft = null;
@@ -146,30 +146,29 @@ namespace GarteFen {
                     // An empty label falls back to the custom panel text or the project name for
                     // custom entries, to a participant name for standard a/b panels, and otherwise
                     // to the panel title. Refunds keep an empty label.
-                    if (label == "" && kinds[kind.SelectedIndex] != "refund") label = kinds[kind.SelectedIndex] == "custom" ? (P.panels.FirstOrDefault(x => x.kind == "custom") == null ? P.name : P.panels.First(x => x.kind == "custom").text) : (LogicText.Standard(P, kinds[kind.SelectedIndex] == "a" ? "a" : "b") ? (kinds[kind.SelectedIndex] == "a" ? P.creditor : P.debtor) : LogicText.PanelTitle(P, kinds[kind.SelectedIndex] == "a" ? "a" : "b"));
+                    if (label == "" && kinds[kind.SelectedIndex] != "refund") label = kinds[kind.SelectedIndex] == "custom" ? (P.panels.FirstOrDefault(x => x.kind == "custom") == null ? P.name : P.panels.First(x => x.kind == "custom").text) : (!P.panels.Any(x => x.kind == (kinds[kind.SelectedIndex] == "a" ? "a" : "b")) ? (kinds[kind.SelectedIndex] == "a" ? P.creditor : P.debtor) : P.panels.First(x => x.kind == (kinds[kind.SelectedIndex] == "a" ? "a" : "b")).title);
                     // "refund" is stored as a "custom" entry with no payment name, so refunds look
                     // like custom payments once saved.
-                    Entry e = new Entry { id = original.id, date = original.date, paid = original.paid, description = text.Text.Trim(), amount = ParseCustom256(money.Text, Logic.CurrencyUnit(P.currency)), kind = kinds[kind.SelectedIndex]==("refund") ? "custom" : kinds[kind.SelectedIndex], paymentName = kinds[kind.SelectedIndex] == "refund" ? "" : label, share = Int32.Parse(share.Text.Trim()), personal = personal.Checked, originalShare = original.originalShare, originalPersonal = original.originalPersonal, originalCategory = original.originalCategory, originalNote = original.originalNote, attachments = attached, note = note.Text.Trim(), category = category.Selected, categoryDeleted = category.DeletedSelected, adjustmentReason = original.adjustmentReason, totalOverride = original.totalOverride, usagePercent = original.usagePercent, amountMode = original.amountMode, receiptModified = original.receiptModified };
+                    Entry e = new Entry { id = original.id, date = original.date, description = text.Text.Trim(), amount = Logic.Money(money.Text), kind = kinds[kind.SelectedIndex]==("refund") ? "custom" : kinds[kind.SelectedIndex], paymentName = kinds[kind.SelectedIndex] == "refund" ? "" : label, share = (int)Logic.Money(share.Text), personal = personal.Checked, attachments = attached, note = note.Text.Trim(), category = category.Text };
                     f.ClearError();
                     Database temp = Logic.Clone(store.Db);
                     Project p = temp.projects.First(x => x.id == P.id);
-                    p.budgetReset = null;
                     int position = p.items.FindIndex(x => x.id == original.id);
                     if (position < 0) p.items.Add(e); else p.items[position] = e;
                     string saveError = null;
-                    bool ok = store.TrySave(Logic.Mutation(temp, "Úprava položky"), out saveError);
+                    bool ok = store.TrySave(temp, out saveError);
                     if (!ok) {
                         f.Error(saveError);
-                        draft = LogicText.ProtectDraftNote(e.note, saveError);
+                        draft = e.note;
                     }
                     return ok;
                 };
                 if (!(f.ShowDialog(this) == DialogResult.OK)) return;
                 Change(delegate(Database db) {
-                    Project p = db.projects.First(x => x.id == P.id); p.budgetReset = null;
+                    Project p = db.projects.First(x => x.id == P.id);
                     // This repeats the validator's entry, but with the raw payment name text
                     // rather than the fallback label.
-                    Entry e = new Entry { id = original.id, date = original.date, paid = original.paid, description = text.Text.Trim(), amount = ParseCustom256(money.Text, Logic.CurrencyUnit(P.currency)), kind = kinds[kind.SelectedIndex]==("refund") ? "custom" : kinds[kind.SelectedIndex], paymentName = kinds[kind.SelectedIndex] == "refund" ? "" : paymentName.Text.Trim(), share = Int32.Parse(share.Text.Trim()), personal = personal.Checked, originalShare = original.originalShare, originalPersonal = original.originalPersonal, originalCategory = original.originalCategory, originalNote = original.originalNote, attachments = attached, note = draft ?? note.Text.Trim(), category = category.Selected, categoryDeleted = category.DeletedSelected, adjustmentReason = original.adjustmentReason, totalOverride = original.totalOverride, usagePercent = original.usagePercent, amountMode = original.amountMode, receiptModified = original.receiptModified }; int i = p.items.FindIndex(x => x.id == original.id); if (i < 0) p.items.Add(e); else p.items[i] = e;
+                    Entry e = new Entry { id = original.id, date = original.date, description = text.Text.Trim(), amount = Logic.Money(money.Text), kind = kinds[kind.SelectedIndex]==("refund") ? "custom" : kinds[kind.SelectedIndex], paymentName = kinds[kind.SelectedIndex] == "refund" ? "" : paymentName.Text.Trim(), share = (int)Logic.Money(share.Text), personal = personal.Checked, attachments = attached, note = draft ?? note.Text.Trim(), category = category.Text }; int i = p.items.FindIndex(x => x.id == original.id); if (i < 0) p.items.Add(e); else p.items[i] = e;
                 });
             }
         }

@@ -32,8 +32,8 @@ namespace GarteFen {
                 // uses only "from", as any day within the wanted month.
                 Action enable = () => {
                     var custom = mode.SelectedIndex == 1;
-                    from.Enabled = from.Label.Enabled = mode.SelectedIndex > 0;
-                    to.Enabled = to.Label.Enabled = custom;
+                    from.Enabled = FieldCaption(from).Enabled = mode.SelectedIndex > 0;
+                    to.Enabled = FieldCaption(to).Enabled = custom;
                 };
                 mode.SelectedIndexChanged += delegate { enable(); };
                 enable();
@@ -67,7 +67,7 @@ namespace GarteFen {
                     // 1900 or after tomorrow, so the current month is allowed but a future month
                     // is not.
                     b = new DateTime(a.Value.Year, a.Value.Month, 1).AddMonths(1).AddDays(-1);
-                    return b.Year >= 1900 && b.Date <= DateTime.Today.AddDays(1);
+                    return b.Year >= 1900 && b.AddDays(1 - b.Day) <= DateTime.Today.AddDays(1);
                 };
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 // Both s and e stay null for the whole project, and MonthlyPdf.Write then receives
@@ -111,20 +111,14 @@ namespace GarteFen {
                 // the demo project.
                 if (!Logic.Placeholder(db)) return;
                 var p = Logic.NewNamedProject("Ověřovací projekt", "personal", "Základní vydání", "", 0, "");
-                // The demo project is locked with the database's security PIN, so the lock path is
-                // exercised too.
-                p.lockPin = db.securityPin;
+                // The demo project is locked, so the lock path is exercised too.
                 p.locked = true;
                 db.projects.Add(p);
                 db.selected = p.id;
-                var projectCategory = Logic.Selected(db).categories.FirstOrDefault(x => x.name == category);
-                if (projectCategory == null) {
-                    projectCategory = new Category { name = category, priority = 0 };
-                    Logic.Selected(db).categories.Add(projectCategory);
-                }
-                Logic.Selected(db).items.Add(new Entry {
+                if (!Selected(db).categories.Contains(category)) Selected(db).categories.Add(category);
+                Selected(db).items.Add(new Entry {
                     id = Guid.NewGuid().ToString("N"), date = DateTime.Today.ToString("yyyyMMdd"),
-                    name = "Materiál pro demonstraci", payer = Payer.Ja, categoryId = projectCategory.id,
+                    description = "Materiál pro demonstraci", kind = "a", category = category,
                     amount = 25000, share = 2500
                 });
             }, false);
@@ -207,9 +201,9 @@ namespace GarteFen {
                 // for both a range and a single day, while "to" is enabled only for a range.
                 Action layout = delegate() {
                     var single = report.SelectedIndex > 0;
-                    period.Enabled = period.Label.Enabled = single;
-                    from.Enabled = from.Label.Enabled = single && period.SelectedIndex != 0;
-                    to.Enabled = to.Label.Enabled = single && period.SelectedIndex == 1;
+                    period.Enabled = FieldCaption(period).Enabled = single;
+                    from.Enabled = FieldCaption(from).Enabled = single && period.SelectedIndex != 0;
+                    to.Enabled = FieldCaption(to).Enabled = single && period.SelectedIndex == 1;
                     ((Control)dialog.AcceptButton).Text = single ? "Vybrat položky" : "Náhled";
                 };
                 report.SelectedIndexChanged += delegate { layout(); };
@@ -292,20 +286,20 @@ namespace GarteFen {
                 showPage = delegate() {
                     // Clamps the page index to the valid range. When the report has zero pages it
                     // stays at 0.
-                    currentPage = Math.Max(0, Math.Min(currentPage, Math.Max(0, report.Pages - 1)));
+                    currentPage = Math.Max(0, Math.Min(currentPage, Math.Max(0, report.PageCount - 1)));
                     // Each rendered page is a new image. The previous one is disposed to release
                     // GDI memory.
                     if (picture.Image != null) picture.Image.Dispose();
-                    picture.Image = report.RenderPage(currentPage);
-                    number.Text = "Strana " + (currentPage + 1) + " / " + report.Pages;
+                    picture.Image = report.Render(currentPage);
+                    number.Text = "Strana " + (currentPage + 1) + " / " + report.PageCount;
                     previous.Visible = currentPage > 0;
-                    next.Visible = currentPage < report.Pages - 1;
+                    next.Visible = currentPage < report.PageCount - 1;
                 };
                 var save = B("Uložit PDF", 135, delegate() {
                     using (var dialog = new SaveFileDialog { Filter = "PDF (*.pdf)|*.pdf",
                         FileName = new string((title + ".pdf").Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()) }) {
                         if (dialog.ShowDialog(preview) != DialogResult.OK) return;
-                        report.WritePdf(dialog.FileName);
+                        report.SavePdf(dialog.FileName);
                         MessageBox.Show(preview, "Výpis byl uložen:\r\n" + dialog.FileName, "PDF vytvořeno");
                     }
                 }, true);
@@ -314,7 +308,7 @@ namespace GarteFen {
                 preview.Controls.Add(picture); preview.Controls.Add(bottom); showPage(); Theme.Apply(preview);
                 preview.HandleCreated += delegate(object ignored, EventArgs ignoredArguments) {
                     int corner = 2;
-                    DwmSetWindowAttribute(preview.Handle, 33, ref corner, sizeof(int));
+                    Theme.DwmSetWindowAttribute(preview.Handle, 33, ref corner, sizeof(int));
                 };
                 // The last rendered page is disposed even if the dialog throws.
                 try { preview.ShowDialog(this); } finally { if (picture.Image != null) picture.Image.Dispose(); }
@@ -333,7 +327,7 @@ namespace GarteFen {
                 document.PrintPage += delegate(object ignored, PrintPageEventArgs e) {
                     // Each page is rendered to fit the full page bounds, and printing continues
                     // while page < Pages.
-                    e.Graphics.DrawImage(report.RenderPage(page), e.PageBounds); page++; e.HasMorePages = page < report.Pages;
+                    e.Graphics.DrawImage(report.Render(page), e.PageBounds); page++; e.HasMorePages = page < report.PageCount;
                 };
                 document.Print();
             }
@@ -414,7 +408,10 @@ namespace GarteFen {
                 };
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 if (!enabled.Checked && workspace == "jobs") workspace = "profile";
-                SaveJobs(x => { x.enabled = enabled.Checked; x.title = title.Text.Trim(); });
+                // Saved to the database-wide module directly: from the profile page SaveJobs would
+                // target the selected project's jobs.
+                var db = Logic.Clone(store.Db); db.jobs.enabled = enabled.Checked; db.jobs.title = title.Text.Trim();
+                db.version = Math.Max(db.version, 6); store.Save(db); RefreshAll();
             }
         }
         private void EditJobCustomer(JobCustomer customer, BillingContact contact = null) {
@@ -436,9 +433,9 @@ namespace GarteFen {
                     Action updateRate = delegate() {
                         hourly.Enabled = ownRate.Checked;
                         if (!ownRate.Checked) hourly.Text = Logic.DecimalText(store.Db.billing.defaultHourlyRate);
-                        else if (string.IsNullOrWhiteSpace(custom)) hourly.Text = "";
+                        else hourly.Text = custom;
                     };
-                    ownRate.CheckedChanged += delegate { if (ownRate.Checked) custom = hourly.Text; updateRate(); };
+                    ownRate.CheckedChanged += delegate { if (!ownRate.Checked) custom = hourly.Text; updateRate(); };
                     updateRate();
                 }
                 var ratePaid = dialog.TextField("Vlastní hodinová sazba bez DPH (€, volitelné)", customer != null && customer.rateEur != 0 ? Logic.DecimalText(customer.rateEur) : "");
@@ -472,13 +469,7 @@ namespace GarteFen {
                     }
                     if (string.IsNullOrWhiteSpace(due.Text)) { dialog.SetError(due, "Zadej splatnost faktury."); return false; }
                     if (!int.TryParse(due.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out days) || days < 1) { dialog.SetError(due, "Splatnost musí být celé číslo alespoň 1."); return false; }
-                    if (!readBilling(out billing)) return false;
-                    // Without separate billing, the party is reset to empty and only keeps a
-                    // reference to the contact or customer id.
-                    if (!distinctBilling) {
-                        billing = new BillingParty();
-                        billing.reference = contact != null ? contact.id : (customer == null ? new JobCustomer().id : customer.id);
-                    }
+                    if ((billing = readBilling()) == null) return false;
                     // An empty rate means the default rate, unless an own rate is checked, in
                     // which case it becomes 0. The next check then requires an own rate greater
                     // than 0.
@@ -505,7 +496,6 @@ namespace GarteFen {
                     if (dialog.Action == "delete") { work.customers.Remove(target); return; }
                     if (hasBilling) {
                         target.billing = billing; target.dueDays = days;
-                        target.contactId = string.IsNullOrEmpty(billing.reference) ? "" : billing.reference;
                         target.pinned = pinned.Checked;
                         // Other customers with matching billing details or the same name (ignoring
                         // case) are dropped, so the edited one becomes the only entry for that
@@ -535,6 +525,16 @@ namespace GarteFen {
         /// A rate of 0 in a project with billing means "use the default hourly rate". Outside a
         /// project the stored rate is returned as it is, including 0.
         /// </summary>
+        /// <summary>
+        /// The caption row above a dialog field, or a detached label when there is none.
+        /// </summary>
+        private static Control FieldCaption(Control input) {
+            Control host = input.Parent is FieldFrame ? input.Parent : input;
+            var table = host.Parent as TableLayoutPanel;
+            int row = table == null ? -1 : table.GetRow(host);
+            return (row < 1 ? null : table.GetControlFromPosition(0, row - 1)) ?? new Label();
+        }
+        private static bool TryEuro(string text, out long value) { return Logic.TryMoney(text, "EUR", out value); }
         private long JobHourlyRate(JobCustomer customer) {
             return customer.rate > 0 || !ProjectJobs ? customer.rate : store.Db.billing.defaultHourlyRate;
         }

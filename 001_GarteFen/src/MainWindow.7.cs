@@ -14,7 +14,7 @@ public partial class MainWindow : Form {
     var jobs = ActiveJobs;
     var customer = jobs.customers.FirstOrDefault(c => c.id == jobCustomerId);
     var rate = customer == null ? 0 : JobHourlyRate(customer);
-    var d = PageBase(customer == null ? jobs.title : customer.name, customer == null ? (ProjectJobs ? "Fakturace · " : "") + "Zákazníci, odvedená práce a přijaté úhrady" : jobs.title + "  /  Zákazník" + (rate > 0 ? "  ·  " + Logic.CashExact(rate) + "/h" : ""), customer == null ? (ProjectJobs ? null : "← Přehled") : "← Zákazníci", () => { if (customer == null) { selectedProjectId = Project.HomeId; SelectNav("Projekty"); } else jobCustomerId = null; RefreshAll(); });
+    var d = PageBase(customer == null ? jobs.title : customer.name, customer == null ? (ProjectJobs ? "Fakturace · " : "") + "Zákazníci, odvedená práce a přijaté úhrady" : jobs.title + "  /  Zákazník" + (rate > 0 ? "  ·  " + Logic.CashExact(rate) + "/h" : ""), customer == null ? (ProjectJobs ? null : "← Přehled") : "← Zákazníci", () => { if (customer == null) workspace = "overview"; else jobCustomerId = null; RefreshAll(); });
     if (customer == null) { var header=d.GetControlFromPosition(0,0); var title=header.Controls.OfType<Label>().First(); AddProjectHeadingIcon(header, title, "\uE8A5", Theme.Dark ? Color.FromArgb(139,180,255) : Color.FromArgb(31,92,193)); }
     var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Margin=Padding.Empty };
     body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); body.RowStyles.Add(new RowStyle(SizeType.Absolute, 108)); body.RowStyles.Add(new RowStyle(SizeType.Absolute, 58)); body.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -58,7 +58,7 @@ public partial class MainWindow : Form {
         var edit=B("Upravit název",136,()=>EditJobsProject());edit.IconGlyph="\uE70F";actions.Controls.Add(edit);
         // Tab order puts the body before the header so keyboard focus reaches the actions first.
         var header=d.GetControlFromPosition(0,0); header.TabIndex=1; body.TabIndex=0;
-        var projectActions=new FlowLayoutPanel{Size=new Size(332,50),FlowDirection=FlowDirection.RightToLeft,WrapContents=false,Padding=new Padding(0,8,0,0)};
+        var projectActions=new FlowLayoutPanel{Size=new Size(332,50),Dock=DockStyle.Right,FlowDirection=FlowDirection.RightToLeft,WrapContents=false,Padding=new Padding(0,8,0,0)};
         var closeProject=B("Zamknout projekt",184,()=>ToggleLock());closeProject.IconGlyph="\uE72E";projectActions.Controls.Add(closeProject);
         projectActions.Controls.Add(B(P.pinned?"★ Odepnout":"☆ Připnout",128,()=>TogglePinned()));
         header.Controls.Add(projectActions); projectActions.BringToFront();
@@ -70,8 +70,8 @@ public partial class MainWindow : Form {
       } else { actions.Controls.Add(B("+ Nový zákazník",166,()=>EditJobCustomer(null,null),true)); actions.Controls.Add(B("Nastavit přehled",174,()=>ConfigureJobs())); }
       RenderJobCustomers(body, jobs);
     } else {
-      actions.Controls.Add(B("+ Přidat položku",156,()=>EditJobLine(customer,null),true)); var editCustomer=B("Upravit zákazníka",163,()=>EditJobCustomer(customer,null));editCustomer.IconGlyph="\uE70F"; actions.Controls.Add(editCustomer);
-      if(ProjectJobs)actions.Controls.Add(B("Faktury ("+customer.invoices.Count+")",120,()=>ShowJobInvoices(customer)));
+      actions.Controls.Add(B("+ Přidat položku",156,()=>EditJobLine(customer,null,false),true)); var editCustomer=B("Upravit zákazníka",163,()=>EditJobCustomer(customer,null));editCustomer.IconGlyph="\uE70F"; actions.Controls.Add(editCustomer);
+      if(ProjectJobs)actions.Controls.Add(B("Faktury ("+customer.invoices.Count+")",120,()=>OpenInvoices(customer)));
       RenderJobLines(body, customer);
     }
     // The action bar wraps when narrow; after each layout its row height is set to the panel's
@@ -173,6 +173,10 @@ public partial class MainWindow : Form {
     if (totals.Length==0) return "Vyrovnáno";return string.Join(" · ",totals.Select(x=>(x.amount<0?"Přeplatek ":"K úhradě ")+Logic.CashExact(x.unit,Math.Abs(x.amount))));
   }
   void OpenJobCustomer(JobCustomer customer) { jobCustomerId = customer.id; RefreshAll(); }
+  /// <summary>The part of an e-mail address before '@'.</summary>
+  static string LocalName(string email) { int at=email.IndexOf('@'); return at<0?email:email.Substring(0,at); }
+  /// <summary>Reorders pinned customers after the drop event has finished.</summary>
+  void ScheduleToolboxGroupMove(string sourceId, string targetId) { BeginInvoke((Action)(()=>Safe(()=>SaveJobs(j=>j.MovePinnedCustomer(sourceId,targetId))))); }
   void OpenJobPresets() {
     var presets=ActiveJobs.presets.OrderBy(p=>p.name,StringComparer.CurrentCultureIgnoreCase).ToArray();JobPreset selected=null;bool create=false;
     using(var d=new EditDialog("Předvolby položek",565)){var accept=(Control)d.AcceptButton;var create_button=B("+ Nová předvolba",152,delegate(){create=true;d.DialogResult=DialogResult.OK;},presets.Length==0);accept.Parent.Controls.Add(create_button);
@@ -184,7 +188,7 @@ public partial class MainWindow : Form {
       if(d.ShowDialog(this)!=DialogResult.OK||(!create&&selected==null))return;
     }
     // A null preset here means a new one is created.
-    EditJobPreset(selected);
+    EditJobPreset(create?null:selected);
   }
   void EditJobPreset(JobPreset preset) {
     // A new preset defaults to material; its VAT starts at the supplier's default only for a VAT
@@ -206,11 +210,13 @@ public partial class MainWindow : Form {
        // Disabling VAT also clears it so a hidden value is never saved.
        vat.Enabled=ProjectJobs?store.Db.billing.vatPayer:!eur;if(!vat.Enabled)vat.Text="";
        rounding.Visible=eur;rounding.Enabled=eur;
-       if(priceLabel!=null)priceLabel.Text=priceLabels[index];};
+       d.SetFieldLabel(price,priceLabels[index]);};
       currency.SelectedIndexChanged+=(sender,e)=>update();kind.SelectedIndexChanged+=(sender,e)=>update();update();
       d.Validator=()=>Logic.Valid(name.Text)&&kind.SelectedIndex>=0&&currency.SelectedIndex>=0&&Logic.Amount(price.Text)>=0;
       d.FitContentToScreen();
       if(d.ShowDialog(this)==DialogResult.OK)SaveJobs(delegate(JobsWorkspace j){
+        // An existing preset is edited in the copy being saved, found by its unchanged name.
+        if(!create)p=j.presets.First(x=>x.name==preset.name);
         p.name=name.Text.Trim();p.kind=JobKinds[kind.SelectedIndex];p.currency=currency.SelectedIndex==1?"EUR":"CZK";
         // Rounding is stored only for EUR presets, whatever the checkbox held before the currency
         // changed.
@@ -220,7 +226,7 @@ public partial class MainWindow : Form {
     }
   }
   void OpenJobDirectory(bool addItem=false) {
-    JobCustomer selected=null;JobContact selectedContact=null;
+    JobCustomer selected=null;BillingContact selectedContact=null;
     using (var d = new EditDialog("Nový zákazník / adresář", 720)){
       var search=d.TextField("Hledat podle jména nebo firmy","");
       var grid=new ThemedGrid{ReadOnly=true,AllowUserToAddRows=false,AllowUserToResizeRows=false,RowHeadersVisible=false,MultiSelect=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,BorderStyle=BorderStyle.None,CellBorderStyle=DataGridViewCellBorderStyle.SingleHorizontal,ColumnHeadersHeight=34,ColumnHeadersBorderStyle=DataGridViewHeaderBorderStyle.None,RowTemplate={Height=36}};
@@ -232,17 +238,17 @@ public partial class MainWindow : Form {
       var secondary=B("Připnout",148,()=>{var picked=current();
         // Contacts from the book cannot be pinned here; other contacts toggle their pin and close
         // the dialog.
-        var contact=picked as JobContact;if(contact!=null&&contact.editor!="book"){contact.pinned=!contact.pinned;selectedContact=contact;selected=null;d.DialogResult=DialogResult.OK;SaveJobs();return;}
+        var contact=picked as BillingContact;if(contact!=null)return;
         // With no row selected a new pinned contact is built from the search text; text containing
         // @ is taken as an email address and also supplies the name.
-        var customer=picked as JobCustomer;if(customer==null){var value=(string)search.Tag??"";selectedContact=new JobContact{id=JobsWorkspace.NewId("c"),fullName=value.Contains("@")?LocalName(value):value,email=value.Contains("@")?value:"",pinned=true};selected=null;d.DialogResult=DialogResult.OK;SaveJobs();return;}
+        var customer=picked as JobCustomer;if(customer==null){var value=(string)search.Tag??"";selectedContact=new BillingContact{party=new BillingParty{name=value.Contains("@")?LocalName(value):value,email=value.Contains("@")?value:""}};selected=null;d.DialogResult=DialogResult.OK;return;}
         // The flag is read before saving and inverted inside the save, then the list is rebuilt
         // with the same filter.
-        var before=ProjectJobs?customer.pinned:customer.invoiceOnly;SaveJobs(delegate(JobsWorkspace j){var item=j.customers.First(c=>c.id==customer.id);if(ProjectJobs)item.pinned=!before;else item.invoiceOnly=!before;},()=>populate((string)search.Tag));},false);
+        var before=ProjectJobs?customer.pinned:customer.invoiceOnly;SaveJobs(delegate(JobsWorkspace j){var item=j.customers.First(c=>c.id==customer.id);if(ProjectJobs)item.pinned=!before;else item.invoiceOnly=!before;});populate((string)search.Tag);},false);
       accept.Parent.Controls.Add(secondary);
       Action updateActions=()=>{var item=current();accept.Enabled=item!=null||Logic.Valid((string)search.Tag??"");
         secondary.Enabled=accept.Enabled&&(!ProjectJobs||item!=null);
-        if(item is JobContact){var c=(JobContact)item;secondary.Text=c.editor=="book"?"Uvolnit z adresáře":c.pinned?"Odepnout":"Připnout";secondary.Enabled=c.editor!="book";}
+        if(item is BillingContact){secondary.Text="Uvolnit z adresáře";secondary.Enabled=false;}
         else if(ProjectJobs&&item is JobCustomer)secondary.Text=((JobCustomer)item).pinned?"Odepnout":"Připnout";
         else if(!ProjectJobs&&item is JobCustomer)secondary.Text=((JobCustomer)item).invoiceOnly?"Zařadit":"Pro faktury";
         else secondary.Text="Připnout";};
@@ -250,7 +256,7 @@ public partial class MainWindow : Form {
       populate=(filter)=>{grid.Rows.Clear();if(filter!=null)search.Tag=filter;string value=(string)search.Tag??"";
         foreach(var c in ActiveJobs.customers.Where(x=>(!ProjectJobs||!x.invoiceOnly)&&(value.Length==0||(x.name??"").IndexOf(value,StringComparison.CurrentCultureIgnoreCase)>=0)).OrderBy(x=>x.name,StringComparer.CurrentCultureIgnoreCase)){var r=grid.Rows.Add("","");grid.Rows[r].Tag=c;grid.Rows[r].Cells[0].Value=c.name;grid.Rows[r].Cells[1].Value=ProjectJobs?c.pinned?"Připnutý":"V adresáři":c.invoiceOnly?"Faktura bez položek":"Projekt i faktury";}
         // Contacts are ordered pinned first, then the rest, then book entries, each group by name.
-        if(ProjectJobs)foreach(var c in store.Db.jobs.Contacts(store.Db.contacts,value).OrderBy(x=>x.pinned?0:x.editor=="book"?2:1).ThenBy(x=>x.Name,StringComparer.CurrentCultureIgnoreCase)){var r=grid.Rows.Add("","");grid.Rows[r].Tag=c;grid.Rows[r].Cells[0].Value=c.Name;grid.Rows[r].Cells[1].Value=c.editor=="book"?"Z adresáře":c.pinned?"Připnutý":"V adresáři";}
+        if(ProjectJobs)foreach(var c in store.Db.billing.contacts.Where(x=>!ActiveJobs.customers.Any(k=>k.id==x.id)&&(value.Length==0||x.party.name.IndexOf(value,StringComparison.CurrentCultureIgnoreCase)>=0)).OrderBy(x=>x.party.name,StringComparer.CurrentCultureIgnoreCase)){var r=grid.Rows.Add("","");grid.Rows[r].Tag=c;grid.Rows[r].Cells[0].Value=c.party.name;grid.Rows[r].Cells[1].Value="Z adresáře";}
         // An empty result adds a placeholder row with no Tag, so the current selection stays null
         // and accepting creates a new record from the search text.
         if(grid.Rows.Count==0){var label=String.IsNullOrWhiteSpace(value)?"Vymysli název zákazníka":value;var r=grid.Rows.Add("","");grid.Rows[r].Cells[0].Value="Založit "+label;grid.Rows[r].Cells[1].Value="Nový záznam";}else grid.Rows[0].Selected=true;updateActions();};
@@ -264,8 +270,8 @@ public partial class MainWindow : Form {
       d.AddExtra("",new GridScrollHost(grid),34+Math.Min(9,Math.Max(3,grid.Rows.Count))*36);
       // Book contacts are cloned so editing the new customer does not change the shared directory
       // entry.
-      d.Validator=delegate(){var item=current();if(item!=null){selected=item as JobCustomer;selectedContact=item as JobContact;if(selectedContact!=null&&selectedContact.editor=="book")selectedContact=selectedContact.Clone();return true;}
-        string value=(string)search.Tag??"";if(!Logic.Valid(value))return false;if(ProjectJobs)selectedContact=new JobContact{id=JobsWorkspace.NewId("c"),fullName=value.Contains("@")?LocalName(value):value,email=value.Contains("@")?value:""};return true;};
+      d.Validator=delegate(){var item=current();if(item!=null){selected=item as JobCustomer;selectedContact=item as BillingContact;return true;}
+        string value=(string)search.Tag??"";if(!Logic.Valid(value))return false;if(ProjectJobs)selectedContact=new BillingContact{party=new BillingParty{name=value.Contains("@")?LocalName(value):value,email=value.Contains("@")?value:""}};return true;};
       grid.CellDoubleClick+=(sender,e)=>d.AcceptButton.PerformClick();
       d.FitContentToScreen();
       if(d.ShowDialog(this)!=DialogResult.OK)return;

@@ -215,11 +215,11 @@ namespace GarteFen
             // Only rows tagged with a JobLine and ticked in column 0 are counted, so the result is
             // empty when nothing is ticked.
             Func<List<JobLine>> selectedLines = delegate { return grid.Rows.Cast<DataGridViewRow>().Where(delegate(DataGridViewRow r) { return r.Tag is JobLine && Convert.ToBoolean(r.Cells[0].Value, CultureInfo.CurrentCulture); }).Select(delegate(DataGridViewRow r) { return (JobLine)r.Tag; }).ToList(); };
-            NiceButton exportButton = B("Výpis z výběru (0)", 190, delegate { CreateJobSummary(customer, selectedLines()); }, false, false);
+            NiceButton exportButton = B("Výpis z výběru (0)", 190, delegate { List<JobLine> lines = selectedLines(); PreviewPickedJobs(customer, lines, "Vybrané položky · " + lines.Count); }, false, false);
             exportButton.Enabled = false;
             exportButton.SetBounds(0, 0, 190, 36);
-            // The last argument is true when the customer has no unbilled payment lines.
-            NiceButton invoiceButton = B("Vystavit fakturu", 155, delegate { SaveJobs(delegate { CreateInvoice(customer, selectedLines(), !customer.lines.Any(delegate(JobLine x) { return x.kind == "payment" && !IsBilled(customer, x.id); })); }, null); }, true, false);
+            // CreateInvoice saves on its own, so it is not wrapped in another save.
+            NiceButton invoiceButton = B("Vystavit fakturu", 155, delegate { CreateInvoice(customer, selectedLines()); }, true, false);
             invoiceButton.Enabled = false;
             // The selection, summary and invoice controls exist only in project jobs mode.
             if (ProjectJobs)
@@ -273,7 +273,7 @@ namespace GarteFen
                     long cash = line.kind == "payment" ? -line.price : line.Gross();
                     int row = grid.Rows.Add(false, DateTime.ParseExact(line.date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("d. M. yyyy"), line.description, JobKindNames[Array.IndexOf(JobKinds, line.kind)], work, Logic.CashExact(line.currency, cash));
                     grid.Rows[row].Tag = line;
-                    JobInvoice invoice = customer.invoices.FirstOrDefault(delegate(JobInvoice x) { return x.lineIds.Contains(line.id); });
+                    JobInvoice invoice = customer.invoices.FirstOrDefault(delegate(JobInvoice x) { return x.lines.Any(delegate(JobLine l) { return l.id == line.id; }); });
                     if (invoice != null) grid.Rows[row].Cells[2].Value = line.description + " · FA " + invoice.number;
                     // A number stored on the line itself replaces the one found in the customer's
                     // invoices.
@@ -345,7 +345,7 @@ namespace GarteFen
                 Label preview = dialog.Info(""); dialog.SetFieldHeight(preview, 38); dialog.CompactLayout(); JobLine line = null;
                 JobLineForm form = new JobLineForm { host = new JobDialogHost { dialog = dialog }, state = new JobDialogState { owner = this, customer = customer, original = original, invoice = invoice, payment = payment, choosePayment = choosePayment }, presets = presets, presetPicker = presetPicker, currency = currency, date = date, kind = kind, description = description, timeMode = timeMode, duration = duration, from = from, to = to, quantity = quantity, price = price, vat = vat, rounding = rounding, savePreset = savePreset, invoiceAfterSave = invoiceAfterSave, preview = preview };
                 form.hourlyRate = form.HourlyRate; form.read = form.Read; form.updatePreview = form.UpdatePreview; form.showFields = form.ShowFields; form.canSavePreset = form.CanSavePreset; form.updateSaveLabel = form.UpdateSaveLabel;
-                currency.SelectedIndexChanged += form.CurrencyChanged;
+                currency.SelectionChangeCommitted += form.CurrencyChanged;
                 kind.SelectedIndexChanged += form.KindChanged;
                 if (presetPicker != null) presetPicker.SelectedIndexChanged += form.PresetChanged;
                 timeMode.SelectedIndexChanged += form.TimeModeChanged;
@@ -367,6 +367,13 @@ namespace GarteFen
                 }
             }
         }
+        /// <summary>Pixels at 96 DPI scaled to the window's DPI.</summary>
+        private int Scale(int value) { float dpi = CurrentAutoScaleDimensions.Width; return dpi <= 0 ? value : (int)Math.Round(value * dpi / 96f); }
+        /// <summary>Mixes from a toward b by amount (0 gives a, 1 gives b).</summary>
+        private static Color Blend(Color a, Color b, double amount) { return Color.FromArgb((int)Math.Round(a.R + (b.R - a.R) * amount), (int)Math.Round(a.G + (b.G - a.G) * amount), (int)Math.Round(a.B + (b.B - a.B) * amount)); }
+        /// <summary>A tint of the colour at the given strength over the page background.</summary>
+        private static Color Brightness(Color color, double amount) { return Blend(Theme.Card, color, amount); }
+        private static int TextWidth(string text, Font font) { return TextRenderer.MeasureText(text, font).Width; }
         private void RenderLocked()
         {
             TableLayoutPanel layout = PageBase("Projekt je zamknutý", P.name, "← Přehled", null);

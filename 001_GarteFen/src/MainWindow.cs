@@ -189,8 +189,9 @@ namespace GarteFen
             // The rendering flag stops the rebuilt list from counting as a user switch; the list
             // is filled in store.Db.projects order, which the picker's handlers rely on.
             rendering = true;
+            // The starter placeholder is not offered in the picker; the welcome page stands in for it.
             projectList.Items.Clear();
-            foreach (var p in store.Db.projects) projectList.Items.Add(ProjectLabel(p) + (p.locked ? "  🔒" : ""));
+            if (HasProject) foreach (var p in store.Db.projects) projectList.Items.Add(ProjectLabel(p) + (p.locked ? "  🔒" : ""));
             projectList.SelectedIndex = HasProject ? store.Db.projects.FindIndex(x => x.id == store.Db.selected) : -1;
             rendering = false;
             profileBadge.ProfileName = store.Db.profileName; profileBadge.Active = workspace == "profile" || workspace == "admin"; profileBadge.Invalidate();

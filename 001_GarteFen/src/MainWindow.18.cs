@@ -121,7 +121,7 @@ namespace GarteFen {
             // example, "paid" lowers it by 100000.
             foreach(var c in new[]{new object[]{"paid",-100000L},new object[]{"a",50000L},new object[]{"b",-50000L},new object[]{"loan",100000L}}){var d=Logic.Clone(db);d.projects[0].items.Add(new Entry{kind=(string)c[0],amount=100000,description="Test"});Check(Logic.Totals(d.projects[0])["debt"]==57996850+(long)c[1],"Změna dluhu: "+c[0],results);}
             Check(Logic.Money("1 234,50")==123450,"Český zápis částky",results); bool denied=false; try{Logic.Money("-1");}catch{denied=true;}Check(denied,"Odmítnutí záporné částky",results);
-            var packed=BackupCodec.Pack(db,"zkusebni-heslo-123"); Check(!packed.Contains("Karel"),"Šifrovaná záloha neobsahuje čitelná data",results); Check(Logic.Totals(BackupCodec.Unpack(packed,"zkusebni-heslo-123").projects[0])["debt"]==57996850,"Obnova šifrované zálohy",results);
+            var packed=BackupCodec.Pack(db,"zkusebni-heslo-123"); Check(!packed.Contains("Petr"),"Šifrovaná záloha neobsahuje čitelná data",results); Check(Logic.Totals(BackupCodec.Unpack(packed,"zkusebni-heslo-123").projects[0])["debt"]==57996850,"Obnova šifrované zálohy",results);
             denied=false; try{BackupCodec.Unpack(packed,"spatne-heslo");}catch{denied=true;}Check(denied,"Odmítnutí nesprávného hesla",results);
             var envelope = Logic.Json().Deserialize<CipherEnvelope>(packed);
             var alteredCiphertext=Convert.FromBase64String(envelope.ciphertext);

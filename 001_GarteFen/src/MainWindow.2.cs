@@ -122,7 +122,7 @@ namespace GarteFen {
     var card=new RoundPanel{Width=330,Height=88,Padding=new Padding(0),Margin=new Padding(0,0,12,0)};
     // Maps panel kinds onto the badge's smaller set. Custom shows as paid, loan as income, and
     // both a and b as expense. Any other kind passes through unchanged.
-    var badge=new MetricBadge{Kind=c.kind=="custom"?"paid":c.kind=="loan"?"income":(c.kind=="a"||c.kind=="b")?"expense":c.kind,Location=new Point(18,29)};
+    var badge=new MetricBadge{Kind=c.kind=="custom"?"paid":c.kind=="loan"?"income":(c.kind=="a"||c.kind=="b")?"expense":c.kind,Location=new Point(8,31)};
     card.Controls.Add(badge);
     var name=L(c.title,10,Muted,false); name.AutoEllipsis=true; card.Controls.Add(name);
     var value=L(c.kind=="note"?c.text:Logic.Cash(P.currency,Logic.PanelValue(P,c)),c.kind=="note"?10:20,Ink,c.kind!="note"); value.AutoEllipsis=true; card.Controls.Add(value);
@@ -136,7 +136,8 @@ namespace GarteFen {
      // The name leaves room for the pay button, the edit button and their gaps, but keeps at least
      // 40 pixels. A custom card 330 wide gets 330-(94+8+30+8) = 190.
      int w=card.ClientSize.Width, editW=30; var gap=8; int nameW=Math.Max(40,w-(c.kind=="custom"?94+gap+editW+gap:editW+gap));
-     name.SetBounds(18,12,nameW,20); value.SetBounds(18,28,w-36,26);
+     // The value row is one 20 pt line tall: Mono draws no text in a label shorter than its line.
+     name.SetBounds(18,12,nameW,20); value.SetBounds(18,26,w-36,32);
      if(preset!=null) preset.SetBounds(18,54,nameW,18);
      if(pay!=null)pay.SetBounds(w-editW-gap-94,10,94,28);
      edit.SetBounds(w-editW,10,editW,28);

@@ -65,7 +65,7 @@ public partial class MainWindow : Form {
         var title=header.Controls.OfType<Label>().First(); title.AutoEllipsis=true;
         // Keeps the title clear of the right-aligned project buttons, with a floor of 120 px so it
         // never collapses on a narrow window.
-        Action fitTitle=()=>title.MaximumSize=new Size(Math.Max(120,header.ClientSize.Width-projectActions.Width-28),0);
+        Action fitTitle=()=>{title.MaximumSize=new Size(Math.Max(120,header.ClientSize.Width-projectActions.Width-28),0);title.Width=title.MaximumSize.Width;};
         header.Resize+=(sender,e)=>fitTitle(); fitTitle();
       } else { actions.Controls.Add(B("+ Nový zákazník",166,()=>EditJobCustomer(null,null),true)); actions.Controls.Add(B("Nastavit přehled",174,()=>ConfigureJobs())); }
       RenderJobCustomers(body, jobs);

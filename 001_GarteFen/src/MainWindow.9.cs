@@ -329,8 +329,8 @@ namespace GarteFen {
       RoundPanel card = new RoundPanel { Width = 740, Height = 310,
         Padding = new Padding(32) };
       host.Controls.Add(card);
-      // The card is centered and at most 740 px wide, keeping an 18 px margin on each side. Its
-      // width never drops below 1 px.
+      // The card is centered horizontally, at most 740 px wide and a third of the way down (see
+      // CardCenterState). Its width never drops below 1 px.
       CardCenterState center = new CardCenterState { host = host, card = card };
       System.Action arrange = center.Arrange; center.arrange = arrange;
       host.Resize += center.Resize;

@@ -43,7 +43,7 @@ namespace GarteFen
         System.Windows.Forms.Timer autoTimer;
         string jobCustomerId;
         static readonly string[] JobKinds = { "hourly", "fixed", "material", "payment" };
-        static readonly string[] JobKindNames = { "Hodinová práce", "Práce za pevnou cenu", "Materiál a služby", "Přijatá úhrada" };
+        static readonly string[] JobKindNames = { "Hodinová práce", "Pevná cena", "Materiál a služby", "Přijatá úhrada" };
         [DllImport("user32.dll")]
         static extern uint GetClipboardSequenceNumber();
         Panel sidebar;

@@ -183,11 +183,16 @@ namespace GarteFen
         {
             var today=DateTime.Today;var month=new DateTime(today.Year,today.Month,1);
             if(index==4){
+                // The range is asked for through PeriodPicker, as the PDF export asks for its
+                // period: whole period, a range from–to, or the month of the From day.
                 using(var d=new EditDialog("Vlastní období",420)){
-                    d.Height=300;var from=d.DateField("Od",(dateFrom??month).ToString("yyyy-MM-dd"));var to=d.DateField("Do",(dateTo??today).ToString("yyyy-MM-dd"));
-                    d.Validator=()=>{if(from.Value.Date>to.Value.Date)throw new Exception("Datum Od nesmí být později než Do.");return true;};
+                    d.Height=380;var picker=new PeriodPicker{mode=d.Choice("Období",new[]{"Celé období","Vlastní rozmezí od–do","Konkrétní měsíc"},1)};
+                    picker.from=d.DateField("Od / libovolný den měsíce",(dateFrom??month).ToString("yyyy-MM-dd"));picker.to=d.DateField("Do (včetně)",(dateTo??today).ToString("yyyy-MM-dd"));
+                    picker.mode.SelectedIndexChanged+=picker.OnModeChanged;picker.Enable();d.Validator=picker.Validate;
                     if(d.ShowDialog(this)!=System.Windows.Forms.DialogResult.OK)return false;
-                    dateFrom=from.Value.Date;dateTo=to.Value.Date;return true;
+                    var first=picker.from.Value.Date;int chosen=picker.mode.SelectedIndex;
+                    dateFrom=chosen==0?(DateTime?)null:chosen==1?first:new DateTime(first.Year,first.Month,1);
+                    dateTo=chosen==0?(DateTime?)null:chosen==1?picker.to.Value.Date:new DateTime(first.Year,first.Month,1).AddMonths(1).AddDays(-1);return true;
                 }
             }
             dateFrom=index==1?month:index==2?month.AddMonths(-1):index==3?new DateTime(today.Year,1,1):(DateTime?)null;

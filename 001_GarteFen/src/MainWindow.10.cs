@@ -40,6 +40,9 @@ namespace GarteFen
             Logic.Validate(imported);
             Database normalizedLocal = Logic.Clone(local);
             Logic.Validate(normalizedLocal);
+            // A placeholder profile is emptied first, so the imported projects replace it rather
+            // than sit beside it.
+            if (Logic.Placeholder(normalizedLocal)) normalizedLocal.projects.Clear();
             // An empty database as the base means there is no common ancestor, so each project on
             // either side is compared with nothing.
             return SyncMerge.Compare(Logic.Empty(""), normalizedLocal, imported);

@@ -81,6 +81,9 @@ namespace GarteFen
                     // remote copy additionally carries the vault ciphertexts.
                     Database local=Logic.Clone(store.Db);
                     Database remote=Logic.Clone(local);
+                    // On this device's first sync an untouched placeholder is left out, so the
+                    // account's projects replace it rather than sit beside it.
+                    if(baseline==null&&Logic.Placeholder(remote)) remote.projects.Clear();
                     remote.encryptedVaults=new Dictionary<string,string>();
                     foreach(var project in remote.projects.Where(project=>project.vault))
                     {

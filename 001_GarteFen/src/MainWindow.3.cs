@@ -50,7 +50,7 @@ public partial class MainWindow:Form{
     if(d.ShowDialog(this)!=DialogResult.OK)return;
     // An empty or unparsable amount is stored as 0, meaning manual entry. Negative input is stored
     // as its absolute value.
-    Change(delegate(Database x){var panels=x.projects.First(a=>a.id==x.selected).panels;string kind=kinds[type.SelectedIndex];long defaultAmount = amount.Text.Trim()=="" || !Logic.Decimal(amount.Text,out long val)?0:Math.Abs(val);if(id==null){panels.Add(new PanelData{title=title.Text.Trim(),kind=kind,text=kind=="custom"?name.Text.Trim():"",defaultAmount=defaultAmount});}else{var item=panels.First(a=>a.id==id);item.title=title.Text.Trim();item.kind=kind;item.text=item.kind=="custom"?name.Text.Trim():"";item.defaultAmount=defaultAmount;}},false);}}
+    Change(delegate(Database x){var panels=x.projects.First(a=>a.id==x.selected).panels;if(d.Action=="delete"){panels.RemoveAll(a=>a.id==id);return;}string kind=kinds[type.SelectedIndex];long defaultAmount = amount.Text.Trim()=="" || !Logic.Decimal(amount.Text,out long val)?0:Math.Abs(val);if(id==null){panels.Add(new PanelData{title=title.Text.Trim(),kind=kind,text=kind=="custom"?name.Text.Trim():"",defaultAmount=defaultAmount});}else{var item=panels.First(a=>a.id==id);item.title=title.Text.Trim();item.kind=kind;item.text=item.kind=="custom"?name.Text.Trim():"";item.defaultAmount=defaultAmount;}},false);}}
  /// <summary>
  /// Same pumped-menu pattern as PanelsLegacy. An empty lastBackup or lastSent means that step has
  /// never succeeded.
@@ -147,7 +147,7 @@ public partial class MainWindow:Form{
     try{string subject="Záloha Rozpočítáno: "+P.name;await System.Threading.Tasks.Task.Run(()=>Deliver(zip,new MailSettings{host=host,port=587,user=user,from=sender,master=primary},appPassword,subject,"V příloze je plná zakódovaná záloha vašich dat."));
     // Mail settings and the session password are kept only after the server accepted the message.
     var updated=Logic.Clone(store.Db);updated.mail.from=sender;updated.mail.user=user;updated.mail.port=587;updated.mail.lastSent=DateTime.Now.ToString("g");store.Save(updated);sessionPassword=appPassword;
-    progress.Close();MessageBox.Show(this,"Záloha byla úspěšně předána k odeslání na: "+primary+"\r\n\r\nOdesílací účet: "+sender+"\r\n\r\nV e-mailu bude soubor Zaloha-... (plná šifrovaná záloha). Nejdříve se ale musí objevit ve složce Odeslané v účtu, ze kterého jste je odeslali. SMTP často doručí až o několik minut později, bezpečnostní kontrola může v poště zobrazit Doručená pošta, mail.google.com/mail/u/0/#chats nebo Spam. Vyhledejte také předmět Záloha Rozpočítáno: "+P.name+".","Kontrola pošty");}
+    progress.Close();MessageBox.Show(this,"Záloha byla úspěšně předána k odeslání na: "+primary+"\r\n\r\nOdesílací účet: "+sender+"\r\n\r\nV e-mailu bude soubor Email-... (plná šifrovaná záloha). Nejdříve se ale musí objevit ve složce Odeslané v účtu, ze kterého jste je odeslali. SMTP často doručí až o několik minut později, bezpečnostní kontrola může v poště zobrazit Doručená pošta, mail.google.com/mail/u/0/#chats nebo Spam. Vyhledejte také předmět Záloha Rozpočítáno: "+P.name+".","Kontrola pošty");}
     catch(Exception ex){progress.Close();MessageBox.Show(this,ex.Message,"Odeslání se nezdařilo");}
    };progress.ShowDialog(this);
   }

@@ -30,10 +30,11 @@ namespace GarteFen {
                 var to = dialog.DateField("Do (včetně)", DateTime.Today.ToString("yyyy-MM-dd"));
                 // Mode 0 is the whole project and needs no dates. Mode 1 uses both dates. Mode 2
                 // uses only "from", as any day within the wanted month.
+                var period = new PeriodPicker { mode = mode, from = from, to = to };
                 Action enable = () => {
-                    var custom = mode.SelectedIndex == 1;
-                    from.Enabled = FieldCaption(from).Enabled = mode.SelectedIndex > 0;
-                    to.Enabled = FieldCaption(to).Enabled = custom;
+                    period.Enable();
+                    FieldCaption(from).Enabled = from.Enabled;
+                    FieldCaption(to).Enabled = to.Enabled;
                 };
                 mode.SelectedIndexChanged += delegate { enable(); };
                 enable();
@@ -326,8 +327,9 @@ namespace GarteFen {
                 int page = 0;
                 document.PrintPage += delegate(object ignored, PrintPageEventArgs e) {
                     // Each page is rendered to fit the full page bounds, and printing continues
-                    // while page < Pages.
-                    e.Graphics.DrawImage(report.Render(page), e.PageBounds); page++; e.HasMorePages = page < report.PageCount;
+                    // while page < Pages. The page image is disposed once drawn.
+                    using (var image = report.Render(page)) e.Graphics.DrawImage(image, e.PageBounds);
+                    page++; e.HasMorePages = page < report.PageCount;
                 };
                 document.Print();
             }

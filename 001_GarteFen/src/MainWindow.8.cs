@@ -78,6 +78,7 @@ namespace GarteFen
             add(ProfileRow("Vzhled aplikace", Theme.Dark ? "Tmavý vzhled je zapnutý." : "Světlý vzhled je zapnutý.", Theme.ToggleLabel, () => ToggleTheme()));
             add(ProfileRow("Čtyřmístný PIN", p != null && p.HasPin ? "Zapnutý · slouží pro přihlášení a odemykání projektů." : "Vypnutý · zapnutí je volitelné.", "Nastavit PIN", () => ConfigurePin()));
             if (store.Db.jobs.enabled || store.Db.jobs.customers.Count > 0) add(ProfileRow("Modul Zakázky", store.Db.jobs.enabled ? "Zapnutý · práce, materiál a úhrady zákazníků." : "Přidej si vlastní přehled práce a úhrad zákazníků.", "Nastavit modul", () => ConfigureJobs()));
+            add(ProfileRow("Převzetí původních dat", "Projekty z původního data.json nebo ze zálohy převezmeš do tohoto profilu.", "Převzít data", () => ImportPreviousProfile()));
             add(ProfileRow("Přihlášení", "Zapamatované přihlášení zůstane aktivní až do odhlášení.", "Odhlásit se / změnit profil", () => SignOut()));
             main.ResumeLayout(true);
         }
@@ -98,7 +99,7 @@ namespace GarteFen
                 dialog.Info("Stejný PIN odemyká zamknuté projekty. Při vypnutí PINu se všechny projekty odemknou. Obnova přes e-mail vyžaduje nastavený poštovní účet.");
                 dialog.Validator = delegate
                 {
-                    if (use.Checked && pin.Text.Length != 4) throw new Exception("PIN musí mít přesně čtyři číslice.");
+                    if (use.Checked && !System.Text.RegularExpressions.Regex.IsMatch(pin.Text, "^[0-9]{4}$")) throw new Exception("PIN musí mít přesně čtyři číslice.");
                     if (use.Checked && pin.Text != again.Text) throw new Exception("PIN se v obou polích neshoduje.");
                     return true;
                 };
@@ -133,7 +134,7 @@ namespace GarteFen
             {
                 TextBox name = dialog.TextField("Tvoje jméno", p.name, false, false);
                 TextBox email = dialog.TextField("E-mail pro zálohy a obnovu PINu (povinný)", p.email, false, false);
-                // ChangeMail runs inside the validator so a rejected address keeps the dialog open
+                // Validate runs inside the validator so a rejected name or address keeps the dialog open
                 // with its message.
                 dialog.Validator = delegate { LocalAccounts.Validate(name.Text, email.Text, "", false); return true; };
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;

@@ -234,6 +234,16 @@ namespace GarteFen
 				}
 				return result.ToArray();
 			}
+			// Logic.Validate recomputes these two fields (the version is raised to what the data
+			// uses, the categories take in those of the items), so both sides changing them is no
+			// conflict: the higher version wins, and the category lists merge as sets, where a
+			// category removed on one side stays removed.
+			if (path == "/version" && local is int && remote is int) return Math.Max((int)local, (int)remote);
+			if (Regex.IsMatch(path, "^/projects/[^/]+/categories$") && local is IList && remote is IList)
+			{
+				IList bl = baseline as IList ?? new object[0], ll = (IList)local, rl = (IList)remote;
+				return ll.Cast<object>().Where(item => rl.Contains(item) || !bl.Contains(item)).Concat(rl.Cast<object>().Where(item => !ll.Contains(item) && !bl.Contains(item))).ToArray();
+			}
 			// Both sides changed the same scalar or mixed-shape value. The path is recorded and
 			// local is returned only to keep the walk going, because Compare discards the result
 			// when conflicts exist.

@@ -58,9 +58,6 @@ tls.load_cert_chain(os.path.join(certs, "server.crt"), os.path.join(certs, "serv
 # Mono 6.8's own TLS (Debian builds it without BoringSSL) offers only SHA-1 signature algorithms,
 # which OpenSSL 3 refuses from security level 1 up; level 0 lets the program's SmtpClient connect.
 tls.set_ciphers("DEFAULT:@SECLEVEL=0")
-# Debian's Mono has only its managed TLS, which offers SHA-1 handshake signatures; OpenSSL refuses
-# them above security level 0 ("no suitable signature algorithm").
-tls.set_ciphers("DEFAULT:@SECLEVEL=0")
 ctl = Controller(Keep(), hostname=host, port=port, server_hostname="localhost", tls_context=tls,
                  require_starttls=True, auth_required=True, auth_require_tls=True, authenticator=anyone)
 signal.pthread_sigmask(signal.SIG_BLOCK, {signal.SIGINT, signal.SIGTERM})

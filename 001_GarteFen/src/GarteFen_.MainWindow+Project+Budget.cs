@@ -13,8 +13,8 @@ namespace GarteFen
         static string InvoiceStatus(JobInvoice invoice,long outstanding){return outstanding==0?"Uhrazeno":JobInvoice.ParseDate(invoice.due)<DateTime.Today?"Po splatnosti":outstanding<invoice.Total()?"Částečně uhrazeno":"K úhradě";}
         public IEnumerable<string> ProjectCategories(){return P.categories.ToArray();}
         public string CreateCategoryFromEntry(System.Windows.Forms.IWin32Window owner){
-            // Callers must catch this; the settings card and categories page call it without
-            // checking the lock first.
+            // Callers must catch this; the entry dialog's "+ Kategorie" and the categories page
+            // call it without checking the lock first.
             if(P.locked)throw new Exception("Nejdřív odemkni projekt.");
             using(var edit=new EditDialog("Nová kategorie",540)){
                 edit.Height=300;
@@ -44,7 +44,9 @@ namespace GarteFen
             // The button is pinned right and centred vertically inside the padding; the title and
             // detail take the remaining width minus a 24-pixel gap.
             card.Layout+=(s,e)=>{button.Left=card.ClientSize.Width-card.Padding.Right-button.Width;button.Top=(card.ClientSize.Height-button.Height-card.Padding.Vertical)/2+card.Padding.Top;title.SetBounds(card.Padding.Left,0,card.ClientSize.Width-card.Padding.Horizontal-button.Width-24,24);detail.SetBounds(card.Padding.Left,24,card.ClientSize.Width-card.Padding.Horizontal-button.Width-24,card.ClientSize.Height-card.Padding.Vertical-24);};
-            button.Click+=(s,e)=>{if(CreateCategoryFromEntry(settings)!=null)update();};settings.AddExtra("",card,76);
+            // "Spravovat" leaves the dialog unsaved and opens the categories page, where
+            // categories are created, renamed and removed.
+            button.Click+=(s,e)=>{settings.DialogResult=System.Windows.Forms.DialogResult.Cancel;BeginInvoke((Action)OpenCategories);};settings.AddExtra("",card,76);
         }
         void OpenCategories(){workspace="categories";RefreshAll();}
         void RenderCategories(){

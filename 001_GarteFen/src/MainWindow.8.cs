@@ -305,7 +305,7 @@ namespace GarteFen
                 grid.SelectionChanged += delegate { if (grid.SelectedRows.Count == 0) { picked = null; edit.Enabled = false; return; } picked = grid.SelectedRows[0].Tag as JobLine; edit.Enabled = picked != null; };
                 // Enter edits the current line. Navigation keys select the current row so the
                 // picked line follows the keyboard.
-                grid.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Enter && grid.CurrentRow != null) { JobLine line = grid.CurrentRow.Tag as JobLine; if (line != null) EditJobLine(customer, line, line.kind == "payment"); e.Handled = e.SuppressKeyPress = true; } else if ((e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.PageUp || e.KeyCode == Keys.PageDown || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) && grid.CurrentRow != null) grid.Rows[grid.CurrentRow.Index].Selected = true; };
+                grid.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Enter && grid.CurrentRow != null) { JobLine line = grid.CurrentRow.Tag as JobLine; if (line != null) Safe(delegate { EditJobLine(customer, line, line.kind == "payment"); }); e.Handled = e.SuppressKeyPress = true; } else if ((e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.PageUp || e.KeyCode == Keys.PageDown || e.KeyCode == Keys.Home || e.KeyCode == Keys.End) && grid.CurrentRow != null) grid.Rows[grid.CurrentRow.Index].Selected = true; };
                 Theme.Apply(grid);
                 items.Controls.Add(new GridScrollHost(grid) { Dock = DockStyle.Fill });
                 items.Controls.Add(toolbar);

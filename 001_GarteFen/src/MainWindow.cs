@@ -218,7 +218,8 @@ namespace GarteFen
         /// </summary>
         void LeftNav(string action)
         {
-            if (action == "pdf") { ExportReport(); return; }
+            // A jobs project has no budget entries; its PDF is the jobs report.
+            if (action == "pdf") { if (ProjectJobs) ExportJobs(); else ExportReport(); return; }
             if (action == "new") { NewProject(); return; }
             if (action == "help") { ShowHelp(); return; }
             jobCustomerId = null; workspace = action; RefreshAll();

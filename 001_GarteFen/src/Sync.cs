@@ -54,6 +54,7 @@ namespace GarteFen
 			// count as differences.
 			Database current = Shared(local), remote;
 			EntityTagHeaderValue etag;
+			bool empty = false;
 			using (HttpRequestMessage request = Request(HttpMethod.Get))
 			using (HttpResponseMessage response = await Send(request, "Stažení").ConfigureAwait(false))
 			{
@@ -69,7 +70,7 @@ namespace GarteFen
 					// A previously synced machine that finds no server data fails here instead of
 					// treating it as empty, which would look like every record was deleted.
 					if (baseline != null) throw new IOException("Na serveru chybí dříve synchronizovaná data.");
-					remote = Shared(new Database());
+					remote = Shared(new Database()); empty = true;
 				}
 				else
 				{
@@ -84,8 +85,9 @@ namespace GarteFen
 			if (merge.Data == null) return merge;
 			SyncClient.ValidateSyncedVaults(merge.Data);
 			// When the merge equals the downloaded copy, the upload is skipped and the server
-			// revision does not change.
-			if (Logic.Encode(Shared(merge.Data)) == Logic.Encode(remote)) return merge;
+			// revision does not change. An empty server always gets the upload, or the baseline
+			// saved after this sync would meet 204 next time and fail as missing data.
+			if (!empty && Logic.Encode(Shared(merge.Data)) == Logic.Encode(remote)) return merge;
 			byte[] payload = Encoding.UTF8.GetBytes(BackupCodec.Pack(merge.Data, password));
 			if (payload.Length > MaxBytes) throw new IOException("Šifrovaná data přesahují limit synchronizace 8 MB.");
 			using (HttpRequestMessage request = Request(HttpMethod.Put))

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using GarteFen;
+using Xunit;
+
+// Jobs 7 and 8: backups, restore, e-mail (through the SMTP stand-in, stubs/smtp.sh) and the PDF export,
+// driven through the main window as the user drives it.
+[Collection("Profiles")]
+public class BackupMailPdfTests
+{
+    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
+    static object Call(object o, string name) => typeof(MainWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, null);
+    static string Folder() => Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N"));
+    static Store NewStore(string owner, Action<Database> change = null)
+    {
+        LocalAccounts.Current = null;
+        var s = new Store(Folder(), owner, "Test"); var d = Logic.Seed(); d.ownerSubject = owner; change?.Invoke(d); Logic.Validate(d); s.Save(d); return s;
+    }
+    static void Protect(string path, string secret) => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), null, DataProtectionScope.CurrentUser));
+    static string Address() => "zaloha-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.cz";
+    static void Mail(Database d, string address) { d.mail.host = "localhost"; d.mail.user = "test"; d.mail.from = address; d.mail.master = address; }
+
+    // Answers the windows the program opens, in order: each step gets the newest visible window and
+    // returns false when that window is not the one it waits for (e.g. the progress window).
+    // Disposing checks that every step was used.
+    sealed class Answers : IDisposable { public Timer timer; public Queue<Func<Form, bool>> queue; public void Dispose() { timer.Dispose(); Assert.Empty(queue); } }
+    static Answers Answer(params Func<Form, bool>[] steps)
+    {
+        var queue = new Queue<Func<Form, bool>>(steps); Form last = null;
+        var timer = new Timer { Interval = 150 };
+        timer.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && !(x is MainWindow)); if (f == null || f == last || queue.Count == 0 || !queue.Peek()(f)) return; last = f; queue.Dequeue(); };
+        timer.Start(); return new Answers { timer = timer, queue = queue };
+    }
+    static Func<Form, bool> Type(params string[] texts) => f => { if (!(f is EditDialog)) return false; var boxes = All(f).OfType<TextBox>().ToList(); for (int i = 0; i < texts.Length; i++) boxes[i].Text = texts[i]; f.AcceptButton.PerformClick(); return true; };
+    static Func<Form, bool> Press(string text) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == text); b?.PerformClick(); return b != null; };
+    // Mono's managed file dialog: the editable name box and the Open/Save button.
+    static Func<Form, bool> Pick(string path, Action<string> suggested = null) => f => {
+        var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
+        var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save");
+        if (name == null || go == null) return false; suggested?.Invoke(name.Text); name.Text = path; go.PerformClick(); return true; };
+    static void Click(MainWindow w, string page, string button) { w.Show(); typeof(MainWindow).GetMethod("LeftNav", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, new object[] { page }); All(w).OfType<NiceButton>().First(b => b.Text == button).PerformClick(); }
+    static void PumpUntil(Func<bool> done) { var end = DateTime.UtcNow.AddSeconds(60); while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } Assert.True(done()); }
+    // The attachment of the message the stand-in saved for this recipient.
+    static string Attachment(string address)
+    {
+        var folder = Environment.GetEnvironmentVariable("ROZPOCITANO_MAIL") ?? "/tmp/rozpocitano-mail";
+        var txt = Directory.GetFiles(folder, "*.txt").Single(t => File.ReadAllText(t).Contains("To: " + address));
+        var eml = File.ReadAllText(Path.ChangeExtension(txt, ".eml")).Replace("\r\n", "\n");
+        int start = eml.IndexOf("\n\n", eml.IndexOf("filename")) + 2;
+        return Encoding.UTF8.GetString(Convert.FromBase64String(eml.Substring(start, eml.IndexOf("\n--", start) - start).Replace("\n", "")));
+    }
+
+    [Fact]
+    public void EncryptedDiskBackupRestoresOnlyWithItsPassword()
+    {
+        using (var store = NewStore("owner-a"))
+        using (var w = new MainWindow(store))
+        {
+            long debt = Logic.Totals(store.Db.projects[0])["debt"];
+            using (Answer(Type("heslo-zalohy-1", "heslo-zalohy-1"), Press("OK"))) Click(w, "backup", "Vytvořit zálohu");
+            string file = Directory.GetFiles(store.BackupDir, "Zaloha-*").Single();
+            Assert.Contains("GarteFenEncrypted", File.ReadAllText(file));
+            Assert.NotEqual("", store.Db.mail.lastBackup);
+            store.Mutate(d => d.projects[0].items.Add(new Entry { kind = "paid", amount = 50000, description = "Po záloze" }));
+            // A wrong password is refused before anything is replaced or backed up.
+            using (Answer(Pick(file), Type("spatne-heslo"), Press("OK"))) Click(w, "backup", "Obnovit ze zálohy");
+            Assert.Single(store.Db.projects[0].items);
+            Assert.Empty(Directory.GetFiles(store.BackupDir, "Pred-obnovou-*"));
+            using (Answer(Pick(file), Type("heslo-zalohy-1"), Press("Yes"), Press("OK"))) Click(w, "backup", "Obnovit ze zálohy");
+            Assert.Empty(store.Db.projects[0].items);
+            Assert.Equal(debt, Logic.Totals(store.Db.projects[0])["debt"]);
+            Assert.Single(Directory.GetFiles(store.BackupDir, "Pred-obnovou-*"));
+        }
+    }
+
+    [Fact]
+    public void PlainBackupOfAnotherProfileIsTakenOverUnlocked()
+    {
+        string file;
+        using (var other = NewStore("owner-b", d => { d.projects[0].locked = true; d.projects[0].name = "Cizí projekt"; })) file = other.Backup("", "Zaloha");
+        using (var store = NewStore("owner-a"))
+        using (var w = new MainWindow(store))
+        {
+            // No password prompt for a plain backup: the file dialog is followed by the confirmation.
+            using (Answer(Pick(file), Press("Yes"), Press("OK"))) Click(w, "backup", "Obnovit ze zálohy");
+            Assert.Equal("Cizí projekt", store.Db.projects[0].name);
+            Assert.False(store.Db.projects[0].locked);
+            Assert.Equal("owner-a", store.Db.ownerSubject);
+        }
+    }
+
+    [Fact]
+    public void EmailedBackupLandsInTheMailFolderAndRestores()
+    {
+        string address = Address();
+        using (var store = NewStore("owner-a", d => Mail(d, address)))
+        using (var w = new MainWindow(store))
+        {
+            Protect(Path.Combine(store.Root, "prihlaseni-windows.dat"), "smtp-heslo");
+            using (Answer(Type("heslo-posty-1", "heslo-posty-1"), Press("OK"), Press("OK"))) Click(w, "backup", "Odeslat zálohu");
+            Assert.NotEqual("", store.Db.mail.lastSent);
+            var restored = BackupCodec.Unpack(Attachment(address), "heslo-posty-1");
+            Assert.Equal(Logic.Totals(store.Db.projects[0])["debt"], Logic.Totals(restored.projects[0])["debt"]);
+        }
+    }
+
+    [Fact]
+    public void ScheduledEmailBackupIsEncryptedWithThePlanPassword()
+    {
+        string address = Address();
+        using (var store = NewStore("owner-a", d => { Mail(d, address); d.auto.email = true; d.auto.encrypt = true; d.auto.nextEmailUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o"); }))
+        using (var w = new MainWindow(store))
+        {
+            Protect(Path.Combine(store.Root, "prihlaseni-windows.dat"), "smtp-heslo");
+            Protect(Path.Combine(store.Root, "heslo-automatickych-zaloh.dat"), "plan-heslo-1");
+            Call(w, "AutoTick");
+            PumpUntil(() => store.Db.mail.lastSent != "");
+            Assert.Equal("", store.Db.auto.lastError);
+            Assert.True(DateTime.Parse(store.Db.auto.nextEmailUtc).ToUniversalTime() > DateTime.UtcNow.AddHours(23));
+            string attached = Attachment(address);
+            Assert.Contains("GarteFenEncrypted", attached);
+            Assert.Single(BackupCodec.Unpack(attached, "plan-heslo-1").projects);
+        }
+    }
+
+    [Fact]
+    public void PeriodicAndCloseBackupsFollowThePlan()
+    {
+        var store = NewStore("owner-a", d => { d.auto.periodic = true; d.auto.minutes = 15; d.auto.nextLocalUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o"); });
+        var w = new MainWindow(store);
+        Call(w, "AutoTick");
+        Assert.Single(Directory.GetFiles(store.BackupDir, "Automaticka-2*"));
+        Assert.True(DateTime.Parse(store.Db.auto.nextLocalUtc).ToUniversalTime() > DateTime.UtcNow.AddMinutes(14));
+        // auto.onClose is on by default.
+        w.Show(); w.Close();
+        Assert.Single(Directory.GetFiles(store.BackupDir, "Automaticka-pri-zavreni-*"));
+        store.Dispose();
+    }
+
+    [Fact]
+    public void EncryptedPlanWithoutItsPasswordRecordsTheErrorInsteadOfAPlainBackup()
+    {
+        using (var store = NewStore("owner-a", d => { d.auto.periodic = true; d.auto.encrypt = true; d.auto.nextLocalUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o"); }))
+        using (var w = new MainWindow(store))
+        {
+            Call(w, "AutoTick");
+            Assert.False(Directory.Exists(store.BackupDir) && Directory.GetFiles(store.BackupDir, "Automaticka-*").Any());
+            Assert.Contains("Chybí heslo automatických záloh", store.Db.auto.lastError);
+            // The failing step is pushed a full interval ahead, so it does not repeat every tick.
+            Assert.True(DateTime.Parse(store.Db.auto.nextLocalUtc).ToUniversalTime() > DateTime.UtcNow.AddMinutes(50));
+        }
+    }
+
+    [Fact]
+    public void MonthExportCoversTheWholeMonthOfTheChosenDay()
+    {
+        string pdf = Path.Combine(Folder() + "-pdf", "mesic.pdf"), suggested = null; Directory.CreateDirectory(Path.GetDirectoryName(pdf));
+        var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+        using (var store = NewStore("owner-a"))
+        using (var w = new MainWindow(store))
+        {
+            bool fromOn = false, toOn = true;
+            Func<Form, bool> month = f => {
+                if (!(f is EditDialog)) return false;
+                All(f).OfType<ComboBox>().First().SelectedIndex = 2;
+                var dates = All(f).OfType<EditableDate>().ToList(); fromOn = dates[0].Enabled; toOn = dates[1].Enabled;
+                dates[0].Value = first.AddDays(9); f.AcceptButton.PerformClick(); return true; };
+            using (Answer(month, Pick(pdf, s => suggested = s), Press("OK"))) Click(w, "overview", "▤  Export do PDF");
+            Assert.True(fromOn && !toOn);
+            Assert.EndsWith("-prehled-" + first.ToString("yyyyMMdd") + "-" + first.AddMonths(1).AddDays(-1).ToString("yyyyMMdd") + ".pdf", suggested);
+            Assert.StartsWith("%PDF", File.ReadAllText(pdf, Encoding.ASCII));
+        }
+    }
+}

@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using GarteFen;
+using Xunit;
+
+// Job 9 (Zakázky): job lines, presets, invoices with payment QR, payments, deleted numbers, the
+// unbilled list, the one-off invoice and the jobs report, driven through the main window's dialogs.
+[Collection("Profiles")]
+public class JobsTests
+{
+    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
+    static object Call(MainWindow w, string name, params object[] args) { try { return typeof(MainWindow).GetMethod(name, Any).Invoke(w, args); } catch (TargetInvocationException e) { throw e.InnerException; } }
+    static string Year => DateTime.Today.Year.ToString();
+
+    // A profile whose selected project is a jobs project with a supplier and customer Alfa holding
+    // an hourly CZK line (2:30 × 600 Kč) and a material EUR line (3 × 12,50 €).
+    static MainWindow Open(Action<Database> change = null)
+    {
+        LocalAccounts.Current = null;
+        var store = new Store(Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N")), "", "Test");
+        var d = Logic.Seed();
+        var p = Logic.NewNamedProject("Zakázky", "personal", d.profileName, "", 0, "");
+        p.jobs = new JobsWorkspace { enabled = true, title = "Zakázky" };
+        p.jobs.customers.Add(new JobCustomer { name = "Alfa s.r.o.", billing = new BillingParty { name = "Alfa s.r.o.", address = "Dlouhá 5, Brno" }, lines = {
+            new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "hourly", description = "Montáž", minutes = 150, price = 60000 },
+            new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "material", description = "Kabely", quantity = 3, price = 1250, currency = "EUR" } } });
+        d.projects.Add(p); d.selected = p.id; d.version = Math.Max(d.version, 6);
+        d.billing.supplier = new BillingParty { name = "Boris Novák", address = "Hlavní 1, Praha" };
+        d.billing.iban = BillingAccount.Normalize("19-2000145399/0800");
+        change?.Invoke(d); Logic.Validate(d); store.Save(d);
+        var w = new MainWindow(store); w.Show(); return w;
+    }
+    static Database Db(MainWindow w) => ((Store)typeof(MainWindow).GetField("store", Any).GetValue(w)).Db;
+    static JobsWorkspace Jobs(MainWindow w) => Db(w).projects.Single(p => p.jobs != null).jobs;
+    static JobCustomer Alfa(MainWindow w) => Jobs(w).customers.Single(c => c.name == "Alfa s.r.o.");
+
+    // Answers the windows the program opens, in order (newest visible window first); disposing
+    // checks that every step was used.
+    sealed class Answers : IDisposable { public Timer timer; public Queue<Func<Form, bool>> queue; public void Dispose() { timer.Dispose(); Assert.Empty(queue); } }
+    static Answers Answer(params Func<Form, bool>[] steps)
+    {
+        var queue = new Queue<Func<Form, bool>>(steps); Form last = null;
+        var timer = new Timer { Interval = 120 };
+        timer.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && !(x is MainWindow)); if (f == null || f == last || queue.Count == 0 || !queue.Peek()(f)) return; last = f; queue.Dequeue(); };
+        timer.Start(); return new Answers { timer = timer, queue = queue };
+    }
+    static Func<Form, bool> Accept(string title, Action<Form> fill = null) => f => { if (f.Text != title) return false; fill?.Invoke(f); f.AcceptButton.PerformClick(); return true; };
+    static Func<Form, bool> Press(string title, string button) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (!f.Text.StartsWith(title) || b == null) return false; b.PerformClick(); return true; };
+    static Func<Form, bool> ClosePreview(Action<string> title = null) => f => { if (!f.Text.StartsWith("Náhled A4")) return false; title?.Invoke(f.Text); f.Close(); return true; };
+    static TextBox[] Boxes(Form f) => All(f).OfType<TextBox>().Where(t => !(t.Parent is EditableDate) && t.Visible).ToArray();
+
+    [Fact]
+    public void JobLineAndPresetAreSavedThroughTheirDialogs()
+    {
+        using (var w = Open())
+        {
+            using (Answer(Accept("Přidat položku zakázky", f => {
+                var combos = All(f).OfType<ComboBox>().ToArray(); combos[0].SelectedIndex = 0; combos[1].SelectedIndex = 1;
+                var b = Boxes(f); b[0].Text = "Konfigurace"; b[2].Text = "2500"; })))
+                Call(w, "EditJobLine", Alfa(w), null, false, null);
+            var line = Alfa(w).lines.Single(l => l.description == "Konfigurace");
+            Assert.Equal("fixed", line.kind); Assert.Equal(250000, line.price);
+            using (Answer(Accept("Nová předvolba", f => { var b = Boxes(f); b[0].Text = "Revize"; b[1].Text = "900"; All(f).OfType<ComboBox>().ToArray()[1].SelectedIndex = 0; })))
+                Call(w, "EditJobPreset", new object[] { null });
+            var preset = Jobs(w).presets.Single();
+            Assert.Equal("Revize", preset.name); Assert.Equal("material", preset.kind); Assert.Equal(90000, preset.price);
+            // Editing the preset changes the stored copy, not only the one on screen.
+            using (Answer(Accept("Upravit předvolbu", f => Boxes(f)[1].Text = "950")))
+                Call(w, "EditJobPreset", preset);
+            Assert.Equal(95000, Jobs(w).presets.Single().price);
+        }
+    }
+
+    [Fact]
+    public void IssuedInvoiceCarriesTheQrPaymentIsRecordedAndDeletedNumbersAreNotReused()
+    {
+        using (var w = Open())
+        {
+            string shown = null;
+            using (Answer(Accept("Koncept faktury"), ClosePreview(t => shown = t)))
+                Call(w, "CreateInvoice", Alfa(w), Alfa(w).lines.Where(l => l.currency == "CZK").ToList(), false);
+            var invoice = Alfa(w).invoices.Single();
+            Assert.Equal(Year + "0001", invoice.number); Assert.Equal("Náhled A4 · Faktura " + invoice.number, shown);
+            Assert.Equal("SPD*1.0*ACC:CZ6508000000192000145399*AM:1500.00*CC:CZK*X-VS:" + invoice.number, invoice.PaymentPayload());
+            // A billed line is refused on a second invoice.
+            Assert.Throws<Exception>(() => Call(w, "CreateInvoice", Alfa(w), Alfa(w).lines.Where(l => l.currency == "CZK").ToList(), false));
+            using (Answer(Press("Vystavené faktury", "Zapsat úhradu faktury"), Accept("Zapsat úhradu faktury"), Press("Vystavené faktury", "Hotovo")))
+                Call(w, "OpenInvoices", null, invoice.number);
+            Assert.Equal(150000, (long)Call(w, "InvoicePaid", Alfa(w), Alfa(w).invoices.Single()));
+            // A second invoice (EUR) is deleted: its number goes to the deleted list and the next one skips it.
+            using (Answer(Accept("Koncept faktury"), ClosePreview()))
+                Call(w, "CreateInvoice", Alfa(w), Alfa(w).lines.Where(l => l.currency == "EUR").ToList(), false);
+            using (Answer(Press("Vystavené faktury", "Smazat fakturu")))
+                Call(w, "OpenInvoices", null, Year + "0002");
+            Assert.Equal(new[] { Year + "0002" }, Db(w).billing.deletedInvoiceNumbers);
+            Assert.Equal(3, JobInvoice.Next(Db(w), DateTime.Today));
+            Assert.DoesNotContain(Alfa(w).lines, l => l.invoiceNumber == Year + "0002");
+        }
+    }
+
+    [Fact]
+    public void UnbilledListOpensTheLineAndOneOffInvoiceKeepsItsBuyer()
+    {
+        using (var w = Open())
+        {
+            using (Answer(Accept("Nefakturované položky", f => All(f).OfType<ThemedGrid>().Single().CurrentCell = All(f).OfType<ThemedGrid>().Single().Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[2].Value == "Kabely").Cells[0])))
+                Call(w, "OpenUnbilledJobs");
+            Assert.Equal(Alfa(w).id, typeof(MainWindow).GetField("jobCustomerId", Any).GetValue(w));
+            Assert.Equal("Kabely", ((JobLine)All(w).OfType<ThemedGrid>().Single().CurrentRow.Tag).description);
+            using (Answer(Accept("Jednorázová faktura", f => {
+                var b = Boxes(f); b[0].Text = "Gama"; b[1].Text = "Nová 3, Plzeň";
+                All(f).OfType<ComboBox>().Last().SelectedIndex = 0; All(f).OfType<CheckBox>().Last().Checked = true;
+                All(f).OfType<DataGridView>().Single().Rows.Add("Oprava PC", "2", "450"); }), Accept("Koncept faktury"), ClosePreview()))
+                Call(w, "CreateStandaloneInvoice");
+            var gama = Jobs(w).customers.Single(c => c.invoiceOnly);
+            Assert.Equal(90000, gama.invoices.Single().Total());
+            Assert.Equal("Nová 3, Plzeň", gama.invoices.Single().buyer.address);
+            Assert.Contains(Db(w).billing.contacts, c => c.party.name == "Gama");
+        }
+    }
+
+    [Fact]
+    public void JobsReportIsPreviewedAndSavedAsPdfFromTheSidebar()
+    {
+        using (var w = Open())
+        {
+            var pdf = Path.Combine(Path.GetTempPath(), "vypis-" + Guid.NewGuid().ToString("N") + ".pdf");
+            using (Answer(Accept("Výpis zakázek"), Press("Náhled A4", "Uložit PDF"),
+                f => { var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown); var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save"); if (name == null || go == null) return false; name.Text = pdf; go.PerformClick(); return true; },
+                Press("PDF vytvořeno", "OK"), ClosePreview()))
+                Call(w, "LeftNav", "pdf");
+            Assert.True(File.Exists(pdf));
+            var text = File.ReadAllText(pdf, System.Text.Encoding.ASCII);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(text, "/Type\\s*/Page[^s]").Count); // one page per currency
+        }
+    }
+
+    [Fact]
+    public void KindCodesAreTheOnesLinesAccept()
+    {
+        foreach (var kind in (string[])typeof(MainWindow).GetField("JobKinds", Any).GetValue(null))
+            new JobLine { date = "2026-01-05", kind = kind, description = "x", minutes = 60, price = 100 }.Validate();
+    }
+
+    [Fact]
+    public void NumbersPaymentsAndPayloadFollowTheRules()
+    {
+        var d = Logic.Seed();
+        d.billing.deletedInvoiceNumbers.Add("20260004"); d.billing.releasedInvoiceNumbers.Add("20260002");
+        Assert.Equal(2, JobInvoice.Next(d, new DateTime(2026, 3, 1)));   // a released number is reused first
+        d.billing.releasedInvoiceNumbers.Clear();
+        Assert.Equal(5, JobInvoice.Next(d, new DateTime(2026, 3, 1)));   // never below a deleted one
+        Assert.Equal(1, JobInvoice.Next(d, new DateTime(2027, 1, 1)));
+        var line = new JobLine { date = "2026-03-01", kind = "fixed", description = "Práce", price = 10000 };
+        var invoice = new JobInvoice { number = "20260005", issued = "2026-03-01", due = "2026-03-15", supply = "2026-03-01", iban = "CZ6508000000192000145399", supplier = new BillingParty { name = "A", address = "B" }, buyer = new BillingParty { name = "C", address = "D" }, lines = { line } };
+        invoice.Validate(true);
+        invoice.paymentMethod = "cash"; Assert.Equal("", invoice.PaymentPayload());
+        invoice.number = "20250005"; Assert.Throws<Exception>(() => invoice.Validate(true));   // number from another year
+        invoice.number = "20260005";
+        var customer = new JobCustomer { name = "C", billing = invoice.buyer, lines = { line, new JobLine { date = "2026-03-02", kind = "payment", description = "Úhrada", price = 10001, invoiceNumber = "20260005" } }, invoices = { invoice } };
+        var jobs = new JobsWorkspace { customers = { customer } };
+        Assert.Throws<Exception>(() => jobs.Validate());   // overpaid
+        customer.lines[1].price = 10000; jobs.Validate();
+        customer.invoiceOnly = true; customer.invoices.Clear(); Assert.Throws<Exception>(() => jobs.Validate());   // a one-off buyer needs its invoice
+    }
+}

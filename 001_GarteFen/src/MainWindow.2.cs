@@ -142,8 +142,9 @@ namespace GarteFen {
      if(pay!=null)pay.SetBounds(w-editW-gap-94,10,94,28);
      edit.SetBounds(w-editW,10,editW,28);
     };
-    // Rows are 100 px apart, matching the row height above.
-    card.Top=row.Controls.Count/3*100; card.Resize+=delegate{arrange();}; arrange(); row.Controls.Add(card);
+    // Rows are 100 px apart, matching the row height above. The value label, added first, lies
+    // over the pay button's lower half, so the button is brought to the front.
+    card.Top=row.Controls.Count/3*100; if(pay!=null)pay.BringToFront(); card.Resize+=delegate{arrange();}; arrange(); row.Controls.Add(card);
    }
    // The metrics row shows at most two card rows and otherwise takes what the window leaves after
    // 709 pixels, but never less than 100. With 5 panels (2 rows) and a height of 850, min(200,

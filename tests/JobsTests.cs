@@ -49,8 +49,10 @@ public class JobsTests
         timer.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && !(x is MainWindow)); if (f == null || f == last || queue.Count == 0 || !queue.Peek()(f)) return; last = f; queue.Dequeue(); };
         timer.Start(); return new Answers { timer = timer, queue = queue };
     }
-    static Func<Form, bool> Accept(string title, Action<Form> fill = null) => f => { if (f.Text != title) return false; fill?.Invoke(f); f.AcceptButton.PerformClick(); return true; };
-    static Func<Form, bool> Press(string title, string button) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (!f.Text.StartsWith(title) || b == null) return false; b.PerformClick(); return true; };
+    // Clicks are posted, so a click that opens another modal window does not hold up the next step.
+    static void Click(Form f, IButtonControl b) => f.BeginInvoke((Action)b.PerformClick);
+    static Func<Form, bool> Accept(string title, Action<Form> fill = null) => f => { if (f.Text != title) return false; fill?.Invoke(f); Click(f, f.AcceptButton); return true; };
+    static Func<Form, bool> Press(string title, string button) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (!f.Text.StartsWith(title) || b == null) return false; Click(f, b); return true; };
     static Func<Form, bool> ClosePreview(Action<string> title = null) => f => { if (!f.Text.StartsWith("Náhled A4")) return false; title?.Invoke(f.Text); f.Close(); return true; };
     static TextBox[] Boxes(Form f) => All(f).OfType<TextBox>().Where(t => !(t.Parent is EditableDate) && t.Visible).ToArray();
 
@@ -131,7 +133,7 @@ public class JobsTests
         {
             var pdf = Path.Combine(Path.GetTempPath(), "vypis-" + Guid.NewGuid().ToString("N") + ".pdf");
             using (Answer(Accept("Výpis zakázek"), Press("Náhled A4", "Uložit PDF"),
-                f => { var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown); var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save"); if (name == null || go == null) return false; name.Text = pdf; go.PerformClick(); return true; },
+                f => { var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown); var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save"); if (name == null || go == null) return false; name.Text = pdf; Click(f, go); return true; },
                 Press("PDF vytvořeno", "OK"), ClosePreview()))
                 Call(w, "LeftNav", "pdf");
             Assert.True(File.Exists(pdf));

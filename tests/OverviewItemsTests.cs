@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using GarteFen;
+using Xunit;
+
+// Jobs 4, 5, 6 and 12: the overview, items, project settings and help, driven through the main
+// window's own dialogs. A timer fills the open EditDialog while its modal loop runs.
+public class OverviewItemsTests
+{
+    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
+    static object Call(MainWindow w, string name, params object[] args) =>
+        typeof(MainWindow).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name && m.GetParameters().Length == args.Length && m.GetParameters().Zip(args, (p, a) => a == null ? !p.ParameterType.IsValueType : p.ParameterType.IsInstanceOfType(a)).All(x => x)).Invoke(w, args);
+    static T Field<T>(MainWindow w, string name) => (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(w);
+    // Text boxes of the dialog in order, without the one inside a date field.
+    static TextBox[] Boxes(Form d) => All(d).OfType<TextBox>().Where(t => !(t.Parent is EditableDate)).ToArray();
+    static void Save(Form d) => All(d).OfType<NiceButton>().First(b => b.Text == "Uložit").PerformClick();
+    // Opens a dialog and fills it from a timer while its modal loop runs; a failure cancels the
+    // dialog and is rethrown once it has closed.
+    static void Dialog(Action<EditDialog> fill, Action open)
+    {
+        Exception failure = null; var t = new Timer { Interval = 50 };
+        t.Tick += (s, e) => { var d = Application.OpenForms.OfType<EditDialog>().FirstOrDefault(x => x.Visible); if (d == null) return; t.Stop(); t.Dispose(); try { fill(d); } catch (Exception ex) { failure = ex; d.DialogResult = DialogResult.Cancel; } };
+        t.Start(); open();
+        if (failure != null) throw failure;
+    }
+    static void Run(Action<Store, MainWindow> body)
+    {
+        using (var store = new Store(Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N")), "", "Test"))
+        {
+            var seeded = Logic.Seed(); Logic.Validate(seeded); store.Save(seeded);
+            using (var window = new MainWindow(store)) body(store, window);
+        }
+    }
+    static Project P(Store s) => s.Db.projects.First(p => p.id == s.Db.selected);
+
+    [Fact]
+    public void EntryDialogAddsEditsAndDeletesAsTotalsComputes()
+    {
+        Run((store, w) => {
+            long before = Logic.Totals(P(store))["debt"];
+            // Boris paid 1 000 Kč with a 25 % share: Adam's 75 % lowers Boris's debt by 750 Kč.
+            Dialog(d => { var b = Boxes(d); b[1].Text = "1000"; b[2].Text = "Nákup"; b[3].Text = "25"; Save(d); }, () => Call(w, "EditEntry", null, null, 0L));
+            var entry = P(store).items.Single();
+            Assert.Equal(2500, entry.share);
+            Assert.Equal(before - 75000, Logic.Totals(P(store))["debt"]);
+            Dialog(d => { Boxes(d)[1].Text = "2000"; Save(d); }, () => Call(w, "EditEntry", entry.id, null, 0L));
+            Assert.Equal(before - 150000, Logic.Totals(P(store))["debt"]);
+            var edit = store.Db.history.Last();
+            Assert.Equal("Upravená položka", edit.action);
+            Assert.Contains(Logic.CashExact("CZK", 100000), edit.before); Assert.Contains(Logic.CashExact("CZK", 200000), edit.after);
+            // "Smazat položku" closes the dialog with the delete action.
+            Dialog(d => { d.Action = "delete"; d.DialogResult = DialogResult.OK; }, () => Call(w, "EditEntry", entry.id, null, 0L));
+            Assert.Empty(P(store).items);
+            Assert.Equal(before, Logic.Totals(P(store))["debt"]);
+        });
+    }
+
+    [Fact]
+    public void LedgerFiltersAndSortChangeTheRows()
+    {
+        Run((store, w) => {
+            Action<string, string, long, string> add = (date, kind, amount, name) => Call(w, "Change", (Action<Database>)(d => d.projects[0].items.Add(new Entry { date = date, kind = kind, amount = amount, description = name, share = 5000 })), false);
+            var today = DateTime.Today; string old = today.AddYears(-2).ToString("yyyy-MM-dd");
+            add(old, "paid", 500000, "Splátka"); add(today.ToString("yyyy-MM-dd"), "a", 100000, "Nákup"); add(today.ToString("yyyy-MM-dd"), "b", 900000, "Oprava");
+            var grid = Field<DataGridView>(w, "grid");
+            Func<string[]> rows = () => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["description"].Value)).ToArray();
+            Func<string, ComboBox> combo = first => All(w).OfType<ComboBox>().First(c => c.Items.Count > 0 && Convert.ToString(c.Items[0]) == first);
+            Assert.Equal(new[] { "Oprava", "Nákup", "Splátka" }, rows());
+            combo("Nejnovější nahoře").SelectedIndex = 3;
+            Assert.Equal(new[] { "Oprava", "Splátka", "Nákup" }, rows());
+            combo("Všichni účastníci").SelectedIndex = 1;
+            Assert.Equal(new[] { "Nákup" }, rows());
+            combo("Všichni účastníci").SelectedIndex = 0;
+            // "Vlastní období…" asks through PeriodPicker; "Konkrétní měsíc" keeps the month of Od.
+            Dialog(d => { All(d).OfType<ComboBox>().First().SelectedIndex = 2; Save(d); }, () => Assert.True((bool)Call(w, "SetPeriod", 4)));
+            Assert.Equal(new DateTime(today.Year, today.Month, 1), Field<DateTime?>(w, "dateFrom"));
+            Assert.Equal(new DateTime(today.Year, today.Month, 1).AddMonths(1).AddDays(-1), Field<DateTime?>(w, "dateTo"));
+            Call(w, "FillRows");
+            Assert.Equal(new[] { "Oprava", "Nákup" }, rows());
+        });
+    }
+
+    [Fact]
+    public void LockedProjectRefusesEditsAndUndoRestoresTheState()
+    {
+        Run((store, w) => {
+            Action<Database> edit = d => d.projects[0].name = "Jiný název";
+            Call(w, "Change", (Action<Database>)(d => d.projects[0].locked = true), true);
+            var refused = Assert.Throws<TargetInvocationException>(() => Call(w, "Change", edit, false));
+            Assert.Contains("zamknutý", refused.InnerException.Message);
+            Call(w, "Change", (Action<Database>)(d => d.projects[0].locked = false), true);
+            string name = P(store).name;
+            Call(w, "Change", edit, false);
+            Call(w, "Undo");
+            Assert.Equal(name, P(store).name);
+            Assert.Equal("Vrácení změny", store.Db.history.Last().action);
+        });
+    }
+
+    [Fact]
+    public void SettingsChangeNameDateOpeningAndDeletingLeavesABackup()
+    {
+        Run((store, w) => {
+            Call(w, "Change", (Action<Database>)(d => d.projects.Add(Logic.NewNamedProject("Druhý", "household", "Eva", "Tom", 0))), false);
+            // Name, date, then loan opening; the opening changes only with both boxes ticked.
+            Dialog(d => { var b = Boxes(d); b[0].Text = "Dům"; b[1].Text = "1. 2. 2026"; b[5].Text = "800000"; foreach (var c in All(d).OfType<CheckBox>()) c.Checked = true; Save(d); }, () => Call(w, "Settings"));
+            Assert.Equal("Dům", P(store).name); Assert.Equal("2026-02-01", P(store).startDate); Assert.Equal(80000000, P(store).open.loan);
+            Dialog(d => { Boxes(d)[5].Text = "900000"; foreach (var c in All(d).OfType<CheckBox>()) c.Checked = false; Assert.Contains("Potvrďte", Assert.ThrowsAny<Exception>(() => d.Validator()).Message); d.DialogResult = DialogResult.Cancel; }, () => Call(w, "Settings"));
+            Assert.Equal(80000000, P(store).open.loan);
+            Call(w, "DeleteSelectedProject");
+            Assert.DoesNotContain(store.Db.projects, p => p.name == "Dům");
+            Assert.Contains(Directory.GetFiles(store.BackupDir), f => Path.GetFileName(f).StartsWith("Pred-smazanim-projektu"));
+        });
+    }
+
+    [Fact]
+    public void CardRemoveAndCategoryRenameGoThroughChange()
+    {
+        Run((store, w) => {
+            var card = P(store).panels[1];
+            Dialog(d => { d.Action = "delete"; d.DialogResult = DialogResult.OK; }, () => Call(w, "EditPanel", card.id));
+            Assert.DoesNotContain(P(store).panels, p => p.id == card.id);
+            Call(w, "Change", (Action<Database>)(d => { d.projects[0].categories.Add("Jídlo"); d.projects[0].items.Add(new Entry { kind = "a", amount = 100, description = "x", category = "Jídlo" }); }), false);
+            Dialog(d => { Boxes(d)[0].Text = "Potraviny"; Save(d); }, () => Call(w, "RenameCategory", "Jídlo"));
+            Assert.Equal(new[] { "Potraviny" }, P(store).categories);
+            Assert.Equal("Potraviny", P(store).items[0].category);
+        });
+    }
+
+    [Fact]
+    public void HelpOpensWithOnlyAClosingButton()
+    {
+        Run((store, w) => {
+            bool shown = false;
+            Dialog(d => { shown = All(d).OfType<NiceButton>().Any(b => b.Text == "Zavřít") && !All(d).OfType<NiceButton>().Any(b => b.Text == "Uložit" && b.Visible); d.Close(); }, () => Call(w, "ShowHelp"));
+            Assert.True(shown);
+        });
+    }
+}

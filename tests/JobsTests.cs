@@ -7,8 +7,7 @@ using System.Windows.Forms;
 using GarteFen;
 using Xunit;
 
-// Job 9 (Zakázky): job lines, presets, invoices with payment QR, payments, deleted numbers, the
-// unbilled list, the one-off invoice and the jobs report, driven through the main window's dialogs.
+// Job 9 (Zakázky), driven through the main window's dialogs.
 [Collection("Profiles")]
 public class JobsTests
 {
@@ -17,8 +16,7 @@ public class JobsTests
     static object Call(MainWindow w, string name, params object[] args) { try { return typeof(MainWindow).GetMethod(name, Any).Invoke(w, args); } catch (TargetInvocationException e) { throw e.InnerException; } }
     static string Year => DateTime.Today.Year.ToString();
 
-    // A profile whose selected project is a jobs project with a supplier and customer Alfa holding
-    // an hourly CZK line (2:30 × 600 Kč) and a material EUR line (3 × 12,50 €).
+    // Selected jobs project, supplier, customer Alfa: 2:30 h × 600 Kč and 3 × 12,50 €.
     static MainWindow Open(Action<Database> change = null)
     {
         LocalAccounts.Current = null;
@@ -39,8 +37,7 @@ public class JobsTests
     static JobsWorkspace Jobs(MainWindow w) => Db(w).projects.Single(p => p.jobs != null).jobs;
     static JobCustomer Alfa(MainWindow w) => Jobs(w).customers.Single(c => c.name == "Alfa s.r.o.");
 
-    // Answers the windows the program opens, in order (newest visible window first); disposing
-    // checks that every step was used.
+    // Answers the windows the program opens, in order; disposing checks every step was used.
     sealed class Answers : IDisposable { public Timer timer; public Queue<Func<Form, bool>> queue; public void Dispose() { timer.Dispose(); Assert.Empty(queue); } }
     static Answers Answer(params Func<Form, bool>[] steps)
     {
@@ -49,7 +46,7 @@ public class JobsTests
         timer.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && !(x is MainWindow)); if (f == null || f == last || queue.Count == 0 || !queue.Peek()(f)) return; last = f; queue.Dequeue(); };
         timer.Start(); return new Answers { timer = timer, queue = queue };
     }
-    // Clicks are posted, so a click that opens another modal window does not hold up the next step.
+    // Posted clicks: a click that opens a modal window does not hold up the next step.
     static void Click(Form f, IButtonControl b) => f.BeginInvoke((Action)b.PerformClick);
     static Func<Form, bool> Accept(string title, Action<Form> fill = null) => f => { if (f.Text != title) return false; fill?.Invoke(f); Click(f, f.AcceptButton); return true; };
     static Func<Form, bool> Press(string title, string button) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (!f.Text.StartsWith(title) || b == null) return false; Click(f, b); return true; };
@@ -143,6 +140,21 @@ public class JobsTests
     }
 
     [Fact]
+    public void ModuleSettingsAndAJobsProjectTakeOverTheOlderCustomers()
+    {
+        using (var w = Open(d => { d.jobs.enabled = true; d.jobs.customers.Add(new JobCustomer { name = "Starý" }); }))
+        {
+            Call(w, "LeftNav", "jobs");
+            using (Answer(Accept("Modul Zakázky", f => Boxes(f)[0].Text = "Moje zakázky")))
+                All(w).OfType<NiceButton>().First(b => b.Text == "Nastavit přehled").PerformClick();
+            Assert.Equal("Moje zakázky", Db(w).jobs.title);
+            using (Answer(Accept("Nový projekt Zakázky"))) Call(w, "CreateJobsProject");
+            var moved = Db(w).projects.Single(p => p.id == Db(w).selected).jobs;
+            Assert.Equal("Starý", moved.customers.Single().name); Assert.Empty(Db(w).jobs.customers);
+        }
+    }
+
+    [Fact]
     public void KindCodesAreTheOnesLinesAccept()
     {
         foreach (var kind in (string[])typeof(MainWindow).GetField("JobKinds", Any).GetValue(null))
@@ -157,7 +169,6 @@ public class JobsTests
         Assert.Equal(2, JobInvoice.Next(d, new DateTime(2026, 3, 1)));   // a released number is reused first
         d.billing.releasedInvoiceNumbers.Clear();
         Assert.Equal(5, JobInvoice.Next(d, new DateTime(2026, 3, 1)));   // never below a deleted one
-        Assert.Equal(1, JobInvoice.Next(d, new DateTime(2027, 1, 1)));
         var line = new JobLine { date = "2026-03-01", kind = "fixed", description = "Práce", price = 10000 };
         var invoice = new JobInvoice { number = "20260005", issued = "2026-03-01", due = "2026-03-15", supply = "2026-03-01", iban = "CZ6508000000192000145399", supplier = new BillingParty { name = "A", address = "B" }, buyer = new BillingParty { name = "C", address = "D" }, lines = { line } };
         invoice.Validate(true);

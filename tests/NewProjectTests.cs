@@ -32,8 +32,7 @@ public class NewProjectTests
         timer.Start(); return timer;
     }
     static Tuple<string, Action<EditDialog>> Step(string title, Action<EditDialog> act) => Tuple.Create(title, act);
-    // The input under a caption (both the plain field table and the ProjectDesign cards keep the
-    // caption in the cell above its input).
+    // The input under a caption (the caption sits in the cell above its input).
     static T Field<T>(Control d, string caption) where T : Control
     {
         var label = All(d).OfType<Label>().First(l => l.Text.StartsWith(caption));
@@ -107,7 +106,7 @@ public class NewProjectTests
             using (Answer(Tile("Vlastní projekt"), Functions(0, "Půjčka", "Společné"),
                 Details("Vlastní projekt · 2 ze 2", "Hypotéka", 1, "Kdo si půjčil", "Jana"))) Call(w, "NewProject");
             Assert.True(Shown(store).separateExpenses); Assert.False(Logic.LinkExpenses(Shown(store)));
-            Assert.Equal(3, store.Db.projects.Count); // the first replaced the starter
+            Assert.Equal(3, store.Db.projects.Count);
         }
     }
 

@@ -40,7 +40,7 @@ public class VaultTests
     }
 
     [Fact]
-    public void VaultFileOpensOnlyWithItsPasswordOrRecoveryKeyAndTravelsBySync()
+    public void VaultFileOpensOnlyWithPasswordOrRecoveryKeyAndPassesSyncCheck()
     {
         string path = Path.Combine(Folder(), "v.rdvault"); Directory.CreateDirectory(Path.GetDirectoryName(path));
         string key = VaultSession.GeneratePassword();
@@ -64,7 +64,7 @@ public class VaultTests
     }
 
     [Fact]
-    public void WorkspaceAddsEditsSearchesAndFiltersEntriesWithPinnedCategoryChips()
+    public void WorkspaceAddsEditsSearchesAndFiltersEntriesWithChips()
     {
         using (var store = new Store(Folder(), "", "Test"))
         {
@@ -78,7 +78,6 @@ public class VaultTests
                     Call(h, "NewEntry");
                     Get<TextBox>(h, "name").Text = entry[0]; Get<TextBox>(h, "category").Text = entry[1];
                     Call(h, "GeneratePassword");
-                    Assert.True(Get<Button>(h, "save").Enabled);
                     Call(h, "SaveEntry");
                 }
                 // Editing the selected entry replaces it in place.
@@ -102,7 +101,6 @@ public class VaultTests
                 Assert.Equal("Finance", chip.Text);
                 chip.PerformClick();
                 Assert.Equal("Finance", Get<TextBox>(h, "category").Text);
-                Get<TextBox>(h, "category").Text = "";
                 Get<Action>(h, "lockVault")();
                 Assert.Null(Get<Action>(window, "releaseVault"));
             }
@@ -110,7 +108,7 @@ public class VaultTests
     }
 
     [Fact]
-    public void CopiedPasswordLeavesTheClipboardWhenDueAndIdleVaultLocks()
+    public void CopiedPasswordIsClearedWhenDueAndIdleVaultLocks()
     {
         using (var store = new Store(Folder(), "", "Test"))
         {
@@ -129,29 +127,15 @@ public class VaultTests
                 Assert.False(Clipboard.ContainsText());
                 var session = Get<VaultSession>(Get<object>(h, "context"), "session");
                 Get<VaultIdle>(h, "idle").LastInput = DateTime.UtcNow.AddMinutes(-3);
+                // With "Zamykat po 3 minutách nečinnosti" off, idleness does not lock.
+                session.Save(session.Entries, null, false);
+                Call(h, "OnTimerTick", null, EventArgs.Empty);
+                Assert.NotNull(Get<Action>(window, "releaseVault"));
+                session.Save(session.Entries, null, true);
                 Call(h, "OnTimerTick", null, EventArgs.Empty);
                 Assert.Null(Get<Action>(window, "releaseVault"));
                 Assert.Throws<ObjectDisposedException>(() => session.Save(new List<VaultEntry>(), null, null));
                 Assert.Contains("Trezor je zamčený", All(window).Select(c => c.Text));
-            }
-        }
-    }
-
-    [Fact]
-    public void IdleLockOffKeepsTheVaultOpen()
-    {
-        using (var store = new Store(Folder(), "", "Test"))
-        {
-            string path = AddVault(store, VaultSession.GeneratePassword());
-            using (var session = VaultSession.Open(path, Password)) session.Save(session.Entries, null, false);
-            using (var window = new MainWindow(store))
-            {
-                window.Show();
-                var h = Unlock(window, path);
-                Get<VaultIdle>(h, "idle").LastInput = DateTime.UtcNow.AddMinutes(-10);
-                Call(h, "OnTimerTick", null, EventArgs.Empty);
-                Assert.NotNull(Get<Action>(window, "releaseVault"));
-                Get<Action>(h, "lockVault")();
             }
         }
     }

@@ -75,6 +75,12 @@ public class SyncTests
     public void TwoFoldersOnOneAccountPassEditsEachWay()
     {
         object login = NewLogin();
+        // The window's awaits continue on this thread's message loop, as in the program (xunit's own
+        // context would run them on its worker threads).
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
         using (var a = new Computer(login))
         using (var b = new Computer(login))
         {
@@ -91,6 +97,8 @@ public class SyncTests
             Assert.True(a.Sync());
             Assert.Contains(a.Store.Db.projects[0].items, e => e.description == "Z počítače B");
         }
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
     }
 
     [Fact]

@@ -226,16 +226,18 @@ namespace GarteFen
         }
         /// <summary>
         /// Clears main with its layout suspended and returns a page whose row 0 is the header
-        /// (heading, subtitle and an optional back button) and row 1 is left for the content.
+        /// (heading, subtitle and an optional back button), row 1 is left for the content and
+        /// row 2 holds a footer label that pages may fill.
         /// Callers add their content at (0,1) and then call main.ResumeLayout. A null back goes
         /// to the overview; a null backText shows no back button.
         /// </summary>
         TableLayoutPanel PageBase(string title, string sub, string backText, Action back)
         {
             main.SuspendLayout(); main.Controls.Clear();
-            var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Canvas };
+            var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Canvas };
             page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            page.RowStyles.Add(new RowStyle(SizeType.Absolute, 88)); page.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            page.RowStyles.Add(new RowStyle(SizeType.Absolute, 88)); page.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); page.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            var footer = L("", 9, Muted); footer.Dock = DockStyle.Fill; page.Controls.Add(footer, 0, 2);
             var h = new hu { bdn = this, header = new Panel { Dock = DockStyle.Fill } };
             h.heading = L(title, 22, Ink, true); h.heading.SetBounds(0, 0, 600, 46); h.heading.AutoEllipsis = true; h.header.Controls.Add(h.heading);
             h.sub = L(sub, 10, Muted); h.sub.SetBounds(0, 50, 600, 24); h.sub.AutoEllipsis = true; h.header.Controls.Add(h.sub);

@@ -445,7 +445,6 @@ namespace GarteFen
   public static bool TryMoney(string s,out long value){try{value=Money(s);return true;}catch{value=0;return false;}}
   // Both currencies are kept in hundredths, so the currency does not change the parsing.
   public static bool TryMoney(string s,string currency,out long value){return TryMoney(s,out value);}
-  public static long ToCash(string currency,string s){return Money(s);}
   public static bool Decimal(string s,out long value){return TryMoney(s,out value);}
   /// <summary>
   /// Returns the amount in hundredths, or -1 when the text is not a valid amount.

@@ -1,42 +1,27 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 // Jobs 7 and 8: backups, restore, e-mail (through the SMTP stand-in, stubs/smtp.sh) and the PDF export,
 // driven through the main window as the user drives it.
 [Collection("Profiles")]
 public class BackupMailPdfTests
 {
-    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
-    static object Call(object o, string name) => typeof(MainWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, null);
-    static string Folder() => Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N"));
     static Store NewStore(string owner, Action<Database> change = null)
     {
         LocalAccounts.Current = null;
-        var s = new Store(Folder(), owner, "Test"); var d = Logic.Seed(); d.ownerSubject = owner; change?.Invoke(d); Logic.Validate(d); s.Save(d); return s;
+        return Seeded(owner, d => { d.ownerSubject = owner; change?.Invoke(d); });
     }
-    static void Protect(string path, string secret) => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), null, DataProtectionScope.CurrentUser));
     static string Address() => "zaloha-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.cz";
     static void Mail(Database d, string address) { d.mail.host = "localhost"; d.mail.user = "test"; d.mail.from = address; d.mail.master = address; }
 
-    // Answers the windows the program opens, in order: each step gets the newest visible window and
-    // returns false when that window is not the one it waits for (e.g. the progress window).
-    // Disposing checks that every step was used.
-    sealed class Answers : IDisposable { public Timer timer; public Queue<Func<Form, bool>> queue; public void Dispose() { timer.Dispose(); Assert.Empty(queue); } }
-    static Answers Answer(params Func<Form, bool>[] steps)
-    {
-        var queue = new Queue<Func<Form, bool>>(steps); Form last = null;
-        var timer = new Timer { Interval = 150 };
-        timer.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && !(x is MainWindow)); if (f == null || f == last || queue.Count == 0 || !queue.Peek()(f)) return; last = f; queue.Dequeue(); };
-        timer.Start(); return new Answers { timer = timer, queue = queue };
-    }
+    // Answers the windows the program opens, in order (Ui.Answer), looking every 150 ms.
+    static Ui.Answers Answer(params Func<Form, bool>[] steps) => Ui.Answer(150, steps);
     static Func<Form, bool> Type(params string[] texts) => f => { if (!(f is EditDialog)) return false; var boxes = All(f).OfType<TextBox>().ToList(); for (int i = 0; i < texts.Length; i++) boxes[i].Text = texts[i]; f.AcceptButton.PerformClick(); return true; };
     static Func<Form, bool> Press(string text) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == text); b?.PerformClick(); return b != null; };
     // Mono's managed file dialog: the editable name box and the Open/Save button.
@@ -44,13 +29,12 @@ public class BackupMailPdfTests
         var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
         var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save");
         if (name == null || go == null) return false; suggested?.Invoke(name.Text); name.Text = path; go.PerformClick(); return true; };
-    static void Click(MainWindow w, string page, string button) { w.Show(); typeof(MainWindow).GetMethod("LeftNav", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, new object[] { page }); All(w).OfType<NiceButton>().First(b => b.Text == button).PerformClick(); }
+    static void Click(MainWindow w, string page, string button) { w.Show(); Call(w, "LeftNav", page); All(w).OfType<NiceButton>().First(b => b.Text == button).PerformClick(); }
     static void PumpUntil(Func<bool> done) { var end = DateTime.UtcNow.AddSeconds(60); while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } Assert.True(done()); }
     // The attachment of the message the stand-in saved for this recipient.
     static string Attachment(string address)
     {
-        var folder = Environment.GetEnvironmentVariable("ROZPOCITANO_MAIL") ?? "/tmp/rozpocitano-mail";
-        var txt = Directory.GetFiles(folder, "*.txt").Single(t => File.ReadAllText(t).Contains("To: " + address));
+        var txt = Directory.GetFiles(MailFolder, "*.txt").Single(t => File.ReadAllText(t).Contains("To: " + address));
         var eml = File.ReadAllText(Path.ChangeExtension(txt, ".eml")).Replace("\r\n", "\n");
         int start = eml.IndexOf("\n\n", eml.IndexOf("filename")) + 2;
         return Encoding.UTF8.GetString(Convert.FromBase64String(eml.Substring(start, eml.IndexOf("\n--", start) - start).Replace("\n", "")));

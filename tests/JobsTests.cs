@@ -1,18 +1,17 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 // Job 9 (Zakázky), driven through the main window's dialogs.
 [Collection("Profiles")]
 public class JobsTests
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
     static object Call(MainWindow w, string name, params object[] args) { try { return typeof(MainWindow).GetMethod(name, Any).Invoke(w, args); } catch (TargetInvocationException e) { throw e.InnerException; } }
     static string Year => DateTime.Today.Year.ToString();
 
@@ -20,32 +19,25 @@ public class JobsTests
     static MainWindow Open(Action<Database> change = null)
     {
         LocalAccounts.Current = null;
-        var store = new Store(Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N")), "", "Test");
-        var d = Logic.Seed();
-        var p = Logic.NewNamedProject("Zakázky", "personal", d.profileName, "", 0, "");
-        p.jobs = new JobsWorkspace { enabled = true, title = "Zakázky" };
-        p.jobs.customers.Add(new JobCustomer { name = "Alfa s.r.o.", billing = new BillingParty { name = "Alfa s.r.o.", address = "Dlouhá 5, Brno" }, lines = {
-            new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "hourly", description = "Montáž", minutes = 150, price = 60000 },
-            new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "material", description = "Kabely", quantity = 3, price = 1250, currency = "EUR" } } });
-        d.projects.Add(p); d.selected = p.id; d.version = Math.Max(d.version, 6);
-        d.billing.supplier = new BillingParty { name = "Boris Novák", address = "Hlavní 1, Praha" };
-        d.billing.iban = BillingAccount.Normalize("19-2000145399/0800");
-        change?.Invoke(d); Logic.Validate(d); store.Save(d);
+        var store = Seeded("", d => {
+            var p = Logic.NewNamedProject("Zakázky", "personal", d.profileName, "", 0, "");
+            p.jobs = new JobsWorkspace { enabled = true, title = "Zakázky" };
+            p.jobs.customers.Add(new JobCustomer { name = "Alfa s.r.o.", billing = new BillingParty { name = "Alfa s.r.o.", address = "Dlouhá 5, Brno" }, lines = {
+                new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "hourly", description = "Montáž", minutes = 150, price = 60000 },
+                new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "material", description = "Kabely", quantity = 3, price = 1250, currency = "EUR" } } });
+            d.projects.Add(p); d.selected = p.id; d.version = Math.Max(d.version, 6);
+            d.billing.supplier = new BillingParty { name = "Boris Novák", address = "Hlavní 1, Praha" };
+            d.billing.iban = BillingAccount.Normalize("19-2000145399/0800");
+            change?.Invoke(d);
+        });
         var w = new MainWindow(store); w.Show(); return w;
     }
-    static Database Db(MainWindow w) => ((Store)typeof(MainWindow).GetField("store", Any).GetValue(w)).Db;
+    static Database Db(MainWindow w) => Get<Store>(w, "store").Db;
     static JobsWorkspace Jobs(MainWindow w) => Db(w).projects.Single(p => p.jobs != null).jobs;
     static JobCustomer Alfa(MainWindow w) => Jobs(w).customers.Single(c => c.name == "Alfa s.r.o.");
 
-    // Answers the windows the program opens, in order; disposing checks every step was used.
-    sealed class Answers : IDisposable { public Timer timer; public Queue<Func<Form, bool>> queue; public void Dispose() { timer.Dispose(); Assert.Empty(queue); } }
-    static Answers Answer(params Func<Form, bool>[] steps)
-    {
-        var queue = new Queue<Func<Form, bool>>(steps); Form last = null;
-        var timer = new Timer { Interval = 120 };
-        timer.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && !(x is MainWindow)); if (f == null || f == last || queue.Count == 0 || !queue.Peek()(f)) return; last = f; queue.Dequeue(); };
-        timer.Start(); return new Answers { timer = timer, queue = queue };
-    }
+    // Answers the windows the program opens, in order (Ui.Answer), looking every 120 ms.
+    static Ui.Answers Answer(params Func<Form, bool>[] steps) => Ui.Answer(120, steps);
     // Posted clicks: a click that opens a modal window does not hold up the next step.
     static void Click(Form f, IButtonControl b) => f.BeginInvoke((Action)b.PerformClick);
     static Func<Form, bool> Accept(string title, Action<Form> fill = null) => f => { if (f.Text != title) return false; fill?.Invoke(f); Click(f, f.AcceptButton); return true; };

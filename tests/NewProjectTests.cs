@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 // New project wizard, welcome page, pinned projects and project switching (issue 7), through
 // MainWindow's own wizard (9.cs joined to the 15.cs states) and sidebar code.
@@ -13,14 +13,10 @@ using Xunit;
 public class NewProjectTests
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
     static List<string> Texts(Control root) => All(root).Where(c => c.Visible).Select(c => c.Text).ToList();
-    static void Call(MainWindow w, string name, params object[] args) => typeof(MainWindow).GetMethod(name, Any).Invoke(w, args);
-    static T Get<T>(MainWindow w, string name) => (T)typeof(MainWindow).GetField(name, Any).GetValue(w);
     // A new data folder starts with the "Můj přehled" placeholder, as for a new profile.
-    static Store NewStore(string folder = null) => new Store(folder ?? Path.Combine(Path.GetTempPath(), "rozpocitano-new-" + Guid.NewGuid().ToString("N")), "", "Radim");
+    static Store NewStore(string folder = null) => new Store(folder ?? Folder("rozpocitano-new-"), "", "Radim");
     static void Press(Control c) => typeof(Control).GetMethod("OnClick", Any).Invoke(c, new object[] { EventArgs.Empty });
-    static void Ok(EditDialog d) { if (d.Validator == null || d.Validator()) { d.DialogResult = DialogResult.OK; d.Close(); } }
     static void Cancel(Form d) { d.DialogResult = DialogResult.Cancel; d.Close(); }
 
     // Answers the wizard's dialogs in order; a step only takes the dialog with its title.

@@ -1,20 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 // Jobs 4, 5, 6 and 12: the overview, items, project settings and help, driven through the main
 // window's own dialogs. A timer fills the open EditDialog while its modal loop runs.
 public class OverviewItemsTests
 {
-    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
-    static object Call(MainWindow w, string name, params object[] args) =>
-        typeof(MainWindow).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name && m.GetParameters().Length == args.Length && m.GetParameters().Zip(args, (p, a) => a == null ? !p.ParameterType.IsValueType : p.ParameterType.IsInstanceOfType(a)).All(x => x)).Invoke(w, args);
-    static T Field<T>(MainWindow w, string name) => (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(w);
     // Text boxes of the dialog in order, without the one inside a date field.
     static TextBox[] Boxes(Form d) => All(d).OfType<TextBox>().Where(t => !(t.Parent is EditableDate)).ToArray();
     static void Save(Form d) => All(d).OfType<NiceButton>().First(b => b.Text == "Uložit").PerformClick();
@@ -29,11 +25,8 @@ public class OverviewItemsTests
     }
     static void Run(Action<Store, MainWindow> body)
     {
-        using (var store = new Store(Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N")), "", "Test"))
-        {
-            var seeded = Logic.Seed(); Logic.Validate(seeded); store.Save(seeded);
-            using (var window = new MainWindow(store)) body(store, window);
-        }
+        using (var store = Seeded())
+        using (var window = new MainWindow(store)) body(store, window);
     }
     static Project P(Store s) => s.Db.projects.First(p => p.id == s.Db.selected);
 
@@ -66,7 +59,7 @@ public class OverviewItemsTests
             Action<string, string, long, string> add = (date, kind, amount, name) => Call(w, "Change", (Action<Database>)(d => d.projects[0].items.Add(new Entry { date = date, kind = kind, amount = amount, description = name, share = 5000 })), false);
             var today = DateTime.Today; string old = today.AddYears(-2).ToString("yyyy-MM-dd");
             add(old, "paid", 500000, "Splátka"); add(today.ToString("yyyy-MM-dd"), "a", 100000, "Nákup"); add(today.ToString("yyyy-MM-dd"), "b", 900000, "Oprava");
-            var grid = Field<DataGridView>(w, "grid");
+            var grid = Get<DataGridView>(w, "grid");
             Func<string[]> rows = () => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["description"].Value)).ToArray();
             Func<string, ComboBox> combo = first => All(w).OfType<ComboBox>().First(c => c.Items.Count > 0 && Convert.ToString(c.Items[0]) == first);
             Assert.Equal(new[] { "Oprava", "Nákup", "Splátka" }, rows());
@@ -77,8 +70,8 @@ public class OverviewItemsTests
             combo("Všichni účastníci").SelectedIndex = 0;
             // "Vlastní období…" asks through PeriodPicker; "Konkrétní měsíc" keeps the month of Od.
             Dialog(d => { All(d).OfType<ComboBox>().First().SelectedIndex = 2; Save(d); }, () => Assert.True((bool)Call(w, "SetPeriod", 4)));
-            Assert.Equal(new DateTime(today.Year, today.Month, 1), Field<DateTime?>(w, "dateFrom"));
-            Assert.Equal(new DateTime(today.Year, today.Month, 1).AddMonths(1).AddDays(-1), Field<DateTime?>(w, "dateTo"));
+            Assert.Equal(new DateTime(today.Year, today.Month, 1), Get<DateTime?>(w, "dateFrom"));
+            Assert.Equal(new DateTime(today.Year, today.Month, 1).AddMonths(1).AddDays(-1), Get<DateTime?>(w, "dateTo"));
             Call(w, "FillRows");
             Assert.Equal(new[] { "Oprava", "Nákup" }, rows());
         });

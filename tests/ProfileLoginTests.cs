@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 // Login window, local profiles, PIN recovery by e-mail and the profile page (issue 4).
 // LocalAccounts and Theme are static, so these tests share one collection. The recovery test needs
@@ -17,10 +16,9 @@ using Xunit;
 [Collection("Profiles")]
 public class ProfileLoginTests
 {
-    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
     static LocalProfile NewProfile(string pin)
     {
-        LocalAccounts.Root = Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N"));
+        LocalAccounts.Root = Folder();
         Directory.CreateDirectory(LocalAccounts.Root); Theme.Load(LocalAccounts.Root);
         var p = new LocalProfile { name = "Jana", email = "jana-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.cz" };
         LocalAccounts.SetPin(p, pin); return p;
@@ -34,7 +32,6 @@ public class ProfileLoginTests
         timer.Start();
     }
     static List<TextBox> Boxes(Form d) => All(d).OfType<TextBox>().ToList();
-    static void Ok(EditDialog d) { if (d.Validator == null || d.Validator()) { d.DialogResult = DialogResult.OK; d.Close(); } }
     static string Refused(EditDialog d) { try { d.Validator(); return null; } catch (Exception e) { return e.Message; } }
     static void Click(Control root, string text) => All(root).OfType<NiceButton>().First(b => b.Text == text).PerformClick();
 
@@ -93,11 +90,10 @@ public class ProfileLoginTests
         var folder = AccountPaths.Prepare(LocalAccounts.Root, LocalAccounts.Subject(p));
         // As "Nastavit připojení" saves them: settings in obnova-email.json, password under DPAPI.
         LocalAccounts.SaveMail(folder, new MailSettings { host = "localhost", user = "jana", from = "jana@example.cz" });
-        File.WriteAllBytes(Path.Combine(folder, "prihlaseni-windows.dat"), ProtectedData.Protect(Encoding.UTF8.GetBytes("smtp-heslo"), null, DataProtectionScope.CurrentUser));
+        Protect(Path.Combine(folder, "prihlaseni-windows.dat"), "smtp-heslo");
         await LocalAccounts.SendCode(p);
         await Assert.ThrowsAsync<Exception>(() => LocalAccounts.SendCode(p));
-        var mails = Environment.GetEnvironmentVariable("ROZPOCITANO_MAIL") ?? "/tmp/rozpocitano-mail";
-        var mail = Directory.GetFiles(mails, "*.txt").Select(File.ReadAllText).Single(t => t.Contains("To: " + p.email));
+        var mail = Directory.GetFiles(MailFolder, "*.txt").Select(File.ReadAllText).Single(t => t.Contains("To: " + p.email));
         var code = Regex.Match(mail, @"nového PINu: (\d{6})").Groups[1].Value;
         Assert.False(LocalAccounts.Redeem(p, code == "000000" ? "000001" : "000000", "2222"));
         Assert.True(LocalAccounts.Redeem(p, code, "2222"));
@@ -113,7 +109,7 @@ public class ProfileLoginTests
         var folder = AccountPaths.Prepare(LocalAccounts.Root, LocalAccounts.Subject(p));
         // Nothing listens on 127.0.0.2:587, so the send fails and the saved code is voided.
         LocalAccounts.SaveMail(folder, new MailSettings { host = "127.0.0.2", user = "jana", from = "jana@example.cz" });
-        File.WriteAllBytes(Path.Combine(folder, "prihlaseni-windows.dat"), ProtectedData.Protect(Encoding.UTF8.GetBytes("x"), null, DataProtectionScope.CurrentUser));
+        Protect(Path.Combine(folder, "prihlaseni-windows.dat"), "x");
         Assert.Contains("nepotvrdil", (await Assert.ThrowsAsync<Exception>(() => LocalAccounts.SendCode(p))).Message);
         Assert.Throws<Exception>(() => LocalAccounts.Redeem(p, "123456", "2222"));
     }
@@ -129,7 +125,7 @@ public class ProfileLoginTests
                 using (var window = new MainWindow(store))
                 {
                     window.Show(); Application.DoEvents();
-                    typeof(MainWindow).GetMethod("OpenProfile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
+                    Call(window, "OpenProfile");
                     act(window, store);
                 }
             }

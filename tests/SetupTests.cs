@@ -3,12 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
+using static Ui;
 
 // The installer (002_part, class Setup) is internal; its members are reached by reflection.
 public class SetupTests
 {
     static readonly Type Setup = Assembly.Load("Setup").GetType("Setup", true);
-    static string Folder() { var f = Path.Combine(Path.GetTempPath(), "rozpocitano-setup-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(f); return f; }
+    static string Folder() => MadeFolder("rozpocitano-setup-");
     static void Call(string name, string path)
     {
         try { Setup.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { path }); }

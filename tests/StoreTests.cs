@@ -1,13 +1,11 @@
-using System;
 using System.IO;
 using System.Linq;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 public class StoreTests
 {
-    static string Folder() { return Path.Combine(Path.GetTempPath(), "rozpocitano-" + Guid.NewGuid().ToString("N")); }
-
     [Fact]
     public void BackupFileRestoresIntoAnotherProfileUnlocked()
     {

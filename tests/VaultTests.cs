@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using GarteFen;
 using Xunit;
+using static Ui;
 
 // The password vault (job 10), through MainWindow's own vault code where the program joins it.
 public class VaultTests
@@ -14,11 +15,9 @@ public class VaultTests
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     const string Password = "HlavniHeslo123";
     static object Call(object target, string name, params object[] args) { return target.GetType().GetMethod(name, Any).Invoke(target, args); }
-    static T Get<T>(object target, string name) { return (T)target.GetType().GetField(name, Any).GetValue(target); }
     static void Set(object target, string name, object value) { target.GetType().GetField(name, Any).SetValue(target, value); }
     static object New(string nested) { return Activator.CreateInstance(typeof(MainWindow).GetNestedType(nested, Any), true); }
-    static string Folder() { return Path.Combine(Path.GetTempPath(), "rozpocitano-vault-" + Guid.NewGuid().ToString("N")); }
-    static IEnumerable<Control> All(Control root) { yield return root; foreach (Control c in root.Controls) foreach (var d in All(c)) yield return d; }
+    static string Folder() { return Ui.Folder("rozpocitano-vault-"); }
 
     // A profile whose selected project is a vault, made as CreateVaultProject makes it.
     static string AddVault(Store store, string recoveryKey)

@@ -78,7 +78,11 @@ public class SyncTests
         // The window's awaits continue on this thread's message loop, as in the program (xunit's own
         // context would run them on its worker threads).
         var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Mono's Control constructor puts a WindowsFormsSynchronizationContext back unless this is off.
+        bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var loop = new ThisThreadLoop();
+        SynchronizationContext.SetSynchronizationContext(loop);
         try
         {
         using (var a = new Computer(login))
@@ -98,7 +102,21 @@ public class SyncTests
             Assert.Contains(a.Store.Db.projects[0].items, e => e.description == "Z počítače B");
         }
         }
-        finally { SynchronizationContext.SetSynchronizationContext(context); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); loop.Dispose(); WindowsFormsSynchronizationContext.AutoInstall = autoInstall; }
+    }
+
+    // Posts to the message loop of the thread that made it, the one PumpUntil runs. Mono's
+    // WindowsFormsSynchronizationContext does not: it posts through one control shared by the whole
+    // process, made on the thread that made the process's first control, which in a full run can be
+    // another test class's xunit worker thread; that loop is never pumped, so the awaits never continue.
+    sealed class ThisThreadLoop : SynchronizationContext, IDisposable
+    {
+        readonly Control target = new Control();
+        public ThisThreadLoop() { target.CreateControl(); Assert.NotEqual(IntPtr.Zero, target.Handle); }
+        public override void Post(SendOrPostCallback d, object state) => target.BeginInvoke(d, new[] { state });
+        public override void Send(SendOrPostCallback d, object state) { if (target.InvokeRequired) target.Invoke(d, new[] { state }); else d(state); }
+        public override SynchronizationContext CreateCopy() => this;
+        public void Dispose() => target.Dispose();
     }
 
     [Fact]

@@ -51,7 +51,7 @@ public class BackupMailPdfTests
             string file = Directory.GetFiles(store.BackupDir, "Zaloha-*").Single();
             Assert.Contains("GarteFenEncrypted", File.ReadAllText(file));
             Assert.NotEqual("", store.Db.mail.lastBackup);
-            store.Mutate(d => d.projects[0].items.Add(new Entry { kind = "paid", amount = 50000, description = "Po záloze" }));
+            var changed = Logic.Clone(store.Db); changed.projects[0].items.Add(new Entry { kind = "paid", amount = 50000, description = "Po záloze" }); store.Save(changed);
             // A wrong password is refused before anything is replaced or backed up.
             using (Answer(Pick(file), Type("spatne-heslo"), Press("OK"))) Click(w, "backup", "Obnovit ze zálohy");
             Assert.Single(store.Db.projects[0].items);

@@ -159,7 +159,6 @@ namespace GarteFen
         /// <summary>The text of an input as it is stored, without surrounding spaces.</summary>
         public string Value(string text) { return (text ?? "").Trim(); }
 
-        public void ReloadTheme() { Theme.Apply(this); }
 
         static System.Collections.Generic.IEnumerable<Control> Descendants(Control root)
         {

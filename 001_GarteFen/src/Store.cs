@@ -56,15 +56,6 @@ namespace GarteFen {
         public bool TrySave(Database d, out string error) {
             try { Save(d); error = ""; return true; } catch (Exception e) { error = e.Message; return false; }
         }
-        public void Mutate(Action<Database> change) {
-            var next = Logic.Clone(Db); change(next); KeepSelection(next); Save(next);
-        }
-        public void Replace(Database basis, List<Project> projects) {
-            var next = Logic.Clone(basis); next.projects = projects; KeepSelection(next); Save(next);
-        }
-        static void KeepSelection(Database d) {
-            if (!d.projects.Any(p => p.id == d.selected)) d.selected = d.projects.Count == 0 ? "" : d.projects[0].id;
-        }
         /// <summary>Writes the current data to BackupDir; a null or empty password gives an unencrypted backup.</summary>
         public string Backup(string password, string prefix) {
             Directory.CreateDirectory(BackupDir);
@@ -97,7 +88,6 @@ namespace GarteFen {
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }
         public static bool Same(string a, string b) { return string.Equals(a ?? "", b ?? "", StringComparison.Ordinal); }
-        public static string Id() { return Guid.NewGuid().ToString("N"); }
     }
     public static class BackupCodec {
         /// <summary>

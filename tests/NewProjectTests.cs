@@ -7,7 +7,7 @@ using GarteFen;
 using Xunit;
 using static Ui;
 
-// New project wizard, welcome page, pinned projects and project switching (issue 7), through
+// New project wizard, welcome page, pinned projects and project switching, through
 // MainWindow's own wizard (9.cs joined to the 15.cs states) and sidebar code.
 [Collection("Profiles")]
 public class NewProjectTests

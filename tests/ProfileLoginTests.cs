@@ -10,7 +10,7 @@ using GarteFen;
 using Xunit;
 using static Ui;
 
-// Login window, local profiles, PIN recovery by e-mail and the profile page (issue 4).
+// Login window, local profiles, PIN recovery by e-mail and the profile page.
 // LocalAccounts and Theme are static, so these tests share one collection. The recovery test needs
 // the SMTP stand-in (stubs/smtp.sh) on 127.0.0.1:587, which .ci/run starts.
 [Collection("Profiles")]

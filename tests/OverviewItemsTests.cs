@@ -111,6 +111,20 @@ public class OverviewItemsTests
     }
 
     [Fact]
+    public void DeletingTheLastProjectShowsTheWelcomePageAndStaysOpen()
+    {
+        Run((store, w) => {
+            w.Show(); Application.DoEvents();
+            // The settings dialog closes over the overview, so its labels get painted after the deletion.
+            Dialog(d => { d.Action = "delete"; d.DialogResult = DialogResult.OK; }, () => Call(w, "Settings"));
+            for (int i = 0; i < 30; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+            Assert.Empty(store.Db.projects);
+            Assert.True(w.Visible);
+            Assert.Contains(All(w), c => c.Visible && c.Text == "Vítej, " + store.Db.profileName);
+        });
+    }
+
+    [Fact]
     public void CardRemoveAndCategoryRenameGoThroughChange()
     {
         Run((store, w) => {

@@ -225,7 +225,8 @@ namespace GarteFen
             jobCustomerId = null; workspace = action; RefreshAll();
         }
         /// <summary>
-        /// Clears main with its layout suspended and returns a page whose row 0 is the header
+        /// Disposes the page in main, so none of its handlers runs on the changed data, and with
+        /// main's layout suspended returns a page whose row 0 is the header
         /// (heading, subtitle and an optional back button), row 1 is left for the content and
         /// row 2 holds a footer label that pages may fill.
         /// Callers add their content at (0,1) and then call main.ResumeLayout. A null back goes
@@ -233,7 +234,7 @@ namespace GarteFen
         /// </summary>
         TableLayoutPanel PageBase(string title, string sub, string backText, Action back)
         {
-            main.SuspendLayout(); main.Controls.Clear();
+            main.SuspendLayout(); while (main.Controls.Count > 0) main.Controls[0].Dispose();
             var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Canvas };
             page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             page.RowStyles.Add(new RowStyle(SizeType.Absolute, 88)); page.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); page.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));

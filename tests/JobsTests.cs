@@ -83,6 +83,12 @@ public class JobsTests
             using (Answer(Press("Vystavené faktury", "Zapsat úhradu faktury"), Accept("Zapsat úhradu faktury"), Press("Vystavené faktury", "Hotovo")))
                 Call(w, "OpenInvoices", null, invoice.number);
             Assert.Equal(150000, (long)Call(w, "InvoicePaid", Alfa(w), Alfa(w).invoices.Single()));
+            // The customer card's "Faktury (1)" lists the invoice also after a save without a redraw
+            // (as the periodic backup's) replaced the customers in store.Db.
+            Call(w, "OpenJobCustomer", Alfa(w)); Get<Store>(w, "store").Save(Db(w)); string listed = null;
+            using (Answer(f => { if (f.Text != "Vystavené faktury") return false; listed = string.Join("|", All(f).Select(c => c.Text)); f.Close(); return true; }))
+                All(w).OfType<NiceButton>().Single(b => b.Text == "Faktury (1)").PerformClick();
+            Assert.Contains(invoice.number + " · Alfa s.r.o.", listed);
             // A second invoice (EUR) is deleted: its number goes to the deleted list and the next one skips it.
             using (Answer(Accept("Koncept faktury"), ClosePreview()))
                 Call(w, "CreateInvoice", Alfa(w), Alfa(w).lines.Where(l => l.currency == "EUR").ToList(), false);
@@ -99,8 +105,14 @@ public class JobsTests
     {
         using (var w = Open())
         {
-            using (Answer(Accept("Nefakturované položky", f => All(f).OfType<ThemedGrid>().Single().CurrentCell = All(f).OfType<ThemedGrid>().Single().Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[2].Value == "Kabely").Cells[0])))
+            string montage = null;
+            using (Answer(Accept("Nefakturované položky", f => {
+                var rows = All(f).OfType<ThemedGrid>().Single().Rows.Cast<DataGridViewRow>();
+                montage = (string)rows.Single(r => (string)r.Cells[2].Value == "Montáž").Cells[3].Value;
+                All(f).OfType<ThemedGrid>().Single().CurrentCell = rows.Single(r => (string)r.Cells[2].Value == "Kabely").Cells[0]; })))
                 Call(w, "OpenUnbilledJobs");
+            // The amount of 2:30 h × 600 Kč, not the rate.
+            Assert.Equal(Logic.CashExact("CZK", 150000), montage);
             Assert.Equal(Alfa(w).id, typeof(MainWindow).GetField("jobCustomerId", Any).GetValue(w));
             Assert.Equal("Kabely", ((JobLine)All(w).OfType<ThemedGrid>().Single().CurrentRow.Tag).description);
             using (Answer(Accept("Jednorázová faktura", f => {

@@ -279,7 +279,7 @@ namespace GarteFen {
     Action populate = delegate {
      grid.Rows.Clear();
      // Filtered by a case-insensitive substring of "name description".
-     foreach (var entry in entries.Where(e => search == null || search.Text.Trim() == "" || (e.Item1.name + " " + e.Item2.description).IndexOf(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0)) grid.Rows[grid.Rows.Add(JobDate(entry.Item2.date), entry.Item1.name, entry.Item2.description, Logic.CashExact(entry.Item2.currency, entry.Item2.price))].Tag = entry;
+     foreach (var entry in entries.Where(e => search == null || search.Text.Trim() == "" || (e.Item1.name + " " + e.Item2.description).IndexOf(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0)) grid.Rows[grid.Rows.Add(JobDate(entry.Item2.date), entry.Item1.name, entry.Item2.description, Logic.CashExact(entry.Item2.currency, entry.Item2.Gross()))].Tag = entry;
      if (grid.Rows.Count > 0) grid.Rows[0].Selected = true;
     };
     populate();
@@ -371,7 +371,7 @@ namespace GarteFen {
    }
   }
   void OpenInvoices(JobCustomer only, string number = null) {
-   var list = ActiveJobs.customers.Where(c => only == null || c == only).SelectMany(c => c.invoices.Select(i => Tuple.Create(c, i))).OrderByDescending(x => x.Item2.number, StringComparer.Ordinal).ToArray();
+   var list = ActiveJobs.customers.Where(c => only == null || c.id == only.id).SelectMany(c => c.invoices.Select(i => Tuple.Create(c, i))).OrderByDescending(x => x.Item2.number, StringComparer.Ordinal).ToArray();
    using (var d = new EditDialog("Vystavené faktury", 710)) {
     d.AddExtra("", new Label { Text = "Vystavené faktury", Font = new Font("Segoe UI", 22, FontStyle.Bold), ForeColor = Ink }, 46);
     if (list.Length == 0) {

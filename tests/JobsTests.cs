@@ -107,9 +107,9 @@ public class JobsTests
         {
             string montage = null;
             using (Answer(Accept("Nefakturované položky", f => {
-                var rows = All(f).OfType<ThemedGrid>().Single().Rows.Cast<DataGridViewRow>();
+                var grid = All(f).OfType<ThemedGrid>().Single(); var rows = grid.Rows.Cast<DataGridViewRow>();
                 montage = (string)rows.Single(r => (string)r.Cells[2].Value == "Montáž").Cells[3].Value;
-                All(f).OfType<ThemedGrid>().Single().CurrentCell = rows.Single(r => (string)r.Cells[2].Value == "Kabely").Cells[0]; })))
+                grid.CurrentCell = rows.Single(r => (string)r.Cells[2].Value == "Kabely").Cells[0]; })))
                 Call(w, "OpenUnbilledJobs");
             // The amount of 2:30 h × 600 Kč, not the rate.
             Assert.Equal(Logic.CashExact("CZK", 150000), montage);

@@ -23,12 +23,6 @@ public class BackupMailPdfTests
     // Answers the windows the program opens, in order (Ui.Answer), looking every 150 ms.
     static Ui.Answers Answer(params Func<Form, bool>[] steps) => Ui.Answer(150, steps);
     static Func<Form, bool> Type(params string[] texts) => f => { if (!(f is EditDialog)) return false; var boxes = All(f).OfType<TextBox>().ToList(); for (int i = 0; i < texts.Length; i++) boxes[i].Text = texts[i]; f.AcceptButton.PerformClick(); return true; };
-    static Func<Form, bool> Press(string text) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == text); b?.PerformClick(); return b != null; };
-    // Mono's managed file dialog: the editable name box and the Open/Save button.
-    static Func<Form, bool> Pick(string path, Action<string> suggested = null) => f => {
-        var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
-        var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save");
-        if (name == null || go == null) return false; suggested?.Invoke(name.Text); name.Text = path; go.PerformClick(); return true; };
     static void Click(MainWindow w, string page, string button) { w.Show(); Call(w, "LeftNav", page); All(w).OfType<NiceButton>().First(b => b.Text == button).PerformClick(); }
     static void PumpUntil(Func<bool> done) { var end = DateTime.UtcNow.AddSeconds(60); while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } Assert.True(done()); }
     // The attachment of the message the stand-in saved for this recipient.
@@ -87,6 +81,11 @@ public class BackupMailPdfTests
         using (var w = new MainWindow(store))
         {
             Protect(Path.Combine(store.Root, "prihlaseni-windows.dat"), "smtp-heslo");
+            // A sender other than the profile e-mail is refused in the window's message box, before any backup.
+            var other = Logic.Clone(store.Db); other.mail.from = Address(); store.Save(other);
+            using (Answer(Type("heslo-posty-1", "heslo-posty-1"), f => f.Text == "Rozpočítáno" && Press("OK")(f))) Click(w, "backup", "Odeslat zálohu");
+            Assert.False(Directory.Exists(store.BackupDir) && Directory.GetFiles(store.BackupDir, "Email-*").Any());
+            other = Logic.Clone(store.Db); other.mail.from = address; store.Save(other);
             using (Answer(Type("heslo-posty-1", "heslo-posty-1"), Press("OK"), Press("OK"))) Click(w, "backup", "Odeslat zálohu");
             Assert.NotEqual("", store.Db.mail.lastSent);
             var restored = BackupCodec.Unpack(Attachment(address), "heslo-posty-1");

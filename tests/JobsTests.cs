@@ -128,6 +128,18 @@ public class JobsTests
     }
 
     [Fact]
+    public void RenamingACustomerLikeAnotherKeepsTheOtherCustomersWork()
+    {
+        using (var w = Open(d => d.projects.Single(p => p.jobs != null).jobs.customers.Add(new JobCustomer { name = "Beta" })))
+        {
+            using (Answer(Accept("Upravit zákazníka", f => Boxes(f)[0].Text = "alfa s.r.o.")))
+                Call(w, "EditJobCustomer", Jobs(w).customers.Single(c => c.name == "Beta"), null);
+            Assert.Equal(2, Alfa(w).lines.Count);
+            Assert.Contains(Jobs(w).customers, c => c.name == "alfa s.r.o.");
+        }
+    }
+
+    [Fact]
     public void JobsReportIsPreviewedAndSavedAsPdfFromTheSidebar()
     {
         using (var w = Open())

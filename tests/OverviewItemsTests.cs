@@ -35,9 +35,18 @@ public class OverviewItemsTests
     {
         Run((store, w) => {
             long before = Logic.Totals(P(store))["debt"];
+            // The overview drawn anew after each change disposes the one it replaces.
+            var shown = All(w).OfType<NiceButton>().First(b => b.Text == "+ Přidat položku");
             // Boris paid 1 000 Kč with a 25 % share: Adam's 75 % lowers Boris's debt by 750 Kč.
-            Dialog(d => { var b = Boxes(d); b[1].Text = "1000"; b[2].Text = "Nákup"; b[3].Text = "25"; Save(d); }, () => Call(w, "EditEntry", null, null, 0L));
+            // Of two files picked at once the second is over 5 MB: the first stays attached and listed.
+            string small = Path.GetTempFileName(), big = Path.GetTempFileName();
+            using (var f = File.OpenWrite(big)) f.SetLength(5242881);
+            Dialog(d => { var b = Boxes(d); b[1].Text = "1000"; b[2].Text = "Nákup"; b[3].Text = "25";
+                using (Answer(150, Pick("\"" + small + "\" \"" + big + "\""), Press("OK"))) All(d).OfType<NiceButton>().First(x => x.Text == "+ Přiložit soubor").PerformClick();
+                Assert.Single(All(d).OfType<ListBox>().Single().Items); Save(d); }, () => Call(w, "EditEntry", null, null, 0L));
             var entry = P(store).items.Single();
+            Assert.Single(entry.attachments);
+            Assert.True(shown.IsDisposed);
             Assert.Equal(2500, entry.share);
             Assert.Equal(before - 75000, Logic.Totals(P(store))["debt"]);
             Dialog(d => { Boxes(d)[1].Text = "2000"; Save(d); }, () => Call(w, "EditEntry", entry.id, null, 0L));

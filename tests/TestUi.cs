@@ -44,6 +44,14 @@ static class Ui
     // OK on an EditDialog, as its button does: only when the validator lets it.
     public static void Ok(EditDialog d) { if (d.Validator == null || d.Validator()) { d.DialogResult = DialogResult.OK; d.Close(); } }
 
+    // A step that clicks the window's button with this text.
+    public static Func<Form, bool> Press(string text) => f => { var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == text); b?.PerformClick(); return b != null; };
+    // Mono's managed file dialog: the editable name box (several files as "a" "b") and the Open/Save button.
+    public static Func<Form, bool> Pick(string path, Action<string> suggested = null) => f => {
+        var name = All(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
+        var go = All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save");
+        if (name == null || go == null) return false; suggested?.Invoke(name.Text); name.Text = path; go.PerformClick(); return true; };
+
     // Answers the windows the program opens, in order: every interval ms each step gets the newest
     // visible window other than the main one and returns false when that window is not the one it waits
     // for (e.g. the progress window). Disposing checks that every step was used.

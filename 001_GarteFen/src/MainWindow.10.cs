@@ -140,7 +140,7 @@ namespace GarteFen
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // A user close is turned into sync-then-close. closeAfterSync stops the second Close
-            // call from FinishSyncAndClose from looping back here.
+            // call from SyncAndClose from looping back here.
             if (e.CloseReason == CloseReason.UserClosing && !closeAfterSync && !ReturnToLogin && SyncEnabled && syncPreferences.automatic && File.Exists(SyncLoginPath) && !busy)
             {
                 e.Cancel = true;
@@ -152,9 +152,9 @@ namespace GarteFen
 
         private async void FinishSyncAndClose()
         {
-            // If the sync did not run or failed, the window stays open and the next close attempt
-            // tries again.
-            if (!await RunSync(true, true)) return;
+            // If the sync did not run or failed, the user may still close with the local data;
+            // otherwise the window stays open and the next close attempt tries again.
+            if (!await RunSync(true, true) && MessageBox.Show(this, "Synchronizace se nedokončila. Zavřít aplikaci s daty uloženými v tomto počítači?", "Synchronizace", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             await Task.Delay(450);
             closeAfterSync = true;
             Close();

@@ -109,11 +109,10 @@ namespace GarteFen{
    /// </summary>
    public void ShowFiles(){files.Items.Clear();foreach(var file in attached)files.Items.Add(file.name+" ("+Convert.FromBase64String(file.content).Length/1024+" kB)");if(files.Items.Count>0)files.SelectedIndex=files.Items.Count-1;ResizeDetails();}
    /// <summary>
-   /// The limit of 5242880 bytes is 5 MB. An oversized file throws mid-loop, so files picked before
-   /// it stay in the list but are not shown until the next refresh. The SHA-256 is stored as
-   /// lowercase hex without dashes.
+   /// The limit of 5242880 bytes is 5 MB. An oversized file throws mid-loop; the files picked before
+   /// it stay attached and are shown first. The SHA-256 is stored as lowercase hex without dashes.
    /// </summary>
-   public void AddFiles(){using(var open=new OpenFileDialog{Multiselect=true,Title="Přidat přílohy"}){if(open.ShowDialog(dialog)!=DialogResult.OK)return;foreach(string path in open.FileNames){var info=new FileInfo(path);if(info.Length>5242880L)throw new Exception("Soubor "+info.Name+" přesahuje 5 MB.");var bytes=File.ReadAllBytes(path);string hash;using(var sha=SHA256.Create())hash=BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","").ToLowerInvariant();attached.Add(new AttachmentData{name=Path.GetFileName(path),content=Convert.ToBase64String(bytes),sha256=hash});}ShowFiles();}}
+   public void AddFiles(){using(var open=new OpenFileDialog{Multiselect=true,Title="Přidat přílohy"}){if(open.ShowDialog(dialog)!=DialogResult.OK)return;foreach(string path in open.FileNames){var info=new FileInfo(path);if(info.Length>5242880L){ShowFiles();throw new Exception("Soubor "+info.Name+" přesahuje 5 MB.");}var bytes=File.ReadAllBytes(path);string hash;using(var sha=SHA256.Create())hash=BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","").ToLowerInvariant();attached.Add(new AttachmentData{name=Path.GetFileName(path),content=Convert.ToBase64String(bytes),sha256=hash});}ShowFiles();}}
    public void SaveSelectedFile(){if(files.SelectedIndex<0)throw new Exception("Nejprve vyberte přílohu.");var item=attached[files.SelectedIndex];using(var save=new SaveFileDialog{FileName=item.name,Title="Uložit kopii přílohy"}){if(save.ShowDialog(dialog)==DialogResult.OK)File.WriteAllBytes(save.FileName,Convert.FromBase64String(item.content));}}
    public void RemoveSelectedFile(){if(files.SelectedIndex>=0){attached.RemoveAt(files.SelectedIndex);ShowFiles();}}
    /// <summary>

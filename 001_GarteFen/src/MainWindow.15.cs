@@ -106,8 +106,8 @@ namespace GarteFen {
 					if (!decimal.TryParse(quantity.Text.Trim().Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out amount) || decimal.Round(amount, 3) != amount) throw new Exception("Zadej množství nejvýše na tři desetinná místa.");
 					result.quantity = amount;
 				}
-				// VAT is entered as a percentage and parsed as money, then divided by 100. For
-				// example, 21 is stored as 0.21.
+				// VAT is entered as a percentage and parsed as money (hundredths), then divided by
+				// 100. For example, 21 is stored as 21.
 				if (!state.payment && !string.IsNullOrWhiteSpace(vat.Text)) result.vat = (decimal)Logic.Money(vat.Text) / 100m;
 				// Keeping the original id makes Store replace the edited line instead of adding a
 				// new one.

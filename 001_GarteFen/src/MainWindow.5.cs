@@ -69,7 +69,7 @@ namespace GarteFen {
                             string oversized = null;
                             if (new FileInfo(file).Length > 50L * 1024 * 1024) oversized = Path.GetFileName(file) + " má " + new FileInfo(file).Length / 1024 + " kB a překračuje limit 50 MB.";
                             else { byte[] bytes = File.ReadAllBytes(file); using (SHA256 sha = SHA256.Create()) attached.Add(new AttachmentData { name = Path.GetFileName(file), content = Convert.ToBase64String(bytes), sha256 = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant() }); }
-                            if (oversized != null) throw new Exception(oversized);
+                            if (oversized != null) { showFiles(); throw new Exception(oversized); }
                         }
                         showFiles();
                     }
@@ -139,8 +139,8 @@ namespace GarteFen {
                 string draft = null;
                 if (entryId != null) f.DeleteButton("Smazat položku");
                 // The validator saves a trial copy of the database. A failed save keeps the dialog
-                // open, and the note is passed through ProtectDraftNote so the later Change can
-                // use the draft text.
+                // open with its note as the draft; each new attempt clears it first, so the later
+                // Change uses the text of the attempt that succeeded.
                 f.Validator = delegate {
                     string label = paymentName.Text.Trim();
                     // An empty label falls back to the custom panel text or the project name for
@@ -155,7 +155,7 @@ namespace GarteFen {
                     Project p = temp.projects.First(x => x.id == P.id);
                     int position = p.items.FindIndex(x => x.id == original.id);
                     if (position < 0) p.items.Add(e); else p.items[position] = e;
-                    string saveError = null;
+                    string saveError = null; draft = null;
                     bool ok = store.TrySave(temp, out saveError);
                     if (!ok) {
                         f.Error(saveError);
@@ -166,6 +166,7 @@ namespace GarteFen {
                 if (!(f.ShowDialog(this) == DialogResult.OK)) return;
                 Change(delegate(Database db) {
                     Project p = db.projects.First(x => x.id == P.id);
+                    if (f.Action == "delete") { p.items.RemoveAll(x => x.id == original.id); return; }
                     // This repeats the validator's entry, but with the raw payment name text
                     // rather than the fallback label.
                     Entry e = new Entry { id = original.id, date = original.date, description = text.Text.Trim(), amount = Logic.Money(money.Text), kind = kinds[kind.SelectedIndex]==("refund") ? "custom" : kinds[kind.SelectedIndex], paymentName = kinds[kind.SelectedIndex] == "refund" ? "" : paymentName.Text.Trim(), share = (int)Logic.Money(share.Text), personal = personal.Checked, attachments = attached, note = draft ?? note.Text.Trim(), category = category.Text }; int i = p.items.FindIndex(x => x.id == original.id); if (i < 0) p.items.Add(e); else p.items[i] = e;
@@ -409,9 +410,9 @@ namespace GarteFen {
                 // awaits, so the background tasks work on a snapshot and do not touch store.Db
                 // while it may change.
                 Database current=Logic.Clone(store.Db);MailSettings m=current.mail;string password=ReadCredential();Cursor.Current=System.Windows.Forms.Cursors.WaitCursor;
-                // The e-mailed backup is made with a null password, unlike AutomaticLocal, which
-                // passes AutoPassword().
-                string prefix="Automaticka-email";string file=await Task.Factory.StartNew(delegate{return store.Backup(null,prefix);});
+                // The e-mailed backup is encrypted like AutomaticLocal's, with AutoPassword() read
+                // here on the UI thread.
+                string prefix="Automaticka-email",secret=AutoPassword();string file=await Task.Factory.StartNew(delegate{return store.Backup(secret,prefix);});
                 await Task.Factory.StartNew(delegate { Deliver(file,m,password); });
                 // The next send is counted from now using the interval captured before sending, so
                 // a slow send pushes later sends back rather than keeping a fixed grid.

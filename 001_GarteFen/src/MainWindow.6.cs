@@ -65,8 +65,8 @@ namespace GarteFen {
                     }
                     // In month mode, b is the last day of the month containing a. For example,
                     // 2024-02-15 gives 2024-02-29. The month is rejected if its last day is before
-                    // 1900 or after tomorrow, so the current month is allowed but a future month
-                    // is not.
+                    // 1900 or its first day is after tomorrow, so the current month is allowed but
+                    // a future month is not.
                     b = new DateTime(a.Value.Year, a.Value.Month, 1).AddMonths(1).AddDays(-1);
                     return b.Year >= 1900 && b.AddDays(1 - b.Day) <= DateTime.Today.AddDays(1);
                 };
@@ -501,10 +501,10 @@ namespace GarteFen {
                         target.pinned = pinned.Checked;
                         // Other customers with matching billing details or the same name (ignoring
                         // case) are dropped, so the edited one becomes the only entry for that
-                        // party.
-                        work.customers.RemoveAll(x => x.id != target.id && Logic.BillingMatch(x.billing, target.billing));
+                        // party; one with recorded lines or invoices stays, so no work is lost.
+                        work.customers.RemoveAll(x => x.id != target.id && x.lines.Count == 0 && x.invoices.Count == 0 && Logic.BillingMatch(x.billing, target.billing));
                     }
-                    work.customers.RemoveAll(x => x.id != target.id && x.name.Equals(target.name, StringComparison.CurrentCultureIgnoreCase));
+                    work.customers.RemoveAll(x => x.id != target.id && x.lines.Count == 0 && x.invoices.Count == 0 && x.name.Equals(target.name, StringComparison.CurrentCultureIgnoreCase));
                     // Only a new customer is appended. An edited one is already in the list.
                     if (customer == null) work.customers.Add(target);
                     work.customers = work.customers.OrderBy(x => x.name, StringComparer.CurrentCultureIgnoreCase).ToList();

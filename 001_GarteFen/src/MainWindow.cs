@@ -263,7 +263,7 @@ namespace GarteFen
             if (P.locked) { RenderLocked(); return; }
             rendering = true;
             var query = search == null ? "" : search.Text;
-            main.SuspendLayout(); main.Controls.Clear(); projectList.Items.Clear();
+            main.SuspendLayout(); while (main.Controls.Count > 0) main.Controls[0].Dispose(); projectList.Items.Clear();
             foreach (var p in store.Db.projects) projectList.Items.Add(ProjectLabel(p) + (p.locked ? "  🔒" : ""));
             // If the selected id were missing, FindIndex would give -1, which clears the
             // selection.

@@ -16,6 +16,8 @@ namespace GarteFen
         readonly FlowLayoutPanel actions;
         bool compact;
         Label error;
+        // The height each hidden field had in its table, restored when it is shown again.
+        readonly System.Collections.Generic.Dictionary<Control, float> shownHeights = new System.Collections.Generic.Dictionary<Control, float>();
 
         public string Action = "save";
         public Func<bool> Validator;
@@ -240,9 +242,10 @@ namespace GarteFen
             // The caption row height follows the compact flag, so fields shown again after
             // CompactLayout keep the smaller 22-pixel caption.
             table.RowStyles[row - 1].Height = visible && label != null && !string.IsNullOrEmpty(label.Text) ? (compact ? 22 : 27) : 0;
-            // Showing a field again always uses 45, so any custom height set earlier is lost when
-            // a field is hidden and shown.
-            table.RowStyles[row].Height = visible ? 45 : 0;
+            // A field shown again gets back the height it had when it was hidden; one hidden from
+            // the start gets 45, and 5 more in a card, where the input's top margin is larger.
+            if (!visible && table.RowStyles[row].Height > 0) shownHeights[host] = table.RowStyles[row].Height;
+            if (visible != table.RowStyles[row].Height > 0) table.RowStyles[row].Height = visible ? (shownHeights.TryGetValue(host, out float height) ? height : table == fields ? 45 : 50) : 0;
             table.ResumeLayout(true);
         }
 
@@ -402,6 +405,7 @@ namespace GarteFen
             fields.SuspendLayout();
             fields.Controls.Clear();
             fields.RowStyles.Clear();
+            shownHeights.Clear();
             fields.RowCount = 0;
             fields.Padding = new Padding(0, 0, 12, 0);
             var heroPanel = new Panel { Height = 92, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 12) };

@@ -90,7 +90,7 @@ namespace GarteFen {
                   string root=AccountPaths.Prepare(LocalAccounts.Root,LocalAccounts.Subject(profile));
                   // The working flag is cleared before Close because FormClosing cancels any close
                   // while working is set.
-                  if(!MainWindow.ChooseInitialSync(this,root))return; MainWindow.SaveSyncLogin(root,login); LocalAccounts.Remember(profile);working=false; SelectedProfile=profile;DialogResult=DialogResult.OK;Close(); }
+                  if(!MainWindow.ChooseInitialSync(this,root))return; MainWindow.SaveSyncLogin(root,login); if(remember.Checked) LocalAccounts.Remember(profile); else LocalAccounts.Forget();working=false; SelectedProfile=profile;DialogResult=DialogResult.OK;Close(); }
             catch (Exception error) { MessageBox.Show(this,error.Message,"Účet Rozpočítána"); }
             finally { working=false; if(!IsDisposed)Enabled=true; }
         }

@@ -155,7 +155,7 @@ namespace GarteFen
             var read = PartyEditor(dialog, settings.supplier);
             var account = dialog.Field("Číslo účtu pro QR", new TextBox { Text = settings.iban, Width = 280 });
             var payer = new CheckBox { Text = "Plátce DPH", Checked = settings.vatPayer, AutoSize = true };
-            var rate = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 100 };
+            var rate = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 100, Enabled = settings.vatPayer };
             rate.Items.AddRange(new object[] { "21 %", "12 %" });
             // Any stored rate of 15 or more maps to 21 %, anything lower to 12 %. Saving always
             // writes back exactly 21 or 12.

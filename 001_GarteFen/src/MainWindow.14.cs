@@ -266,7 +266,7 @@ namespace GarteFen
                 PreviewPickedJobs(customer, lines, "Vybrané položky · " + lines.Count);
             });
             NiceButton invoiceButton = ActionButton("Vystavit fakturu z práce", "\uE82D", delegate { CreateInvoice(customer, selectedLines(), false); });
-            export.Enabled = false;
+            export.Enabled = invoiceButton.Enabled = false;
             Action<int> toggle = delegate(int rowIndex)
             {
                 // Picking is disabled outside project jobs, so the count and buttons stay at zero.

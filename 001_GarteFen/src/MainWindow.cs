@@ -280,7 +280,7 @@ namespace GarteFen
             var kicker = L("Projekty / " + P.name + ProjectDateCaption(), 10, Muted);
             kicker.SetBounds(0, 0, 750, 24); header.Controls.Add(kicker);
             var glyph=L(ProjectLabel(P).Split(new[]{' '},2)[0],23,Ink,true);
-            glyph.SetBounds(0,30,53,48); glyph.Paint+=(s,e)=>ProjectIcon.Paint(e.Graphics,new Rectangle(6,6,41,34),P.name,new Font("Segoe UI",11.5f,FontStyle.Bold),Ink); header.Controls.Add(glyph);
+            glyph.SetBounds(0,30,53,48); glyph.Paint+=(s,e)=>{using(var font=new Font("Segoe UI",11.5f,FontStyle.Bold))ProjectIcon.Paint(e.Graphics,new Rectangle(6,6,41,34),P.name,font,Ink);}; header.Controls.Add(glyph);
             var title = L(P.name, 25, Ink, true);
             title.SetBounds(56, 30, 594, 48); title.Anchor=AnchorStyles.Left|AnchorStyles.Top|AnchorStyles.Right; header.Controls.Add(title);
             var add = B("+ Přidat položku", 157, () => EditEntry(null), true, true);

@@ -118,6 +118,8 @@ public static class Theme
         if (c == Color.White) return c;
         if (c == Color.FromArgb(232, 238, 248)) return Ink;
         if (c == Color.FromArgb(164, 179, 201)) return Muted;
+        // The dark-mode green below stays green in dark mode and turns back in light mode.
+        if (c == Color.FromArgb(101, 218, 167)) return Dark ? c : Color.FromArgb(23, 120, 80);
         // Strongly blue text counts as a link: (31, 65, 232) qualifies because 232 > 150 and 232 >
         // 31 × 1.4.
         if (c.B > 150 && c.B > c.R * 1.4) return Link;

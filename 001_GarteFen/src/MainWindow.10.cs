@@ -350,7 +350,7 @@ namespace GarteFen
             TableLayoutPanel layout = new TableLayoutPanel { Dock = DockStyle.Top, Height = 205, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 59)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 41)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             layout.Controls.Add(lockPanel, 0, 0); layout.Controls.Add(backup, 1, 0);
-            Panel watermark = new Panel { Dock = DockStyle.Fill }; watermark.Paint += new hc { watermark = watermark, azx = this }.PaintWatermark;
+            Panel watermark = new Panel { Dock = DockStyle.Fill }; watermark.Paint += new VaultWatermark { watermark = watermark, owner = this }.PaintWatermark;
             side.Controls.Add(watermark);
             side.Controls.Add(layout);
             page.Controls.Add(side, 0, 1);

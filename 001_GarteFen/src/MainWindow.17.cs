@@ -11,7 +11,7 @@ namespace GarteFen
 {
     public partial class MainWindow : Form
     {
-        sealed partial class hc
+        sealed partial class VaultWatermark
         {
             public void PaintWatermark(object s, PaintEventArgs e)
             {
@@ -29,7 +29,7 @@ namespace GarteFen
                     g.TranslateTransform((r.Width - side) / 2f, (r.Height - side) / 2f);
                     g.ScaleTransform(side / 232f, side / 232f);
                     g.SmoothingMode = SmoothingMode.AntiAlias;
-                    Color c = ProjectIconColor(azx.P, Theme.Dark);
+                    Color c = ProjectIconColor(owner.P, Theme.Dark);
                     using (Pen soft = new Pen(Color.FromArgb(38, c), 1.4f)) using (Pen bold = new Pen(Color.FromArgb(78, c), 3f))
                     using (GraphicsPath shield = RoundPanel.Shape(new Rectangle(46, 46, 140, 140), 32))
                     {
@@ -87,7 +87,7 @@ namespace GarteFen
             }
         }
         sealed class VaultContext { public MainWindow owner; public VaultSession session; }
-        sealed partial class hk
+        sealed partial class VaultWorkspace
         {
             public VaultContext context; public Panel dialog; public EditDialog vaultDialog; public Action lockVault; public NiceButton close; public Func<bool> allowPasswordChange; public NiceButton preferences; public Panel headerAction; public TextBox search; public VaultCategoryChoice categories; public Action manageCategories; public ThemedGrid list; public Action newEntry; public TableLayoutPanel editor; public Label editorTitle; public TextBox name; public TextBox user; public TextBox password; public TextBox url; public TextBox category; public TableLayoutPanel chips; public RowStyle chipsHeight; public TextBox notes; public Label saveStatus; public ThemedScrollArea scroll; public Panel empty; public Label emptyTitle; public Label emptyHint; public VaultIdle idle; public uint clipboardSequence; public DateTime clipboardUntil; public Action clearClipboard; public Action updateActions; public NiceButton visible; public NiceButton copy; public VaultEntry active; public bool editing; public bool selecting; public Func<bool> dirty; public Func<bool> discard; public FormClosingEventHandler confirmClose; public Action<VaultEntry> fill; public Func<VaultEntry> selectedEntry; public Action selectActive; public Action populate; public Action refreshCategories; public Action refreshChips; public NiceButton save; public NiceButton remove; public EventHandler mask; public Action requestLock; public SessionSwitchEventHandler switched; public PowerModeChangedEventHandler power; public Timer timer;
             public void RefreshIfOpen() { if (context.owner.releaseVault != null && !dialog.IsDisposed) context.owner.RefreshAll(); }
@@ -256,18 +256,18 @@ namespace GarteFen
                     this.vaultDialog = holder.settings;
                     try
                     {
-                        ht state = new ht();
-                        state.bdf = holder; state.bdg = this; state.bdh = this.context;
+                        CategoryEditState state = new CategoryEditState();
+                        state.holder = holder; state.workspace = this; state.context = this.context;
                         state.saved = this.context.session.Categories.OrderBy(c => c.name, StringComparer.CurrentCultureIgnoreCase).ToArray();
                         state.choice = new VaultCategoryChoice { AccessibleName = "Kategorie" }; state.choice.Items.Add("+ Nová kategorie");
                         state.choice.Items.AddRange(state.saved.Select(c => c.pinned ? "★ " + c.name : c.name)); state.choice.SelectedIndex = 0;
                         holder.settings.AddExtra("Kategorie", state.choice, 37); state.label = holder.settings.TextField("Název kategorie", "", false, false); state.label.MaxLength = 80; state.pin = holder.settings.Check("Připnout do formuláře záznamu", false);
-                        state.current = state.bdi;
-                        state.commit = state.bdj;
-                        state.removeCategory = this.context.owner.B("Odstranit kategorii", 180, state.bdk, false, false); state.removeCategory.IconGlyph = "\uE74D"; state.removeCategory.Enabled = false;
+                        state.current = state.SelectedCategory;
+                        state.commit = state.Commit;
+                        state.removeCategory = this.context.owner.B("Odstranit kategorii", 180, state.ConfirmRemove, false, false); state.removeCategory.IconGlyph = "\uE74D"; state.removeCategory.Enabled = false;
                         holder.settings.AddExtra("", state.removeCategory, 38);
-                        state.choice.SelectedIndexChanged += state.bdl;
-                        holder.settings.Validator = state.bdm; holder.settings.FitContentToScreen();
+                        state.choice.SelectedIndexChanged += state.OnChoiceChanged;
+                        holder.settings.Validator = state.Save; holder.settings.FitContentToScreen();
                         holder.settings.ShowDialog(this.context.owner);
                     }
                     finally { this.vaultDialog = null; }

@@ -12,95 +12,95 @@ using System.Windows.Forms;
 
 namespace GarteFen {
     public partial class MainWindow : Form {
-        private sealed partial class hk {
-            internal sealed class ht {
-                public MainWindow.hk.CategoryDialog bdf; public MainWindow.hk bdg; public MainWindow.VaultContext bdh; public VaultCategory[] saved; public VaultCategoryChoice choice; public TextBox label; public CheckBox pin; public Func<VaultCategory> current; public Action<string,bool> commit; public NiceButton removeCategory;
+        private sealed partial class VaultWorkspace {
+            internal sealed class CategoryEditState {
+                public MainWindow.VaultWorkspace.CategoryDialog holder; public MainWindow.VaultWorkspace workspace; public MainWindow.VaultContext context; public VaultCategory[] saved; public VaultCategoryChoice choice; public TextBox label; public CheckBox pin; public Func<VaultCategory> current; public Action<string,bool> commit; public NiceButton removeCategory;
                 /// <summary>
                 /// Index 0 of the choice has no saved category, so the choices are shifted by one
                 /// against saved.
                 /// </summary>
-                public VaultCategory bdi() { return choice.SelectedIndex <= 0 ? null : saved[choice.SelectedIndex-1]; }
+                public VaultCategory SelectedCategory() { return choice.SelectedIndex <= 0 ? null : saved[choice.SelectedIndex-1]; }
                 /// <summary>
                 /// The entry index is taken before ChangeCategory, and active is re-read from the
                 /// same position afterwards, because the change may replace entry objects. The
                 /// category text box follows the rename only if it showed the old name.
                 /// </summary>
-                public void bdj(string value,bool pinned) { VaultCategory old=current(); var index=bdg.active==null?-1:bdh.session.Entries.IndexOf(bdg.active); var wasSelected=old!=null && string.Equals(bdg.category.Text.Trim(),old.name,StringComparison.OrdinalIgnoreCase); bdh.session.ChangeCategory(old,value,pinned); if(index>=0)bdg.active=bdh.session.Entries[index]; if(wasSelected)bdg.category.Text=value; bdg.refreshCategories();bdg.refreshChips();bdg.populate();bdg.updateActions(); }
+                public void Commit(string value,bool pinned) { VaultCategory old=current(); var index=workspace.active==null?-1:context.session.Entries.IndexOf(workspace.active); var wasSelected=old!=null && string.Equals(workspace.category.Text.Trim(),old.name,StringComparison.OrdinalIgnoreCase); context.session.ChangeCategory(old,value,pinned); if(index>=0)workspace.active=context.session.Entries[index]; if(wasSelected)workspace.category.Text=value; workspace.refreshCategories();workspace.refreshChips();workspace.populate();workspace.updateActions(); }
                 /// <summary>
                 /// The dialog is modal, so the settings window may have closed or the vault may
                 /// have been released while it was open. Those are checked before the category is
                 /// cleared.
                 /// </summary>
-                public void bdk() { if(MessageBox.Show(bdf.settings,"Záznamy zůstanou v trezoru bez této kategorie. Odstranit kategorii?","Odstranit kategorii",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)==DialogResult.Yes && !bdf.settings.IsDisposed && bdf.settings.Visible && bdh.owner.releaseVault!=null){commit("",false);bdf.settings.Close();} }
-                public void bdl(object s,EventArgs e) { var current=this.current();label.Text=current==null?"":current.name;pin.Checked=current!=null&&current.pinned;removeCategory.Enabled=current!=null; }
-                public bool bdm() { if(string.IsNullOrWhiteSpace(label.Text))throw new ArgumentException("Zadej název kategorie.");commit(label.Text.Trim(),pin.Checked);return true; }
+                public void ConfirmRemove() { if(MessageBox.Show(holder.settings,"Záznamy zůstanou v trezoru bez této kategorie. Odstranit kategorii?","Odstranit kategorii",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)==DialogResult.Yes && !holder.settings.IsDisposed && holder.settings.Visible && context.owner.releaseVault!=null){commit("",false);holder.settings.Close();} }
+                public void OnChoiceChanged(object s,EventArgs e) { var current=this.current();label.Text=current==null?"":current.name;pin.Checked=current!=null&&current.pinned;removeCategory.Enabled=current!=null; }
+                public bool Save() { if(string.IsNullOrWhiteSpace(label.Text))throw new ArgumentException("Zadej název kategorie.");commit(label.Text.Trim(),pin.Checked);return true; }
             }
         }
-        private sealed class hu {
-            public Panel header; public Label heading; public Label sub; public MainWindow bdn;
-            public void bdo(object s,EventArgs e){sub.Width=Math.Max(1,header.ClientSize.Width);}
-            public void bdp(object s,EventArgs e){heading.Width=Math.Max(1,header.ClientSize.Width-heading.Left);}
+        private sealed class PageHeaderState {
+            public Panel header; public Label heading; public Label sub; public MainWindow owner;
+            public void FitSubtitle(object s,EventArgs e){sub.Width=Math.Max(1,header.ClientSize.Width);}
+            public void FitHeading(object s,EventArgs e){heading.Width=Math.Max(1,header.ClientSize.Width-heading.Left);}
         }
-        private sealed class hv {
-            public MainWindow.hu bdq; public NiceButton back;
+        private sealed class BackButtonState {
+            public MainWindow.PageHeaderState page; public NiceButton back;
             /// <summary>
             /// The back button is kept 125 px from the right edge. The heading then stops 12 px
             /// before it and never shrinks below 1 px.
             /// </summary>
-            public void bdr(object s,EventArgs e){back.Location=new Point(Math.Max(0,bdq.header.ClientSize.Width-125),8);bdq.heading.Width=Math.Max(1,back.Left-bdq.heading.Left-12);}
+            public void Arrange(object s,EventArgs e){back.Location=new Point(Math.Max(0,page.header.ClientSize.Width-125),8);page.heading.Width=Math.Max(1,back.Left-page.heading.Left-12);}
         }
-        private sealed class hw {
-            public TableLayoutPanel rows; public MainWindow bds;
+        private sealed class RowListState {
+            public TableLayoutPanel rows; public MainWindow owner;
             /// <summary>
             /// Each added control gets a new fixed 94 px row at the end.
             /// </summary>
-            public void bdt(Control c){int r=rows.RowCount++;rows.RowStyles.Add(new RowStyle(SizeType.Absolute,94));c.Dock=DockStyle.Fill;rows.Controls.Add(c,0,r);}
+            public void Add(Control c){int r=rows.RowCount++;rows.RowStyles.Add(new RowStyle(SizeType.Absolute,94));c.Dock=DockStyle.Fill;rows.Controls.Add(c,0,r);}
         }
-        private sealed class hx {
-            public EditDialog dialog; public MainWindow bdu;
-            public void bdv(string title,string body){var p=new RoundPanel{Radius=12,Padding=new Padding(16)};var h=bdu.L(title,12,MainWindow.Ink,true);h.Dock=DockStyle.Top;h.Height=30;var t=bdu.L(body,10,MainWindow.Muted,false);t.Dock=DockStyle.Fill;p.Controls.Add(t);p.Controls.Add(h);dialog.AddExtra("",p,108);}
+        private sealed class FeatureDialogState {
+            public EditDialog dialog; public MainWindow owner;
+            public void AddCard(string title,string body){var p=new RoundPanel{Radius=12,Padding=new Padding(16)};var h=owner.L(title,12,MainWindow.Ink,true);h.Dock=DockStyle.Top;h.Height=30;var t=owner.L(body,10,MainWindow.Muted,false);t.Dock=DockStyle.Fill;p.Controls.Add(t);p.Controls.Add(h);dialog.AddExtra("",p,108);}
         }
-        private sealed class hy {
-            public MainWindow.hx bdw; public int selected; public Label explanation; public Action describe;
+        private sealed class FeatureHintState {
+            public MainWindow.FeatureDialogState dialog; public int selected; public Label explanation; public Action describe;
             /// <summary>
             /// The bits are 1 loan, 2 shared expenses, 4 separate cards and 8 budget. Combined
             /// hints appear only when both bits are set, for example 3 or 9.
             /// </summary>
-            public void bdx(){var lines=new List<string>();if((selected&8)!=0)lines.Add("Rozpočet → příjem, výdaj a vrácený výdaj.");if((selected&1)!=0)lines.Add("Půjčka → další půjčka zvýší dluh; splátka ho sníží.");if((selected&2)!=0)lines.Add("Společné výdaje → kdo platil a jak se rozdělí náklad.");if((selected&4)!=0)lines.Add("Samostatné platby → pojmenované karty s vlastním součtem.");if((selected&3)==3)lines.Add("Půjčka + výdaje → vyrovnání můžeš započítat do dluhu nebo sledovat zvlášť.");if((selected&9)==9)lines.Add("Rozpočet + půjčka → zůstatek rozpočtu a dluh se sledují odděleně.");explanation.Text=lines.Count==0?"Zapni alespoň jednu funkci.":string.Join("\r\n\r\n",lines);}
+            public void Describe(){var lines=new List<string>();if((selected&8)!=0)lines.Add("Rozpočet → příjem, výdaj a vrácený výdaj.");if((selected&1)!=0)lines.Add("Půjčka → další půjčka zvýší dluh; splátka ho sníží.");if((selected&2)!=0)lines.Add("Společné výdaje → kdo platil a jak se rozdělí náklad.");if((selected&4)!=0)lines.Add("Samostatné platby → pojmenované karty s vlastním součtem.");if((selected&3)==3)lines.Add("Půjčka + výdaje → vyrovnání můžeš započítat do dluhu nebo sledovat zvlášť.");if((selected&9)==9)lines.Add("Rozpočet + půjčka → zůstatek rozpočtu a dluh se sledují odděleně.");explanation.Text=lines.Count==0?"Zapni alespoň jednu funkci.":string.Join("\r\n\r\n",lines);}
         }
-        private sealed class hz {
-            public MainWindow.hy bdy; public MainWindow.hx bdz; public int flag; public FeatureSwitch toggle;
-            public void bea(object sender,EventArgs args){bdy.selected^=flag;toggle.IsOn=(bdy.selected&flag)!=0;toggle.Invalidate();bdy.describe();}
+        private sealed class FeatureToggleState {
+            public MainWindow.FeatureHintState hint; public MainWindow.FeatureDialogState dialog; public int flag; public FeatureSwitch toggle;
+            public void Toggle(object sender,EventArgs args){hint.selected^=flag;toggle.IsOn=(hint.selected&flag)!=0;toggle.Invalidate();hint.describe();}
         }
-        private sealed class ia {
-            public int active; public MainWindow beb;
+        private sealed class MechanicsState {
+            public int active; public MainWindow owner;
         }
-        private sealed class ib {
-            public MainWindow.ia bec; public int flag;
-            public void bed(object s,EventArgs e)=>bec.beb.Safe(()=>bee());
-            public void bee()=>bec.beb.ChangeMechanics(bec.active^flag,bec.beb.P.separateExpenses);
+        private sealed class MechanicsToggleState {
+            public MainWindow.MechanicsState mechanics; public int flag;
+            public void OnClick(object s,EventArgs e)=>mechanics.owner.Safe(()=>Toggle());
+            public void Toggle()=>mechanics.owner.ChangeMechanics(mechanics.active^flag,mechanics.owner.P.separateExpenses);
         }
-        private sealed class ic {
+        private sealed class SeparateExpensesState {
             public bool separate;
         }
-        private sealed class ie {
-            public MainWindow.ic bef; public MainWindow.ib beg; public MainWindow.ia beh; public bool selected;
-            public void bei(){if(!selected)beh.beb.Safe(()=>bej());}
-            public void bej()=>beh.beb.ChangeMechanics(beh.active,bef.separate);
+        private sealed class SeparateChoiceState {
+            public MainWindow.SeparateExpensesState choice; public MainWindow.MechanicsToggleState toggle; public MainWindow.MechanicsState mechanics; public bool selected;
+            public void OnClick(){if(!selected)mechanics.owner.Safe(()=>Apply());}
+            public void Apply()=>mechanics.owner.ChangeMechanics(mechanics.active,choice.separate);
         }
-        private sealed class ig {
-            public MainWindow.ib bek; public MainWindow.ia bel; public PanelData panel;
-            public void bem(){if(MessageBox.Show(bel.beb,"Odebrat kartu „"+panel.title+"“? Zapsané platby zůstanou v historii.","Odebrat kartu",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)bel.beb.Change(ben,false);}
-            public void ben(Database d){bel.beb.Selected(d).panels.RemoveAll(p=>p.id==panel.id);}
-            public bool beo(PanelData p)=>p.id==panel.id;
+        private sealed class RemovePanelState {
+            public MainWindow.MechanicsToggleState toggle; public MainWindow.MechanicsState mechanics; public PanelData panel;
+            public void Confirm(){if(MessageBox.Show(mechanics.owner,"Odebrat kartu „"+panel.title+"“? Zapsané platby zůstanou v historii.","Odebrat kartu",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)mechanics.owner.Change(Remove,false);}
+            public void Remove(Database d){mechanics.owner.Selected(d).panels.RemoveAll(p=>p.id==panel.id);}
+            public bool Matches(PanelData p)=>p.id==panel.id;
         }
-        private sealed class ih {
-            public MainWindow bep; public int active; public bool separate;
-            public void beq(Database d){var current=bep.Selected(d);Logic.SetMechanics(current,active,separate);}
+        private sealed class SetMechanicsState {
+            public MainWindow owner; public int active; public bool separate;
+            public void Apply(Database d){var current=owner.Selected(d);Logic.SetMechanics(current,active,separate);}
         }
-        private sealed class ii {
+        private sealed class AdminNameFillState {
             public System.Windows.Forms.Timer fill;
-            public void bes(object s,EventArgs e){var d=Application.OpenForms.OfType<EditDialog>().FirstOrDefault();if(d==null)return;fill.Stop();MainWindow.Descendants(d).OfType<TextBox>().First().Text="Radim správce";MainWindow.Descendants(d).OfType<NiceButton>().First(x=>x.Text=="Uložit").PerformClick();}
+            public void OnTick(object s,EventArgs e){var d=Application.OpenForms.OfType<EditDialog>().FirstOrDefault();if(d==null)return;fill.Stop();MainWindow.Descendants(d).OfType<TextBox>().First().Text="Radim správce";MainWindow.Descendants(d).OfType<NiceButton>().First(x=>x.Text=="Uložit").PerformClick();}
         }
     }
 

@@ -239,15 +239,15 @@ namespace GarteFen
             page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             page.RowStyles.Add(new RowStyle(SizeType.Absolute, 88)); page.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); page.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
             var footer = L("", 9, Muted); footer.Dock = DockStyle.Fill; page.Controls.Add(footer, 0, 2);
-            var h = new hu { bdn = this, header = new Panel { Dock = DockStyle.Fill } };
+            var h = new PageHeaderState { owner = this, header = new Panel { Dock = DockStyle.Fill } };
             h.heading = L(title, 22, Ink, true); h.heading.SetBounds(0, 0, 600, 46); h.heading.AutoEllipsis = true; h.header.Controls.Add(h.heading);
             h.sub = L(sub, 10, Muted); h.sub.SetBounds(0, 50, 600, 24); h.sub.AutoEllipsis = true; h.header.Controls.Add(h.sub);
-            h.header.Resize += h.bdo;
+            h.header.Resize += h.FitSubtitle;
             if (backText != null) {
-                var v = new hv { bdq = h, back = B(backText, 117, back ?? (() => { jobCustomerId = null; workspace = "overview"; RefreshAll(); })) };
-                v.back.Height = 36; h.header.Controls.Add(v.back); h.header.Resize += v.bdr; v.bdr(h.header, EventArgs.Empty);
-            } else { h.header.Resize += h.bdp; h.bdp(h.header, EventArgs.Empty); }
-            h.bdo(h.header, EventArgs.Empty);
+                var v = new BackButtonState { page = h, back = B(backText, 117, back ?? (() => { jobCustomerId = null; workspace = "overview"; RefreshAll(); })) };
+                v.back.Height = 36; h.header.Controls.Add(v.back); h.header.Resize += v.Arrange; v.Arrange(h.header, EventArgs.Empty);
+            } else { h.header.Resize += h.FitHeading; h.FitHeading(h.header, EventArgs.Empty); }
+            h.FitSubtitle(h.header, EventArgs.Empty);
             page.Controls.Add(h.header, 0, 0); main.Controls.Add(page);
             return page;
         }

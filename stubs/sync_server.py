@@ -1,7 +1,7 @@
 #!/usr/bin/python3
 # Stand-in, not part of the program: a small working replacement for the sync server
 # https://budget-sync.example/sync/accounts.php and /sync/index.php, written from the client code
-# (MainWindow.15.cs AccountAsync, Sync.cs SyncClient). Debian's python3, standard library only.
+# (MainWindow.FormStates.cs AccountAsync, Sync.cs SyncClient). Debian's python3, standard library only.
 #
 # accounts.php (POST JSON {"action","address","key","name"}): accounts are keyed by the e-mail; the
 #   client's derived key is stored only as a salted PBKDF2 hash. "register" answers 202 (409 if the

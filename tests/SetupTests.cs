@@ -5,7 +5,7 @@ using System.Reflection;
 using Xunit;
 using static Ui;
 
-// The installer (002_part, class Setup) is internal; its members are reached by reflection.
+// The installer (Setup/, class Setup) is internal; its members are reached by reflection.
 public class SetupTests
 {
     static readonly Type Setup = Assembly.Load("Setup").GetType("Setup", true);

@@ -24,7 +24,7 @@ namespace GarteFen {
     Logic.BudgetOnly(P) ? "Zůstatek rozpočtu" :
     (Logic.CustomMechanics(P) && (Logic.Mechanics(P) & 1) == 0) ? "Vzájemné vyrovnání" :
     ((P.mode == "payments" || P.mode == "household") ? "Aktuální dluh" : P.title);
-   var tt = L(title, 15, Color.White, true); tt.Dock = DockStyle.Fill; inner.Controls.Add(tt, 0, 0);
+   var titleLabel = L(title, 15, Color.White, true); titleLabel.Dock = DockStyle.Fill; inner.Controls.Add(titleLabel, 0, 0);
    long debt = t["debt"];
    var amount = L(Logic.Cash(P.currency, debt), 39, Color.White, true); amount.Dock = DockStyle.Fill; inner.Controls.Add(amount, 0, 1);
    var summary = L(Logic.PaymentsOnly(P) ? "Přehled uskutečněných plateb" :
@@ -37,10 +37,10 @@ namespace GarteFen {
     "Podíl na společných výdajích: " + (P.share / 100m).ToString("0.##") + " %", 10, Color.FromArgb(220, 229, 247), false); basis.Dock = DockStyle.Fill; inner.Controls.Add(basis, 0, 3);
    var breakdown = new RoundPanel { Dock = DockStyle.Fill, Margin = new Padding(0) };
    band.Controls.Add(breakdown, 1, 0);
-   var d = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 6 };
-   d.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60)); d.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40)); breakdown.Controls.Add(d);
-   d.RowStyles.Add(new RowStyle(SizeType.Absolute, 35));
-   var brt = L(Logic.PaymentsOnly(P) ? "Rozpis plateb" : P.mode=="personal" ? "Rozpis rozpočtu" : ((Logic.Mechanics(P) & 1)==0 ? "Rozpis vyrovnání" : "Rozpis dluhu"), 15, Ink, true); brt.Dock = DockStyle.Fill; d.Controls.Add(brt, 0, 0); d.SetColumnSpan(brt, 2);
+   var breakdownTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 6 };
+   breakdownTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60)); breakdownTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40)); breakdown.Controls.Add(breakdownTable);
+   breakdownTable.RowStyles.Add(new RowStyle(SizeType.Absolute, 35));
+   var heading = L(Logic.PaymentsOnly(P) ? "Rozpis plateb" : P.mode=="personal" ? "Rozpis rozpočtu" : ((Logic.Mechanics(P) & 1)==0 ? "Rozpis vyrovnání" : "Rozpis dluhu"), 15, Ink, true); heading.Dock = DockStyle.Fill; breakdownTable.Controls.Add(heading, 0, 0); breakdownTable.SetColumnSpan(heading, 2);
    // Only positive amounts get an explicit plus. Zero and negative values are left as Cash formats
    // them.
    Func<long,string> S = n => ((n > 0) ? "+" : "") + Logic.Cash(P.currency, n);
@@ -74,10 +74,10 @@ namespace GarteFen {
    }
    int r = 1;
    foreach (string[] row in visibleRows) {
-    d.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
+    breakdownTable.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
     var a = L(row[0], 10, default(Color?), false); a.Dock = DockStyle.Fill;
     var v = L(row[1], 10, Ink, true); v.TextAlign = ContentAlignment.MiddleRight; v.Dock = DockStyle.Fill;
-    d.Controls.Add(a, 0, r); d.Controls.Add(v, 1, r++);
+    breakdownTable.Controls.Add(a, 0, r); breakdownTable.Controls.Add(v, 1, r++);
    }
    layout.Controls.Add(band, 0, 2);
   }

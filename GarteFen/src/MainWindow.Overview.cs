@@ -43,22 +43,22 @@ namespace GarteFen {
    var heading = L(Logic.PaymentsOnly(P) ? "Rozpis plateb" : P.mode=="personal" ? "Rozpis rozpočtu" : ((Logic.Mechanics(P) & 1)==0 ? "Rozpis vyrovnání" : "Rozpis dluhu"), 15, Ink, true); heading.Dock = DockStyle.Fill; breakdownTable.Controls.Add(heading, 0, 0); breakdownTable.SetColumnSpan(heading, 2);
    // Only positive amounts get an explicit plus. Zero and negative values are left as Cash formats
    // them.
-   Func<long,string> S = n => ((n > 0) ? "+" : "") + Logic.Cash(P.currency, n);
+   Func<long,string> withSign = n => ((n > 0) ? "+" : "") + Logic.Cash(P.currency, n);
    long creditorComponent = Logic.CreditorContribution(P);
    string[][] rows =
     Logic.PaymentsOnly(P) ? new[] { new[]{"Počet plateb", P.items.Count.ToString()}, new[]{"Zaplaceno celkem", Logic.Cash(P.currency, t["debt"])} } :
     P.mode=="custom" ? new[] {
      new[]{"Půjčky", Logic.Cash(P.currency, t["loan"])},
-     new[]{"Čisté splátky", S(t["reverse"] - t["paid"])},
+     new[]{"Čisté splátky", withSign(t["reverse"] - t["paid"])},
      new[]{"Vlastní platby zvlášť", Logic.Cash(P.currency, t["custom"])}
     } : P.mode=="personal" ? new[] {
      new[]{"Příjmy", Logic.Cash(P.currency, t["loan"])},
      new[]{"Výdaje", Logic.Cash(P.currency, -t["a"] - t["custom"])}
     } : new[] {
      new[]{"Půjčky", Logic.Cash(P.currency, t["loan"])},
-     new[]{"Čisté úhrady", S(t["reverse"] - t["paid"])},
-     new[]{"Podíl nákladů: " + P.creditor, S(creditorComponent)},
-     new[]{"Podíl nákladů: " + P.debtor, S(t["balance"] - creditorComponent)}
+     new[]{"Čisté úhrady", withSign(t["reverse"] - t["paid"])},
+     new[]{"Podíl nákladů: " + P.creditor, withSign(creditorComponent)},
+     new[]{"Podíl nákladů: " + P.debtor, withSign(t["balance"] - creditorComponent)}
     };
    string[][] visibleRows = rows;
    // When mechanics are set, the mode's fixed rows are replaced by one row per included component,
@@ -66,8 +66,8 @@ namespace GarteFen {
    if (P.mechanics.HasValue && !Logic.PaymentsOnly(P)) {
     var custom = new List<string[]>();
     if (Logic.Includes(P, "loan")) custom.Add(new[]{"Půjčky", Logic.Cash(P.currency, t["loan"])});
-    if (Logic.Includes(P, "paid")) custom.Add(new[]{"Čisté úhrady", S(t["reverse"] - t["paid"])});
-    if (Logic.Includes(P, "a")) custom.Add(new[]{Logic.LinkExpenses(P) ? "Vyrovnání výdajů" : "Vyrovnání mimo dluh", S(t["balance"])});
+    if (Logic.Includes(P, "paid")) custom.Add(new[]{"Čisté úhrady", withSign(t["reverse"] - t["paid"])});
+    if (Logic.Includes(P, "a")) custom.Add(new[]{Logic.LinkExpenses(P) ? "Vyrovnání výdajů" : "Vyrovnání mimo dluh", withSign(t["balance"])});
     if ((Logic.Mechanics(P) & 8) != 0) custom.Add(new[]{"Zůstatek rozpočtu", Logic.Cash(P.currency, t["budget"])});
     if (Logic.Includes(P, "custom")) custom.Add(new[]{"Samostatné platby", Logic.Cash(P.currency, t["custom"])});
     visibleRows = custom.ToArray();

@@ -87,11 +87,11 @@ namespace GarteFen {
    var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, Margin = Padding.Empty, Padding = Padding.Empty };
    foreach(float width in new[] { 184f, 184f, 190f }) t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, width));
    t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 166));
-   var settings=B("Upravit projekt",150,Settings,false,false); var panels=B("Funkce projektu",140,Panels,false,false); var structure=B("Zamknout projekt",158,ToggleLock,false,false); var undoButton=B("Vrátit změnu",134,Undo,false,false);
+   var settings=B("Upravit projekt",150,Settings,false,false); var panels=B("Funkce projektu",140,Panels,false,false); var lockButton=B("Zamknout projekt",158,ToggleLock,false,false); var undoButton=B("Vrátit změnu",134,Undo,false,false);
    // Undo stays off while any project is locked, not just the current one.
    undoButton.Enabled=undo.Count>0 && !store.Db.projects.Any(p=>p.locked);
-   settings.IconGlyph="\uE70F"; panels.IconGlyph="\uE713"; structure.IconGlyph="\uE72E"; undoButton.IconGlyph="\uE7A7";
-   var buttons=new[]{settings,panels,structure,undoButton}; var columns=new[]{0,1,2,4};
+   settings.IconGlyph="\uE70F"; panels.IconGlyph="\uE713"; lockButton.IconGlyph="\uE72E"; undoButton.IconGlyph="\uE7A7";
+   var buttons=new[]{settings,panels,lockButton,undoButton}; var columns=new[]{0,1,2,4};
    // Buttons go into columns 0, 1, 2 and 4. The percent column 3 absorbs the spare width and
    // pushes undo to the right edge. The first three buttons get an 8 pixel gap on the right, while
    // undo gets it on the left.

@@ -179,12 +179,12 @@ namespace GarteFen {
    FillRows();
    var notes = new RoundPanel { Dock = DockStyle.Fill, Margin = new Padding(0), Padding = new Padding(20) };
    band.Controls.Add(notes, 1, 0);
-   var nh = L("Poznámky", 16, Ink, true); nh.Dock = DockStyle.Top; nh.Height = 34;
-   var nb = B("Upravit poznámky", 170, EditNote, false, true); nb.Dock=DockStyle.Bottom;
+   var noteHeading = L("Poznámky", 16, Ink, true); noteHeading.Dock = DockStyle.Top; noteHeading.Height = 34;
+   var noteButton = B("Upravit poznámky", 170, EditNote, false, true); noteButton.Dock=DockStyle.Bottom;
    TextBox noteBox=new TextBox{Text=P.note,ReadOnly=true,Multiline=true,ScrollBars=ScrollBars.Vertical,BorderStyle=BorderStyle.None,BackColor=Color.White,ForeColor=Ink,Dock=DockStyle.Fill,Font=new Font("Segoe UI",10)};
    // The heading and button are added after the text box so they claim the top and bottom before
    // it fills what is left.
-   notes.Controls.Add(noteBox); notes.Controls.Add(nh); notes.Controls.Add(nb);
+   notes.Controls.Add(noteBox); notes.Controls.Add(noteHeading); notes.Controls.Add(noteButton);
    layout.Controls.Add(band, 0, 5);
   }
   string KindNameLegacy(string kind) {

@@ -56,8 +56,8 @@ namespace GarteFen
             list.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent,100));
             var scrollArea=new ThemedScrollArea(list){Dock=System.Windows.Forms.DockStyle.Fill};
             content.Controls.Add(scrollArea);content.Controls.Add(add);
-            foreach(var c in P.categories.OrderBy(x=>x,StringComparer.CurrentCultureIgnoreCase)){
-                var value=c;var used=P.items.Count(i=>string.Equals(i.category,value,StringComparison.CurrentCultureIgnoreCase));
+            foreach(var value in P.categories.OrderBy(x=>x,StringComparer.CurrentCultureIgnoreCase)){
+                var used=P.items.Count(i=>string.Equals(i.category,value,StringComparison.CurrentCultureIgnoreCase));
                 var card=new RoundPanel{Dock=System.Windows.Forms.DockStyle.Fill,Padding=new System.Windows.Forms.Padding(18,12,18,12),Margin=new System.Windows.Forms.Padding(0,0,0,10),Radius=12};
                 var buttons=new System.Windows.Forms.FlowLayoutPanel{Dock=System.Windows.Forms.DockStyle.Right,Width=250,WrapContents=false};
                 buttons.Controls.Add(B("Přejmenovat",120,()=>RenameCategory(value),false,true));buttons.Controls.Add(B("Odstranit",100,()=>RemoveCategory(value),false,true));
@@ -212,14 +212,14 @@ namespace GarteFen
             // chronological order from the rounded opening state, not from the filtered list.
             // Example: opening 1000, running 1300 then 1100 gives impacts +300 and -200. This is
             // why filtered rows still show correct per-entry impact.
-            foreach(var chronological in Logic.Ordered(P)){var entry=chronological;impacts[entry.id]=running[entry.id]-previous;previous=running[entry.id];}
+            foreach(var entry in Logic.Ordered(P)){impacts[entry.id]=running[entry.id]-previous;previous=running[entry.id];}
             // Filtered() keeps chronological order, so mode 1 uses it as is and the default (mode
             // 0, newest first) just reverses it. Modes 3 and 4 sort by raw amount regardless of
             // kind or direction.
             IEnumerable<Entry> rows=sortMode==1?filtered:sortMode==2?filtered.OrderBy(e=>e.description,StringComparer.CurrentCultureIgnoreCase):sortMode==3?filtered.OrderByDescending(e=>e.amount):sortMode==4?filtered.OrderBy(e=>e.amount):filtered.AsEnumerable().Reverse();
-            foreach(var e in rows)
+            foreach(var entry in rows)
             {
-                var entry=e;int i=grid.Rows.Add(DateTime.ParseExact(entry.date,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture).ToString("d.M.yyyy"),entry.description+(string.IsNullOrWhiteSpace(entry.note)?"":" · "+entry.note)+(entry.attachments.Count>0?"  ["+entry.attachments.Count+" příloh]":""),entry.kind=="custom"?entry.paymentName:KindName(entry.kind),entry.category,Logic.Cash(P.currency,entry.amount),Logic.Cash(P.currency,running[entry.id]));
+                int i=grid.Rows.Add(DateTime.ParseExact(entry.date,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture).ToString("d.M.yyyy"),entry.description+(string.IsNullOrWhiteSpace(entry.note)?"":" · "+entry.note)+(entry.attachments.Count>0?"  ["+entry.attachments.Count+" příloh]":""),entry.kind=="custom"?entry.paymentName:KindName(entry.kind),entry.category,Logic.Cash(P.currency,entry.amount),Logic.Cash(P.currency,running[entry.id]));
                 // Green marks entries that lower or keep the balance (impact at most zero), blue
                 // those that raise it.
                 grid.Rows[i].Tag=entry.id;grid.Rows[i].Cells["kind"].Style.ForeColor=impacts[entry.id]<=0?System.Drawing.Color.FromArgb(23,120,80):Blue;

@@ -244,8 +244,8 @@ namespace GarteFen
             h.sub = L(sub, 10, Muted); h.sub.SetBounds(0, 50, 600, 24); h.sub.AutoEllipsis = true; h.header.Controls.Add(h.sub);
             h.header.Resize += h.FitSubtitle;
             if (backText != null) {
-                var v = new BackButtonState { page = h, back = B(backText, 117, back ?? (() => { jobCustomerId = null; workspace = "overview"; RefreshAll(); })) };
-                v.back.Height = 36; h.header.Controls.Add(v.back); h.header.Resize += v.Arrange; v.Arrange(h.header, EventArgs.Empty);
+                var backState = new BackButtonState { page = h, back = B(backText, 117, back ?? (() => { jobCustomerId = null; workspace = "overview"; RefreshAll(); })) };
+                backState.back.Height = 36; h.header.Controls.Add(backState.back); h.header.Resize += backState.Arrange; backState.Arrange(h.header, EventArgs.Empty);
             } else { h.header.Resize += h.FitHeading; h.FitHeading(h.header, EventArgs.Empty); }
             h.FitSubtitle(h.header, EventArgs.Empty);
             page.Controls.Add(h.header, 0, 0); main.Controls.Add(page);
@@ -272,7 +272,7 @@ namespace GarteFen
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // The heights are for header, status, hero, tools and metrics. The bottom section
             // takes the rest, and the last row, 25 px, holds the mode hint.
-            foreach (var height in new[]{82,24,210,108,98}) { float h=height; layout.RowStyles.Add(new RowStyle(SizeType.Absolute,h)); }
+            foreach (var height in new[]{82,24,210,108,98}) { layout.RowStyles.Add(new RowStyle(SizeType.Absolute,height)); }
             layout.RowStyles.Add(new RowStyle(SizeType.Percent,100)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute,25));
             main.Controls.Add(layout);
 

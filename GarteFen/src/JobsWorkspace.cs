@@ -52,11 +52,11 @@ namespace GarteFen {
                 // Other customers count toward the limit of 1000 pinned-capable entries.
                 if (customer.invoiceOnly ? customer.invoices.Count != 1 || customer.pinned : ++pins > 1000) throw new Exception("Neplatná evidence odběratelů zakázky.");
                 customer.billing.Validate(false);
-                HashSet<string> billedIds = new HashSet<string>();
+                HashSet<string> invoiceNumbers = new HashSet<string>();
                 HashSet<string> billedLines = new HashSet<string>();
                 foreach (JobInvoice invoice in customer.invoices) {
                     // Invoice numbers must be unique within a customer.
-                    if (invoice == null || !billedIds.Add(invoice.number)) throw new Exception("Duplicitní nebo poškozená faktura.");
+                    if (invoice == null || !invoiceNumbers.Add(invoice.number)) throw new Exception("Duplicitní nebo poškozená faktura.");
                     invoice.Validate(true);
                     foreach (JobLine billed in invoice.lines) {
                         JobLine source = customer.lines.FirstOrDefault(l => l != null && l.id == billed.id);
@@ -69,9 +69,9 @@ namespace GarteFen {
                     // Overpayment is rejected, and partial payment is allowed.
                     if (customer.lines.Where(l => l != null && l.invoiceNumber == invoice.number && l.kind == "payment").Sum(l => l.price) > invoice.Total()) throw new Exception("Úhrady faktury přesahují částku dokladu.");
                 }
-                HashSet<string> invoiceIds = new HashSet<string>();
+                HashSet<string> lineIds = new HashSet<string>();
                 foreach (JobLine line in customer.lines) {
-                    if (line == null || string.IsNullOrEmpty(line.id) || !invoiceIds.Add(line.id)) throw new Exception("Neplatná položka zakázky.");
+                    if (line == null || string.IsNullOrEmpty(line.id) || !lineIds.Add(line.id)) throw new Exception("Neplatná položka zakázky.");
                     line.Validate();
                     // Only a payment line may reference an invoice, and that invoice must exist in
                     // the same currency. Every other line must keep an empty invoice number.
@@ -158,12 +158,10 @@ namespace GarteFen {
         public long net, gross, paid, minutes, work, material, tax, rounding;
         public long Balance { get { return gross - paid; } }
         /// <summary>
-        /// Lists the currencies in ordinal order and returns CZK when there are no lines.
-        /// </summary>
-        /// <summary>
         /// The price of a line as one short text, for example "500,00 Kč/h · DPH 21 %".
         /// </summary>
         public static string LineSummary(JobLine line) { return Logic.CashExact(line.currency, line.price) + (line.kind == "hourly" ? "/h" : line.kind == "material" ? " za jednotku" : "") + (line.vat > 0 ? " · DPH " + line.vat.ToString("0.##") + " %" : ""); }
+        /// <summary>Lists the currencies in ordinal order and returns CZK when there are no lines.</summary>
         public static string[] Currencies(IEnumerable<JobLine> lines) { return lines.Select(line => line.currency).Distinct().OrderBy(unit => unit, StringComparer.Ordinal).DefaultIfEmpty("CZK").ToArray(); }
         public JobTotals(IEnumerable<JobLine> lines) {
             foreach (JobLine l in lines) {

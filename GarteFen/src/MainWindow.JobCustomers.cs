@@ -59,7 +59,7 @@ public partial class MainWindow : Form {
         // Tab order puts the body before the header so keyboard focus reaches the actions first.
         var header=d.GetControlFromPosition(0,0); header.TabIndex=1; body.TabIndex=0;
         var projectActions=new FlowLayoutPanel{Size=new Size(332,50),Dock=DockStyle.Right,FlowDirection=FlowDirection.RightToLeft,WrapContents=false,Padding=new Padding(0,8,0,0)};
-        var closeProject=B("Zamknout projekt",184,()=>ToggleLock());closeProject.IconGlyph="\uE72E";projectActions.Controls.Add(closeProject);
+        var lockProject=B("Zamknout projekt",184,()=>ToggleLock());lockProject.IconGlyph="\uE72E";projectActions.Controls.Add(lockProject);
         projectActions.Controls.Add(B(P.pinned?"★ Odepnout":"☆ Připnout",128,()=>TogglePinned()));
         header.Controls.Add(projectActions); projectActions.BringToFront();
         var title=header.Controls.OfType<Label>().First(); title.AutoEllipsis=true;
@@ -86,24 +86,24 @@ public partial class MainWindow : Form {
     var panel=new RoundPanel{Dock=DockStyle.Fill,Radius=16,Padding=new Padding(17,11,17,11),Margin=new Padding(0,0,10,4)};
     if(highlight){panel.Surface=Theme.Hero;panel.BorderColor=Theme.Hero;}
     var heading=L(title,10,highlight?Color.White:Muted,true);heading.Dock=DockStyle.Top;heading.Height=23;
-    var main=L(amount,19,highlight?Color.White:Ink,true);main.Dock=DockStyle.Top;main.Height=38;main.AutoEllipsis=true;
+    var value=L(amount,19,highlight?Color.White:Ink,true);value.Dock=DockStyle.Top;value.Height=38;value.AutoEllipsis=true;
     var extra=L(detail,9,highlight?Color.White:Muted,false);extra.Dock=DockStyle.Fill;extra.AutoEllipsis=true;
     // Docked controls are added in reverse so the heading ends on top, then the amount, with the
     // detail filling the rest.
-    panel.Controls.Add(extra);panel.Controls.Add(main);panel.Controls.Add(heading);return panel;
+    panel.Controls.Add(extra);panel.Controls.Add(value);panel.Controls.Add(heading);return panel;
   }
   void RenderJobCustomers(TableLayoutPanel body, JobsWorkspace jobs) {
     var list = new TableLayoutPanel { AutoSize=true, AutoSizeMode=AutoSizeMode.GrowAndShrink, ColumnCount=1, Padding=new Padding(0,4,10,0) }; list.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
-    var customers = jobs.customers.Count(c => !c.invoiceOnly);
+    var customerCount = jobs.customers.Count(c => !c.invoiceOnly);
     // The empty hint shows only when there are no customers at all, including invoice-only ones.
-    if (customers == 0 && jobs.customers.Count == 0) {
+    if (customerCount == 0 && jobs.customers.Count == 0) {
       var empty = L("Založ prvního zákazníka z lišty nad přehledem.", 10, Muted, false); empty.Dock = DockStyle.Fill;
       list.RowCount = 1; list.RowStyles.Add(new RowStyle(SizeType.Absolute, 43));
       list.Controls.Add(empty, 0, 0);
     }
     // Pinned customers are listed only in project mode and only when at least one customer is not
     // invoice-only.
-    if (ProjectJobs && customers > 0) AddPinnedCustomers(list, jobs);
+    if (ProjectJobs && customerCount > 0) AddPinnedCustomers(list, jobs);
     if(!ProjectJobs)foreach (var c in jobs.customers.OrderBy(x=>x.name,StringComparer.CurrentCultureIgnoreCase)) {
       var totals = new JobTotals(c.lines);
       var balance=JobBalanceLabel(c);
@@ -157,7 +157,7 @@ public partial class MainWindow : Form {
         // The highlight is reset before validation so a rejected drop still leaves the button in
         // its normal colour.
         button.DragDrop+=(sender,e)=>{open.BackColor=Theme.Surface;string scoped=e.Data.GetData(format) as string;
-          if(scoped==null||!scoped.StartsWith(scope))return;ScheduleToolboxGroupMove(source(e.Data),c.id);};
+          if(scoped==null||!scoped.StartsWith(scope))return;SchedulePinnedCustomerMove(source(e.Data),c.id);};
       }
       grid.Controls.Add(button,i%3,i/3);
     }
@@ -176,12 +176,12 @@ public partial class MainWindow : Form {
   /// <summary>The part of an e-mail address before '@'.</summary>
   static string LocalName(string email) { int at=email.IndexOf('@'); return at<0?email:email.Substring(0,at); }
   /// <summary>Reorders pinned customers after the drop event has finished.</summary>
-  void ScheduleToolboxGroupMove(string sourceId, string targetId) { BeginInvoke((Action)(()=>Safe(()=>SaveJobs(j=>j.MovePinnedCustomer(sourceId,targetId))))); }
+  void SchedulePinnedCustomerMove(string sourceId, string targetId) { BeginInvoke((Action)(()=>Safe(()=>SaveJobs(j=>j.MovePinnedCustomer(sourceId,targetId))))); }
   void OpenJobPresets() {
     var presets=ActiveJobs.presets.OrderBy(p=>p.name,StringComparer.CurrentCultureIgnoreCase).ToArray();JobPreset selected=null;bool create=false;
-    using(var d=new EditDialog("Předvolby položek",565)){var accept=(Control)d.AcceptButton;var create_button=B("+ Nová předvolba",152,delegate(){create=true;d.DialogResult=DialogResult.OK;},presets.Length==0);accept.Parent.Controls.Add(create_button);
+    using(var d=new EditDialog("Předvolby položek",565)){var accept=(Control)d.AcceptButton;var createButton=B("+ Nová předvolba",152,delegate(){create=true;d.DialogResult=DialogResult.OK;},presets.Length==0);accept.Parent.Controls.Add(createButton);
       if(presets.Length==0){d.Info("Zatím tu nejsou žádné předvolby. Přidej první pro opakované zápisy.");accept.Visible=false;}
-      else{var picker=d.Choice("Uložená předvolba",presets.Select(p=>p.name).ToArray(),0);var info=d.Info("");Action update=()=>{var p=presets[picker.SelectedIndex];string rate=JobTotals.LineSummary(new JobLine{kind=p.kind,price=p.price,vat=p.vat,currency=p.currency});info.Text=JobKindNames[Math.Max(0,Array.IndexOf(JobKinds,p.kind))]+" · "+rate+(p.roundToCrown?" · zaokrouhlí se":"");};picker.SelectedIndexChanged+=(sender,e)=>update();update();accept.Text="Upravit";d.Validator=()=>{selected=presets[picker.SelectedIndex];return true;};}
+      else{var picker=d.Choice("Uložená předvolba",presets.Select(p=>p.name).ToArray(),0);var info=d.Info("");Action update=()=>{var p=presets[picker.SelectedIndex];string summary=JobTotals.LineSummary(new JobLine{kind=p.kind,price=p.price,vat=p.vat,currency=p.currency});info.Text=JobKindNames[Math.Max(0,Array.IndexOf(JobKinds,p.kind))]+" · "+summary+(p.roundToCrown?" · zaokrouhlí se":"");};picker.SelectedIndexChanged+=(sender,e)=>update();update();accept.Text="Upravit";d.Validator=()=>{selected=presets[picker.SelectedIndex];return true;};}
       d.FitContentToScreen();
       // Closing without choosing, or accepting without a picked preset and without asking for a
       // new one, opens no editor.
@@ -193,7 +193,7 @@ public partial class MainWindow : Form {
   void EditJobPreset(JobPreset preset) {
     // A new preset defaults to material; its VAT starts at the supplier's default only for a VAT
     // payer in project mode, otherwise zero.
-    bool create=preset==null;var p=preset??new JobPreset{kind="material",vat=(decimal)(ProjectJobs&&store.Db.billing.vatPayer?store.Db.billing.defaultVat:0)};
+    bool create=preset==null;var p=preset??new JobPreset{kind="material",vat=ProjectJobs&&store.Db.billing.vatPayer?store.Db.billing.defaultVat:0};
     using(var d=new EditDialog(create?"Nová předvolba":"Upravit předvolbu",565)){
       var name=d.TextField("Název předvolby",p.name);name.MaxLength=180;
       // Only the first three kinds carry a price, so presets can be made only for them; the label

@@ -298,26 +298,26 @@ namespace GarteFen
                 TextRenderer.DrawText(e.Graphics, "Výběr", e.CellStyle.Font, new Rectangle(box.Right + 6, e.CellBounds.Top, 55, e.CellBounds.Height), Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 e.Handled = true;
             };
-            grid.MouseDown += delegate(object sens, MouseEventArgs eventArgs)
+            grid.MouseDown += delegate(object sender, MouseEventArgs eventArgs)
             {
                 var position = grid.HitTest(eventArgs.X, eventArgs.Y);
                 // A toggle needs press and release on the same check cell, so a drag across rows
                 // does not flip anything.
                 pressedRow = (eventArgs.Button == MouseButtons.Left && position.ColumnIndex == 0) ? (int?)position.RowIndex : null;
             };
-            grid.MouseUp += delegate(object sens, MouseEventArgs eventArgs)
+            grid.MouseUp += delegate(object sender, MouseEventArgs eventArgs)
             {
                 var position = grid.HitTest(eventArgs.X, eventArgs.Y);
                 if (eventArgs.Button == MouseButtons.Left && position.ColumnIndex == 0 && pressedRow == position.RowIndex) toggle(position.RowIndex);
                 pressedRow = null;
             };
-            grid.KeyDown += delegate(object sens, KeyEventArgs keyEvent)
+            grid.KeyDown += delegate(object sender, KeyEventArgs keyEvent)
             {
                 // The key press is suppressed so the grid does not also handle Space.
                 if (keyEvent.KeyCode == Keys.Space && grid.CurrentCell != null && grid.CurrentCell.ColumnIndex == 0) { keyEvent.SuppressKeyPress = true; toggle(grid.CurrentCell.RowIndex); }
             };
             grid.SelectionChanged += delegate { edit.Enabled = grid.SelectedRows.Count > 0; };
-            grid.KeyDown += delegate(object sens, KeyEventArgs eventArgs) { if (eventArgs.KeyCode == Keys.Return && edit.Enabled) { eventArgs.SuppressKeyPress = true; edit.PerformClick(); } };
+            grid.KeyDown += delegate(object sender, KeyEventArgs eventArgs) { if (eventArgs.KeyCode == Keys.Return && edit.Enabled) { eventArgs.SuppressKeyPress = true; edit.PerformClick(); } };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
             buttons.Controls.AddRange(new Control[] { edit, export, invoiceButton });
             panel.Controls.Add(grid);

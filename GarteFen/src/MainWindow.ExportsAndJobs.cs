@@ -440,7 +440,7 @@ namespace GarteFen {
                     ownRate.CheckedChanged += delegate { if (!ownRate.Checked) custom = hourly.Text; updateRate(); };
                     updateRate();
                 }
-                var ratePaid = dialog.TextField("Vlastní hodinová sazba bez DPH (€, volitelné)", customer != null && customer.rateEur != 0 ? Logic.DecimalText(customer.rateEur) : "");
+                var rateEur = dialog.TextField("Vlastní hodinová sazba bez DPH (€, volitelné)", customer != null && customer.rateEur != 0 ? Logic.DecimalText(customer.rateEur) : "");
                 var p = customer != null ? customer.billing : (contact != null ? contact.party : new BillingParty());
                 // The billing party counts as separate only when it has a name that differs from
                 // the customer's. Otherwise the customer's name is used as the party's name.
@@ -462,9 +462,9 @@ namespace GarteFen {
                         else if (!Logic.TryMoney(hourly.Text, out hourlyRate) || hourlyRate < 0) {
                             dialog.SetError(hourly, "Hodinová sazba nemůže být záporná."); return false;
                         }
-                        if (string.IsNullOrWhiteSpace(ratePaid.Text)) hourlyRateEur = 0;
-                        else if (!TryEuro(ratePaid.Text, out hourlyRateEur) || hourlyRateEur < 0) {
-                            dialog.SetError(ratePaid, "Vlastní euro sazba nemůže být záporná."); return false;
+                        if (string.IsNullOrWhiteSpace(rateEur.Text)) hourlyRateEur = 0;
+                        else if (!TryEuro(rateEur.Text, out hourlyRateEur) || hourlyRateEur < 0) {
+                            dialog.SetError(rateEur, "Vlastní euro sazba nemůže být záporná."); return false;
                         }
                         rate = hourlyRate;
                         return true;
@@ -478,8 +478,8 @@ namespace GarteFen {
                     if (string.IsNullOrWhiteSpace(hourly.Text)) hourlyRate = ownRate != null && ownRate.Checked ? 0 : store.Db.billing.defaultHourlyRate;
                     else if (!Logic.TryMoney(hourly.Text, out hourlyRate)) { dialog.SetError(hourly, "Zadej platnou hodinovou sazbu v Kč."); return false; }
                     else if (ownRate != null && ownRate.Checked && hourlyRate <= 0) { dialog.SetError(hourly, "Vlastní sazba musí být větší než 0 Kč."); return false; }
-                    if (string.IsNullOrWhiteSpace(ratePaid.Text)) hourlyRateEur = 0;
-                    else if (!TryEuro(ratePaid.Text, out hourlyRateEur) || hourlyRateEur < 0) { dialog.SetError(ratePaid, "Vlastní euro sazba nemůže být záporná."); return false; }
+                    if (string.IsNullOrWhiteSpace(rateEur.Text)) hourlyRateEur = 0;
+                    else if (!TryEuro(rateEur.Text, out hourlyRateEur) || hourlyRateEur < 0) { dialog.SetError(rateEur, "Vlastní euro sazba nemůže být záporná."); return false; }
                     return true;
                 };
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
@@ -524,10 +524,6 @@ namespace GarteFen {
             }
         }
         /// <summary>
-        /// A rate of 0 in a project with billing means "use the default hourly rate". Outside a
-        /// project the stored rate is returned as it is, including 0.
-        /// </summary>
-        /// <summary>
         /// The caption row above a dialog field, or a detached label when there is none.
         /// </summary>
         private static Control FieldCaption(Control input) {
@@ -537,6 +533,7 @@ namespace GarteFen {
             return (row < 1 ? null : table.GetControlFromPosition(0, row - 1)) ?? new Label();
         }
         private static bool TryEuro(string text, out long value) { return Logic.TryMoney(text, "EUR", out value); }
+        /// <summary>A rate of 0 in a project with billing means "use the default hourly rate". Outside a project the stored rate is returned as it is, including 0.</summary>
         private long JobHourlyRate(JobCustomer customer) {
             return customer.rate > 0 || !ProjectJobs ? customer.rate : store.Db.billing.defaultHourlyRate;
         }

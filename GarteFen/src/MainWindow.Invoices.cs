@@ -155,7 +155,7 @@ namespace GarteFen {
      lines = picked.ToList()
     };
     // The preview builds a draft and saves nothing.
-    var preview = B("Náhled konceptu", 180, () => { var draft = read(); PreviewJobs(new InvoicePdf(draft), "Náhled faktury"); });
+    var preview = B("Náhled konceptu", 180, () => PreviewJobs(new InvoicePdf(read()), "Náhled faktury"));
     d.AddExtra("", preview, 38);
     ((Control)d.AcceptButton).Text = "Vystavit fakturu";
     ((Control)d.AcceptButton).Width = 148;

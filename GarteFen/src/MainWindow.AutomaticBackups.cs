@@ -186,7 +186,7 @@ namespace GarteFen {
                 TextBox budgetOpening = f.TextField("Počáteční zůstatek rozpočtu (" + Logic.CurrencyUnit(P.currency) + ")", Logic.DecimalText(P.budgetOpening));
                 // Bit 8 of the project mechanics turns on the opening budget balance; if it is
                 // unset, the value is saved as 0.
-                f.SetFieldVisible(budgetOpening, (Logic.Mechanics(P) & 8) != 0);
+                f.SetFieldVisible(budgetOpening, (Logic.Mechanics(P) & Logic.BudgetMechanic) != 0);
                 TextBox share = f.TextField("Podíl na nových společných výdajích · " + P.debtor + " (%)", Logic.DecimalText(P.share));
                 TextBox initialShare = f.TextField("Podíl na dřívějších společných výdajích · " + P.debtor + " (%)", Logic.DecimalText(P.openingShare ?? P.share));
                 bool shared = P.mechanics != null ? Logic.Includes(P, "a") : (!Logic.IsSimpleLoan(P) && !(P.simpleLoan ?? false));
@@ -205,7 +205,7 @@ namespace GarteFen {
                         p.name=name.Text.Trim(); p.startDate=ReadProjectDate(date);
                         p.debtor=debtor.Text.Trim(); p.creditor=creditor.Text.Trim(); p.share=(int)Logic.Money(share.Text);
                         p.title=title.Text.Trim(); p.open = new Opening { loan=Logic.Money(opening[0].Text), paid=Logic.Money(opening[1].Text), a=Logic.Money(opening[2].Text), b=Logic.Money(opening[3].Text) };
-                        p.budgetOpening = (Logic.Mechanics(p) & 8) == 0 ? 0 : Logic.Money(budgetOpening.Text);
+                        p.budgetOpening = (Logic.Mechanics(p) & Logic.BudgetMechanic) == 0 ? 0 : Logic.Money(budgetOpening.Text);
                         // The earlier-expenses share is saved only when history editing is on and
                         // shares are used; otherwise it follows the new share.
                         p.openingShare = (history.Checked && shared) ? (int)Logic.Money(initialShare.Text) : p.share;
@@ -222,7 +222,7 @@ namespace GarteFen {
                 Change(delegate(Database db) {
                     Project p = db.projects.First(x => x.id == P.id); p.name=name.Text.Trim(); p.startDate=ReadProjectDate(date); p.debtor=debtor.Text.Trim(); p.creditor=creditor.Text.Trim(); p.share=(int)Logic.Money(share.Text);
                     p.title=title.Text.Trim(); p.open = new Opening { loan=Logic.Money(opening[0].Text), paid=Logic.Money(opening[1].Text), a=Logic.Money(opening[2].Text), b=Logic.Money(opening[3].Text) };
-                    p.budgetOpening = (Logic.Mechanics(p) & 8) == 0 ? 0 : Logic.Money(budgetOpening.Text);
+                    p.budgetOpening = (Logic.Mechanics(p) & Logic.BudgetMechanic) == 0 ? 0 : Logic.Money(budgetOpening.Text);
                     p.openingShare = (history.Checked && shared) ? (int)Logic.Money(initialShare.Text) : p.share;
                 });
             }

@@ -121,17 +121,17 @@ namespace GarteFen {
                 f.CompactLayout();
                 Action update = delegate {
                     // The preview accepts only whole non-negative numbers, so any other text shows
-                    // a value of 0; the saved amount is parsed separately by ParseCustom256.
+                    // a value of 0; the saved amount is parsed separately by Logic.Money.
                     uint amount = 0; bool validAmount = money.Text.Trim() != "" && UInt32.TryParse(money.Text.Trim(), out amount); uint value = validAmount ? amount : 0U; string k = kinds[kind.SelectedIndex]; bool custom = k == "custom";
                     string m = Logic.Cash(P.currency, value * 100L);
                     int pct; bool validPct = Int32.TryParse(share.Text.Trim(), out pct) && pct >= 0 && pct <= 100;
                     int spread = 100 - P.share / 100;
                     bool classicBudget = P.mode == "classic" && k == "a", classicSettlement = P.mode == "classic" && k == "b" && !Logic.BudgetOnly(P);
-                    bool share84 = classicBudget || classicSettlement, simpleGroup = P.mode == "simple" && k == "a";
+                    bool classicShare = classicBudget || classicSettlement, simpleGroup = P.mode == "simple" && k == "a";
                     bool countsInGroup = simpleGroup || (k == "a" && personal.Checked && (Logic.Mechanics(P) & Logic.BudgetMechanic) != 0);
                     bool countsInBudget = classicBudget || (countsInGroup && personal.Checked);
                     int countSpread = personal.Checked && classicBudget ? 100 - P.share / 100 : spread;
-                    share.Enabled = share84 || countsInGroup;
+                    share.Enabled = classicShare || countsInGroup;
                     if (!countsInGroup && !countsInBudget) preview.Text = "Započte se do vyrovnání.";
                     else preview.Text = "Rozdělení nákladu: " + P.debtor + " " + pct + " % · " + P.creditor + " " + (100 - pct) + " %";
                 };
@@ -268,7 +268,7 @@ namespace GarteFen {
                 bottom.Controls.Add(beforeBox, 0, 0); bottom.Controls.Add(afterBox, 1, 0);
                 // Newest entries come first. Records with an empty projectId belong to every
                 // project, and times that fail to parse are shown as stored.
-                foreach (AuditRecord h in store.Db.history.Where(h => h.projectId == P.id || h.projectId == "").Reverse()) { string k=DateTime.TryParse(h.utc,out DateTime d)?d.ToLocalTime().ToString("d.M.yyyy HH:mm:ss"):h.utc;int row=table.Rows.Add(k,h.action,h.projectName);table.Rows[row].Tag=h; }
+                foreach (AuditRecord h in store.Db.history.Where(h => h.projectId == P.id || h.projectId == "").Reverse()) { string time=DateTime.TryParse(h.utc,out DateTime d)?d.ToLocalTime().ToString("d.M.yyyy HH:mm:ss"):h.utc;int row=table.Rows.Add(time,h.action,h.projectName);table.Rows[row].Tag=h; }
                 table.SelectionChanged += new AuditView { table = table, before = before, after = after }.OnSelectionChanged;
                 f.Controls.Add(table); f.Controls.Add(bottom);
                 f.ShowDialog(this);
@@ -364,7 +364,7 @@ namespace GarteFen {
         /// The backup is written before the database clone records it, so a failing backup leaves
         /// lastBackup and the schedule untouched and the exception reaches the caller.
         /// </summary>
-        private void AutomaticLocal(string prefix) { store.Backup(AutoPassword(), prefix); Database a=Logic.Clone(store.Db); a.mail.lastBackup=DateTime.Now.ToString("g"); a.auto.lastError=""; a.auto.nextLocalUtc=DateTime.UtcNow.AddMinutes(a.auto.minutes).ToString("o"); store.Save(a); }
+        private void AutomaticLocal(string prefix) { store.Backup(AutoPassword(), prefix); Database db=Logic.Clone(store.Db); db.mail.lastBackup=DateTime.Now.ToString("g"); db.auto.lastError=""; db.auto.nextLocalUtc=DateTime.UtcNow.AddMinutes(db.auto.minutes).ToString("o"); store.Save(db); }
         private void AutoTick() {
             // Skips while a send is in progress, since SendScheduled is async void and returns to
             // the timer before the mail has gone out.

@@ -377,8 +377,8 @@ namespace GarteFen
 
         TableLayoutPanel FieldTable(Control input)
         {
-            Control row = input.Parent is FieldFrame ? input.Parent : input;
-            return row.Parent as TableLayoutPanel ?? fields;
+            Control host = input.Parent is FieldFrame ? input.Parent : input;
+            return host.Parent as TableLayoutPanel ?? fields;
         }
 
         /// <summary>
@@ -392,7 +392,7 @@ namespace GarteFen
             Height = Math.Min(860, Screen.FromControl(this).WorkingArea.Height - 48);
             Padding = new Padding(24);
             actions.Height = 64;
-            var editing = new System.Collections.Generic.List<Tuple<Label, Control, float, float>>();
+            var captured = new System.Collections.Generic.List<Tuple<Label, Control, float, float>>();
             // Captures each caption, input and both row heights before clearing, so hidden rows
             // keep their zero height in the new cells.
             for (int index = 0; index < fields.RowCount; index += 2)
@@ -400,7 +400,7 @@ namespace GarteFen
                 var caption = fields.GetControlFromPosition(0, index) as Label;
                 Control input = fields.GetControlFromPosition(0, index + 1);
                 // Pairs with no input control are dropped.
-                if (input != null) editing.Add(Tuple.Create(caption, input, fields.RowStyles[index].Height, fields.RowStyles[index + 1].Height));
+                if (input != null) captured.Add(Tuple.Create(caption, input, fields.RowStyles[index].Height, fields.RowStyles[index + 1].Height));
             }
             fields.SuspendLayout();
             fields.Controls.Clear();
@@ -415,7 +415,7 @@ namespace GarteFen
             RootItem(heroPanel, 92);
             var groups = new System.Collections.Generic.Dictionary<string, TableLayoutPanel>();
             var groupIndex = new System.Collections.Generic.Dictionary<string, int>();
-            foreach (var item in editing)
+            foreach (var item in captured)
             {
                 var caption = item.Item1; Control input = item.Item2;
                 string captionText = caption == null ? "" : caption.Text;

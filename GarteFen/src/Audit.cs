@@ -46,10 +46,10 @@ namespace GarteFen
                 }
                 // Deleted entries are rendered with the new project's currency, not the old one.
                 foreach (Entry e in old.items.Where(x => !p.items.Any(n => n.id == x.id))) Add(after, p, "Smazaná položka", EntryText(e, p.currency), "");
-                string before1 = ProjectText(old), after1 = ProjectText(p);
+                string beforeText = ProjectText(old), afterText = ProjectText(p);
                 // Project-level changes are logged under the caller's reason, not a fixed action
                 // name.
-                if (before1 != after1) Add(after, p, reason, before1, after1);
+                if (beforeText != afterText) Add(after, p, reason, beforeText, afterText);
             }
             // Removed projects are logged last, after all changes to surviving projects.
             foreach (Project removed in before.projects.Where(x => !after.projects.Any(n => n.id == x.id))) Add(after, removed, "Smazaný projekt", removed.name, "");

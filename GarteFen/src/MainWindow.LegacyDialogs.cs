@@ -8,7 +8,7 @@ namespace GarteFen
 {
     public partial class MainWindow : Form
     {
-        void Custom()
+        void CustomPayment()
         {
             var name = new TextBox { Width = 220 };
             var row = new TableLayoutPanel

@@ -14,8 +14,8 @@ namespace GarteFen
         /// True only while the form is closing because of SignOut, so the caller knows to show the
         /// login again instead of ending the app.
         /// </summary>
-        public bool ReturnToLogin { get { return nk; } private set { nk = value; } }
-        bool nk;
+        public bool ReturnToLogin { get { return returnToLogin; } private set { returnToLogin = value; } }
+        bool returnToLogin;
         private string ProfileSummary()
         {
             LocalProfile current = LocalAccounts.Current;

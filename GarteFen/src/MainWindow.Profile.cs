@@ -285,7 +285,7 @@ namespace GarteFen
                 // The ticked count is kept by hand: +1 on tick, -1 on untick. It drives both
                 // buttons and their labels, and the buttons widen to fit their text, never
                 // narrower than 190 and 155.
-                Action<int> toggle = delegate(int row) { bool check = !Convert.ToBoolean(grid.Rows[row].Cells[0].Value, CultureInfo.CurrentCulture); grid.Rows[row].Cells[0].Value = check; pickedCount += check ? 1 : -1; grid.Rows[row].DefaultCellStyle.SelectionBackColor = check ? Brightness(Theme.Accent, Theme.Dark ? .34 : .16) : grid.DefaultCellStyle.SelectionBackColor; grid.InvalidateCell(0, row); invoiceButton.Enabled = pickedCount > 0; exportButton.Enabled = pickedCount > 0; exportButton.Text = "Výpis z výběru (" + pickedCount.ToString() + ")"; exportButton.Width = Math.Max(190, TextWidth(exportButton.Text, exportButton.Font) + Scale(86)); invoiceButton.Text = pickedCount > 0 ? "Fakturovat (" + pickedCount.ToString() + ")" : "Fakturovat neúčtované"; invoiceButton.Width = Math.Max(155, TextWidth(invoiceButton.Text, invoiceButton.Font) + Scale(70)); toolbar.PerformLayout(); };
+                Action<int> toggle = delegate(int row) { bool check = !Convert.ToBoolean(grid.Rows[row].Cells[0].Value, CultureInfo.CurrentCulture); grid.Rows[row].Cells[0].Value = check; pickedCount += check ? 1 : -1; grid.Rows[row].DefaultCellStyle.SelectionBackColor = check ? Tint(Theme.Accent, Theme.Dark ? .34 : .16) : grid.DefaultCellStyle.SelectionBackColor; grid.InvalidateCell(0, row); invoiceButton.Enabled = pickedCount > 0; exportButton.Enabled = pickedCount > 0; exportButton.Text = "Výpis z výběru (" + pickedCount.ToString() + ")"; exportButton.Width = Math.Max(190, TextWidth(exportButton.Text, exportButton.Font) + Scale(86)); invoiceButton.Text = pickedCount > 0 ? "Fakturovat (" + pickedCount.ToString() + ")" : "Fakturovat neúčtované"; invoiceButton.Width = Math.Max(155, TextWidth(invoiceButton.Text, invoiceButton.Font) + Scale(70)); toolbar.PerformLayout(); };
                 grid.Columns[0].Visible = ProjectJobs;
                 // Column 0 is drawn as a round tick mark in place of the standard checkbox;
                 // e.Handled stops the default paint.
@@ -373,7 +373,7 @@ namespace GarteFen
         /// <summary>Mixes from a toward b by amount (0 gives a, 1 gives b).</summary>
         private static Color Blend(Color a, Color b, double amount) { return Color.FromArgb((int)Math.Round(a.R + (b.R - a.R) * amount), (int)Math.Round(a.G + (b.G - a.G) * amount), (int)Math.Round(a.B + (b.B - a.B) * amount)); }
         /// <summary>A tint of the colour at the given strength over the page background.</summary>
-        private static Color Brightness(Color color, double amount) { return Blend(Theme.Card, color, amount); }
+        private static Color Tint(Color color, double amount) { return Blend(Theme.Card, color, amount); }
         private static int TextWidth(string text, Font font) { return TextRenderer.MeasureText(text, font).Width; }
         private void RenderLocked()
         {

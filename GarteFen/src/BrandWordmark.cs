@@ -17,22 +17,22 @@ namespace GarteFen
             // for a 1774x887 layout and scaled to the actual bitmap size, so a resized resource
             // still maps to the same areas.
             using (System.IO.Stream source = typeof(BrandWordmark).Assembly.GetManifestResourceStream("Rozpocitano.Wordmark"))
-            using (Bitmap crop = new Bitmap(source))
+            using (Bitmap sheet = new Bitmap(source))
             {
                 // The dark variant sits lower on the sheet (row 548 instead of 117 on the
                 // reference layout); both crops share the same width and height.
-                int sourceX = 197 * crop.Width / 1774; int sourceY = (dark ? 548 : 117) * crop.Height / 887;
-                int width = 1380 * crop.Width / 1774; int height = 273 * crop.Height / 887;
+                int sourceX = 197 * sheet.Width / 1774; int sourceY = (dark ? 548 : 117) * sheet.Height / 887;
+                int width = 1380 * sheet.Width / 1774; int height = 273 * sheet.Height / 887;
                 Bitmap extracted = new Bitmap(width, height);
                 // The top-left pixel of the crop is taken as the flat background colour that every
                 // alpha value is measured against.
-                Color background = crop.GetPixel(sourceX,sourceY);
+                Color background = sheet.GetPixel(sourceX,sourceY);
                 Color letter = dark ? Color.FromArgb(250,250,250) : Color.FromArgb(9,24,66);
                 Color green = dark ? Color.FromArgb(113,248,165) : Color.FromArgb(0,174,57);
                 for (int y = 0; y < height; y++)
                     for (int x = 0; x < width; x++)
                     {
-                        Color pixel = crop.GetPixel(sourceX + x, sourceY + y);
+                        Color pixel = sheet.GetPixel(sourceX + x, sourceY + y);
                         // A pixel counts as green only when G exceeds both R and B by more than
                         // 12, so grey anti-aliased edges fall to the letter colour.
                         bool isGreen = pixel.G - pixel.R > 12 && pixel.G - pixel.B > 12;

@@ -55,7 +55,7 @@ namespace GarteFen {
                         + (used == 1 ? "Přesně jedna z šestnácti staví už v první kartě: celý výdaj je předem rozdělený mezi oba a dluh se po uložení mění na vyrovnání. " : "Přesně jedna ze šestnácti kombinací staví podle své konfigurace karty, dluh a historii. ")
                         + (Logic.SeparateMeaning(selected) ? "Zapnuté „Sledovat zvlášť“ rozdělí výdaj do vzájemných nároků a udržuje je oddělené od dluhu; samo o sobě nepřepinává stavební karty." : "Vypnuté „Sledovat zvlášť“ ukazuje jednu skupinu dluhu a zůstatek. Samotný příznak nemění stavební karty.");
                 };
-                var features = new[] { Tuple.Create(8, "📊 Rozpočet"), Tuple.Create(1, "💰 Půjčka"), Tuple.Create(2, "🤝 Společné výdaje"), Tuple.Create(4, "🧾 Samostatné platby") };
+                var features = new[] { Tuple.Create(Logic.BudgetMechanic, "📊 Rozpočet"), Tuple.Create(Logic.LoanMechanic, "💰 Půjčka"), Tuple.Create(Logic.ExpenseMechanic, "🤝 Společné výdaje"), Tuple.Create(Logic.PaymentMechanic, "🧾 Samostatné platby") };
                 for (int i = 0; i < features.Length; i++) {
                     var selectedFlag = features[i].Item1;
                     // Captured per iteration so each click handler keeps its own bit; the shared
@@ -126,14 +126,14 @@ namespace GarteFen {
                 // The debt configuration choice appears only on the shared-expenses card and only
                 // while both loan (1) and shared expenses (2) are on, because it decides how
                 // splits feed the debt.
-                if (flag == 2 && (active & 3) == 3) {
+                if (flag == Logic.ExpenseMechanic && Logic.SeparateMeaning(active)) {
                     foreach (bool separate in new[] { false, true }) {
                         bool selected = P.separateExpenses == separate;
                         var configuration = B((selected ? "●  " : "○  ") + (separate ? "Sledovat zvlášť" : "Započítat do dluhu"), 220, delegate () { ChangeMechanics(active, separate); }, false, false);
                         configuration.Active = selected; configuration.SetBounds(14, separate ? 164 : 122, 220, 36); card.Controls.Add(configuration);
                     }
                 }
-                if (flag == 4) {
+                if (flag == Logic.PaymentMechanic) {
                     var cards = P.panels.Where(panel => panel.kind == "custom").ToArray();
                     var cardsLabel = L("Karty plateb (" + cards.Length + ")", 9f, Muted, false);
                     cardsLabel.SetBounds(14, 106, 220, 20); card.Controls.Add(cardsLabel);
@@ -170,10 +170,10 @@ namespace GarteFen {
                     }
                 }
             };
-            toggle(8, "📊  Rozpočet", "Příjmy, výdaje a vlastní zůstatek.");
-            toggle(1, "💰  Půjčka", "Půjčená částka, splátky a zbývající dluh.");
-            toggle(2, "🤝  Společné výdaje", "Rozdělení výdajů a vzájemné vyrovnání.");
-            toggle(4, "🧾  Samostatné platby", "Vlastní součty pro opakované platby.");
+            toggle(Logic.BudgetMechanic, "📊  Rozpočet", "Příjmy, výdaje a vlastní zůstatek.");
+            toggle(Logic.LoanMechanic, "💰  Půjčka", "Půjčená částka, splátky a zbývající dluh.");
+            toggle(Logic.ExpenseMechanic, "🤝  Společné výdaje", "Rozdělení výdajů a vzájemné vyrovnání.");
+            toggle(Logic.PaymentMechanic, "🧾  Samostatné platby", "Vlastní součty pro opakované platby.");
             main.ResumeLayout(true);
         }
 

@@ -425,7 +425,7 @@ namespace GarteFen {
       else {
         // active is a bit set: 1 loan, 2 shared expenses, 4 standalone payments, 8 budget. Budget
         // defaults to 8, loan to 1.
-        int active = preset == 0 ? 8 : 1;
+        int active = preset == 0 ? Logic.BudgetMechanic : Logic.LoanMechanic;
         if(preset == 2) {
           using(EditDialog features = new EditDialog("Vlastní projekt · 1 ze 2", 740)) {
             features.Height = 610;
@@ -437,10 +437,10 @@ namespace GarteFen {
               wizardState = wizardState, state = state };
             ComboBox linked = null;
             var featureChoices = new System.Tuple<int,string,string>[] {
-              System.Tuple.Create(8, "📊  Rozpočet", "Příjmy, výdaje a zůstatek."),
-              System.Tuple.Create(1, "💰  Půjčka", "Půjčená částka a splátky."),
-              System.Tuple.Create(2, "🤝  Společné výdaje", "Rozděl náklady mezi účastníky."),
-              System.Tuple.Create(4, "🧾  Samostatné platby",
+              System.Tuple.Create(Logic.BudgetMechanic, "📊  Rozpočet", "Příjmy, výdaje a zůstatek."),
+              System.Tuple.Create(Logic.LoanMechanic, "💰  Půjčka", "Půjčená částka a splátky."),
+              System.Tuple.Create(Logic.ExpenseMechanic, "🤝  Společné výdaje", "Rozděl náklady mezi účastníky."),
+              System.Tuple.Create(Logic.PaymentMechanic, "🧾  Samostatné platby",
                 "Vlastní evidence samostatných plateb.") };
             for(int i = 0; i < featureChoices.Length; i++) {
               var feature = featureChoices[i];
@@ -471,10 +471,10 @@ namespace GarteFen {
             active = state.active;
           }
         }
-        bool hasLoan = (active & 1) != 0;
-        bool hasShared = (active & 2) != 0;
-        bool hasBudget = (active & 8) != 0;
-        bool hasPayments = (active & 4) != 0;
+        bool hasLoan = (active & Logic.LoanMechanic) != 0;
+        bool hasShared = (active & Logic.ExpenseMechanic) != 0;
+        bool hasBudget = (active & Logic.BudgetMechanic) != 0;
+        bool hasPayments = (active & Logic.PaymentMechanic) != 0;
         state.preset = preset; state.hasPayments = hasPayments;
         using(EditDialog form = new EditDialog(preset == 2 ? "Vlastní projekt · 2 ze 2" :
             "Údaje projektu", 560)) {

@@ -57,10 +57,9 @@ namespace GarteFen {
                 };
                 var features = new[] { Tuple.Create(Logic.BudgetMechanic, "📊 Rozpočet"), Tuple.Create(Logic.LoanMechanic, "💰 Půjčka"), Tuple.Create(Logic.ExpenseMechanic, "🤝 Společné výdaje"), Tuple.Create(Logic.PaymentMechanic, "🧾 Samostatné platby") };
                 for (int i = 0; i < features.Length; i++) {
-                    var selectedFlag = features[i].Item1;
                     // Captured per iteration so each click handler keeps its own bit; the shared
                     // selection mask is captured by reference and changed by all four switches.
-                    var flag = selectedFlag;
+                    var flag = features[i].Item1;
                     var holder = new RoundPanel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 8, 8), Padding = new Padding(12), Radius = 12 };
                     var name = L(features[i].Item2, 11f, Ink, true);
                     name.Dock = DockStyle.Top;

@@ -106,9 +106,9 @@ namespace GarteFen
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 // Whether a login is remembered is read before SetPin, so the same profile can be
                 // remembered again afterwards.
-                bool signed = LocalAccounts.Resume() != null;
+                bool remembered = LocalAccounts.Resume() != null;
                 LocalAccounts.SetPin(p, use.Checked ? pin.Text : "");
-                if (signed) LocalAccounts.Remember(p);
+                if (remembered) LocalAccounts.Remember(p);
                 // Turning the PIN off unlocks every project, because nothing would be left to
                 // unlock them with.
                 if (!use.Checked)

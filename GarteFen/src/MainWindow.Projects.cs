@@ -177,8 +177,7 @@ namespace GarteFen {
         System.Linq.Enumerable.OfType<PinnedButton>(pinnedProjects.Controls)))
         control.Dispose();
       var projects = Logic.PinnedProjects(store.Db);
-      bool visible = HasProject && projects.Count > 0;
-      pinnedProjects.Visible = visible;
+      pinnedProjects.Visible = HasProject && projects.Count > 0;
       foreach(Project project in projects) {
         // A per-iteration copy, so each Click handler switches to its own project.
         string projectId = project.id;

@@ -363,8 +363,7 @@ namespace GarteFen
                 if (!payment && invoiceAfterSave != null && invoiceAfterSave.Checked)
                 {
                     JobCustomer saved = ActiveJobs.customers.Single(delegate(JobCustomer c) { return c.id == customer.id; });
-                    List<JobLine> selectedLine = saved.lines.Where(form.IsLine).ToList();
-                    CreateInvoice(saved, selectedLine, false);
+                    CreateInvoice(saved, saved.lines.Where(form.IsLine).ToList(), false);
                 }
             }
         }

@@ -123,27 +123,27 @@ namespace GarteFen
                 // The recovery key is generated before the dialog opens, so it can be shown to the
                 // user and then stored with the same value.
                 string key = VaultSession.GeneratePassword();
-                EditDialog password_dialog = new EditDialog(changePassword ? "Změnit hlavní heslo" : "Nastavit obnovu", 580);
+                EditDialog securityDialog = new EditDialog(changePassword ? "Změnit hlavní heslo" : "Nastavit obnovu", 580);
                 try
                 {
-                    this.vaultDialog = password_dialog;
+                    this.vaultDialog = securityDialog;
                     try
                     {
-                        TextBox current = password_dialog.TextField("Současné hlavní heslo", "", false, true); current.MaxLength = 256;
-                        TextBox newPassword = changePassword ? context.owner.NewVaultPassword(password_dialog) : null;
-                        TextBox repeat = changePassword ? password_dialog.TextField("Zopakuj nové heslo", "", false, true) : null;
-                        if (repeat != null) repeat.MaxLength = 256; TextBox email; CheckBox saved; context.owner.AddVaultRecoveryFields(password_dialog, context.session.RecoveryEmail, key, out email, out saved);
+                        TextBox current = securityDialog.TextField("Současné hlavní heslo", "", false, true); current.MaxLength = 256;
+                        TextBox newPassword = changePassword ? context.owner.NewVaultPassword(securityDialog) : null;
+                        TextBox repeat = changePassword ? securityDialog.TextField("Zopakuj nové heslo", "", false, true) : null;
+                        if (repeat != null) repeat.MaxLength = 256; TextBox email; CheckBox saved; context.owner.AddVaultRecoveryFields(securityDialog, context.session.RecoveryEmail, key, out email, out saved);
                         // Reopening the vault file with the typed current password acts only as a
                         // check; a wrong password makes Open throw and the dialog stays open. The
                         // new password or recovery data is written only after that check passes.
-                        password_dialog.Validator = delegate { if (changePassword) ValidateNewVaultPassword(newPassword, repeat); string recoveryEmail = ReadVaultRecoveryEmail(email, saved); using (VaultSession ignored = VaultSession.Open(context.owner.VaultPath(context.owner.P), current.Text)) { } if (changePassword) context.session.ChangePassword(newPassword.Text, key, recoveryEmail); else context.session.ConfigureRecovery(key, recoveryEmail); current.Clear(); return true; };
+                        securityDialog.Validator = delegate { if (changePassword) ValidateNewVaultPassword(newPassword, repeat); string recoveryEmail = ReadVaultRecoveryEmail(email, saved); using (VaultSession ignored = VaultSession.Open(context.owner.VaultPath(context.owner.P), current.Text)) { } if (changePassword) context.session.ChangePassword(newPassword.Text, key, recoveryEmail); else context.session.ConfigureRecovery(key, recoveryEmail); current.Clear(); return true; };
                         // After a password change the vault is locked so it has to be reopened
                         // with the new password.
-                        password_dialog.FitContentToScreen(); if (password_dialog.ShowDialog(context.owner) == DialogResult.OK && changePassword) lockVault();
+                        securityDialog.FitContentToScreen(); if (securityDialog.ShowDialog(context.owner) == DialogResult.OK && changePassword) lockVault();
                     }
                     finally { this.vaultDialog = null; }
                 }
-                finally { if (password_dialog != null) password_dialog.Dispose(); }
+                finally { if (securityDialog != null) securityDialog.Dispose(); }
             }
             public void LayoutHeader(object s, EventArgs e)
             {

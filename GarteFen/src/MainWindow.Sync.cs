@@ -68,13 +68,13 @@ namespace GarteFen
                 await Task.Yield();
                 // The baseline file is keyed by the first 32 characters of the credential, so each
                 // login keeps its own merge baseline.
-                string localPath=Path.Combine(store.Root,"sync-"+login.credential.Substring(0,32)+".dat");
+                string baselinePath=Path.Combine(store.Root,"sync-"+login.credential.Substring(0,32)+".dat");
                 using(SyncClient client=new SyncClient(new Uri(SyncEndpoint),login.credential,login.password))
                 {
                     Database baseline=null;
-                    if(File.Exists(localPath))
+                    if(File.Exists(baselinePath))
                     {
-                        byte[] bytes=ProtectedData.Unprotect(Convert.FromBase64String(File.ReadAllText(localPath)),null,DataProtectionScope.CurrentUser);
+                        byte[] bytes=ProtectedData.Unprotect(Convert.FromBase64String(File.ReadAllText(baselinePath)),null,DataProtectionScope.CurrentUser);
                         baseline=Logic.Json().Deserialize<Database>(Encoding.UTF8.GetString(bytes));
                     }
                     // Works on clones so store.Db stays untouched unless the merge succeeds. The
@@ -87,8 +87,8 @@ namespace GarteFen
                     remote.encryptedVaults=new Dictionary<string,string>();
                     foreach(var project in remote.projects.Where(project=>project.vault))
                     {
-                        string path2=VaultPath(project);
-                        if(File.Exists(path2)) remote.encryptedVaults.Add(project.id,File.ReadAllText(path2));
+                        string vaultFile=VaultPath(project);
+                        if(File.Exists(vaultFile)) remote.encryptedVaults.Add(project.id,File.ReadAllText(vaultFile));
                     }
                     SyncMergeResult result=await client.Exchange(baseline,remote);
                     // Null data means the server reported conflicts. Nothing is saved and the
@@ -135,7 +135,7 @@ namespace GarteFen
                     else if(vaultReplaced) RefreshAll();
                     // The baseline is written last, so a failure earlier in the sync leaves the
                     // previous baseline in place.
-                    Store.Atomic(localPath,Convert.ToBase64String(baselinePayload));
+                    Store.Atomic(baselinePath,Convert.ToBase64String(baselinePayload));
                 }
                 return true;
             }

@@ -78,19 +78,19 @@ namespace GarteFen
                         baseline=Logic.Json().Deserialize<Database>(Encoding.UTF8.GetString(bytes));
                     }
                     // Works on clones so store.Db stays untouched unless the merge succeeds. The
-                    // remote copy additionally carries the vault ciphertexts.
+                    // outgoing copy additionally carries the vault ciphertexts.
                     Database local=Logic.Clone(store.Db);
-                    Database remote=Logic.Clone(local);
+                    Database outgoing=Logic.Clone(local);
                     // On this device's first sync an untouched placeholder is left out, so the
                     // account's projects replace it rather than sit beside it.
-                    if(baseline==null&&Logic.Placeholder(remote)) remote.projects.Clear();
-                    remote.encryptedVaults=new Dictionary<string,string>();
-                    foreach(var project in remote.projects.Where(project=>project.vault))
+                    if(baseline==null&&Logic.Placeholder(outgoing)) outgoing.projects.Clear();
+                    outgoing.encryptedVaults=new Dictionary<string,string>();
+                    foreach(var project in outgoing.projects.Where(project=>project.vault))
                     {
                         string vaultFile=VaultPath(project);
-                        if(File.Exists(vaultFile)) remote.encryptedVaults.Add(project.id,File.ReadAllText(vaultFile));
+                        if(File.Exists(vaultFile)) outgoing.encryptedVaults.Add(project.id,File.ReadAllText(vaultFile));
                     }
-                    SyncMergeResult result=await client.Exchange(baseline,remote);
+                    SyncMergeResult result=await client.Exchange(baseline,outgoing);
                     // Null data means the server reported conflicts. Nothing is saved and the
                     // baseline is not advanced, so the next run merges from the same point.
                     if(result.Data==null)

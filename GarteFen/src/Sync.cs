@@ -221,17 +221,17 @@ namespace GarteFen
 				}
 				return result;
 			}
-			IDictionary<string, object> b1, l1, r1;
+			IDictionary<string, object> baseRecords, localRecords, remoteRecords;
 			// Arrays of objects with unique non-empty "id" values merge per record by id. Any
 			// other list that differs on both sides is reported as a conflict.
-			if (Index(baseline, out b1) && Index(local, out l1) && Index(remote, out r1))
+			if (Index(baseline, out baseRecords) && Index(local, out localRecords) && Index(remote, out remoteRecords))
 			{
 				List<object> result = new List<object>();
 				// Local records come first, then remote-only records. Records deleted on one side
 				// and unchanged on the other come back as Missing and are dropped.
-				foreach (string key in l1.Keys.Concat(r1.Keys).Concat(b1.Keys).Distinct())
+				foreach (string key in localRecords.Keys.Concat(remoteRecords.Keys).Concat(baseRecords.Keys).Distinct())
 				{
-					object value = Merge(At(b1, key), At(l1, key), At(r1, key), path + "/" + key, conflicts);
+					object value = Merge(At(baseRecords, key), At(localRecords, key), At(remoteRecords, key), path + "/" + key, conflicts);
 					if (value != Missing) result.Add(value);
 				}
 				return result.ToArray();

@@ -181,12 +181,12 @@ namespace GarteFen
 			// Per-machine fields are removed from baseline and remote, and local's values are put
 			// aside so they skip the merge and survive unchanged.
 			foreach (string name in LocalFields) { b.Remove(name); r.Remove(name); }
-			Dictionary<string, object> myFields = LocalFields.Where(l.ContainsKey).ToDictionary(key => key, key => l[key]);
-			foreach (string name in myFields.Keys) l.Remove(name);
+			Dictionary<string, object> machineFields = LocalFields.Where(l.ContainsKey).ToDictionary(key => key, key => l[key]);
+			foreach (string name in machineFields.Keys) l.Remove(name);
 			IDictionary<string, object> merged = (IDictionary<string, object>)Merge(b, l, r, "", result.Conflicts);
 			// On any conflict Data stays null and nothing is uploaded.
 			if (result.Conflicts.Count > 0) return result;
-			foreach (KeyValuePair<string, object> field in myFields) merged.Add(field.Key, field.Value);
+			foreach (KeyValuePair<string, object> field in machineFields) merged.Add(field.Key, field.Value);
 			Database data = serializer.Deserialize<Database>(serializer.Serialize(merged));
 			// The selected project may have been deleted remotely, so it falls back to the first
 			// project, or "" when there are none.

@@ -81,7 +81,7 @@ namespace GarteFen
                 if (!saved.Checked) throw new InvalidDataException("Nejdřív si ulož nový obnovovací klíč.");
                 // The recovery key opens the session, and the new password and next recovery key
                 // are written at once while the stored recovery email is kept.
-                using (VaultSession s = VaultSession.Recover(recovery.path, key.Text)) { s.ChangePassword(password.Text, recovery.nextKey, s.RecoveryEmail); }
+                using (VaultSession session = VaultSession.Recover(recovery.path, key.Text)) { session.ChangePassword(password.Text, recovery.nextKey, session.RecoveryEmail); }
                 key.Clear(); password.Clear(); repeat.Clear();
                 return true;
             }

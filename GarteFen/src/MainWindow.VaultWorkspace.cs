@@ -154,10 +154,10 @@ namespace GarteFen
             public void OnNewEntry() { newEntry(); }
             public TextBox AddField(string label, int height)
             {
-                Label l = context.owner.L(label, 10f, Muted, false);
-                l.Dock = DockStyle.Fill;
+                Label caption = context.owner.L(label, 10f, Muted, false);
+                caption.Dock = DockStyle.Fill;
                 this.editor.RowStyles.Add(new RowStyle(SizeType.Absolute, 24f));
-                this.editor.Controls.Add(l, 0, this.editor.RowCount++);
+                this.editor.Controls.Add(caption, 0, this.editor.RowCount++);
                 TextBox box = new TextBox { Multiline = height > 40, AccessibleName = label, BorderStyle = BorderStyle.None };
                 FieldFrame framed = new FieldFrame(box) { Dock = DockStyle.Fill, Margin = new Padding(0, 1, 0, 4) };
                 this.editor.RowStyles.Add(new RowStyle(SizeType.Absolute, height));

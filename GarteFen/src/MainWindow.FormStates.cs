@@ -554,10 +554,10 @@ namespace GarteFen {
 				// Preset 0 means a personal project, 1 a loan and 2 a custom one. Only the custom
 				// preset takes the chosen mechanics and separate expenses.
 				var kind = state.preset==0 ? "personal" : state.preset==1 ? "loan" : "custom";
-				string text = payment==null ? "" : payment.Text.Trim();
-				string ownExpense = first == null ? state.owner.store.Db.profileName : first.Text;
-				string receivable = second == null ? "Příjemce" : second.Text;
-				project = Logic.NewNamedProject(name.Text, kind, ownExpense, receivable, opening==null ? 0 : Logic.Money(opening.Text), text);
+				string paymentLabel = payment==null ? "" : payment.Text.Trim();
+				string creditor = first == null ? state.owner.store.Db.profileName : first.Text;
+				string debtor = second == null ? "Příjemce" : second.Text;
+				project = Logic.NewNamedProject(name.Text, kind, creditor, debtor, opening==null ? 0 : Logic.Money(opening.Text), paymentLabel);
 				project.currency = currency.SelectedIndex==1 ? "EUR" : "CZK";
 				project.startDate = MainWindow.ReadProjectDate(date);
 				project.simpleLoan = state.preset == 1;
@@ -567,7 +567,7 @@ namespace GarteFen {
 					project.mechanics = state.active; project.separateExpenses = state.separate; project.budgetOpening = budgetOpening==null ? 0 : Logic.Money(budgetOpening.Text);
 					// The custom panel is kept only when payments are enabled and a payment text
 					// was given.
-					if(!state.hasPayments || text.Length == 0) project.panels.RemoveAll(panel => panel.kind == "custom");
+					if(!state.hasPayments || paymentLabel.Length == 0) project.panels.RemoveAll(panel => panel.kind == "custom");
 				}
 				return true;
 			}

@@ -581,7 +581,7 @@ namespace GarteFen {
 			}
 		}
 
-		sealed class LocalIdentityCheck {
+		sealed class LoginKeyDerivation {
 			public byte[] salt;
 			public string secret;
 
@@ -593,14 +593,13 @@ namespace GarteFen {
 		}
 
 		internal static async Task<SyncLogin> AccountAsync(string action, string address, string secret, string name) {
-			var iteration = new LocalIdentityCheck { secret = secret };
+			var derivation = new LoginKeyDerivation { secret = secret };
 			// The address is normalised before it goes into the salt. Logins that differ only in
 			// case or surrounding spaces therefore derive the same key.
 			address = address.Trim().ToLowerInvariant();
-			iteration.salt = Encoding.UTF8.GetBytes("Rozpocitano login v1:" + address);
+			derivation.salt = Encoding.UTF8.GetBytes("Rozpocitano login v1:" + address);
 			// The derived key is what is sent to the server, not the secret itself.
-			var proof = await Task.Run(iteration.Value);
-			string key = proof, json = Logic.Encode(new { action, address, key, name });
+			string key = await Task.Run(derivation.Value), json = Logic.Encode(new { action, address, key, name });
 			using (var client = SyncAccountClient())
 			using (var response = await client.PostAsync(SyncAccountEndpoint, new StringContent(json, Encoding.UTF8, "application/json"))) {
 				int code = (int)response.StatusCode;
@@ -615,14 +614,13 @@ namespace GarteFen {
 				if (code == 400) throw new IOException("Zkontroluj e-mail a délku hesla.");
 				if (code == 503) throw new IOException("Server nemohl odeslat potvrzovací e-mail.");
 				if (!response.IsSuccessStatusCode) throw new IOException("Přihlášení selhalo (HTTP " + code + ").");
-				var serializer = Logic.Json();
 				string text = await response.Content.ReadAsStringAsync();
-				var result = serializer.Deserialize<SyncLogin>(text);
+				var result = Logic.Json().Deserialize<SyncLogin>(text);
 				if (result == null || string.IsNullOrEmpty(result.credential)) throw new IOException("Server nevrátil platné přihlášení.");
 				// Builds a sync client once with the new credential and disposes it at once. If
 				// that constructor throws, the login fails before a result is returned.
-				using (new SyncClient(new Uri(SyncEndpoint), result.credential, iteration.secret)) { }
-				result.password = iteration.secret; result.email = address;
+				using (new SyncClient(new Uri(SyncEndpoint), result.credential, derivation.secret)) { }
+				result.password = derivation.secret; result.email = address;
 				return result;
 			}
 		}

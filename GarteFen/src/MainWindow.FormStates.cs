@@ -108,7 +108,7 @@ namespace GarteFen {
 				}
 				// VAT is entered as a percentage and parsed as money (hundredths), then divided by
 				// 100. For example, 21 is stored as 21.
-				if (!state.payment && !string.IsNullOrWhiteSpace(vat.Text)) result.vat = (decimal)Logic.Money(vat.Text) / 100m;
+				if (!state.payment && !string.IsNullOrWhiteSpace(vat.Text)) result.vat = Logic.Money(vat.Text) / 100m;
 				// Keeping the original id makes Store replace the edited line instead of adding a
 				// new one.
 				if (state.original != null) result.id = state.original.id;

@@ -425,8 +425,8 @@ namespace GarteFen
    if(mode=="custom")
    {
     p.title="Aktuální dluh";
-    var paimentName=string.IsNullOrWhiteSpace(paymentLabel)?"Vlastní platba":paymentLabel.Trim();
-    p.panels=new List<PanelData>{new PanelData{kind="paid",title="Splátky dluhu"},new PanelData{kind="custom",title=paimentName,text=paimentName}};
+    var paymentName=string.IsNullOrWhiteSpace(paymentLabel)?"Vlastní platba":paymentLabel.Trim();
+    p.panels=new List<PanelData>{new PanelData{kind="paid",title="Splátky dluhu"},new PanelData{kind="custom",title=paymentName,text=paymentName}};
    }
    else if(mode=="payments")
    {

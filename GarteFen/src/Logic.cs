@@ -151,11 +151,11 @@ namespace GarteFen
    // in open.loan minus open.a.
    if(p.mechanics.HasValue&&BudgetOnly(p))return p.budgetOpening;
    if(p.mode=="personal")return p.open.loan-p.open.a;
-   decimal paid=(Includes(p,"loan")?p.open.loan:0)-(Includes(p,"paid")?p.open.paid:0);
+   decimal owed=(Includes(p,"loan")?p.open.loan:0)-(Includes(p,"paid")?p.open.paid:0);
    decimal balance=Includes(p,"a")&&LinkExpenses(p)
     ?((decimal)p.open.a*(p.openingShare??p.share)-(decimal)p.open.b*(10000-(p.openingShare??p.share)))/10000
     :0;
-   return paid+balance;
+   return owed+balance;
   }
   public static Dictionary<string,long> Totals(Project p)
   {

@@ -268,10 +268,10 @@ namespace GarteFen
    d.billing=d.billing??new BillingSettings();
    d.billing.Validate();
    var invoices=JobInvoice.All(d).ToList();
-   var staleNumbers=invoices.Select(i=>i.number).Concat(d.billing.deletedInvoiceNumbers).Concat(d.billing.releasedInvoiceNumbers).ToList();
+   var usedNumbers=invoices.Select(i=>i.number).Concat(d.billing.deletedInvoiceNumbers).Concat(d.billing.releasedInvoiceNumbers).ToList();
    // An invoice number may appear only once across live, deleted and released numbers, so a number
    // is never reused.
-   if(staleNumbers.Distinct().Count()!=staleNumbers.Count)throw new Exception("Čísla faktur v profilu se opakují nebo už byla použita.");
+   if(usedNumbers.Distinct().Count()!=usedNumbers.Count)throw new Exception("Čísla faktur v profilu se opakují nebo už byla použita.");
    if(d.billing.Configured||d.projects.Where(p=>p.jobs!=null).SelectMany(p=>p.jobs.customers).Any(c=>c.billing.HasDetails||c.dueDays!=14||c.invoices.Count>0))d.version=Math.Max(d.version,10);
    if(d.billing.contacts.Count>0)d.version=Math.Max(d.version,11);
    if(d.billing.deletedInvoiceNumbers.Count>0||d.billing.releasedInvoiceNumbers.Count>0||invoices.Any(i=>i.HasPaymentDetails()))d.version=Math.Max(d.version,12);

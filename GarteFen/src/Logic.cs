@@ -51,7 +51,7 @@ namespace GarteFen
    foreach(var e in p.items)t[e.kind]=checked(t[e.kind]+e.amount);
    foreach(var v in t.Values)if(v>Limit)throw new Exception("Součet překročil limit projektu.");
    // Shares are in hundredths of a percent: 10000 is 100 %. Example: a=1 000, b=600, share 5000
-   // gives (500 000 − 300 000)/10000 = 20... scaled per amount, i.e. a·0.5 − b·0.5 = 200.
+   // gives (1 000·5000 − 600·5000)/10000 = 200.
    t["balance"]=(long)Math.Round((t["a"]*(decimal)p.share-t["b"]*(decimal)(10000-p.share))/10000,0,MidpointRounding.AwayFromZero);
    t["debt"]=t["loan"]-t["paid"]+t["balance"];
    return t;

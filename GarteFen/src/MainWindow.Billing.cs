@@ -245,8 +245,8 @@ namespace GarteFen {
         /// </summary>
         public static int Next(Database database,DateTime issueDate) {
             string year=issueDate.ToString("yyyy",CultureInfo.InvariantCulture);
-            var attempted=database.billing.releasedInvoiceNumbers.Where(n=>n.StartsWith(year,StringComparison.Ordinal)).OrderBy(n=>n,StringComparer.Ordinal).FirstOrDefault();
-            return attempted==null?NextSequential(database,issueDate):int.Parse(attempted.Substring(4),CultureInfo.InvariantCulture);
+            var released=database.billing.releasedInvoiceNumbers.Where(n=>n.StartsWith(year,StringComparison.Ordinal)).OrderBy(n=>n,StringComparer.Ordinal).FirstOrDefault();
+            return released==null?NextSequential(database,issueDate):int.Parse(released.Substring(4),CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// The next number is one past the highest sequence for the year among issued, deleted and

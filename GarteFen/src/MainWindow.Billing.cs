@@ -96,7 +96,7 @@ namespace GarteFen {
         }
         private sealed class SetMechanicsState {
             public MainWindow owner; public int active; public bool separate;
-            public void Apply(Database d){var current=owner.Selected(d);Logic.SetMechanics(current,active,separate);}
+            public void Apply(Database d){Logic.SetMechanics(owner.Selected(d),active,separate);}
         }
         private sealed class AdminNameFillState {
             public System.Windows.Forms.Timer fill;

@@ -100,7 +100,7 @@ namespace GarteFen {
         }
         private sealed class AdminNameFillState {
             public System.Windows.Forms.Timer fill;
-            public void OnTick(object s,EventArgs e){var d=Application.OpenForms.OfType<EditDialog>().FirstOrDefault();if(d==null)return;fill.Stop();MainWindow.Descendants(d).OfType<TextBox>().First().Text="Radim správce";MainWindow.Descendants(d).OfType<NiceButton>().First(x=>x.Text=="Uložit").PerformClick();}
+            public void OnTick(object s,EventArgs e){var dialog=Application.OpenForms.OfType<EditDialog>().FirstOrDefault();if(dialog==null)return;fill.Stop();MainWindow.Descendants(dialog).OfType<TextBox>().First().Text="Radim správce";MainWindow.Descendants(dialog).OfType<NiceButton>().First(x=>x.Text=="Uložit").PerformClick();}
         }
     }
 

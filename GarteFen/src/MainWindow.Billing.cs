@@ -186,7 +186,7 @@ namespace GarteFen {
             // Check digits are 98 minus the body followed by "CZ00" as digits mod 97. An all-zero
             // number or bank code "0000" is refused before any IBAN is built.
             if(match.Success){var padded=match.Groups[3].Value+match.Groups[1].Value.PadLeft(6,'0')+match.Groups[2].Value.PadLeft(10,'0');if(match.Groups[2].Value.All(x=>x=='0')||match.Groups[3].Value=="0000")throw new Exception("Neplatné číslo českého účtu.");value="CZ"+(98-Mod97(padded+"123500")).ToString("D2")+padded;}
-            // The check re-inserts "CZ" and the two check digits after the 22-digit body, with
+            // The check re-inserts "CZ" and the two check digits after the 20-digit body, with
             // "12" and "35" standing for C and Z. A valid IBAN then leaves remainder 1 mod 97, so
             // a typo in any part is rejected.
             if(!Regex.IsMatch(value,"^CZ[0-9]{22}$")||Mod97(value.Substring(4)+"1235"+value.Substring(2,2))!=1)throw new Exception("Zadej platný český účet s kódem banky nebo český IBAN.");return value;}

@@ -172,7 +172,7 @@ namespace GarteFen {
         /// the payment code never differ. Reserved numbers must be year(4)+sequence(4) with a
         /// sequence that is not 0000.
         /// </summary>
-        public void Validate(){if(supplier==null||iban==null||(iban!=""&&BillingAccount.Normalize(iban)!=iban)||(defaultVat!=21&&defaultVat!=12)||defaultHourlyRateEur<0||defaultHourlyRateEur>100000000000||defaultHourlyRate<0||defaultHourlyRate>100000000000)throw new Exception("Neplatné nastavení fakturace.");supplier.Validate(false);if(contacts==null||contacts.Count>2000||contacts.Any(c=>c==null)||contacts.Select(c=>c.id).Distinct().Count()!=contacts.Count)throw new Exception("Neplatný adresář odběratelů.");foreach(var contact in contacts)contact.Validate();if(deletedInvoiceNumbers==null||releasedInvoiceNumbers==null||deletedInvoiceNumbers.Concat(releasedInvoiceNumbers).Any(n=>n==null||!Regex.IsMatch(n,"^[0-9]{4}(?!0000)[0-9]{4}$")))throw new Exception("Neplatný seznam použitých čísel faktur.");}
+        public void Validate(){if(supplier==null||iban==null||(iban!=""&&BillingAccount.Normalize(iban)!=iban)||(defaultVat!=21&&defaultVat!=12)||defaultHourlyRateEur<0||defaultHourlyRateEur>Logic.Limit||defaultHourlyRate<0||defaultHourlyRate>Logic.Limit)throw new Exception("Neplatné nastavení fakturace.");supplier.Validate(false);if(contacts==null||contacts.Count>2000||contacts.Any(c=>c==null)||contacts.Select(c=>c.id).Distinct().Count()!=contacts.Count)throw new Exception("Neplatný adresář odběratelů.");foreach(var contact in contacts)contact.Validate();if(deletedInvoiceNumbers==null||releasedInvoiceNumbers==null||deletedInvoiceNumbers.Concat(releasedInvoiceNumbers).Any(n=>n==null||!Regex.IsMatch(n,"^[0-9]{4}(?!0000)[0-9]{4}$")))throw new Exception("Neplatný seznam použitých čísel faktur.");}
     }
     public static class BillingAccount {
         /// <summary>
@@ -231,7 +231,7 @@ namespace GarteFen {
             }
             // The cap is checked after every line has passed its own Validate, so the sum only
             // covers lines that were accepted.
-            if(Total()>100000000000)throw new Exception("Celková částka faktury je příliš vysoká.");
+            if(Total()>Logic.Limit)throw new Exception("Celková částka faktury je příliš vysoká.");
         }
         /// <summary>
         /// Only ISO yyyy-MM-dd with year 1900 or later is accepted. Any other text throws the same

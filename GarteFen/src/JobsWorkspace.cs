@@ -39,12 +39,12 @@ namespace GarteFen {
             foreach (JobPreset preset in presets) {
                 // Preset names must be unique ignoring case, prices must fall between 1 and
                 // 100000000000 in minor units, and VAT must lie within 0 to 100 percent.
-                if (preset == null || (preset.currency != "CZK" && preset.currency != "EUR") || string.IsNullOrWhiteSpace(preset.name) || preset.name.Length > 180 || !presetNames.Add(preset.name) || (preset.kind != "hourly" && preset.kind != "fixed" && preset.kind != "material") || preset.price <= 0 || preset.price > 100000000000L || preset.vat < 0 || preset.vat > 100) throw new Exception("Neplatná předvolba zakázky.");
+                if (preset == null || (preset.currency != "CZK" && preset.currency != "EUR") || string.IsNullOrWhiteSpace(preset.name) || preset.name.Length > 180 || !presetNames.Add(preset.name) || (preset.kind != "hourly" && preset.kind != "fixed" && preset.kind != "material") || preset.price <= 0 || preset.price > Logic.Limit || preset.vat < 0 || preset.vat > 100) throw new Exception("Neplatná předvolba zakázky.");
             }
             HashSet<string> ids = new HashSet<string>(); int pins = 0, count = 0;
             foreach (JobCustomer customer in customers) {
                 if (customer == null || string.IsNullOrEmpty(customer.id) || !ids.Add(customer.id) || string.IsNullOrWhiteSpace(customer.name) || customer.name.Length > 100 || customer.rate < 0 || customer.rateEur < 0 || customer.rateEur > 100000000000L ||
-                        customer.rate > 100000000000L || customer.pinOrder < 0 || customer.lines == null) throw new Exception("Neplatné údaje zákazníka.");
+                        customer.rate > Logic.Limit || customer.pinOrder < 0 || customer.lines == null) throw new Exception("Neplatné údaje zákazníka.");
                 // The line limit of 100000 is counted across all customers, not per customer.
                 count += customer.lines.Count; if (count > 100000) throw new Exception("Evidence zakázek obsahuje příliš mnoho položek.");
                 if (customer.billing == null || customer.invoices == null || customer.dueDays < 0 || customer.dueDays > 365) throw new Exception("Neplatné fakturační údaje zákazníka.");
@@ -125,12 +125,12 @@ namespace GarteFen {
         public static void Clean(List<JobLine> lines) { lines.RemoveAll(l => l == null || string.IsNullOrWhiteSpace(l.description) && l.price == 0); foreach (JobLine line in lines) line.Validate(); }
         public void Validate() {
             bool valid = (currency == "CZK" || currency == "EUR") && new[] { "hourly", "fixed", "material", "payment" }.Contains(kind) && !string.IsNullOrWhiteSpace(description) && description.Length <= 180 && DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) &&
-                price > 0 && price <= 100000000000L && quantity > 0 && quantity <= 1000000 && minutes >= 0 && minutes <= 600000 && vat >= 0 && vat <= 100 && (kind != "hourly" || minutes != 0) && ((kind != "payment" || (vat == 0 && !roundToCrown)));
+                price > 0 && price <= Logic.Limit && quantity > 0 && quantity <= 1000000 && minutes >= 0 && minutes <= 600000 && vat >= 0 && vat <= 100 && (kind != "hourly" || minutes != 0) && ((kind != "payment" || (vat == 0 && !roundToCrown)));
             if (!valid) throw new Exception("Zkontroluj datum, popis, částku, čas a případnou sazbu DPH.");
             // When from or to is given, it must yield exactly the stored minutes, so the range and
             // the duration cannot disagree.
             if ((!string.IsNullOrEmpty(from) || !string.IsNullOrEmpty(to)) && JobClock.Range(from, to) != minutes) throw new Exception("Čas od–do nesouhlasí s délkou práce.");
-            if (Net() <= 0 || Gross() <= 0 || Gross() > 100000000000L) throw new Exception("Výsledná částka je mimo povolený rozsah.");
+            if (Net() <= 0 || Gross() <= 0 || Gross() > Logic.Limit) throw new Exception("Výsledná částka je mimo povolený rozsah.");
         }
     }
     public static class JobClock {

@@ -53,8 +53,6 @@ namespace GarteFen
             if (hasBilling)
             {
                 BillingParty editedParty = new BillingParty();
-                // Billing fields start one row lower when the own-rate checkbox takes a row.
-                int billingY = ownRateOptionVisible ? 4 : 3;
                 readBilling = BillingFields(dialog, editedParty, ""); saveContact = dialog.Check("Uložit zákazníka také do adresáře", true);
                 dialog.Fields.Controls.Add(due = Field("Splatnost (dny)", 0, "14"));
                 dialog.Fields.Controls.Add(pinned = Check("Připnout zákazníka"));

@@ -93,11 +93,15 @@ public class BackupMailPdfTests
         }
     }
 
-    [Fact]
-    public void ScheduledEmailBackupIsEncryptedWithThePlanPassword()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]   // a selected Zakázky project: its page has no status line
+    public void ScheduledEmailBackupIsEncryptedWithThePlanPassword(bool jobsSelected)
     {
         string address = Address();
-        using (var store = NewStore("owner-a", d => { Mail(d, address); d.auto.email = true; d.auto.encrypt = true; d.auto.nextEmailUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o"); }))
+        using (var store = NewStore("owner-a", d => {
+            Mail(d, address); d.auto.email = true; d.auto.encrypt = true; d.auto.nextEmailUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o");
+            if (jobsSelected) { var p = Logic.NewNamedProject("Zakázky", "personal", d.profileName, "", 0, ""); p.jobs = new JobsWorkspace { enabled = true, title = "Zakázky" }; d.projects.Add(p); d.selected = p.id; } }))
         using (var w = new MainWindow(store))
         {
             Protect(Path.Combine(store.Root, "prihlaseni-windows.dat"), "smtp-heslo");
@@ -108,7 +112,7 @@ public class BackupMailPdfTests
             Assert.True(DateTime.Parse(store.Db.auto.nextEmailUtc).ToUniversalTime() > DateTime.UtcNow.AddHours(23));
             string attached = Attachment(address);
             Assert.Contains("GarteFenEncrypted", attached);
-            Assert.Single(BackupCodec.Unpack(attached, "plan-heslo-1").projects);
+            Assert.Equal(jobsSelected ? 2 : 1, BackupCodec.Unpack(attached, "plan-heslo-1").projects.Count);
         }
     }
 

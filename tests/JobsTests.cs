@@ -130,8 +130,13 @@ public class JobsTests
     [Fact]
     public void RenamingACustomerLikeAnotherKeepsTheOtherCustomersWork()
     {
-        using (var w = Open(d => d.projects.Single(p => p.jobs != null).jobs.customers.Add(new JobCustomer { name = "Beta" })))
+        // Beta has paid 2 000 Kč ahead, Alfa owes 1 500 Kč.
+        using (var w = Open(d => d.projects.Single(p => p.jobs != null).jobs.customers.Add(new JobCustomer { name = "Beta", lines = {
+            new JobLine { date = DateTime.Today.ToString("yyyy-MM-dd"), kind = "payment", description = "Záloha", price = 200000 } } })))
         {
+            // The overview counts each customer's balance at zero at least: Beta's overpayment does not hide Alfa's debt.
+            var tiles = All(w).OfType<RoundPanel>().Select(p => p.Controls.OfType<Label>().Select(l => l.Text).ToList());
+            Assert.Contains(tiles, t => t.Contains("Zbývá uhradit") && t.Contains(Logic.CashExact("CZK", 150000)));
             using (Answer(Accept("Upravit zákazníka", f => Boxes(f)[0].Text = "alfa s.r.o.")))
                 Call(w, "EditJobCustomer", Jobs(w).customers.Single(c => c.name == "Beta"), null);
             Assert.Equal(2, Alfa(w).lines.Count);

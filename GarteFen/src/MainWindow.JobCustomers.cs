@@ -25,9 +25,9 @@ public partial class MainWindow : Form {
     for (int i=0;i<4;i++) metrics.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,25));
     foreach (var unit in units) {
       var totals = new JobTotals(visible.Where(x=>x.currency==unit));
-      // In the overview the balance is summed per customer, not taken from the pooled totals, so
-      // each customer's lines are totalled on their own before adding up.
-      var balance = customer == null ? jobs.customers.Sum(c=>new JobTotals(c.lines.Where(x=>x.currency==unit)).Balance) : totals.Balance;
+      // In the overview the balance is summed per customer, not taken from the pooled totals, and
+      // each customer counts at zero at least, so one customer's overpayment does not hide another's debt.
+      var balance = customer == null ? jobs.customers.Sum(c=>Math.Max(0L, new JobTotals(c.lines.Where(x=>x.currency==unit)).Balance)) : totals.Balance;
       // Four tiles per currency fill one row, so the control count divided by four is the row
       // index for the next currency.
       int row = metrics.Controls.Count / 4;
